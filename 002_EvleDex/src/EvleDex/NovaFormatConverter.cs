@@ -8,6 +8,9 @@ namespace EvleDex
         [DllImport("msvcrt.dll", EntryPoint = "free", CallingConvention = CallingConvention.Cdecl)]
         private static unsafe extern void free(void* memory);
 
+        [DllImport("msvcrt.dll", EntryPoint = "calloc", CallingConvention = CallingConvention.Cdecl)]
+        private static unsafe extern void* calloc(UIntPtr count, UIntPtr size);
+
         /// <summary>
         /// Expands n one-byte grey pixels into n four-byte pixels with alpha forced to 255; l must
         /// hold 4 * n bytes.
@@ -153,6 +156,26 @@ namespace EvleDex
             free(image);
         }
 
+        /// <summary>
+        /// Opens an SGI image held in memory: reads its big-endian header into a zeroed record from
+        /// the C heap, so that ImageClose can free it. Returns null when the magic number is wrong.
+        /// </summary>
+        private static unsafe ImageRec* ImageOpen(byte* buffer, uint bufferSize)
+        {
+            if (bufferSize < 12)
+                return null;
+
+            ImageRec* image = (ImageRec*)calloc((UIntPtr)1, (UIntPtr)sizeof(ImageRec));
+            Buffer.MemoryCopy(buffer, image, 12, 12);
+            ConvertShort((ushort*)image, 6);
+            if (image->imagic != 474)
+            {
+                free(image);
+                return null;
+            }
+            return image;
+        }
+
         [return:MarshalAs(UnmanagedType.U1)]
         public static unsafe bool ContainsAlpha(byte* buffer, int bufferSize)
         {
@@ -168,5 +191,20 @@ namespace EvleDex
             ImageClose(image);
             return containsAlpha;
         }
+    }
+
+    /// <summary>
+    /// SGI image record: the header fields, then the reader state and the row buffers that
+    /// ImageClose frees at their fixed offsets.
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit, Size = 152)]
+    internal struct ImageRec
+    {
+        [FieldOffset(0)] public ushort imagic;
+        [FieldOffset(2)] public ushort type;
+        [FieldOffset(4)] public ushort dim;
+        [FieldOffset(6)] public ushort xsize;
+        [FieldOffset(8)] public ushort ysize;
+        [FieldOffset(10)] public ushort zsize;
     }
 }
