@@ -553,7 +553,8 @@ namespace EvleDex
         }
 
         /// <summary>
-        /// Pitch comes from the inverted look-at matrix. Yaw uses the sign of diff.X to pick the
+        /// Pitch comes from the inverted look-at matrix: the forward axis's height against the up
+        /// axis's, which stays defined for a target level with the entity along X. Yaw uses the sign of diff.X to pick the
         /// half-circle, so a target straight along +X gives Y = pi/2. Roll is always 0.
         /// </summary>
         public void ComputeRotationByTarget(Vector3 targetPosition)
@@ -563,7 +564,7 @@ namespace EvleDex
             m=Matrix.LookAtLH(Position, targetPosition, DranoLiaCore.UpVector);
             m.Invert();
 
-            Rotation.X = (float)Math.Atan((m.M23/m.M33));
+            Rotation.X = (float)Math.Atan2(-m.M32, m.M22);
 
             Vector3 diff = targetPosition - Position;
 
