@@ -2,7 +2,6 @@ using System;
 using Microsoft.DirectX;
 using Microsoft.DirectX.DirectInput;
 using System.Windows.Forms;
-using EvleDex.NativeInterop;
 
 namespace EvleDex
 {

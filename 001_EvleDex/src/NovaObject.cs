@@ -60,6 +60,661 @@ namespace EvleDex
         }
         #endregion
 
+        #region Geometry
+        private Mesh internalMesh = null;
+        private VertexBuffer vertexBuffer = null;
+        private IndexBuffer indexBuffer = null;
+        private int strideSize = 0;
+        private VertexFormats fvf = 0;
+        private short[] indices = null;
+        private int[] indices32 = null;
+        private Vector3[] positionOnlyVertices = null;
+        private List<NovaSubObject> subObjects = new List<NovaSubObject>();
+        private NovaBoundingInfo boundingInfo = new NovaBoundingInfo();
+
+        /// <summary>
+        /// The geometry, in the NovaVertexGlobalVector3 layout; picking, shadows and deformers read it.
+        /// </summary>
+        [Browsable(false)]
+        public Mesh InternalMesh
+        {
+            get { return internalMesh; }
+        }
+
+        /// <summary>
+        /// Vertices in the layout the material draws (its GetFVF), shared by all sub-objects.
+        /// </summary>
+        [Browsable(false)]
+        public VertexBuffer VertexBuffer
+        {
+            get { return vertexBuffer; }
+        }
+
+        [Browsable(false)]
+        public int StrideSize
+        {
+            get { return strideSize; }
+        }
+
+        [Browsable(false)]
+        public VertexFormats FVF
+        {
+            get { return fvf; }
+        }
+
+        [Browsable(false)]
+        public bool Is32bits
+        {
+            get { return internalMesh != null && internalMesh.Options.Use32Bit; }
+        }
+
+        /// <summary>
+        /// Copy of the 16-bit indices, three per face.
+        /// </summary>
+        [Browsable(false)]
+        public short[] Indices
+        {
+            get { return indices; }
+        }
+
+        /// <summary>
+        /// Copy of the 32-bit indices, three per face.
+        /// </summary>
+        [Browsable(false)]
+        public int[] Indices32
+        {
+            get { return indices32; }
+        }
+
+        [Browsable(false)]
+        public Vector3[] PositionOnlyVertices
+        {
+            get { return positionOnlyVertices; }
+        }
+
+        [Category("Infos")]
+        public int VerticesCount
+        {
+            get { return internalMesh == null ? 0 : internalMesh.NumberVertices; }
+        }
+
+        [Category("Infos")]
+        public int FacesCount
+        {
+            get { return internalMesh == null ? 0 : internalMesh.NumberFaces; }
+        }
+
+        /// <summary>
+        /// One sub-object per attribute range of the mesh.
+        /// </summary>
+        [Browsable(false)]
+        public List<NovaSubObject> SubObjects
+        {
+            get { return subObjects; }
+        }
+
+        [Browsable(false)]
+        public NovaBoundingInfo BoundingInfo
+        {
+            get { return boundingInfo; }
+        }
+
+        /// <summary>
+        /// Takes the geometry: converted to the NovaVertexGlobalVector3 layout, its indices copied,
+        /// one sub-object per attribute range (a single one when the mesh has no table), and the
+        /// bounds computed from the vertices.
+        /// </summary>
+        internal void SetMesh(Mesh mesh)
+        {
+            MeshFlags flags = (mesh.Options.Use32Bit ? MeshFlags.Use32Bit : 0) | MeshFlags.Managed;
+            internalMesh = mesh.VertexFormat == NovaVertexGlobalVector3.Format ? mesh : mesh.Clone(flags, NovaVertexGlobalVector3.Format, DranoLiaCore.D3DDevice);
+            if (Is32bits)
+            {
+                indices32 = (int[])internalMesh.LockIndexBuffer(typeof(int), LockFlags.ReadOnly, FacesCount * 3);
+                indices = null;
+            }
+            else
+            {
+                indices = (short[])internalMesh.LockIndexBuffer(typeof(short), LockFlags.ReadOnly, FacesCount * 3);
+                indices32 = null;
+            }
+            internalMesh.UnlockIndexBuffer();
+            indexBuffer = internalMesh.IndexBuffer;
+
+            AttributeRange[] ranges = internalMesh.GetAttributeTable();
+            if (ranges == null || ranges.Length == 0)
+            {
+                AttributeRange all = new AttributeRange();
+                all.FaceCount = FacesCount;
+                all.VertexCount = VerticesCount;
+                ranges = new AttributeRange[] { all };
+            }
+            subObjects.Clear();
+            foreach (AttributeRange range in ranges)
+            {
+                NovaSubObject sub = new NovaSubObject(this);
+                sub.AttributeRange = range;
+                sub.InitialAttributeID = range.AttributeId;
+                sub.IndexBuffer = indexBuffer;
+                sub.UseStrips = false;
+                subObjects.Add(sub);
+            }
+            morphBase = null;
+            UpdateGeometry();
+            BuildRenderBuffer();
+        }
+
+        private int Index(int i)
+        {
+            return indices32 != null ? indices32[i] : indices[i];
+        }
+
+        /// <summary>
+        /// Positions and bounds (of the object and of each sub-object) from the current vertices.
+        /// </summary>
+        private void UpdateGeometry()
+        {
+            NovaVertexGlobalVector3[] vertices = (NovaVertexGlobalVector3[])internalMesh.LockVertexBuffer(typeof(NovaVertexGlobalVector3), LockFlags.ReadOnly, VerticesCount);
+            internalMesh.UnlockVertexBuffer();
+            positionOnlyVertices = new Vector3[vertices.Length];
+            for (int i = 0; i < vertices.Length; i++)
+                positionOnlyVertices[i] = vertices[i].position;
+
+            ComputeBounds(boundingInfo, positionOnlyVertices, 0, FacesCount, true);
+            foreach (NovaSubObject sub in subObjects)
+                ComputeBounds(sub.BoundingInfo, positionOnlyVertices, sub.AttributeRange.FaceStart, sub.AttributeRange.FaceCount, false);
+        }
+
+        private void ComputeBounds(NovaBoundingInfo info, Vector3[] positions, int faceStart, int faceCount, bool allVertices)
+        {
+            bool first = true;
+            int count = allVertices ? positions.Length : faceCount * 3;
+            for (int i = 0; i < count; i++)
+            {
+                Vector3 p = allVertices ? positions[i] : positions[Index(faceStart * 3 + i)];
+                info.MinBox = first ? p : Vector3.Minimize(info.MinBox, p);
+                info.MaxBox = first ? p : Vector3.Maximize(info.MaxBox, p);
+                first = false;
+            }
+            info.SphereCenter = (info.MinBox + info.MaxBox) * 0.5f;
+            info.SphereRadius = 0;
+            for (int i = 0; i < count; i++)
+            {
+                Vector3 p = allVertices ? positions[i] : positions[Index(faceStart * 3 + i)];
+                info.SphereRadius = Math.Max(info.SphereRadius, (p - info.SphereCenter).Length());
+            }
+            info.Construct();
+        }
+
+        /// <summary>
+        /// Rebuilds the vertex buffer in the layout the material asks for.
+        /// </summary>
+        private void BuildRenderBuffer()
+        {
+            if (internalMesh == null)
+                return;
+            NovaMaterial drawing = material ?? NovaFVFMaterial.EmptyMaterial;
+            if (material is NovaMultiMaterial && (material as NovaMultiMaterial).Materials.Count > 0)
+                drawing = (material as NovaMultiMaterial).GetMaterial(0);
+            int stride = 0;
+            VertexFormats format = drawing.GetFVF(ref stride);
+            Mesh render = internalMesh.Clone(Is32bits ? MeshFlags.Use32Bit : 0, format, DranoLiaCore.D3DDevice);
+            vertexBuffer = render.VertexBuffer;
+            strideSize = render.NumberBytesPerVertex;
+            fvf = format;
+        }
+        #endregion
+
+        #region Materials
+        private NovaMaterial material = null;
+        private float visibility = 1.0f;
+        private List<NovaLight> additionnalsLights = new List<NovaLight>();
+
+        /// <summary>
+        /// Material of the object; a multi-material gives each sub-object its own by index.
+        /// </summary>
+        [TypeConverter(typeof(EvleDex.UI.NovaMaterialTypeConverter))]
+        [Category("Materials")]
+        public NovaMaterial Material
+        {
+            get { return material; }
+            set
+            {
+                material = value;
+                BuildRenderBuffer();
+            }
+        }
+
+        /// <summary>
+        /// Opacity from 0 to 1, inherited by sub-objects that set none.
+        /// </summary>
+        [Category("Options")]
+        public float Visibility
+        {
+            get { return visibility; }
+            set { visibility = Math.Max(0, Math.Min(1, value)); }
+        }
+
+        /// <summary>
+        /// Number of additionnal materials the object may be given.
+        /// </summary>
+        [Browsable(false)]
+        public int AdditionnalsMaterialsCount { get; set; }
+
+        /// <summary>
+        /// Lights switched on for this object only.
+        /// </summary>
+        [Browsable(false)]
+        public List<NovaLight> AdditionnalsLights
+        {
+            get { return additionnalsLights; }
+        }
+
+        /// <summary>
+        /// Defers bump, ambient and reflection to the material's additionnal passes.
+        /// </summary>
+        [Category("Materials")]
+        public bool NeedAdditionnalsPasses { get; set; }
+
+        [Browsable(false)]
+        public NovaTexture RenderTexture { get; set; }
+
+        [Browsable(false)]
+        public NovaTexture RefractionTexture { get; set; }
+
+        [Category("Reflections")]
+        public bool UseTrueReflection { get; set; }
+
+        [Category("Reflections")]
+        public bool Mirror { get; set; }
+        #endregion
+
+        #region Render options
+        /// <summary>
+        /// Whether the object may be drawn now: it has geometry and is enabled.
+        /// </summary>
+        [Browsable(false)]
+        public bool Renderable
+        {
+            get { return vertexBuffer != null && Enabled; }
+        }
+
+        /// <summary>
+        /// True during the first pass of the two-pass opacity rendering.
+        /// </summary>
+        [Browsable(false)]
+        public bool FirstRender { get; internal set; }
+
+        [Category("Render")] public bool MultiPass { get; set; }
+        [Category("Render")] public bool Mate { get; set; }
+        [Category("Render")] public bool ReverseCulling { get; set; }
+        [Category("Render")] public bool DisableDepthWrite { get; set; }
+        [Category("Render")] public bool DisableDepthTest { get; set; }
+        [Category("Render")] public bool DisableFog { get; set; }
+        [Category("Render")] public bool DisableEMBM { get; set; }
+        [Category("Render")] public int AlphaTestValue { get; set; }
+        [Category("Render")] public bool VertexPaint { get; set; }
+        [Category("Render")] public bool ShadeAndPaint { get; set; }
+        [Category("Shadows")] public bool CastShadows { get; set; }
+        [Category("Shadows")] public bool ReceiveShadows { get; set; }
+
+        /// <summary>
+        /// Distance from the camera beyond which the object is not drawn (0: no limit).
+        /// </summary>
+        [Category("Culling")] public float RenderSphereRadius { get; set; }
+
+        /// <summary>
+        /// Share of the render sphere where the object starts to fade (1: no fading).
+        /// </summary>
+        [Category("Culling")] public float RenderFallOff { get; set; } = 1.0f;
+
+        /// <summary>
+        /// Hides the object when near instead of far.
+        /// </summary>
+        [Category("Culling")] public bool InverseFalloff { get; set; }
+
+        /// <summary>
+        /// Sky-like object: drawn around the camera, never culled by distance.
+        /// </summary>
+        [Category("Culling")] public bool InfiniteDistance { get; set; }
+
+        /// <summary>
+        /// Another object whose bounds the cull test uses instead of this one's.
+        /// </summary>
+        [Browsable(false)] public NovaObject BoundingObject { get; set; }
+        #endregion
+
+        #region Bones
+        private List<NovaObject> bones = new List<NovaObject>();
+        internal Matrix[] bonesMatrices = new Matrix[0];
+
+        [Browsable(false)]
+        public List<NovaObject> Bones
+        {
+            get { return bones; }
+        }
+
+        [Browsable(false)]
+        public bool HasBones
+        {
+            get { return bones.Count > 0; }
+        }
+
+        [Browsable(false)]
+        public int MaxBonesInfluences { get; set; }
+        #endregion
+
+        #region Shadows
+        private Mesh simplifiedMesh = null;
+
+        /// <summary>
+        /// Welded copy of the geometry from which shadow volumes are built; null until ComputeSimplifiedMesh.
+        /// </summary>
+        [Browsable(false)]
+        public Mesh SimplifiedMesh
+        {
+            get { return simplifiedMesh; }
+        }
+
+        [Browsable(false)] public VertexBuffer ShadowVB { get; private set; }
+        [Browsable(false)] public IndexBuffer ShadowIB { get; private set; }
+        [Browsable(false)] public int ShadowVertices { get; private set; }
+        [Browsable(false)] public int ShadowFaces { get; private set; }
+
+        /// <summary>
+        /// Builds SimplifiedMesh: vertices at the same position are merged, so that faces share
+        /// their edges.
+        /// </summary>
+        public void ComputeSimplifiedMesh()
+        {
+            if (internalMesh == null)
+                return;
+            NovaVertexGlobalVector3[] vertices = (NovaVertexGlobalVector3[])internalMesh.LockVertexBuffer(typeof(NovaVertexGlobalVector3), LockFlags.ReadOnly, VerticesCount);
+            internalMesh.UnlockVertexBuffer();
+            List<NovaVertexGlobalVector3> welded = new List<NovaVertexGlobalVector3>();
+            Dictionary<Vector3, int> byPosition = new Dictionary<Vector3, int>();
+            int[] remap = new int[vertices.Length];
+            for (int i = 0; i < vertices.Length; i++)
+            {
+                int index;
+                if (!byPosition.TryGetValue(vertices[i].position, out index))
+                {
+                    index = welded.Count;
+                    byPosition[vertices[i].position] = index;
+                    welded.Add(vertices[i]);
+                }
+                remap[i] = index;
+            }
+            short[] weldedIndices = new short[FacesCount * 3];
+            for (int i = 0; i < weldedIndices.Length; i++)
+                weldedIndices[i] = (short)remap[Index(i)];
+
+            Mesh mesh = new Mesh(FacesCount, welded.Count, MeshFlags.Managed, NovaVertexGlobalVector3.Format, DranoLiaCore.D3DDevice);
+            mesh.SetVertexBufferData(welded.ToArray(), LockFlags.None);
+            mesh.SetIndexBufferData(weldedIndices, LockFlags.None);
+            simplifiedMesh = HasBones ? mesh : mesh.Clone(MeshFlags.Managed, VertexFormats.Position, DranoLiaCore.D3DDevice);
+        }
+
+        /// <summary>
+        /// Builds the shadow volume mesh of the shader path: every face gets its own three vertices
+        /// with the face normal, and every edge a quad of two degenerate faces, which the vertex
+        /// shader extrudes where the normals face away from the light.
+        /// </summary>
+        public void ComputeShaderShadowsObject()
+        {
+            if (simplifiedMesh == null)
+                ComputeSimplifiedMesh();
+            if (simplifiedMesh == null || Is32bits)
+                return;
+            Vector3[] positions = (Vector3[])simplifiedMesh.LockVertexBuffer(typeof(Vector3), LockFlags.ReadOnly, simplifiedMesh.NumberVertices);
+            simplifiedMesh.UnlockVertexBuffer();
+            short[] faces = (short[])simplifiedMesh.LockIndexBuffer(typeof(short), LockFlags.ReadOnly, simplifiedMesh.NumberFaces * 3);
+            simplifiedMesh.UnlockIndexBuffer();
+
+            int faceCount = faces.Length / 3;
+            NovaVertexShadow[] vertices = new NovaVertexShadow[faceCount * 3];
+            List<short> volume = new List<short>();
+            Dictionary<long, int> edges = new Dictionary<long, int>();
+            for (int f = 0; f < faceCount; f++)
+            {
+                Vector3 a = positions[faces[f * 3]], b = positions[faces[f * 3 + 1]], c = positions[faces[f * 3 + 2]];
+                Vector3 normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
+                for (int k = 0; k < 3; k++)
+                {
+                    vertices[f * 3 + k].position = positions[faces[f * 3 + k]];
+                    vertices[f * 3 + k].normal = normal;
+                    volume.Add((short)(f * 3 + k));
+                }
+                for (int k = 0; k < 3; k++)
+                {
+                    int v0 = faces[f * 3 + k], v1 = faces[f * 3 + (k + 1) % 3];
+                    int other;
+                    if (edges.TryGetValue(((long)v1 << 32) | (uint)v0, out other))
+                    {
+                        // The shared edge, seen from the other face in the opposite direction.
+                        int o0 = other / 3 * 3 + (other % 3 + 1) % 3, o1 = other;
+                        short s0 = (short)(f * 3 + k), s1 = (short)(f * 3 + (k + 1) % 3);
+                        volume.AddRange(new short[] { s0, (short)o0, s1, s1, (short)o0, (short)o1 });
+                        edges.Remove(((long)v1 << 32) | (uint)v0);
+                    }
+                    else
+                        edges[((long)v0 << 32) | (uint)v1] = f * 3 + k;
+                }
+            }
+
+            ShadowVB = new VertexBuffer(typeof(NovaVertexShadow), vertices.Length, DranoLiaCore.D3DDevice, Usage.WriteOnly, 0, Pool.Managed);
+            GraphicsStream stream = ShadowVB.Lock(0, 0, LockFlags.None);
+            stream.Write(vertices);
+            ShadowVB.Unlock();
+            ShadowIB = new IndexBuffer(typeof(short), volume.Count, DranoLiaCore.D3DDevice, Usage.WriteOnly, Pool.Managed);
+            stream = ShadowIB.Lock(0, 0, LockFlags.None);
+            stream.Write(volume.ToArray());
+            ShadowIB.Unlock();
+            ShadowVertices = vertices.Length;
+            ShadowFaces = volume.Count / 3;
+        }
+        #endregion
+
+        #region Physics
+        /// <summary>
+        /// Shape of the physics body.
+        /// </summary>
+        public enum PhysicGeometryTypes
+        {
+            Box,
+            Sphere,
+            Cylinder,
+            Ground,
+        }
+
+        private List<PhysicGeometryTypes> boxAvatars = new List<PhysicGeometryTypes>();
+        private List<Vector3> compoundBoxes = new List<Vector3>();
+        private List<Matrix> compoundMatrices = new List<Matrix>();
+        private Dictionary<NovaVortexJoint, NovaObject> joints = new Dictionary<NovaVortexJoint, NovaObject>();
+        private NovaVortex vortexEngine = null;
+
+        [Category("Physics")] public PhysicGeometryTypes PhysicGeometryType { get; set; }
+
+        /// <summary>
+        /// Mass of the body; 0 keeps it planted.
+        /// </summary>
+        [Category("Physics")] public float Mass { get; set; }
+        [Category("Physics")] public float Damping { get; set; } = 0.1f;
+        [Category("Physics")] public bool HasPhysicsGravity { get; set; } = true;
+
+        /// <summary>
+        /// Launch speed, given to the body once and then cleared.
+        /// </summary>
+        [Category("Physics")] public Vector3 InitialSpeed { get; set; }
+
+        /// <summary>
+        /// Shapes of the parts of a compound body (none: a single shape).
+        /// </summary>
+        [Browsable(false)]
+        public List<PhysicGeometryTypes> BoxAvatars
+        {
+            get { return boxAvatars; }
+        }
+
+        /// <summary>
+        /// Sizes of the compound parts.
+        /// </summary>
+        [Browsable(false)]
+        public List<Vector3> CompoundBoxes
+        {
+            get { return compoundBoxes; }
+        }
+
+        /// <summary>
+        /// Placements of the compound parts in the object.
+        /// </summary>
+        [Browsable(false)]
+        public List<Matrix> CompoundMatrices
+        {
+            get { return compoundMatrices; }
+        }
+
+        internal NovaVortexItem VortexItem { get; set; }
+
+        [Browsable(false)]
+        public NovaVortex VortexEngine
+        {
+            get { return vortexEngine; }
+            internal set { vortexEngine = value; }
+        }
+
+        /// <summary>
+        /// Links a joint to this object and to the other one it joins.
+        /// </summary>
+        public void AddJoint(NovaVortexJoint joint, NovaObject other)
+        {
+            joints[joint] = other;
+            other.joints[joint] = this;
+        }
+
+        /// <summary>
+        /// Activates the joints whose bodies both exist.
+        /// </summary>
+        public void PrepareJoints()
+        {
+            if (vortexEngine == null)
+                return;
+            foreach (NovaVortexJoint joint in joints.Keys)
+                if (joint.VortexJoint == 0 && joint.FirstObject != null && joint.SecondObject != null
+                    && joint.FirstObject.VortexItem != null && joint.SecondObject.VortexItem != null)
+                    vortexEngine.ActiveJoint(joint);
+        }
+
+        /// <summary>
+        /// Deactivates the joints while the body is out of the simulation.
+        /// </summary>
+        public void DisableAllJoints()
+        {
+            if (vortexEngine == null)
+                return;
+            foreach (NovaVortexJoint joint in joints.Keys)
+                if (joint.VortexJoint != 0)
+                    vortexEngine.DesactiveJoint(joint);
+        }
+
+        /// <summary>
+        /// Deactivates and forgets the joints, on both sides.
+        /// </summary>
+        public void RemoveAllJoints()
+        {
+            DisableAllJoints();
+            foreach (KeyValuePair<NovaVortexJoint, NovaObject> pair in joints)
+                pair.Value.joints.Remove(pair.Key);
+            joints.Clear();
+        }
+        #endregion
+
+        #region Morphing
+        private Vector3[] morphBase = null;
+        private float[] morphAmounts = null;
+
+        /// <summary>
+        /// Blends the vertex positions toward each morpher's target by its amount, when an amount
+        /// changed since the last blend.
+        /// </summary>
+        private void UpdateMorph()
+        {
+            if (internalMesh == null || (morphers.Count == 0 && morphBase == null))
+                return;
+            float[] amounts = morphers.ConvertAll(m => m.Target != null ? m.Amount : 0).ToArray();
+            if (morphAmounts != null && string.Join(";", amounts) == string.Join(";", morphAmounts))
+                return;
+            morphAmounts = amounts;
+            if (morphBase == null)
+                morphBase = (Vector3[])positionOnlyVertices.Clone();
+
+            NovaVertexGlobalVector3[] vertices = (NovaVertexGlobalVector3[])internalMesh.LockVertexBuffer(typeof(NovaVertexGlobalVector3), LockFlags.None, VerticesCount);
+            for (int i = 0; i < vertices.Length; i++)
+            {
+                Vector3 position = morphBase[i];
+                for (int m = 0; m < morphers.Count; m++)
+                {
+                    NovaObject target = morphers[m].Target;
+                    Vector3[] goal = target == null ? null : target.morphBase ?? target.positionOnlyVertices;
+                    if (goal != null && i < goal.Length)
+                        position += (goal[i] - morphBase[i]) * amounts[m];
+                }
+                vertices[i].position = position;
+            }
+            internalMesh.UnlockVertexBuffer();
+            UpdateGeometry();
+            BuildRenderBuffer();
+        }
+        #endregion
+
+        #region Picking
+        /// <summary>
+        /// Casts a ray (world space) against the object's faces. The result holds the nearest hit,
+        /// or, when multiple is asked, every hit from the nearest on (NovaPickInfo.MultipleInfos).
+        /// </summary>
+        public NovaPickInfo IntersectionTest(Vector3 rayOrigin, Vector3 rayDirection, bool multiple)
+        {
+            NovaPickInfo info = new NovaPickInfo();
+            if (internalMesh == null)
+                return info;
+
+            Matrix inverse = WorldInverse;
+            Vector3 origin = Vector3.TransformCoordinate(rayOrigin, inverse);
+            Vector3 direction = Vector3.TransformNormal(rayDirection, inverse);
+            List<float[]> hits = new List<float[]>();
+            for (int f = 0; f < FacesCount; f++)
+            {
+                Vector3 v0 = positionOnlyVertices[Index(f * 3)], v1 = positionOnlyVertices[Index(f * 3 + 1)], v2 = positionOnlyVertices[Index(f * 3 + 2)];
+                Vector3 e1 = v1 - v0, e2 = v2 - v0;
+                Vector3 p = Vector3.Cross(direction, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Math.Abs(det) < 1e-10f)
+                    continue;
+                Vector3 t = origin - v0;
+                float u = Vector3.Dot(t, p) / det;
+                if (u < 0 || u > 1)
+                    continue;
+                Vector3 q = Vector3.Cross(t, e1);
+                float v = Vector3.Dot(direction, q) / det;
+                if (v < 0 || u + v > 1)
+                    continue;
+                float s = Vector3.Dot(e2, q) / det;
+                if (s < 0)
+                    continue;
+                Vector3 world = Vector3.TransformCoordinate(origin + direction * s, worldMatrix);
+                hits.Add(new float[] { (world - rayOrigin).Length(), f, u, v, world.X, world.Y, world.Z });
+            }
+            hits.Sort((a, b) => a[0].CompareTo(b[0]));
+            foreach (float[] hit in hits)
+            {
+                info.AddInfo(this, hit[0], new Vector3(hit[4], hit[5], hit[6]), (int)hit[1], hit[2], hit[3], multiple);
+                if (!multiple)
+                    break;
+            }
+            return info;
+        }
+        #endregion
+
         protected internal NovaObject(string name, NovaScene parent)
             : base(name, parent)
         {
@@ -100,6 +755,12 @@ namespace EvleDex
                 worldHierarchyMatrix.M43 = globalPosition.Z;
             }
             worldMatrix = Matrix.Scaling(scaling) * worldHierarchyMatrix;
+
+            UpdateMorph();
+            float scale = Math.Max(Math.Abs(scaling.X), Math.Max(Math.Abs(scaling.Y), Math.Abs(scaling.Z)));
+            boundingInfo.UpdateWorldDatas(worldMatrix, scale);
+            foreach (NovaSubObject sub in subObjects)
+                sub.BoundingInfo.UpdateWorldDatas(worldMatrix, scale);
         }
         #endregion
 

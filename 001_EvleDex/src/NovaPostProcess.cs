@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Windows.Forms;
 using System.ComponentModel;
+using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using System.Reflection;
 

@@ -1,7 +1,6 @@
 using Microsoft.DirectX; 
 using Microsoft.DirectX.Direct3D;
 using System.IO;
-using EvleDex.NativeInterop;
 
 namespace EvleDex
 {

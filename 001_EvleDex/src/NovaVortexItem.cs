@@ -1,4 +1,3 @@
-using EvleDex.NativeInterop;
 
 namespace EvleDex
 {

@@ -93,4 +93,38 @@ namespace EvleDex
         /// </summary>
         public static int Stride = 24;
     }
+
+    /// <summary>
+    /// Transformed, coloured vertex without texture (the coloured-shadow quad).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct NovaVertexTLNoTexture
+    {
+        public float x;
+
+        public float y;
+
+        public float z;
+
+        public float rhw;
+
+        public int diffuse;
+
+        public static VertexFormats Format = (VertexFormats.Diffuse | VertexFormats.PositionRhw);
+
+        public static int Stride = 5 * sizeof(float);
+    }
+
+    /// <summary>
+    /// Vertex of the shader shadow volumes: position and face normal (NovaShadowShaderHelper.NovaShadowDeclaration).
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct NovaVertexShadow
+    {
+        public Vector3 position;
+
+        public Vector3 normal;
+
+        public static int Stride = 6 * sizeof(float);
+    }
 }

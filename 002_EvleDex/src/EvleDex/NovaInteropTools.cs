@@ -6,6 +6,16 @@ namespace EvleDex
 {
     public class NovaInteropTools
     {
+        [DllImport(Dll.path, EntryPoint="?CreateTextureVideoRender@@YAPAUNovaTextureVideoRenderer@@PBD@Z", CallingConvention=CallingConvention.Cdecl)]
+        private unsafe static extern NovaTextureVideoRenderer* CreateTextureVideoRenderer(string fileName);
+        /// <summary>
+        /// Opens the video file for playing into a texture; 0 when it holds no video.
+        /// </summary>
+        public unsafe static int CreateTextureVideoRender(string fileName)
+        {
+            return (int)CreateTextureVideoRenderer(fileName);
+        }
+
         /// <summary>
         /// Each native entry point takes a renderer pointer; the public overloads accept it as an
         /// int handle and cast it back, so handles only work where pointers fit in 32 bits.

@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
 using System.Drawing;
+using System.Windows.Forms;
 
 namespace EvleDex
 {
@@ -23,9 +24,27 @@ namespace EvleDex
         public unsafe static extern int AVIStreamWrite(IAVIStream* pavi, Int32 lStart, Int32 lSamples, void* lpBuffer, int cbBuffer, uint dwFlags, uint* plSampWritten, uint* plBytesWritten);
 
         [DllImport("gdi32.dll", EntryPoint = "BitBlt")]
-        public static extern int BitBlt(int hDestDC, int x, int y, int nWidth, int nHeight,
-                                  int hSrcDC, int xSrc, int ySrc, uint dwRop);
+        public static extern int BitBlt(IntPtr hDestDC, int x, int y, int nWidth, int nHeight,
+                                  IntPtr hSrcDC, int xSrc, int ySrc, uint dwRop);
     };
+
+    /// <summary>
+    /// The Windows BITMAPINFOHEADER: the format of the captured frames.
+    /// </summary>
+    struct tagBITMAPINFOHEADER
+    {
+        public int biSize;
+        public int biWidth;
+        public int biHeight;
+        public short biPlanes;
+        public short biBitCount;
+        public int biCompression;
+        public int biSizeImage;
+        public int biXPelsPerMeter;
+        public int biYPelsPerMeter;
+        public int biClrUsed;
+        public int biClrImportant;
+    }
 
     /// <summary>
     /// Screen recorder built on static state, so only one recording can exist per process.
@@ -47,6 +66,88 @@ namespace EvleDex
         static bool ready = false;
         static bool started = false;
 
+        /// <summary>
+        /// Starts recording the window's client area into an uncompressed AVI file at the given frame rate;
+        /// each AddVideoFrame then adds one frame. False when no recording could be started.
+        /// </summary>
+        public unsafe static bool StartVideo(Control window, string fileName, int framesPerSecond)
+        {
+            IAVIFile* file = null;
+            IAVIStream* stream = null;
+            IAVIStream* compressedStream = null;
+            _AVISTREAMINFOA streamInfo = new _AVISTREAMINFOA();
+            AVICOMPRESSOPTIONS options = new AVICOMPRESSOPTIONS();
+            AVICOMPRESSOPTIONS* optionsList = &options;
+            tagBITMAPINFOHEADER format = new tagBITMAPINFOHEADER();
+
+            EndVideo();
+
+            // Video for Windows 1.1 or later is needed (version in the high word).
+            if ((Module1.VideoForWindowsVersion() >> 16) < 0x010A)
+                return false;
+
+            Module1.AVIFileInit();
+            hWnd = (HWND__*)window.Handle.ToPointer();
+            width = window.ClientSize.Width;
+            height = window.ClientSize.Height;
+            int frameSize = ((width * 3 + 3) & ~3) * height;
+
+            // 0x1001 is OF_WRITE | OF_CREATE.
+            IntPtr name = Marshal.StringToHGlobalAnsi(fileName);
+            int result = Module1.AVIFileOpenA(&file, (sbyte*)name.ToPointer(), 0x1001, null);
+            Marshal.FreeHGlobal(name);
+
+            // One video stream ('vids'), framesPerSecond frames a second, one frame of the window's size.
+            streamInfo.fccType = 0x73646976;
+            streamInfo.dwScale = 1;
+            streamInfo.dwRate = (uint)framesPerSecond;
+            streamInfo.dwSuggestedBufferSize = (uint)frameSize;
+            Module1.SetRect(&streamInfo.rcFrame, 0, 0, width, height);
+            if (result == 0)
+                result = Module1.AVIFileCreateStreamA(file, &stream, &streamInfo);
+
+            // AVISaveOptions asks for the compressor and returns FALSE when its dialog is cancelled.
+            if (result == 0 && Module1.AVISaveOptions(hWnd, 0, 1, &stream, &optionsList) == 0)
+                result = -1;
+            if (result == 0)
+                result = Module1.AVIMakeCompressedStream(&compressedStream, stream, &options, null);
+
+            // The frames are bottom-up 24-bit DIBs of the window's size.
+            format.biSize = sizeof(tagBITMAPINFOHEADER);
+            format.biWidth = width;
+            format.biHeight = height;
+            format.biPlanes = 1;
+            format.biBitCount = 24;
+            format.biSizeImage = frameSize;
+            if (result == 0)
+                result = Module1.AVIStreamSetFormat(compressedStream, 0, &format, sizeof(tagBITMAPINFOHEADER));
+
+            videoFile = file;
+            videoStream = stream;
+            videoStreamCompressed = compressedStream;
+            if (result != 0)
+            {
+                // EndVideo releases nothing without a stream.
+                if (stream == null)
+                {
+                    if (file != null)
+                        NativeCode.AVIFileRelease(file);
+                    NativeCode.AVIFileExit();
+                    videoFile = null;
+                }
+                EndVideo();
+                return false;
+            }
+
+            sourceGfx = Graphics.FromHwnd(window.Handle);
+            destinationBitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+            destinationGfx = Graphics.FromImage(destinationBitmap);
+            nVideoFrame = 0;
+            ready = true;
+            started = true;
+            return true;
+        }
+
         public unsafe static void AddVideoFrame()
         {
             BitmapData bmData = null;
@@ -63,11 +164,13 @@ namespace EvleDex
             sourceHDC = sourceGfx.GetHdc();
             destinationHDC = destinationGfx.GetHdc();
             // 0x00CC0020 is SRCCOPY: a straight copy of the source pixels into the capture bitmap.
-            NativeCode.BitBlt(destinationHDC.ToInt32(), 0, 0, width, height, sourceHDC.ToInt32(), 0, 0, 0x00CC0020);
+            NativeCode.BitBlt(destinationHDC, 0, 0, width, height, sourceHDC, 0, 0, 0x00CC0020);
             // Both device contexts are released before LockBits, since the bitmap cannot be locked
             // while a Graphics holds its HDC.
             sourceGfx.ReleaseHdc(sourceHDC);
             destinationGfx.ReleaseHdc(destinationHDC);
+            // Without GDI (Mono), the device contexts hold no screen pixels: the window draws itself into the bitmap.
+            Control.FromHandle(new IntPtr(hWnd)).DrawToBitmap(destinationBitmap, new Rectangle(0, 0, width, height));
 
             // Lock the bitmap bits
             lockRect = new Rectangle(0, 0, width, height);
@@ -78,10 +181,9 @@ namespace EvleDex
 
             IntPtr dataPointer = bmData.Scan0;
 
-            // Frame size assumes 3 bytes per pixel with no row padding, which only matches Scan0
-            // when width * 3 is a multiple of 4. Flag 16 is AVIIF_KEYFRAME, so every frame is
-            // written as a key frame.
-            NativeCode.AVIStreamWrite(videoStreamCompressed, nVideoFrame++, 1, dataPointer.ToPointer(), width * height * 3, 16, null, null);
+            // The frame is the whole DIB: rows of 3 bytes per pixel padded to 4 bytes, as Scan0 holds them
+            // (Stride). Flag 16 is AVIIF_KEYFRAME, so every frame is written as a key frame.
+            NativeCode.AVIStreamWrite(videoStreamCompressed, nVideoFrame++, 1, dataPointer.ToPointer(), bmData.Stride * height, 16, null, null);
             destinationBitmap.UnlockBits(bmData);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.DirectX;
+using static Module1;
 
 namespace EvleDex
 {
@@ -68,42 +69,42 @@ namespace EvleDex
         public unsafe void GetVelocity(Int32 rigidBody, Vector3* veloc)
         {
             float* tVelo = (float*)veloc;
-            NewtonBodyGetVelocity(rigidBody, tVelo);
+            NewtonBodyGetVelocity((NewtonBody*)rigidBody, tVelo);
         }
         public unsafe void DestroyItem(Int32 rigidBody)
         {
-            NewtonDestroyBody(nWorld, rigidBody);
+            NewtonDestroyBody(nWorld, (NewtonBody*)rigidBody);
         }
 
         public unsafe void SetMass(Int32 rigidBody, float mass, float ix, float iy, float iz)
         {
-            NewtonBodySetMassMatrix(rigidBody, mass, ix, iy, iz);
+            NewtonBodySetMassMatrix((NewtonBody*)rigidBody, mass, ix, iy, iz);
         }
 
         public unsafe void GetMass(Int32 rigidBody, float* mass, float* ix, float* iy, float* iz)
         {
-            NewtonBodyGetMassMatrix(rigidBody, mass, ix, iy, iz);
+            NewtonBodyGetMassMatrix((NewtonBody*)rigidBody, mass, ix, iy, iz);
         }
         public unsafe void SetTracker(Int32 rigidBody, [MarshalAs(UnmanagedType.U1)] Boolean state)
         {
-            NewtonBodySetAutoFreeze(rigidBody, state ? 1 : 0);
+            NewtonBodySetAutoFreeze((NewtonBody*)rigidBody, state ? 1 : 0);
         }
 
         public unsafe void TickObject(Int32 rigidBody)
         {
-            NewtonWorldUnfreezeBody(nWorld, rigidBody);
+            NewtonWorldUnfreezeBody(nWorld, (NewtonBody*)rigidBody);
         }
 
         public unsafe Int32 CreateRigidBody(Int32 avatar)
         {
-            Int32 tBody = NewtonCreateBody(nWorld, avatar);
+            Int32 tBody = (Int32)NewtonCreateBody(nWorld, (NewtonCollision*)avatar);
 
             return tBody;
         }
 
         public unsafe void SetMaterialID(Int32 rigidBody, Int32 materialID)
         {
-            NewtonBodySetMaterialGroupID(rigidBody, materialID);
+            NewtonBodySetMaterialGroupID((NewtonBody*)rigidBody, materialID);
         }
 
         public unsafe Int32 CreateVortexMaterial()
@@ -138,7 +139,7 @@ namespace EvleDex
             for (int i = 0; i < avatars.Length; i++)
             { tCollisionBody[i] = (NewtonCollision*)avatars[i]; }
 
-            tAvatar = NewtonCreateCompoundCollision(nWorld, avatars.Length, tCollisionBody);
+            tAvatar = (Int32)NewtonCreateCompoundCollision(nWorld, avatars.Length, tCollisionBody);
             Marshal.FreeHGlobal((IntPtr)tCollisionBody);
 
             return tAvatar;
@@ -152,7 +153,7 @@ namespace EvleDex
         {
             NewtonCollision* tCollision;
 
-            tCollision = NewtonCreateTreeCollision(nWorld, 0);
+            tCollision = NewtonCreateTreeCollision(nWorld, null);
             NewtonTreeCollisionBeginBuild(tCollision);
 
             return (Int32)tCollision;
@@ -165,21 +166,156 @@ namespace EvleDex
 
         public unsafe void CleanAvatar(Int32 avatar)
         {
-            NewtonReleaseCollision(nWorld, avatar);
+            NewtonReleaseCollision(nWorld, (NewtonCollision*)avatar);
         }
 
         public unsafe void PrepareJoint(Int32 joint, Int32 parentBody, Int32 childBody)
         {
             // Stiffness is fixed at 0.95 for every joint, and both bodies are allowed to collide
             // with their joint chain.
-            NewtonJointSetStiffness(joint, 0.95f);
-            NewtonBodySetJointRecursiveCollision(parentBody, 1);
-            NewtonBodySetJointRecursiveCollision(childBody, 1);
+            NewtonJointSetStiffness((NewtonJoint*)joint, 0.95f);
+            NewtonBodySetJointRecursiveCollision((NewtonBody*)parentBody, 1);
+            NewtonBodySetJointRecursiveCollision((NewtonBody*)childBody, 1);
         }
 
         public unsafe void DestroyJoint(Int32 joint)
         {
-            NewtonDestroyJoint(nWorld, joint);
+            NewtonDestroyJoint(nWorld, (NewtonJoint*)joint);
+        }
+
+        public unsafe void GetMatrix(Int32 rigidBody, Matrix* mat)
+        {
+            NewtonBodyGetMatrix((NewtonBody*)rigidBody, (float*)mat);
+        }
+
+        public unsafe void SetMatrix(Int32 rigidBody, Matrix mat)
+        {
+            float* tMatrix = stackalloc float[16];
+            TransferMatrix(mat, tMatrix);
+            NewtonBodySetMatrix((NewtonBody*)rigidBody, tMatrix);
+        }
+
+        /// <summary>
+        /// SetForce and AddForce act only from inside a force callback, on the step about to run.
+        /// </summary>
+        public unsafe void SetForce(Int32 rigidBody, Vector3 force)
+        {
+            NewtonBodySetForce((NewtonBody*)rigidBody, (float*)&force);
+        }
+
+        public unsafe void AddForce(Int32 rigidBody, Vector3 force)
+        {
+            NewtonBodyAddForce((NewtonBody*)rigidBody, (float*)&force);
+        }
+
+        /// <summary>
+        /// Sets the body's global angular velocity.
+        /// </summary>
+        public unsafe void SetRotation(Int32 rigidBody, Vector3 omega)
+        {
+            NewtonBodySetOmega((NewtonBody*)rigidBody, (float*)&omega);
+        }
+
+        public unsafe void SetDamping(Int32 rigidBody, float damping)
+        {
+            float* tAngular = stackalloc float[3] { damping, damping, damping };
+            NewtonBodySetLinearDamping((NewtonBody*)rigidBody, damping);
+            NewtonBodySetAngularDamping((NewtonBody*)rigidBody, tAngular);
+        }
+
+        /// <summary>
+        /// The change of velocity given to the body at point, both in global space.
+        /// </summary>
+        public unsafe void ApplyImpulse(Int32 rigidBody, Vector3 velocity, Vector3 point)
+        {
+            NewtonAddBodyImpulse((NewtonBody*)rigidBody, (float*)&velocity, (float*)&point);
+        }
+
+        /// <summary>
+        /// Box of full sizes dx, dy, dz placed by offset in the body's frame.
+        /// </summary>
+        public unsafe Int32 CreateAvatarBox(float dx, float dy, float dz, Matrix offset)
+        {
+            float* tMatrix = stackalloc float[16];
+            TransferMatrix(offset, tMatrix);
+            return (Int32)NewtonCreateBox(nWorld, dx, dy, dz, tMatrix);
+        }
+
+        public unsafe Int32 CreateAvatarSphere(float rx, float ry, float rz, Matrix offset)
+        {
+            float* tMatrix = stackalloc float[16];
+            TransferMatrix(offset, tMatrix);
+            return (Int32)NewtonCreateSphere(nWorld, rx, ry, rz, tMatrix);
+        }
+
+        /// <summary>
+        /// The cylinder's axis is the local X axis of offset.
+        /// </summary>
+        public unsafe Int32 CreateAvatarCylinder(float radius, float height, Matrix offset)
+        {
+            float* tMatrix = stackalloc float[16];
+            TransferMatrix(offset, tMatrix);
+            return (Int32)NewtonCreateCylinder(nWorld, radius, height, tMatrix);
+        }
+
+        public unsafe void AddAvatarCustomFace(Int32 avatar, Vector3[] face, Int32 faceIndex)
+        {
+            fixed (Vector3* tFace = face)
+            {
+                NewtonTreeCollisionAddFace((NewtonCollision*)avatar, face.Length, (float*)tFace, sizeof(Vector3), faceIndex);
+            }
+        }
+
+        /// <summary>
+        /// The handler is shared by every body; a body without gravity gets no force callback.
+        /// </summary>
+        public unsafe void EnableGravity(Int32 rigidBody, [MarshalAs(UnmanagedType.U1)] Boolean hasGravity, ApplyForcesDelegate fn)
+        {
+            DelegateHelper.CallBackApplyForces = fn;
+            NewtonBodySetForceAndTorqueCallback((NewtonBody*)rigidBody, hasGravity ? ApplyForcesHandler : null);
+        }
+
+        public unsafe void EnableGravityAnimated(Int32 rigidBody, [MarshalAs(UnmanagedType.U1)] Boolean hasGravity, ApplyForcesDelegate fn)
+        {
+            DelegateHelper.CallBackApplyForcesAnimated = fn;
+            NewtonBodySetForceAndTorqueCallback((NewtonBody*)rigidBody, hasGravity ? ApplyForcesAnimatedHandler : null);
+        }
+
+        public unsafe void SetTransformCallBack(Int32 rigidBody, SetTransformDelegate fn)
+        {
+            DelegateHelper.CallBackSetTransform = fn;
+            NewtonBodySetTransformCallback((NewtonBody*)rigidBody, SetTransformHandler);
+        }
+
+        /// <summary>
+        /// The first body is the parent (it may be planted: mass 0), the second the moving child.
+        /// </summary>
+        public unsafe Int32 CreateHingeJoint(Vector3 pivot, Vector3 pin, Int32 parentBody, Int32 childBody)
+        {
+            return (Int32)NewtonConstraintCreateHinge(nWorld, (float*)&pivot, (float*)&pin, (NewtonBody*)childBody, (NewtonBody*)parentBody);
+        }
+
+        /// <summary>
+        /// The limits are asked from upper and lower at every step, so changes take effect at once.
+        /// </summary>
+        public unsafe void AffectHingeController(Int32 joint, HingeDelegate upper, HingeDelegate lower)
+        {
+            DelegateHelper.CallBackHingeUpper = upper;
+            DelegateHelper.CallBackHingeLower = lower;
+            NewtonHingeSetUserCallback((NewtonJoint*)joint, HingeLimitHandler);
+        }
+
+        public unsafe Int32 CreateBallJoint(Vector3 pivot, Int32 parentBody, Int32 childBody)
+        {
+            return (Int32)NewtonConstraintCreateBall(nWorld, (float*)&pivot, (NewtonBody*)childBody, (NewtonBody*)parentBody);
+        }
+
+        /// <summary>
+        /// The child may swing at most maxCone radians away from pin and twist maxTwist about it.
+        /// </summary>
+        public unsafe void AffectBallLimits(Int32 joint, Vector3 pin, float maxCone, float maxTwist)
+        {
+            NewtonBallSetConeLimits((NewtonJoint*)joint, (float*)&pin, maxCone, maxTwist);
         }
 
         /// <summary>
