@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using EvleDex;
 using Microsoft.DirectX;
+using Microsoft.DirectX.Direct3D;
 
 namespace EvleDex.Example
 {
@@ -42,7 +43,37 @@ namespace EvleDex.Example
                 Console.WriteLine("Frame {0}: planet at {1}, moon at {2}", DranoLiaCore.Frames, planet.GlobalPosition, moon.GlobalPosition);
             }
 
+            // Two objects made from meshes, and a pick through one of them.
+            NovaObject floor = scene.CreateObject("floor", Quad(10));
+            NovaObject wall = scene.CreateObject("wall", Quad(2));
+            floor.Rotation.X = (float)(Math.PI / 2);
+            wall.Position = new Vector3(0, 1, 5);
+            scene.Animate(0);
+            NovaPickInfo pick = wall.IntersectionTest(new Vector3(0.5f, 1.5f, 0), new Vector3(0, 0, 1), false);
+            Console.WriteLine("Objects {0} ({1} faces) and {2} ({3} faces); pick through the wall: hit {4} at {5}, distance {6}, uv {7}",
+                floor.Name, floor.FacesCount, wall.Name, wall.FacesCount, pick.Hit, pick.ImpactPoint, pick.Distance, pick.TextureCoordinates);
+
             window.Close();
+        }
+
+        /// <summary>
+        /// A square of the given size in the z = 0 plane, facing -z.
+        /// </summary>
+        static Mesh Quad(float size)
+        {
+            Mesh mesh = new Mesh(2, 4, MeshFlags.Managed, CustomVertex.PositionNormalTextured.Format, DranoLiaCore.D3DDevice);
+            CustomVertex.PositionNormalTextured[] vertices = new CustomVertex.PositionNormalTextured[4];
+            for (int i = 0; i < 4; i++)
+            {
+                vertices[i].X = (i % 2 - 0.5f) * size;
+                vertices[i].Y = (0.5f - i / 2) * size;
+                vertices[i].Nz = -1;
+                vertices[i].Tu = i % 2;
+                vertices[i].Tv = i / 2;
+            }
+            mesh.SetVertexBufferData(vertices, LockFlags.None);
+            mesh.SetIndexBufferData(new short[] { 0, 1, 2, 2, 1, 3 }, LockFlags.None);
+            return mesh;
         }
     }
 }
