@@ -376,6 +376,10 @@ namespace EvleDex
         /// </summary>
         public static NovaLoadedTexture LoadTexture(string name, NovaTexture.NovaConvertTextureType convert, float level, int mapSizeX, int mapSizeY, bool mipmap, Format format)
         {
+            // A file is known by its full path, so saves can write it relative to their folder.
+            string file = name.Replace('\\', Path.DirectorySeparatorChar);
+            if (mapSizeX <= 0 && File.Exists(file))
+                name = Path.GetFullPath(file);
             NovaLoadedTexture loaded = loadedTextures.Find(t => t.Filename == name && t.ConvertOption == convert);
             if (loaded != null)
             {

@@ -715,6 +715,182 @@ namespace EvleDex
         }
         #endregion
 
+        #region MXB
+        /// <summary>
+        /// The object's record: name, ID, parent, animation options, transform, position
+        /// animation, options, material ID, geometry (NovaVertexGlobalVector3 vertices, indices,
+        /// attribute table), compound physics parts and morphers. The caller writes no type byte.
+        /// </summary>
+        protected internal override void SaveMXB(BinaryWriter writer, NovaScene.SaveOptions options)
+        {
+            NovaResourceManager.Write(writer, name);
+            writer.Write(ID);
+            SaveParentToMXB(writer);
+            base.SaveMXB(writer, options);
+            NovaResourceManager.Write(writer, Position);
+            NovaResourceManager.Write(writer, Rotation);
+            NovaResourceManager.Write(writer, scaling);
+            SaveAnimationsPositionToMXB(writer);
+
+            bool[] flags = Flags();
+            int bits = 0;
+            for (int i = 0; i < flags.Length; i++)
+                bits |= flags[i] ? 1 << i : 0;
+            writer.Write(bits);
+            foreach (float value in new float[] { visibility, RenderSphereRadius, RenderFallOff, Mass, Damping })
+                writer.Write(value);
+            writer.Write(AlphaTestValue);
+            writer.Write((int)PhysicGeometryType);
+            writer.Write(material == null ? 0 : material.ID);
+
+            writer.Write(internalMesh == null ? 0 : VerticesCount);
+            if (internalMesh != null)
+            {
+                writer.Write(FacesCount);
+                writer.Write(Is32bits);
+                NovaVertexGlobalVector3[] vertices = (NovaVertexGlobalVector3[])internalMesh.LockVertexBuffer(typeof(NovaVertexGlobalVector3), LockFlags.ReadOnly, VerticesCount);
+                internalMesh.UnlockVertexBuffer();
+                for (int i = 0; i < vertices.Length; i++)
+                {
+                    // A morphed object saves its own vertices, not the blend.
+                    NovaVertexGlobalVector3 v = vertices[i];
+                    if (morphBase != null)
+                        v.position = morphBase[i];
+                    foreach (float value in new float[] { v.position.X, v.position.Y, v.position.Z, v.weight0, v.weight1, v.weight2, v.normal.X, v.normal.Y, v.normal.Z, v.tu, v.tv, v.tu2, v.tv2 })
+                        writer.Write(value);
+                    writer.Write(v.matrixIndices);
+                }
+                for (int i = 0; i < FacesCount * 3; i++)
+                    if (Is32bits)
+                        writer.Write(indices32[i]);
+                    else
+                        writer.Write(indices[i]);
+                writer.Write(subObjects.Count);
+                foreach (NovaSubObject sub in subObjects)
+                    foreach (int value in new int[] { sub.AttributeRange.AttributeId, sub.AttributeRange.FaceStart, sub.AttributeRange.FaceCount, sub.AttributeRange.VertexStart, sub.AttributeRange.VertexCount })
+                        writer.Write(value);
+            }
+
+            writer.Write(compoundBoxes.Count);
+            for (int i = 0; i < compoundBoxes.Count; i++)
+            {
+                writer.Write((int)boxAvatars[i]);
+                NovaResourceManager.Write(writer, compoundBoxes[i]);
+                Matrix m = compoundMatrices[i];
+                foreach (float value in new float[] { m.M11, m.M12, m.M13, m.M14, m.M21, m.M22, m.M23, m.M24, m.M31, m.M32, m.M33, m.M34, m.M41, m.M42, m.M43, m.M44 })
+                    writer.Write(value);
+            }
+
+            writer.Write(morphers.Count);
+            foreach (NovaMorpher morpher in morphers)
+                morpher.SaveMXB(writer);
+        }
+
+        protected internal override void LoadMXB(BinaryReader reader)
+        {
+            name = NovaResourceManager.ReadString(reader);
+            ID = reader.ReadInt32() + ParentScene.InternalIDDecal;
+            LoadParentFromMXB(reader);
+            base.LoadMXB(reader);
+            Position = NovaResourceManager.ReadVector3(reader);
+            Rotation = NovaResourceManager.ReadVector3(reader);
+            scaling = NovaResourceManager.ReadVector3(reader);
+            LoadAnimationsPositionFromMXB(reader);
+
+            int bits = reader.ReadInt32();
+            bool[] flags = new bool[Flags().Length];
+            for (int i = 0; i < flags.Length; i++)
+                flags[i] = (bits & (1 << i)) != 0;
+            SetFlags(flags);
+            visibility = reader.ReadSingle();
+            RenderSphereRadius = reader.ReadSingle();
+            RenderFallOff = reader.ReadSingle();
+            Mass = reader.ReadSingle();
+            Damping = reader.ReadSingle();
+            AlphaTestValue = reader.ReadInt32();
+            PhysicGeometryType = (PhysicGeometryTypes)reader.ReadInt32();
+            material = ParentScene.GetMaterial(reader.ReadInt32() + ParentScene.InternalIDDecal);
+
+            int vertexCount = reader.ReadInt32();
+            if (vertexCount > 0)
+            {
+                int faceCount = reader.ReadInt32();
+                bool use32Bit = reader.ReadBoolean();
+                NovaVertexGlobalVector3[] vertices = new NovaVertexGlobalVector3[vertexCount];
+                for (int v = 0; v < vertexCount; v++)
+                {
+                    float[] f = new float[13];
+                    for (int i = 0; i < f.Length; i++)
+                        f[i] = reader.ReadSingle();
+                    vertices[v].position = new Vector3(f[0], f[1], f[2]);
+                    vertices[v].weight0 = f[3];
+                    vertices[v].weight1 = f[4];
+                    vertices[v].weight2 = f[5];
+                    vertices[v].normal = new Vector3(f[6], f[7], f[8]);
+                    vertices[v].tu = f[9];
+                    vertices[v].tv = f[10];
+                    vertices[v].tu2 = f[11];
+                    vertices[v].tv2 = f[12];
+                    vertices[v].matrixIndices = reader.ReadInt32();
+                }
+                Mesh mesh = new Mesh(faceCount, vertexCount, (use32Bit ? MeshFlags.Use32Bit : 0) | MeshFlags.Managed, NovaVertexGlobalVector3.Format, DranoLiaCore.D3DDevice);
+                mesh.SetVertexBufferData(vertices, LockFlags.None);
+                if (use32Bit)
+                {
+                    int[] meshIndices = new int[faceCount * 3];
+                    for (int i = 0; i < meshIndices.Length; i++)
+                        meshIndices[i] = reader.ReadInt32();
+                    mesh.SetIndexBufferData(meshIndices, LockFlags.None);
+                }
+                else
+                {
+                    short[] meshIndices = new short[faceCount * 3];
+                    for (int i = 0; i < meshIndices.Length; i++)
+                        meshIndices[i] = reader.ReadInt16();
+                    mesh.SetIndexBufferData(meshIndices, LockFlags.None);
+                }
+                AttributeRange[] ranges = new AttributeRange[reader.ReadInt32()];
+                for (int i = 0; i < ranges.Length; i++)
+                {
+                    ranges[i].AttributeId = reader.ReadInt32();
+                    ranges[i].FaceStart = reader.ReadInt32();
+                    ranges[i].FaceCount = reader.ReadInt32();
+                    ranges[i].VertexStart = reader.ReadInt32();
+                    ranges[i].VertexCount = reader.ReadInt32();
+                }
+                mesh.SetAttributeTable(ranges);
+                SetMesh(mesh);
+            }
+
+            int compounds = reader.ReadInt32();
+            for (int i = 0; i < compounds; i++)
+            {
+                boxAvatars.Add((PhysicGeometryTypes)reader.ReadInt32());
+                compoundBoxes.Add(NovaResourceManager.ReadVector3(reader));
+                float[] m = new float[16];
+                for (int k = 0; k < 16; k++)
+                    m[k] = reader.ReadSingle();
+                compoundMatrices.Add(new Matrix { M11 = m[0], M12 = m[1], M13 = m[2], M14 = m[3], M21 = m[4], M22 = m[5], M23 = m[6], M24 = m[7], M31 = m[8], M32 = m[9], M33 = m[10], M34 = m[11], M41 = m[12], M42 = m[13], M43 = m[14], M44 = m[15] });
+            }
+
+            int morpherCount = reader.ReadInt32();
+            for (int i = 0; i < morpherCount; i++)
+                new NovaMorpher(this).LoadMXB(reader);
+        }
+
+        private bool[] Flags()
+        {
+            return new bool[] { enabled, CastShadows, ReceiveShadows, Mirror, UseTrueReflection, Mate, ReverseCulling, DisableDepthWrite, DisableDepthTest, DisableFog, DisableEMBM,
+                VertexPaint, ShadeAndPaint, InfiniteDistance, InverseFalloff, MultiPass, NeedAdditionnalsPasses, HasPhysicsGravity };
+        }
+
+        private void SetFlags(bool[] f)
+        {
+            enabled = f[0]; CastShadows = f[1]; ReceiveShadows = f[2]; Mirror = f[3]; UseTrueReflection = f[4]; Mate = f[5]; ReverseCulling = f[6]; DisableDepthWrite = f[7]; DisableDepthTest = f[8];
+            DisableFog = f[9]; DisableEMBM = f[10]; VertexPaint = f[11]; ShadeAndPaint = f[12]; InfiniteDistance = f[13]; InverseFalloff = f[14]; MultiPass = f[15]; NeedAdditionnalsPasses = f[16]; HasPhysicsGravity = f[17];
+        }
+        #endregion
+
         protected internal NovaObject(string name, NovaScene parent)
             : base(name, parent)
         {

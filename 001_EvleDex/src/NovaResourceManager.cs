@@ -91,8 +91,10 @@ namespace EvleDex
 		{
 			if(string.IsNullOrEmpty(name))
 				return null;
-			if(File.Exists(name))
-				return File.OpenRead(name);
+			// Saved paths use the backslash separator.
+			string file=name.Replace('\\',Path.DirectorySeparatorChar);
+			if(File.Exists(file))
+				return File.OpenRead(file);
 			return Assembly.GetExecutingAssembly().GetManifestResourceStream(name);
 		}
 
@@ -114,7 +116,8 @@ namespace EvleDex
 		}
 
 		/// <summary>
-		/// Path of file relative to baseDirectory, or file itself when it has no relation to it.
+		/// Path of file relative to baseDirectory, with backslash separators as saved files hold
+		/// them; file itself when it is not a full path.
 		/// </summary>
 		public static string GetRelativeDirectory(string baseDirectory,string file)
 		{
@@ -122,7 +125,7 @@ namespace EvleDex
 				return file;
 			Uri baseUri=new Uri(Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar);
 			Uri relative=baseUri.MakeRelativeUri(new Uri(Path.GetFullPath(file)));
-			return Uri.UnescapeDataString(relative.ToString()).Replace('/',Path.DirectorySeparatorChar);
+			return Uri.UnescapeDataString(relative.ToString()).Replace('/','\\');
 		}
 		#endregion
 	}

@@ -362,6 +362,244 @@ namespace EvleDex
         }
         #endregion
 
+        #region Scene files
+        private const string FileMagic = "EVLEDEX";
+
+        /// <summary>
+        /// Saves the whole scene to a file: the parts in an order that lets every ID resolve on
+        /// load, each through its own SaveMXB. With CopyRessources the texture files are copied
+        /// next to it.
+        /// </summary>
+        public void Save(string fileName, SaveOptions options)
+        {
+            TargetOutputDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(fileName));
+            using (BinaryWriter writer = new BinaryWriter(File.Create(fileName)))
+            {
+                writer.Write(FileMagic);
+                writer.Write(animationKeyMax);
+                writer.Write(animationKeyStep);
+                foreach (ColorValue color in new ColorValue[] { AmbientColorValue, FogColorValue, BackgroundColorValue })
+                    NovaResourceManager.WriteColorValue4(writer, color);
+                writer.Write(Fog);
+                writer.Write(FogStart);
+                writer.Write(FogEnd);
+
+                List<NovaMaterial> savedMaterials = MaterialsInUse();
+                writer.Write(savedMaterials.Count);
+                foreach (NovaMaterial material in savedMaterials)
+                {
+                    writer.Write(material.GetType().FullName);
+                    material.SaveMXB(writer, options);
+                }
+
+                List<NovaGroup> savedGroups = groups.FindAll(g => g.Serializable);
+                savedGroups.Sort((a, b) => GroupDepth(a).CompareTo(GroupDepth(b)));
+                writer.Write(savedGroups.Count);
+                foreach (NovaGroup group in savedGroups)
+                    group.SaveMXB(writer);
+
+                List<NovaObject> savedObjects = objects.FindAll(o => o.Serializable);
+                writer.Write(savedObjects.Count);
+                foreach (NovaObject obj in savedObjects)
+                    obj.SaveMXB(writer, options);
+                foreach (NovaGroup group in savedGroups)
+                {
+                    List<NovaObject> members = group.Objects.FindAll(o => o.Serializable);
+                    writer.Write(members.Count);
+                    foreach (NovaObject obj in members)
+                        writer.Write(obj.ID);
+                }
+
+                foreach (IEnumerable<NovaEntity> kind in new IEnumerable<NovaEntity>[] { cameras, lights })
+                {
+                    List<NovaEntity> saved = new List<NovaEntity>(kind).FindAll(e => e.Serializable);
+                    writer.Write(saved.Count);
+                    foreach (NovaEntity entity in saved)
+                        entity.SaveMXB(writer, options);
+                }
+
+                List<NovaVariant> savedVariants = variants.FindAll(v => v.ParentVariant == null && v.Serializable);
+                writer.Write(savedVariants.Count);
+                foreach (NovaVariant variant in savedVariants)
+                {
+                    writer.Write(variant.IsFirstLevel);
+                    variant.SaveMXB(writer);
+                }
+
+                writer.Write(paths.Count);
+                foreach (NovaPath path in paths)
+                {
+                    writer.Write(path.ID);
+                    NovaResourceManager.Write(writer, path.Name);
+                    writer.Write(path.Spline.Knots.Length);
+                    for (int i = 0; i < path.Spline.Knots.Length; i++)
+                        foreach (Vector3 v in new Vector3[] { path.Spline.Knots[i], path.Spline.InVecs[i], path.Spline.OutVecs[i] })
+                            NovaResourceManager.Write(writer, v);
+                }
+
+                writer.Write(activeCamera != null && activeCamera.Serializable ? activeCamera.ID : 0);
+            }
+        }
+
+        /// <summary>
+        /// Loads a scene file into this scene, beside what it already holds: the file's IDs are
+        /// shifted past the scene's own (InternalIDDecal, InternalPathIDDecal). Textures load from
+        /// the file's folder, which becomes Directory.
+        /// </summary>
+        public void Load(string fileName)
+        {
+            Directory = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(fileName));
+            string workingDirectory = Environment.CurrentDirectory;
+            internalIDDecal = internalID;
+            internalPathIDDecal = pathID;
+            int lastID = internalID, lastPathID = pathID;
+            try
+            {
+                Environment.CurrentDirectory = Directory;
+                using (BinaryReader reader = new BinaryReader(File.OpenRead(fileName)))
+                {
+                    if (reader.ReadString() != FileMagic)
+                        throw new InvalidDataException("Not a scene file: " + fileName);
+                    animationKeyMax = reader.ReadInt32();
+                    animationKeyStep = reader.ReadInt32();
+                    AmbientColorValue = NovaResourceManager.ReadColorValue4(reader);
+                    FogColorValue = NovaResourceManager.ReadColorValue4(reader);
+                    BackgroundColorValue = NovaResourceManager.ReadColorValue4(reader);
+                    Fog = reader.ReadBoolean();
+                    FogStart = reader.ReadSingle();
+                    FogEnd = reader.ReadSingle();
+
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        Type type = typeof(NovaScene).Assembly.GetType(reader.ReadString(), true);
+                        NovaMaterial material = (NovaMaterial)Activator.CreateInstance(type, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, new object[] { "", this }, null);
+                        material.LoadMXB(reader);
+                        materials.Add(material);
+                        lastID = Math.Max(lastID, material.ID);
+                    }
+
+                    List<NovaGroup> loadedGroups = new List<NovaGroup>();
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        reader.ReadByte();
+                        NovaGroup group = new NovaGroup(this);
+                        group.LoadMXB(reader);
+                        groups.Add(group);
+                        loadedGroups.Add(group);
+                        lastID = Math.Max(lastID, group.ID);
+                    }
+
+                    List<NovaEntity> loaded = new List<NovaEntity>();
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        NovaObject obj = new NovaObject("", this);
+                        obj.LoadMXB(reader);
+                        objects.Add(obj);
+                        loaded.Add(obj);
+                    }
+                    foreach (NovaGroup group in loadedGroups)
+                        for (int i = reader.ReadInt32(); i > 0; i--)
+                        {
+                            NovaObject obj = GetObject(reader.ReadInt32() + internalIDDecal);
+                            if (obj != null)
+                                group.Objects.Add(obj);
+                        }
+
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        reader.ReadByte();
+                        NovaCamera camera = new NovaCamera("", this);
+                        camera.LoadMXB(reader);
+                        cameras.Add(camera);
+                        loaded.Add(camera);
+                    }
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        reader.ReadByte();
+                        NovaLight light = new NovaLight("", this);
+                        light.LoadMXB(reader);
+                        lights.Add(light);
+                        loaded.Add(light);
+                    }
+
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        bool firstLevel = reader.ReadBoolean();
+                        reader.ReadByte();
+                        NovaVariant variant = CreateVariant();
+                        // The variant's own records do not say whether it is of first level.
+                        variant.IsFirstLevel = firstLevel;
+                        variant.LoadMXB(reader);
+                    }
+
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        int id = reader.ReadInt32() + internalPathIDDecal;
+                        string name = NovaResourceManager.ReadString(reader);
+                        NovaSpline spline = new NovaSpline(reader.ReadInt32());
+                        for (int k = 0; k < spline.Knots.Length; k++)
+                        {
+                            spline.Knots[k] = NovaResourceManager.ReadVector3(reader);
+                            spline.InVecs[k] = NovaResourceManager.ReadVector3(reader);
+                            spline.OutVecs[k] = NovaResourceManager.ReadVector3(reader);
+                        }
+                        NovaPath path = new NovaPath(id, spline);
+                        path.Name = name;
+                        paths.Add(path);
+                        lastPathID = Math.Max(lastPathID, id);
+                    }
+
+                    // Parents read before they were loaded are resolved now.
+                    foreach (NovaEntity entity in loaded)
+                    {
+                        lastID = Math.Max(lastID, entity.ID);
+                        if (entity.parentID != 0)
+                        {
+                            entity.ParentEntity = GetEntity(entity.parentID);
+                            entity.parentID = 0;
+                        }
+                    }
+
+                    int activeID = reader.ReadInt32();
+                    if (activeID != 0)
+                        activeCamera = cameras.Find(c => c.ID == activeID + internalIDDecal);
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+                internalID = Math.Max(internalID, lastID + 1);
+                pathID = Math.Max(pathID, lastPathID + 1);
+            }
+        }
+
+        /// <summary>
+        /// The scene's materials and those its objects use, sub-materials before the
+        /// multi-materials that hold them.
+        /// </summary>
+        private List<NovaMaterial> MaterialsInUse()
+        {
+            List<NovaMaterial> used = new List<NovaMaterial>(materials);
+            foreach (NovaObject obj in objects)
+                if (obj.Serializable && obj.Material != null && !used.Contains(obj.Material))
+                    used.Add(obj.Material);
+            foreach (NovaMaterial material in used.ToArray())
+                if (material is NovaMultiMaterial)
+                    foreach (NovaMaterial sub in (material as NovaMultiMaterial).Materials)
+                        if (sub != null && !used.Contains(sub))
+                            used.Add(sub);
+            used.RemoveAll(m => m.ID <= 0);
+            used.Sort((a, b) => (a is NovaMultiMaterial).CompareTo(b is NovaMultiMaterial));
+            return used;
+        }
+
+        private int GroupDepth(NovaGroup group)
+        {
+            NovaGroup parent = groups.Find(g => g.Groups.Contains(group));
+            return parent == null ? 0 : 1 + GroupDepth(parent);
+        }
+        #endregion
+
         #region Render
         private NovaCamera activeCamera = null;
         private List<NovaLight> activeLights = new List<NovaLight>();

@@ -617,7 +617,7 @@ namespace EvleDex
 				{
 					relativeDirectory = relativeDirectory.Replace("\\" ,"_");
 					relativeDirectory = relativeDirectory.Replace(":","_");
-					System.IO.File.Copy(loadedTexture.Directory + "\\" + loadedTexture.Filename,parentScene.TargetOutputDir + "\\" + relativeDirectory);
+					System.IO.File.Copy(System.IO.Path.Combine(loadedTexture.Directory,loadedTexture.Filename),System.IO.Path.Combine(parentScene.TargetOutputDir,relativeDirectory));
 				}
 				catch
 				{

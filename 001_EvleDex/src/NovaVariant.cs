@@ -160,6 +160,8 @@ namespace EvleDex
                     NovaVariant variant = parentScene.CreateVariant();
                     // The parent link is set before loading, so the child has it from the start.
                     variant.ParentVariant = this;
+                    // SaveMXB writes the type byte before every variant, nested ones included.
+                    reader.ReadByte();
                     variant.LoadMXB(reader);
                     variants.Add(variant);
                 }

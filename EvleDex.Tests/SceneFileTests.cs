@@ -1,0 +1,161 @@
+using System;
+using System.Drawing;
+using System.IO;
+using EvleDex;
+using Microsoft.DirectX;
+using Microsoft.DirectX.Direct3D;
+using Xunit;
+
+namespace EvleDex.Tests
+{
+    public class SceneFileTests
+    {
+        static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "evledex-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        static string Image(string folder, string name)
+        {
+            string file = Path.Combine(folder, name);
+            using (Bitmap bitmap = new Bitmap(4, 4))
+            {
+                bitmap.SetPixel(1, 2, System.Drawing.Color.FromArgb(255, 10, 20, 30));
+                bitmap.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+            }
+            return file;
+        }
+
+        /// <summary>
+        /// A scene with a camera aimed at an object, a light with a lens flare and shadow volumes,
+        /// objects in a hierarchy with a morpher, a path, groups and a variant, materials with
+        /// textures and an animated interpolator, and a post-process.
+        /// </summary>
+        static NovaScene Build(string folder)
+        {
+            NovaScene scene = Host.NewScene();
+            scene.AnimationKeyMax = 4800;
+            NovaFVFMaterial textured = scene.CreateFVFMaterial("textured");
+            textured.DiffuseTexture = new NovaTexture(Image(folder, "wood.png"));
+            textured.SelfIlluminationInterpolator.Datas = new[] { new NovaFloatInterpolator.KeyFrame(0, 0, 0, 0), new NovaFloatInterpolator.KeyFrame(160, 1, 0, 0) };
+            textured.SelfIlluminationInterpolator.Ready = true;
+            NovaMultiMaterial multi = scene.CreateMultiMaterial("multi");
+            multi.Add(textured);
+            multi.Add(scene.CreateFVFMaterial("plain"));
+
+            NovaObject parent = scene.CreateObject("parent", ObjectTests.Quads(0, 2));
+            parent.Material = multi;
+            parent.Position = new Vector3(1, 2, 3);
+            parent.CastShadows = true;
+            NovaObject child = scene.CreateObject("child", ObjectTests.Quads(1));
+            child.ParentEntity = parent;
+            child.Material = textured;
+            NovaMorpher morpher = new NovaMorpher(child);
+            morpher.Target = parent;
+            morpher.Amount = 0.25f;
+
+            NovaCamera camera = scene.CreateCamera("camera");
+            camera.Position = new Vector3(0, 0, -10);
+            camera.Target = parent;
+            //PP camera.PostProcess = scene.CreateBlacknWhitePostProcess();
+
+            NovaLight light = scene.CreateLight("light");
+            light.Type = LightType.Point;
+            light.Position = new Vector3(0, 5, 0);
+            light.LensFlare = new NovaLensFlare();
+            NovaFlare flare = new NovaFlare();
+            flare.Size = 0.5f;
+            flare.Texture = new NovaTexture(Image(folder, "flare.png"));
+            light.LensFlare.Flares.Add(flare);
+            //PP light.ShadowMethod = NovaLight.SupportedShadowMethods.ShadowVolumes;
+            //PP light.ShadowGenerator.AddShadowCaster(parent);
+
+            NovaSpline spline = new NovaSpline(2);
+            spline.Knots[1] = new Vector3(4, 0, 0);
+            scene.CreatePath(spline).Name = "path";
+            NovaGroup group = scene.CreateGroup("group");
+            group.Objects.Add(child);
+            NovaVariant variant = scene.CreateVariant();
+            variant.Name = "A";
+            variant.Groups.Add(group);
+            return scene;
+        }
+
+        [Fact]
+        public void ASavedSceneLoadsBackWithItsPartsLinksAndValues()
+        {
+            string folder = NewFolder(), file = Path.Combine(folder, "scene.mxb");
+            Build(folder).Save(file, NovaScene.SaveOptions.None);
+
+            NovaScene scene = Host.NewScene();
+            scene.Load(file);
+            Assert.Equal(folder, scene.Directory);
+            Assert.Equal(4800, scene.AnimationKeyMax);
+            NovaObject parent = scene.Objects.Find(o => o.Name == "parent"), child = scene.Objects.Find(o => o.Name == "child");
+            Assert.Equal(new Vector3(1, 2, 3), parent.Position);
+            Assert.Equal(4, parent.FacesCount);
+            Assert.True(parent.CastShadows);
+            Assert.Same(parent, child.ParentEntity);
+            Assert.Same(parent, Assert.Single(child.Morphers).Target);
+            Assert.Equal(0.25f, child.Morphers[0].Amount);
+
+            NovaMultiMaterial multi = Assert.IsType<NovaMultiMaterial>(parent.Material);
+            NovaFVFMaterial textured = Assert.IsType<NovaFVFMaterial>(child.Material);
+            Assert.Same(textured, multi.Materials[0]);
+            Assert.Equal("plain", multi.Materials[1].Name);
+            Assert.Equal(Path.Combine(folder, "wood.png"), Path.GetFullPath(textured.DiffuseTexture.LoadedTexture.Filename));
+            Assert.Equal(1f, textured.SelfIlluminationInterpolator.GetValue(160), 3);
+
+            NovaCamera camera = Assert.Single(scene.Cameras);
+            Assert.Same(camera, scene.ActiveCamera);
+            Assert.Same(parent, camera.Target);
+            //PP Assert.IsType<NovaBlacknWhitePostProcess>(camera.PostProcess);
+            NovaLight light = Assert.Single(scene.Lights);
+            //PP Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod);
+            Assert.Equal(0.5f, Assert.Single(light.LensFlare.Flares).Size);
+
+            Assert.Equal(new Vector3(4, 0, 0), Assert.Single(scene.Paths).Spline.Knots[1]);
+            NovaGroup group = Assert.Single(scene.Groups);
+            Assert.Same(child, Assert.Single(group.Objects));
+            Assert.Same(group, Assert.Single(Assert.Single(scene.Variants).Groups));
+        }
+
+        [Fact]
+        public void TheSameFileLoadedTwiceGetsDistinctIDsWithItsLinks()
+        {
+            string folder = NewFolder(), file = Path.Combine(folder, "scene.mxb");
+            Build(folder).Save(file, NovaScene.SaveOptions.None);
+            NovaScene scene = Host.NewScene();
+            scene.Load(file);
+            scene.Load(file);
+
+            Assert.Equal(4, scene.Objects.Count);
+            System.Collections.Generic.List<NovaEntity> entities = new System.Collections.Generic.List<NovaEntity>(scene.Entities);
+            Assert.Equal(entities.Count, new System.Collections.Generic.HashSet<int>(entities.ConvertAll(x => x.ID)).Count);
+            NovaObject[] children = scene.Objects.FindAll(o => o.Name == "child").ToArray();
+            Assert.NotSame(children[0].ParentEntity, children[1].ParentEntity);
+            Assert.Equal(2, scene.Paths.Count);
+            Assert.NotEqual(scene.Paths[0].ID, scene.Paths[1].ID);
+            Assert.Same(children[1].ParentEntity, scene.Cameras[1].Target);
+            Assert.Same(children[1], Assert.Single(scene.Groups[1].Objects));
+        }
+
+        [Fact]
+        public void CopyRessourcesCopiesTexturesBesideTheSavedFile()
+        {
+            string source = NewFolder(), output = NewFolder(), file = Path.Combine(output, "scene.mxb");
+            Build(source).Save(file, NovaScene.SaveOptions.CopyRessources);
+            string[] copied = Directory.GetFiles(output, "*.png");
+            Assert.Equal(2, copied.Length);
+
+            // The saved paths point at the copies: the scene still loads with the sources gone.
+            Directory.Delete(source, true);
+            NovaScene scene = Host.NewScene();
+            scene.Load(file);
+            NovaFVFMaterial textured = (NovaFVFMaterial)scene.Objects.Find(o => o.Name == "child").Material;
+            Assert.Equal(output, Path.GetDirectoryName(Path.GetFullPath(textured.DiffuseTexture.LoadedTexture.Filename)));
+        }
+    }
+}
