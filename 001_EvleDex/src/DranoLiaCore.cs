@@ -390,8 +390,10 @@ namespace EvleDex
                 Stream stream = NovaResourceManager.LoadData(name);
                 if (stream == null)
                     throw new FileNotFoundException("Texture not found", name);
+                // Alpha is generated into a texture that has an alpha channel.
+                Format fileFormat = convert == NovaTexture.NovaConvertTextureType.GenerateAlphaFromRGB ? Format.A8R8G8B8 : format;
                 using (stream)
-                    loaded = new NovaLoadedTexture(TextureLoader.FromStream(device, stream));
+                    loaded = new NovaLoadedTexture(TextureLoader.FromStream(device, stream, 0, 0, mipmap ? 0 : 1, Usage.None, fileFormat, Pool.Managed, Filter.Linear, Filter.Box, 0));
                 switch (convert)
                 {
                     case NovaTexture.NovaConvertTextureType.GenerateAlphaFromRGB:

@@ -349,7 +349,8 @@ namespace EvleDex
 
         /// <summary>
         /// Starts a frame: every enabled entity animates by step keys (each pass at a higher level,
-        /// parents before their children), then every world matrix is computed for the frame.
+        /// parents before their children), then the materials, then every world matrix is computed
+        /// for the frame.
         /// </summary>
         public void Animate(int step)
         {
@@ -357,6 +358,8 @@ namespace EvleDex
             animationLevel++;
             foreach (NovaEntity entity in Entities)
                 entity.Animate(animationLevel, step);
+            foreach (NovaMaterial material in materials)
+                material.Animate(animationLevel, step);
             foreach (NovaEntity entity in Entities)
                 entity.ComputeWorldMatrix(DranoLiaCore.Frames);
         }
@@ -472,6 +475,8 @@ namespace EvleDex
             Device device = DranoLiaCore.D3DDevice;
             ComputeViewport();
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer | ClearFlags.Stencil, BackgroundColorValue.ToArgb(), 1.0f, 0);
+            // States set since the last pass (other targets, lights, layouts) are not the cached ones.
+            NovaMaterial.CachedSubobject = null;
 
             camera.ComputeWorldMatrix(DranoLiaCore.Frames);
             camera.TransferToPipeline();

@@ -843,7 +843,6 @@ namespace EvleDex
 			
 			result.M31 = t0.X;
 			result.M32 = t0.Y;
-			result.M33 = t0.Z;
 			
 			// Flips V as v' = 1 - v, which is M22 = -1 and M32 = 1.
 			if (NeedInverseY)

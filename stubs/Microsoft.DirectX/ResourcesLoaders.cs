@@ -1,5 +1,5 @@
 // Stand-in for Managed DirectX 9: D3DX loaders (TextureLoader, SurfaceLoader) and pixel format conversion. Image
-// files are decoded through System.Drawing into A8R8G8B8 with alpha kept.
+// files are decoded through System.Drawing into A8R8G8B8 (alpha kept) or, without alpha, X8R8G8B8.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -171,12 +171,13 @@ namespace Microsoft.DirectX.Direct3D
 
     public static class TextureLoader
     {
-        // Level 0 of every face from the image (scaled to the face size), the other levels box-filtered from it.
-        static T Load<T>(Stream stream, Func<int, int, T> create) where T : BaseTexture
+        // Level 0 of every face from the image (scaled to the face size), the other levels box-filtered from it. The
+        // format is A8R8G8B8 for an image with alpha, X8R8G8B8 for one without, as D3DX picks from the file.
+        static T Load<T>(Stream stream, Func<int, int, Format, T> create) where T : BaseTexture
         {
             using (var image = new Bitmap(stream))
             {
-                T texture = create(image.Width, image.Height);
+                T texture = create(image.Width, image.Height, Image.IsAlphaPixelFormat(image.PixelFormat) ? Format.A8R8G8B8 : Format.X8R8G8B8);
                 Surface top = texture.Level(0);
                 Bitmap bitmap = top.Width == image.Width && top.Height == image.Height ? image : new Bitmap(image, top.Width, top.Height);
                 BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, top.Width, top.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
@@ -193,15 +194,33 @@ namespace Microsoft.DirectX.Direct3D
         }
 
         public static Texture FromStream(Device device, Stream stream) =>
-            Load(stream, (w, h) => new Texture(device, w, h, 0, Usage.None, Format.A8R8G8B8, Pool.Managed));
+            Load(stream, (w, h, f) => new Texture(device, w, h, 0, Usage.None, f, Pool.Managed));
+
+        // Sizes of 0 and Format.Unknown take the file's; 0 levels make a full chain; texels equal to a non-zero colour
+        // key become transparent black. The filters are not modelled: the image is scaled by System.Drawing.
+        public static Texture FromStream(Device device, Stream stream, int width, int height, int mipLevels, Usage usage, Format format,
+            Pool pool, Filter filter, Filter mipFilter, int colorKey)
+        {
+            Texture texture = Load(stream, (w, h, f) => new Texture(device, width > 0 ? width : w, height > 0 ? height : h, mipLevels, usage,
+                format == Format.Unknown ? f : format, pool));
+            if (colorKey == 0)
+                return texture;
+            Surface top = texture.Level(0);
+            for (int y = 0; y < top.Height; y++)
+                for (int x = 0; x < top.Width; x++)
+                    if (Pixels.Read(top.Texel(x, y), top.Format) == colorKey)
+                        Pixels.Write(top.Texel(x, y), top.Format, 0);
+            texture.GenerateMips();
+            return texture;
+        }
 
         // Stand-in: the six faces all hold the image, scaled to a square of its width.
         public static CubeTexture FromCubeStream(Device device, Stream stream) =>
-            Load(stream, (w, h) => new CubeTexture(device, w, 0, Usage.None, Format.A8R8G8B8, Pool.Managed));
+            Load(stream, (w, h, f) => new CubeTexture(device, w, 0, Usage.None, f, Pool.Managed));
 
         // Stand-in: a volume of depth 1 holding the image.
         public static VolumeTexture FromVolumeStream(Device device, Stream stream) =>
-            Load(stream, (w, h) => new VolumeTexture(device, w, h, 1, 0, Usage.None, Format.A8R8G8B8, Pool.Managed));
+            Load(stream, (w, h, f) => new VolumeTexture(device, w, h, 1, 0, Usage.None, f, Pool.Managed));
 
         // Every texel of every level gets the callback's colour (x, y, z, w = red, green, blue, alpha) for its centre.
         public static void FillTexture(Texture texture, Fill2DTextureCallback callback)
