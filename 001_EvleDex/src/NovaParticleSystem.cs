@@ -156,13 +156,15 @@ namespace EvleDex
         #region Construction
 
         /// <summary>
-        /// No GPU buffers exist yet; Create, or setting Enhanced, must run before Render draws
-        /// anything.
+        /// Creates the point-sprite buffer (setting Enhanced rebuilds the buffers for its mode) and
+        /// joins the emitter's scene, which animates and renders it in its frame.
         /// </summary>
         public NovaParticleSystem(string textureFile, NovaObject obj)
         {
             emitter = obj;
             texture = new NovaTexture(textureFile);
+            Create();
+            obj.ParentScene.ParticleSystems.Add(this);
         }
 
         internal void Create()
@@ -1019,6 +1021,13 @@ namespace EvleDex
             // The emission loop indexes this array up to 2048 slots, so the stream is expected to
             // hold an array of that length.
             this.particles = (formatter.Deserialize(stream) as NovaParticle[]);
+            // Animate and Render rely on the live count of the array in use.
+            liveParticles = 0;
+            foreach (NovaParticle particle in particles)
+            {
+                if (particle == null) break;
+                if (!particle.Dead) liveParticles++;
+            }
         }
 
         /// <summary>
@@ -1206,6 +1215,7 @@ namespace EvleDex
             // Either the point buffer or the quad buffers exist, depending on Enhanced.
             if (vbEx != null) vbEx.Dispose();
             if (ibEx != null) ibEx.Dispose();
+            emitter.ParentScene.ParticleSystems.Remove(this);
         }
     }
 }

@@ -81,6 +81,7 @@ namespace EvleDex
         private List<NovaLight> lights = new List<NovaLight>();
         private List<NovaMaterial> materials = new List<NovaMaterial>();
         private List<NovaPostProcess> postProcesses = new List<NovaPostProcess>();
+        private List<NovaParticleSystem> particleSystems = new List<NovaParticleSystem>();
 
         public List<NovaObject> Objects
         {
@@ -120,6 +121,14 @@ namespace EvleDex
         public List<NovaPostProcess> PostProcesses
         {
             get { return postProcesses; }
+        }
+
+        /// <summary>
+        /// Particle systems of the scene's objects; each joins at its construction.
+        /// </summary>
+        public List<NovaParticleSystem> ParticleSystems
+        {
+            get { return particleSystems; }
         }
 
         /// <summary>
@@ -359,6 +368,10 @@ namespace EvleDex
                 entity.Animate(animationLevel, step);
             foreach (NovaEntity entity in Entities)
                 entity.ComputeWorldMatrix(DranoLiaCore.Frames);
+            // Particle systems that update themselves take one step from their emitters' new places.
+            foreach (NovaParticleSystem system in particleSystems)
+                if (system.AutoUpdate)
+                    system.Animate(animationLevel);
         }
         #endregion
 
@@ -531,6 +544,15 @@ namespace EvleDex
             RenderShadows(opaque);
             foreach (NovaSubObject sub in transparent)
                 sub.Material.Render(sub, true);
+
+            // Particles blend over the scene with their own vertex colours, unlit.
+            bool blending = DranoLiaCore.AlphaBlend, lighting = DranoLiaCore.Lighting;
+            DranoLiaCore.AlphaBlend = true;
+            DranoLiaCore.Lighting = false;
+            foreach (NovaParticleSystem system in particleSystems)
+                system.Render();
+            DranoLiaCore.AlphaBlend = blending;
+            DranoLiaCore.Lighting = lighting;
 
             foreach (NovaLight light in activeLights)
             {

@@ -24,6 +24,7 @@ namespace Microsoft.DirectX
     }
 
     [StructLayout(LayoutKind.Sequential)]
+    [Serializable]
     public struct Vector3
     {
         public float X, Y, Z;
