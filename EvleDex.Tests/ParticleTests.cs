@@ -333,5 +333,90 @@ namespace EvleDex.Tests
                 if (field.FieldType == typeof(Vector3))
                     Assert.Equal(field.GetValue(ps), field.GetValue(loaded));
         }
+
+        [Fact]
+        public void EmissionBanksFractionsRunsSkippedStepsAndStopsAtItsFrameOrCap()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaParticleSystem ps = NewSystem(scene, new Vector3());
+            ps.GenerateRandomNumber = (min, max) => min;
+            ps.MinEmitRate = 15;
+            ps.MinLifeTime = 100;
+            ps.Start();
+            List<int> counts = new List<int>();
+            for (int i = 0; i < 5; i++)
+            {
+                scene.Animate(1);
+                counts.Add(Live(ps).Length);
+            }
+            // 1.5 a step gives 1, 1, 2, 1, 2: the bank must pass 1 to add one.
+            Assert.Equal(new[] { 1, 2, 4, 5, 7 }, counts);
+            ps.FrameSkip = 2;
+            scene.Animate(1);
+            Assert.Equal(11, Live(ps).Length);
+            Assert.Equal(0, ps.FrameSkip);
+            // A host steps a system that does not update itself, once a level.
+            ps.AutoUpdate = false;
+            scene.Animate(1);
+            Assert.Equal(11, Live(ps).Length);
+            ps.Animate(1000);
+            ps.Animate(1000);
+            Assert.Equal(13, Live(ps).Length);
+
+            ps.AutoUpdate = true;
+            ps.TargetStopFrame = 2;
+            ps.Start();
+            scene.Animate(1);
+            scene.Animate(1);
+            scene.Animate(1);
+            Assert.Equal(14, Live(ps).Length);
+
+            NovaParticleSystem flood = NewSystem(scene, new Vector3());
+            flood.MinEmitRate = flood.MaxEmitRate = 30000;
+            flood.MinLifeTime = flood.MaxLifeTime = 100;
+            flood.Start();
+            scene.CreateCamera("camera");
+            scene.Animate(1);
+            Assert.Equal(2048, Live(flood).Length);
+            Assert.Contains(Draws(scene, PrimitiveType.PointList), c => c.PrimitiveCount == 2048);
+        }
+
+        [Fact]
+        public void EmitterRotationCustomUpdatesAndDisposal()
+        {
+            NovaScene scene = Host.NewScene();
+            scene.CreateCamera("camera");
+            NovaParticleSystem ps = NewSystem(scene, new Vector3(5, 0, 0));
+            ps.Emitter.Rotation.Y = (float)(Math.PI / 2);
+            ps.MinEmitRate = ps.MaxEmitRate = 10;
+            ps.MinLifeTime = ps.MaxLifeTime = 100;
+            ps.SpawnDir1 = ps.SpawnDir2 = new Vector3(0, 0, 1);
+            ps.MinEmitPower = ps.MaxEmitPower = 2;
+            ps.Gravity = new Vector3(0, -9, 0);
+            ps.Start();
+            scene.Animate(1);
+            NovaParticle first = Live(ps).Single();
+            Near(new Vector3(5, 0, 0), first.Position);
+            Near(new Vector3(0, 0, 2), first.Direction);
+            // With ApplyRotation the direction turns with the emitter.
+            ps.ApplyRotation = true;
+            scene.Animate(1);
+            Near(new Vector3(2, 0, 0), Live(ps)[1].Direction);
+
+            // A custom step replaces aging, moving and gravity; AfterParticleUpdate still follows it.
+            int after = 0;
+            ps.UpdateParticle = p => p.Position += new Vector3(0, 1, 0);
+            ps.AfterParticleUpdate += p => after++;
+            scene.Animate(1);
+            NovaParticle[] live = Live(ps);
+            Assert.Equal(2, after);
+            Assert.Equal(new[] { Dt, 0 }, live.Take(2).Select(p => p.Age));
+            Near(new Vector3(2, 0, 0), live[1].Direction);
+            Near(new Vector3(5, 1, 0), live[1].Position);
+
+            ps.Dispose();
+            Assert.DoesNotContain(ps, scene.ParticleSystems);
+            Assert.Empty(Draws(scene, PrimitiveType.PointList));
+        }
     }
 }
