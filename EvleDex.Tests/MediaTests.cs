@@ -179,6 +179,8 @@ namespace EvleDex.Tests
                     Assert.Equal(frame, p);
                 }
             }
+            // Once the video is disposed, the texture keeps its last frame.
+            Assert.Equal(Color.Blue.ToArgb(), Pixels(loaded)[0]);
         }
 
         // The chunks of a RIFF file in order, lists opened.

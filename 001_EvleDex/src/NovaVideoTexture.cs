@@ -84,6 +84,7 @@ namespace EvleDex
 		{
 			if (videoRenderer != 0)
 				NovaInteropTools.DisposeTextureVideoRender(videoRenderer);
+			videoRenderer = 0;
 		}
 	}
 }
