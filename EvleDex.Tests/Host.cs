@@ -1,5 +1,9 @@
 using System.Windows.Forms;
 using EvleDex;
+using Xunit;
+
+// Every test shares the engine's one device and its cached states.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace EvleDex.Tests
 {
