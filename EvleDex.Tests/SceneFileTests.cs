@@ -72,6 +72,9 @@ namespace EvleDex.Tests
             //PP light.ShadowMethod = NovaLight.SupportedShadowMethods.ShadowVolumes;
             //PP light.ShadowGenerator.AddShadowCaster(parent);
 
+            NovaParticleSystem particles = new NovaParticleSystem(Image(folder, "spark.png"), parent);
+            particles.MaxEmitRate = 30;
+
             NovaSpline spline = new NovaSpline(2);
             spline.Knots[1] = new Vector3(4, 0, 0);
             scene.CreatePath(spline).Name = "path";
@@ -116,6 +119,9 @@ namespace EvleDex.Tests
             //PP Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod);
             Assert.Equal(0.5f, Assert.Single(light.LensFlare.Flares).Size);
 
+            NovaParticleSystem particles = Assert.Single(scene.ParticleSystems);
+            Assert.Same(parent, particles.Emitter);
+            Assert.Equal(30, particles.MaxEmitRate);
             Assert.Equal(new Vector3(4, 0, 0), Assert.Single(scene.Paths).Spline.Knots[1]);
             NovaGroup group = Assert.Single(scene.Groups);
             Assert.Same(child, Assert.Single(group.Objects));
@@ -148,7 +154,7 @@ namespace EvleDex.Tests
             string source = NewFolder(), output = NewFolder(), file = Path.Combine(output, "scene.mxb");
             Build(source).Save(file, NovaScene.SaveOptions.CopyRessources);
             string[] copied = Directory.GetFiles(output, "*.png");
-            Assert.Equal(2, copied.Length);
+            Assert.Equal(3, copied.Length);
 
             // The saved paths point at the copies: the scene still loads with the sources gone.
             Directory.Delete(source, true);

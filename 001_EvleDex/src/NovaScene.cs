@@ -453,6 +453,15 @@ namespace EvleDex
                             NovaResourceManager.Write(writer, v);
                 }
 
+                // A system's record starts with its texture name, which the loader reads to build it.
+                List<NovaParticleSystem> systems = particleSystems.FindAll(p => p.Emitter.Serializable);
+                writer.Write(systems.Count);
+                foreach (NovaParticleSystem system in systems)
+                {
+                    writer.Write(system.Emitter.ID);
+                    system.SaveMXB(writer, options);
+                }
+
                 writer.Write(activeCamera != null && activeCamera.Serializable ? activeCamera.ID : 0);
             }
         }
@@ -563,6 +572,12 @@ namespace EvleDex
                         path.Name = name;
                         paths.Add(path);
                         lastPathID = Math.Max(lastPathID, id);
+                    }
+
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                    {
+                        NovaObject emitter = GetObject(reader.ReadInt32() + internalIDDecal);
+                        new NovaParticleSystem(NovaResourceManager.ReadString(reader), emitter).LoadMXB(reader);
                     }
 
                     // Parents read before they were loaded are resolved now.
