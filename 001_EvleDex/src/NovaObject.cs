@@ -588,6 +588,8 @@ namespace EvleDex
         /// </summary>
         public void AddJoint(NovaVortexJoint joint, NovaObject other)
         {
+            joint.FirstObject = this;
+            joint.SecondObject = other;
             joints[joint] = other;
             other.joints[joint] = this;
         }
@@ -614,7 +616,10 @@ namespace EvleDex
                 return;
             foreach (NovaVortexJoint joint in joints.Keys)
                 if (joint.VortexJoint != 0)
+                {
                     vortexEngine.DesactiveJoint(joint);
+                    joint.VortexJoint = 0;
+                }
         }
 
         /// <summary>
@@ -626,6 +631,43 @@ namespace EvleDex
             foreach (KeyValuePair<NovaVortexJoint, NovaObject> pair in joints)
                 pair.Value.joints.Remove(pair.Key);
             joints.Clear();
+        }
+
+        /// <summary>
+        /// Disabling takes the body out of the physics world; enabling puts it back where the object is.
+        /// </summary>
+        public override bool Enabled
+        {
+            get { return base.Enabled; }
+            set
+            {
+                bool changed = value != enabled;
+                base.Enabled = value;
+                if (changed && vortexEngine != null)
+                {
+                    if (value)
+                        vortexEngine.EnableObject(this);
+                    else
+                        vortexEngine.DisableObject(this);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Linear velocity of the body.
+        /// </summary>
+        [Browsable(false)]
+        public Vector3 Velocity
+        {
+            get { return vortexEngine.GetVelocity(this); }
+        }
+
+        /// <summary>
+        /// Changes the velocity of the body's point (global space) by velocity.
+        /// </summary>
+        public void ApplyImpulse(Vector3 velocity, Vector3 point)
+        {
+            vortexEngine.ApplyImpulse(this, velocity, point);
         }
         #endregion
 

@@ -123,6 +123,11 @@ namespace EvleDex
         }
 
         /// <summary>
+        /// The physics world (CreatePhysics), or null.
+        /// </summary>
+        public NovaVortex Physics { get; private set; }
+
+        /// <summary>
         /// Every entity of the scene.
         /// </summary>
         public IEnumerable<NovaEntity> Entities
@@ -210,6 +215,35 @@ namespace EvleDex
             NovaPath path = new NovaPath(pathID++, spline);
             paths.Add(path);
             return path;
+        }
+
+        /// <summary>
+        /// The scene's physics world, stepped by Animate; timeStep scales the simulated time of a frame
+        /// (1: 0.05 s a frame).
+        /// </summary>
+        public NovaVortex CreatePhysics(Vector3 gravity, float timeStep)
+        {
+            Physics = new NovaVortex(gravity, timeStep);
+            return Physics;
+        }
+
+        /// <summary>
+        /// Puts the object's body into the physics world: animated, it follows the object's scripted
+        /// position; its joints whose other object is in the world too activate.
+        /// </summary>
+        public void AddPhysicsObject(NovaObject obj, bool animated = false)
+        {
+            Physics.AddObject(obj, animated);
+        }
+
+        /// <summary>
+        /// A joint of first to second; it activates once both objects are in the physics world.
+        /// </summary>
+        public NovaVortexJoint CreateJoint(string name, NovaObject first, NovaObject second)
+        {
+            NovaVortexJoint joint = new NovaVortexJoint(name, this);
+            first.AddJoint(joint, second);
+            return joint;
         }
         #endregion
 
@@ -359,6 +393,14 @@ namespace EvleDex
                 entity.Animate(animationLevel, step);
             foreach (NovaEntity entity in Entities)
                 entity.ComputeWorldMatrix(DranoLiaCore.Frames);
+            // Physics runs on the frame's scripted positions; the bodies it moved are computed again.
+            if (Physics != null && DranoLiaCore.Physics)
+            {
+                Physics.Process(true, animationLevel, (float)step / animationKeyStep);
+                foreach (NovaObject obj in objects)
+                    if (obj.VortexItem != null)
+                        obj.ForceComputeWorldMatrix();
+            }
         }
         #endregion
 

@@ -81,7 +81,7 @@ namespace EvleDex
 				if (firstObject!=null)
 				{
 					firstObject.ForceComputeWorldMatrix();
-					internalAxis=Vector3.TransformCoordinate(axis,firstObject.WorldInverse);
+					internalAxis=Vector3.TransformNormal(axis,firstObject.WorldInverse);
 				}
 			}
 		}
@@ -134,7 +134,7 @@ namespace EvleDex
 				{
 					firstObject.ForceComputeWorldMatrix();
 					internalPosition=Vector3.TransformCoordinate(position,firstObject.WorldInverse);
-					internalAxis=Vector3.TransformCoordinate(axis,firstObject.WorldInverse);
+					internalAxis=Vector3.TransformNormal(axis,firstObject.WorldInverse);
 				}
 			}
 		}

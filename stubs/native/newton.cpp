@@ -3,6 +3,7 @@
 // the managed side keeps round-trip on 64 bits; 0 = none. Matrices are 16 floats, D3D row-major, translation in 12..14.
 #include <btBulletDynamicsCommon.h>
 #include <BulletCollision/CollisionDispatch/btCollisionObjectWrapper.h>
+#include <BulletCollision/CollisionDispatch/btInternalEdgeUtility.h>
 #include <algorithm>
 #include <cmath>
 #include <cstdint>
@@ -38,6 +39,7 @@ struct Coll : Obj
     btCollisionShape* shape = nullptr; // what a body uses: prim, or prim wrapped at its offset
     btTransform offset = btTransform::getIdentity();
     btTriangleMesh* mesh = nullptr;
+    btTriangleInfoMap* edges = nullptr; // a tree's shared edges, so that bodies slide across them
     std::vector<Coll*> parts;
     int refs = 1;
     ~Coll() override
@@ -45,6 +47,7 @@ struct Coll : Obj
         if (shape != prim) delete shape;
         delete prim;
         delete mesh;
+        delete edges;
     }
 };
 
@@ -139,11 +142,15 @@ struct World : Obj
 };
 
 // Per contact, the pair value of the two bodies' material groups. Bullet has one Coulomb coefficient: the kinetic one.
-bool contactAdded(btManifoldPoint& cp, const btCollisionObjectWrapper* w0, int, int, const btCollisionObjectWrapper* w1, int, int)
+bool contactAdded(btManifoldPoint& cp, const btCollisionObjectWrapper* w0, int p0, int i0, const btCollisionObjectWrapper* w1, int p1, int i1)
 {
     Body* a = (Body*)w0->getCollisionObject()->getUserPointer();
     Body* b = (Body*)w1->getCollisionObject()->getUserPointer();
     if (!a || !b) return false;
+    // A contact on an edge between two faces of a tree takes the faces' normal (whichever way they are wound).
+    int sides = BT_TRIANGLE_CONVEX_DOUBLE_SIDED | BT_TRIANGLE_CONCAVE_DOUBLE_SIDED;
+    btAdjustInternalEdgeContacts(cp, w0, w1, p0, i0, sides);
+    btAdjustInternalEdgeContacts(cp, w1, w0, p1, i1, sides);
     Material m = a->world->pair(a->group, b->group);
     cp.m_combinedFriction = m.kineticFriction;
     cp.m_combinedRestitution = m.elasticity;
@@ -401,7 +408,13 @@ void NewtonTreeCollisionEndBuild(NewtonCollision* tree, int)
 {
     Coll* c = get<Coll>(tree);
     if (!c || !c->mesh || c->prim) return;
-    if (c->mesh->getNumTriangles() > 0) c->prim = new btBvhTriangleMeshShape(c->mesh, true);
+    if (c->mesh->getNumTriangles() > 0)
+    {
+        btBvhTriangleMeshShape* t = new btBvhTriangleMeshShape(c->mesh, true);
+        c->edges = new btTriangleInfoMap();
+        btGenerateInternalEdgeInfo(t, c->edges);
+        c->prim = t;
+    }
     else c->prim = new btEmptyShape();
     c->shape = c->prim;
 }
