@@ -42,7 +42,45 @@ namespace EvleDex.Example
                 Console.WriteLine("Frame {0}: planet at {1}, moon at {2}", DranoLiaCore.Frames, planet.GlobalPosition, moon.GlobalPosition);
             }
 
+            FallingBox();
             window.Close();
+        }
+
+        /// <summary>
+        /// Physics: a box of mass 1 falls from 3 m onto a ground object and comes to rest on it.
+        /// </summary>
+        static void FallingBox()
+        {
+            NovaScene scene = new NovaScene();
+            scene.CreatePhysics(new Vector3(0, -9.81f, 0), 1);
+            NovaObject ground = scene.CreateObject("ground", PhysicsBox(10, 0.5f, 10));
+            ground.Position = new Vector3(0, -0.5f, 0);
+            ground.PhysicGeometryType = NovaObject.PhysicGeometryTypes.Ground;
+            NovaObject box = scene.CreateObject("box", PhysicsBox(0.5f, 0.5f, 0.5f));
+            box.Position = new Vector3(0, 3, 0);
+            box.Mass = 1;
+            scene.AddPhysicsObject(ground);
+            scene.AddPhysicsObject(box);
+            for (int frame = 1; frame <= 40; frame++)
+            {
+                scene.Animate(scene.AnimationKeyStep);
+                if (frame % 10 == 0)
+                    Console.WriteLine("Physics frame {0}: box at {1}, velocity {2}", frame, box.GlobalPosition, box.Velocity);
+            }
+        }
+
+        /// <summary>
+        /// A box mesh of half sizes x, y, z (faces clockwise seen from outside).
+        /// </summary>
+        static Microsoft.DirectX.Direct3D.Mesh PhysicsBox(float x, float y, float z)
+        {
+            var mesh = new Microsoft.DirectX.Direct3D.Mesh(12, 8, Microsoft.DirectX.Direct3D.MeshFlags.Managed, Microsoft.DirectX.Direct3D.VertexFormats.Position, DranoLiaCore.D3DDevice);
+            float[] vertices = new float[24];
+            for (int i = 0; i < 8; i++)
+                Array.Copy(new float[] { (i & 1) == 0 ? -x : x, (i & 2) == 0 ? -y : y, (i & 4) == 0 ? -z : z }, 0, vertices, i * 3, 3);
+            mesh.SetVertexBufferData(vertices, Microsoft.DirectX.Direct3D.LockFlags.None);
+            mesh.SetIndexBufferData(new short[] { 0, 3, 1, 0, 2, 3, 4, 7, 6, 4, 5, 7, 0, 5, 4, 0, 1, 5, 2, 7, 3, 2, 6, 7, 0, 6, 2, 0, 4, 6, 1, 7, 5, 1, 3, 7 }, Microsoft.DirectX.Direct3D.LockFlags.None);
+            return mesh;
         }
     }
 }
