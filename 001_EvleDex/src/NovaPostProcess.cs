@@ -250,10 +250,10 @@ namespace EvleDex
 			if(renderTexture.MapSizeX!=DranoLiaCore.BackBufferWidth
 				|| renderTexture.MapSizeY!=DranoLiaCore.BackBufferHeight)
 			{
-				renderTexture.Invalidate();
+				renderTexture.LoadedTexture.Invalidate();
 				this.renderTexture.MapSizeX=DranoLiaCore.D3DDevice.PresentationParameters.BackBufferWidth;
 				this.renderTexture.MapSizeY=DranoLiaCore.D3DDevice.PresentationParameters.BackBufferHeight;
-				renderTexture.Validate();
+				renderTexture.LoadedTexture.Validate();
 			}
 			
 			renderTexture.BeginRender();			

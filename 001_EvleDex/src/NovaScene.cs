@@ -449,13 +449,23 @@ namespace EvleDex
                     Render(RenderTypes.Normal);
                     postProcess.EndRender();
                     ComputeViewport();
-                    postProcess.Render(null);
+                    postProcess.Render(RenderToScreen);
                 }
                 else
                     Render(RenderTypes.Normal);
             }
             device.EndScene();
             device.Present();
+        }
+
+        /// <summary>
+        /// Where a post-process ends (its last pass): the screen, at its size.
+        /// </summary>
+        private bool RenderToScreen()
+        {
+            DranoLiaCore.RenderWidth = DranoLiaCore.BackBufferWidth;
+            DranoLiaCore.RenderHeight = DranoLiaCore.BackBufferHeight;
+            return true;
         }
 
         /// <summary>

@@ -762,10 +762,8 @@ namespace EvleDex
 
             effect.Begin(0);
             effect.BeginPass(0);
-            AttributeRange attr = sub.AttributeRange;
-            // Subsets are drawn as indexed triangle strips from their attribute range, StripsCount
-            // primitives long.
-            DranoLiaCore.D3DDevice.DrawIndexedPrimitives(PrimitiveType.TriangleStrip, 0, attr.VertexStart, attr.VertexCount, 0, sub.StripsCount);
+            // Subsets are drawn as the material draws them: their strips, or their attribute range.
+            DranoLiaCore.SendDrawOrder(sub);
             effect.EndPass();
             effect.End();
         }

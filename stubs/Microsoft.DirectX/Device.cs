@@ -255,6 +255,8 @@ namespace Microsoft.DirectX.Direct3D
 
         public Surface GetRenderTarget(int renderTargetIndex) => renderTargets[renderTargetIndex];
 
+        internal bool Holds(Surface s) => s == backBuffer || s == autoDepthStencil || s == DepthStencilSurface || Array.IndexOf(renderTargets, s) >= 0;
+
         // Setting target 0 resets the viewport to the whole surface, as in Direct3D.
         public void SetRenderTarget(int renderTargetIndex, Surface renderTarget)
         {
@@ -325,8 +327,8 @@ namespace Microsoft.DirectX.Direct3D
 
         public void Dispose()
         {
-            backBuffer.Dispose();
-            autoDepthStencil.Dispose();
+            backBuffer.Release();
+            autoDepthStencil.Release();
         }
     }
 }

@@ -134,10 +134,11 @@ namespace Microsoft.DirectX.Direct3D
 
         public void UnlockRectangle() => UnlockMemory();
 
-        // A texture level belongs to its texture: disposing it only drops the caller's reference, as in Direct3D.
+        // A texture level belongs to its texture, and the device keeps its own back buffer and depth surface and what
+        // is bound to it: disposing those only drops the caller's reference (GetRenderTarget...), as in Direct3D.
         public override void Dispose()
         {
-            if (container == null)
+            if (container == null && !Device.Holds(this))
                 Release();
         }
     }
