@@ -185,6 +185,21 @@ namespace EvleDex.Tests
             Assert.Equal(320f, corners[3].x);
             Assert.Equal(240f, corners[0].y);
             Assert.All(corners, c => Assert.Equal(light.ShadowColor.ToArgb(), c.diffuse));
+
+            // With shader shadows, a caster added from then on is drawn from its own volume mesh (12 faces and a
+            // degenerate quad per edge) through ShadowShader.fx; the box added before keeps its software volume.
+            light.ShaderShadows = true;
+            NovaObject second = Box(scene, "second", new Vector3(4, 0, 0), new Vector3(1, 1, 1));
+            second.CastShadows = true;
+            light.ShadowGenerator.AddShadowCaster(second);
+            calls = RenderFrame(scene);
+            Assert.Equal(12, calls.Find(c => c.StreamSource == volume.StreamSource).PrimitiveCount);
+            DrawCall shader = calls.Find(c => c.VertexDeclaration != null);
+            Assert.Same(second.ShadowVB, shader.StreamSource);
+            Assert.Same(second.ShadowIB, shader.Indices);
+            Assert.Equal(36, shader.NumVertices);
+            Assert.Equal(12 + 18 * 2, shader.PrimitiveCount);
+            Assert.True(shader.RenderState.TwoSidedStencilMode);
         }
 
         [Fact]

@@ -338,9 +338,10 @@ namespace EvleDex
         // renderar un objeto
         private void RenderShadowVolume(NovaObject obj)
         {
-            // The shader path needs shader model 1.1 on both stages, no bones and shader shadows
-            // on the light; any miss falls back to the buffer built by ComputeObject.
-            bool shaders = DranoLiaCore.VertexShaderVersion >= new Version(1, 1) && DranoLiaCore.PixelShaderVersion >= new Version(1, 1) && obj.Bones.Count == 0 && parentLight.ShaderShadows;
+            // The shader path needs shader model 1.1 on both stages, no bones, shader shadows on
+            // the light and the object's shader volume; any miss falls back to the buffer built by
+            // ComputeObject.
+            bool shaders = DranoLiaCore.VertexShaderVersion >= new Version(1, 1) && DranoLiaCore.PixelShaderVersion >= new Version(1, 1) && obj.Bones.Count == 0 && parentLight.ShaderShadows && obj.ShadowVB != null;
             if (shaders)
             {
                 DranoLiaCore.ShadersActivated = true;
