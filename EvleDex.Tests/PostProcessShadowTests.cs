@@ -200,6 +200,12 @@ namespace EvleDex.Tests
             Assert.Equal(36, shader.NumVertices);
             Assert.Equal(12 + 18 * 2, shader.PrimitiveCount);
             Assert.True(shader.RenderState.TwoSidedStencilMode);
+
+            // A frame with no caster drawn still tests the stencil: the quad shades nothing.
+            box.CastShadows = second.CastShadows = false;
+            quad = RenderFrame(scene).Find(c => c.VertexFormat == NovaVertexTLNoTexture.Format);
+            Assert.True(quad.RenderState.StencilEnable);
+            Assert.False(RenderFrame(scene).Exists(c => c.VertexFormat != NovaVertexTLNoTexture.Format && c.RenderState.StencilEnable));
         }
 
         [Fact]

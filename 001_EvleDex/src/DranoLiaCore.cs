@@ -248,7 +248,8 @@ namespace EvleDex
         public static Cull CullMode { get { return Get(Cull.CounterClockwise); } set { Set(value, v => device.RenderState.CullMode = v); } }
         public static FillMode FillMode { get { return Get(FillMode.Solid); } set { Set(value, v => device.RenderState.FillMode = v); } }
         public static ShadeMode ShadeMode { get { return Get(ShadeMode.Gouraud); } set { Set(value, v => device.RenderState.ShadeMode = v); } }
-        public static Compare StencilBufferFunction { get { return Get(Compare.Always); } set { Set(value, v => { device.RenderState.StencilEnable = true; device.RenderState.StencilFunction = v; }); } }
+        public static bool StencilBuffer { get { return Get(false); } set { Set(value, v => device.RenderState.StencilEnable = v); } }
+        public static Compare StencilBufferFunction { get { return Get(Compare.Always); } set { StencilBuffer = true; Set(value, v => device.RenderState.StencilFunction = v); } }
         public static StencilOperation StencilFail { get { return Get(StencilOperation.Keep); } set { Set(value, v => device.RenderState.StencilFail = v); } }
         public static StencilOperation StencilPass { get { return Get(StencilOperation.Keep); } set { Set(value, v => device.RenderState.StencilPass = v); } }
         public static StencilOperation StencilZFail { get { return Get(StencilOperation.Keep); } set { Set(value, v => device.RenderState.StencilZBufferFail = v); } }

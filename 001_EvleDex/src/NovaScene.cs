@@ -571,7 +571,7 @@ namespace EvleDex
                 if (light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowVolumes)
                 {
                     light.ShadowGenerator.Render(activeCamera.GlobalPosition);
-                    DranoLiaCore.D3DDevice.RenderState.StencilEnable = false;
+                    DranoLiaCore.StencilBuffer = false;
                 }
                 else if (light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowMaps)
                 {
