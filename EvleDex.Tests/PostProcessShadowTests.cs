@@ -209,6 +209,37 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void WithoutColouredShadowsTheLightIsAddedBackOutsideTheVolumes()
+        {
+            NovaScene scene = SceneWithCamera();
+            NovaObject box = Box(scene, "box", new Vector3(0, 1, 0), new Vector3(1, 1, 1));
+            NovaObject ground = Box(scene, "ground", Vector3.Empty, new Vector3(5, 0.1f, 5));
+            box.CastShadows = true;
+            NovaLight light = scene.CreateLight("light");
+            light.Type = LightType.Point;
+            light.Position = new Vector3(0, 5, 0);
+            light.ShadowMethod = NovaLight.SupportedShadowMethods.ShadowVolumes;
+            light.ShadowGenerator.AddShadowCaster(box);
+
+            List<DrawCall> calls = RenderFrame(scene);
+            int volume = calls.FindIndex(c => c.VertexFormat == VertexFormats.Position);
+            Assert.Equal(2, volume);
+            Predicate<Light> lamp = l => l.Position == light.GlobalPosition;
+            Assert.All(calls.GetRange(0, 2), c => Assert.False(c.Lights.Exists(lamp)));
+            List<DrawCall> relit = calls.GetRange(volume + 1, calls.Count - volume - 1);
+            Assert.Equal(2, relit.Count);
+            Assert.Contains(relit, c => c.StreamSource == ground.VertexBuffer);
+            Assert.All(relit, c =>
+            {
+                Assert.True(c.Lights.Exists(lamp));
+                Assert.Equal(Compare.Greater, c.RenderState.StencilFunction);
+                Assert.Equal(Blend.One, c.RenderState.SourceBlend);
+                Assert.Equal(Blend.One, c.RenderState.DestinationBlend);
+            });
+            Assert.False(light.Actived);
+        }
+
+        [Fact]
         public void AShadowMapTakesTheCastersAndDarkensOnlyTheReceivers()
         {
             NovaScene scene = SceneWithCamera();

@@ -493,8 +493,10 @@ namespace EvleDex
             foreach (NovaLight light in lights)
             {
                 light.ComputeWorldMatrix(DranoLiaCore.Frames);
-                light.Actived = light.Enabled;
-                if (light.Actived)
+                // A light with plain (not coloured) shadow volumes stays off here: its generator
+                // adds its light to the sub-objects it reaches, outside the shadows.
+                light.Actived = light.Enabled && !(DranoLiaCore.Shadows && light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowVolumes && !light.ColoredShadows);
+                if (light.Enabled)
                 {
                     light.TransmitLight();
                     activeLights.Add(light);
@@ -535,6 +537,11 @@ namespace EvleDex
             }
             opaque.Sort(NovaSubObject.FrontToBackCompare);
             transparent.Sort(NovaSubObject.BackToFrontCompare);
+            foreach (NovaLight light in activeLights)
+            {
+                light.AffectedSubobjects.Clear();
+                light.AffectedSubobjects.AddRange(opaque.FindAll(s => light.IntersectObject(s.Parent)));
+            }
 
             foreach (NovaSubObject sub in opaque)
                 sub.Material.Render(sub, true);
