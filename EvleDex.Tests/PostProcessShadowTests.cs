@@ -131,10 +131,18 @@ namespace EvleDex.Tests
         public void TheSceneCreatesACustomPostProcessType()
         {
             NovaScene scene = SceneWithCamera();
+            DranoLiaCore.RenderWidth = 80;
+            DranoLiaCore.RenderHeight = 60;
             NovaPostProcess custom = scene.CreateCustomPostProcess(typeof(TintPostProcess));
             Assert.IsType<TintPostProcess>(custom);
             Assert.Same(custom, Assert.Single(scene.PostProcesses));
-            Assert.Equal(320, custom.RenderTexture.MapSizeX);
+            Assert.Equal(80, ((Texture)custom.RenderTexture.DirectXTexture).GetLevelDescription(0).Width);
+
+            // Made at the size a render-to-texture pass left, its texture takes the screen's size when the scene is drawn into it.
+            scene.ActiveCamera.PostProcess = custom;
+            RenderFrame(scene);
+            Assert.Equal(320, ((Texture)custom.RenderTexture.DirectXTexture).GetLevelDescription(0).Width);
+            Assert.Equal(240, ((Texture)custom.RenderTexture.DirectXTexture).GetLevelDescription(0).Height);
         }
 
         [Fact]
