@@ -760,13 +760,23 @@ namespace EvleDex
                     Render(RenderTypes.Normal);
                     postProcess.EndRender();
                     ComputeViewport();
-                    postProcess.Render(null);
+                    postProcess.Render(RenderToScreen);
                 }
                 else
                     Render(RenderTypes.Normal);
             }
             device.EndScene();
             device.Present();
+        }
+
+        /// <summary>
+        /// Where a post-process ends (its last pass): the screen, at its size.
+        /// </summary>
+        private bool RenderToScreen()
+        {
+            DranoLiaCore.RenderWidth = DranoLiaCore.BackBufferWidth;
+            DranoLiaCore.RenderHeight = DranoLiaCore.BackBufferHeight;
+            return true;
         }
 
         /// <summary>
@@ -796,8 +806,10 @@ namespace EvleDex
             foreach (NovaLight light in lights)
             {
                 light.ComputeWorldMatrix(DranoLiaCore.Frames);
-                light.Actived = light.Enabled;
-                if (light.Actived)
+                // A light with plain (not coloured) shadow volumes stays off here: its generator
+                // adds its light to the sub-objects it reaches, outside the shadows.
+                light.Actived = light.Enabled && !(DranoLiaCore.Shadows && light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowVolumes && !light.ColoredShadows);
+                if (light.Enabled)
                 {
                     light.TransmitLight();
                     activeLights.Add(light);
@@ -838,6 +850,11 @@ namespace EvleDex
             }
             opaque.Sort(NovaSubObject.FrontToBackCompare);
             transparent.Sort(NovaSubObject.BackToFrontCompare);
+            foreach (NovaLight light in activeLights)
+            {
+                light.AffectedSubobjects.Clear();
+                light.AffectedSubobjects.AddRange(opaque.FindAll(s => light.IntersectObject(s.Parent)));
+            }
 
             foreach (NovaSubObject sub in opaque)
                 sub.Material.Render(sub, true);
@@ -883,7 +900,7 @@ namespace EvleDex
                 if (light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowVolumes)
                 {
                     light.ShadowGenerator.Render(activeCamera.GlobalPosition);
-                    DranoLiaCore.D3DDevice.RenderState.StencilEnable = false;
+                    DranoLiaCore.StencilBuffer = false;
                 }
                 else if (light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowMaps)
                 {

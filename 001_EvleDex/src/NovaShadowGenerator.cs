@@ -338,9 +338,10 @@ namespace EvleDex
         // renderar un objeto
         private void RenderShadowVolume(NovaObject obj)
         {
-            // The shader path needs shader model 1.1 on both stages, no bones and shader shadows
-            // on the light; any miss falls back to the buffer built by ComputeObject.
-            bool shaders = DranoLiaCore.VertexShaderVersion >= new Version(1, 1) && DranoLiaCore.PixelShaderVersion >= new Version(1, 1) && obj.Bones.Count == 0 && parentLight.ShaderShadows;
+            // The shader path needs shader model 1.1 on both stages, no bones, shader shadows on
+            // the light and the object's shader volume; any miss falls back to the buffer built by
+            // ComputeObject.
+            bool shaders = DranoLiaCore.VertexShaderVersion >= new Version(1, 1) && DranoLiaCore.PixelShaderVersion >= new Version(1, 1) && obj.Bones.Count == 0 && parentLight.ShaderShadows && obj.ShadowVB != null;
             if (shaders)
             {
                 DranoLiaCore.ShadersActivated = true;
@@ -762,10 +763,8 @@ namespace EvleDex
 
             effect.Begin(0);
             effect.BeginPass(0);
-            AttributeRange attr = sub.AttributeRange;
-            // Subsets are drawn as indexed triangle strips from their attribute range, StripsCount
-            // primitives long.
-            DranoLiaCore.D3DDevice.DrawIndexedPrimitives(PrimitiveType.TriangleStrip, 0, attr.VertexStart, attr.VertexCount, 0, sub.StripsCount);
+            // Subsets are drawn as the material draws them: their strips, or their attribute range.
+            DranoLiaCore.SendDrawOrder(sub);
             effect.EndPass();
             effect.End();
         }
