@@ -23,13 +23,15 @@ namespace EvleDex.UI
 		public NovaFloatEditor()
 		{
 			trackBar.TickStyle = TickStyle.None;
+			// The slider is only as high as the value box, so it fits a dialog row.
+			trackBar.AutoSize = false;
 			trackBar.Dock = DockStyle.Fill;
 			valueBox.DecimalPlaces = 3;
 			valueBox.Dock = DockStyle.Right;
 			valueBox.Width = 70;
 			Controls.Add(trackBar);
 			Controls.Add(valueBox);
-			Height = trackBar.PreferredSize.Height;
+			Height = valueBox.PreferredHeight;
 			trackBar.ValueChanged += delegate { if (!updating) SetValue(minimum + trackBar.Value * steps, true); };
 			valueBox.ValueChanged += delegate { if (!updating) SetValue((float)valueBox.Value, true); };
 			UpdateRange();
