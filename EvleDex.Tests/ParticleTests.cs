@@ -204,6 +204,7 @@ namespace EvleDex.Tests
             NovaParticle[] live = Live(ps);
             Assert.Equal(9, live.Length);
 
+            bool blend = DranoLiaCore.D3DDevice.RenderState.AlphaBlendEnable, lighting = DranoLiaCore.D3DDevice.RenderState.Lighting;
             DrawCall points = Assert.Single(Draws(scene, PrimitiveType.PointList));
             Assert.Equal(9, points.PrimitiveCount);
             Assert.Equal(NovaVertexParticles.Format, points.VertexFormat);
@@ -223,8 +224,8 @@ namespace EvleDex.Tests
             Assert.Equal(new[] { TextureOperation.SelectArg2, TextureOperation.Disable }, points.ColorOperations.Take(2).ToArray());
             // The frame leaves point sprites, blending and lighting as it found them.
             Assert.False(DranoLiaCore.D3DDevice.RenderState.PointSpriteEnable);
-            Assert.False(DranoLiaCore.D3DDevice.RenderState.AlphaBlendEnable);
-            Assert.True(DranoLiaCore.D3DDevice.RenderState.Lighting);
+            Assert.Equal(blend, DranoLiaCore.D3DDevice.RenderState.AlphaBlendEnable);
+            Assert.Equal(lighting, DranoLiaCore.D3DDevice.RenderState.Lighting);
 
             ps.Enhanced = true;
             ps.BlendType = NovaParticleSystem.ParticleBlendTypes.Standard;

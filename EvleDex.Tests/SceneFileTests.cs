@@ -59,7 +59,7 @@ namespace EvleDex.Tests
             NovaCamera camera = scene.CreateCamera("camera");
             camera.Position = new Vector3(0, 0, -10);
             camera.Target = parent;
-            //PP camera.PostProcess = scene.CreateBlacknWhitePostProcess();
+camera.PostProcess = scene.CreateBlacknWhitePostProcess();
 
             NovaLight light = scene.CreateLight("light");
             light.Type = LightType.Point;
@@ -69,8 +69,8 @@ namespace EvleDex.Tests
             flare.Size = 0.5f;
             flare.Texture = new NovaTexture(Image(folder, "flare.png"));
             light.LensFlare.Flares.Add(flare);
-            //PP light.ShadowMethod = NovaLight.SupportedShadowMethods.ShadowVolumes;
-            //PP light.ShadowGenerator.AddShadowCaster(parent);
+light.ShadowMethod = NovaLight.SupportedShadowMethods.ShadowVolumes;
+light.ShadowGenerator.AddShadowCaster(parent);
 
             NovaParticleSystem particles = new NovaParticleSystem(Image(folder, "spark.png"), parent);
             particles.MaxEmitRate = 30;
@@ -114,9 +114,9 @@ namespace EvleDex.Tests
             NovaCamera camera = Assert.Single(scene.Cameras);
             Assert.Same(camera, scene.ActiveCamera);
             Assert.Same(parent, camera.Target);
-            //PP Assert.IsType<NovaBlacknWhitePostProcess>(camera.PostProcess);
+Assert.IsType<NovaBlacknWhitePostProcess>(camera.PostProcess);
             NovaLight light = Assert.Single(scene.Lights);
-            //PP Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod);
+Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod);
             Assert.Equal(0.5f, Assert.Single(light.LensFlare.Flares).Size);
 
             NovaParticleSystem particles = Assert.Single(scene.ParticleSystems);

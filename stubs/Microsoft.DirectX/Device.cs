@@ -163,16 +163,20 @@ namespace Microsoft.DirectX.Direct3D
 
     public sealed class LightsCollection
     {
-        readonly Light[] lights = new Light[8];
+        // Slots are made as they are asked for: the device keeps every light it is given.
+        readonly List<Light> lights = new List<Light>();
 
-        internal LightsCollection()
+        public Light this[int index]
         {
-            for (int i = 0; i < lights.Length; i++)
-                lights[i] = new Light();
+            get
+            {
+                while (lights.Count <= index)
+                    lights.Add(new Light());
+                return lights[index];
+            }
         }
 
-        public Light this[int index] => lights[index];
-        internal int Count => lights.Length;
+        internal int Count => lights.Count;
     }
 
     // What one draw call found on the device.
