@@ -72,6 +72,9 @@ camera.PostProcess = scene.CreateBlacknWhitePostProcess();
 light.ShadowMethod = NovaLight.SupportedShadowMethods.ShadowVolumes;
 light.ShadowGenerator.AddShadowCaster(parent);
 
+            NovaVortexJoint joint = scene.CreateJoint("hinge", parent, child);
+            joint.Type = NovaVortexJoint.JointsType.Hinge;
+            joint.UpperLimit = (float)(Math.PI / 4);
             NovaParticleSystem particles = new NovaParticleSystem(Image(folder, "spark.png"), parent);
             particles.MaxEmitRate = 30;
 
@@ -119,6 +122,10 @@ Assert.IsType<NovaBlacknWhitePostProcess>(camera.PostProcess);
 Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod);
             Assert.Equal(0.5f, Assert.Single(light.LensFlare.Flares).Size);
 
+            NovaVortexJoint joint = Assert.Single(parent.Joints);
+            Assert.Same(child, joint.SecondObject);
+            Assert.Equal(NovaVortexJoint.JointsType.Hinge, joint.Type);
+            Assert.Equal(Math.PI / 4, joint.UpperLimit, 4);
             NovaParticleSystem particles = Assert.Single(scene.ParticleSystems);
             Assert.Same(parent, particles.Emitter);
             Assert.Equal(30, particles.MaxEmitRate);

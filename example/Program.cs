@@ -53,6 +53,15 @@ namespace EvleDex.Example
             Console.WriteLine("Objects {0} ({1} faces) and {2} ({3} faces); pick through the wall: hit {4} at {5}, distance {6}, uv {7}",
                 floor.Name, floor.FacesCount, wall.Name, wall.FacesCount, pick.Hit, pick.ImpactPoint, pick.Distance, pick.TextureCoordinates);
 
+            // The scene saved to a file and loaded back into a new scene.
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "evledex-example.mxb");
+            scene.Save(file, NovaScene.SaveOptions.None);
+            NovaScene loaded = new NovaScene();
+            loaded.Load(file);
+            NovaObject loadedMoon = loaded.Objects.Find(o => o.Name == "moon");
+            Console.WriteLine("Saved and loaded {0}: {1} objects, moon's parent {2}, wall has {3} faces",
+                file, loaded.Objects.Count, loadedMoon.ParentEntity.Name, loaded.Objects.Find(o => o.Name == "wall").FacesCount);
+
             FallingBox();
             window.Close();
         }

@@ -594,6 +594,11 @@ namespace EvleDex
             other.joints[joint] = this;
         }
 
+        internal IEnumerable<NovaVortexJoint> Joints
+        {
+            get { return joints.Keys; }
+        }
+
         /// <summary>
         /// Activates the joints whose bodies both exist.
         /// </summary>

@@ -504,6 +504,15 @@ namespace EvleDex
                     system.SaveMXB(writer, options);
                 }
 
+                List<NovaVortexJoint> savedJoints = new List<NovaVortexJoint>();
+                foreach (NovaObject obj in savedObjects)
+                    foreach (NovaVortexJoint joint in obj.Joints)
+                        if (!savedJoints.Contains(joint) && joint.FirstObject.Serializable && joint.SecondObject.Serializable)
+                            savedJoints.Add(joint);
+                writer.Write(savedJoints.Count);
+                foreach (NovaVortexJoint joint in savedJoints)
+                    joint.SaveMXB(writer);
+
                 writer.Write(activeCamera != null && activeCamera.Serializable ? activeCamera.ID : 0);
             }
         }
@@ -621,6 +630,9 @@ namespace EvleDex
                         NovaObject emitter = GetObject(reader.ReadInt32() + internalIDDecal);
                         new NovaParticleSystem(NovaResourceManager.ReadString(reader), emitter).LoadMXB(reader);
                     }
+
+                    for (int i = reader.ReadInt32(); i > 0; i--)
+                        new NovaVortexJoint("", this).LoadMXB(reader);
 
                     // Parents read before they were loaded are resolved now.
                     foreach (NovaEntity entity in loaded)
