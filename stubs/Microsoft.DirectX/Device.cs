@@ -193,6 +193,8 @@ namespace Microsoft.DirectX.Direct3D
         public VertexDeclaration VertexDeclaration;
         public List<Light> Lights;
         public object UserVertices;
+        public string EffectTechnique;  // the technique of the effect whose pass is open, and its parameters by name
+        public Dictionary<string, object> EffectValues;
     }
 
     public class Device : IDisposable
@@ -235,6 +237,7 @@ namespace Microsoft.DirectX.Direct3D
         public Surface DepthStencilSurface { get; set; }
         public List<DrawCall> DrawCalls { get; } = new List<DrawCall>();
         public int PresentCount { get; private set; }
+        internal Effect ActiveEffect;
 
         public void SetTexture(int stage, BaseTexture texture) => textures[stage] = texture;
         public BaseTexture GetTexture(int stage) => textures[stage];
@@ -307,7 +310,7 @@ namespace Microsoft.DirectX.Direct3D
                 Projection = Transform.Projection, Material = Material, Textures = new BaseTexture[8],
                 ColorOperations = new TextureOperation[8], RenderState = RenderState.Clone(), RenderTarget = renderTargets[0],
                 StreamSource = streams[0], StreamStride = streamStrides[0], Indices = Indices, VertexFormat = VertexFormat,
-                VertexDeclaration = VertexDeclaration, Lights = new List<Light>()
+                VertexDeclaration = VertexDeclaration, Lights = new List<Light>(), EffectTechnique = ActiveEffect?.Technique?.Name, EffectValues = ActiveEffect?.Values()
             };
             Array.Copy(textures, call.Textures, 8);
             for (int i = 0; i < 8; i++)

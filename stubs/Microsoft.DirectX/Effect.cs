@@ -154,6 +154,8 @@ namespace Microsoft.DirectX.Direct3D
 
     public sealed class Effect : BaseEffect
     {
+        Device device;
+
         Effect() { }
 
         public EffectHandle Technique { get; set; }
@@ -177,7 +179,7 @@ namespace Microsoft.DirectX.Direct3D
                 return null;
             }
             compilationErrors = "";
-            Effect effect = new Effect();
+            Effect effect = new Effect { device = device };
             effect.parameters.AddRange(parser.Parameters);
             effect.techniques.AddRange(parser.Techniques);
             effect.Technique = effect.GetTechnique(0);
@@ -192,9 +194,24 @@ namespace Microsoft.DirectX.Direct3D
 
         public int Begin(FX flags) => Technique == null ? 0 : Technique.Passes.Count;
 
-        public void BeginPass(int pass) { }
+        // While a pass is open, the device's draws record the values the effect holds.
+        public void BeginPass(int pass)
+        {
+            if (device != null) device.ActiveEffect = this;
+        }
 
-        public void EndPass() { }
+        public void EndPass()
+        {
+            if (device != null) device.ActiveEffect = null;
+        }
+
+        internal Dictionary<string, object> Values()
+        {
+            var values = new Dictionary<string, object>();
+            foreach (EffectHandle h in parameters)
+                values[h.Name] = h.Value is float[] a ? a.Clone() : h.Value;
+            return values;
+        }
 
         public void End() { }
 

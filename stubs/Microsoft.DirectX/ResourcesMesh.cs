@@ -155,9 +155,14 @@ namespace Microsoft.DirectX.Direct3D
 
         // Copies the data into a mesh of the given layout: elements of the same usage and index are copied (the shorter
         // size), the others left zero.
-        public Mesh Clone(MeshFlags options, VertexFormats vertexFormat, Device device)
+        public Mesh Clone(MeshFlags options, VertexFormats vertexFormat, Device device) =>
+            CopyInto(new Mesh(NumberFaces, NumberVertices, options, vertexFormat, device));
+
+        public Mesh Clone(MeshFlags options, VertexElement[] declaration, Device device) =>
+            CopyInto(new Mesh(NumberFaces, NumberVertices, options, declaration, device));
+
+        Mesh CopyInto(Mesh mesh)
         {
-            var mesh = new Mesh(NumberFaces, NumberVertices, options, vertexFormat, device);
             foreach (VertexElement d in mesh.declaration)
             {
                 VertexElement? s = d.Stream == 0 ? Element(d.DeclarationUsage, d.UsageIndex) : null;
