@@ -150,6 +150,11 @@ namespace EvleDex
 
 			// compute active technique
 			SelectActiveTechnique();
+
+			// The ramps of the default levels and colours, as the setters build them.
+			ConstructFillTexture();
+			SpecularLevel=specularLevel;
+			EdgeWidth=edgeWidth;
 		}
 
 		/// <summary>

@@ -231,6 +231,11 @@ namespace EvleDex
         = effect.GetTechnique("FurTechnique");
       lightTechnique
         = effect.GetTechnique("FurTechniqueLight");
+
+      // The shells and fur texture of the default settings, as LoadMXB builds them.
+      ComputeTexture();
+      ComputeScaleFactors();
+      ComputeTextureMatrix();
     }
 
     [Category("Infos")]

@@ -247,7 +247,9 @@ namespace EvleDex
         }
 
         /// <summary>
-        /// Rebuilds the vertex buffer in the layout the material asks for.
+        /// Rebuilds the vertex buffer in the layout the material asks for: a shader material's
+        /// vertex declaration (its stride is the one it draws), else its FVF; a material that
+        /// needs it then completes the vertices (tangents).
         /// </summary>
         private void BuildRenderBuffer()
         {
@@ -258,7 +260,11 @@ namespace EvleDex
                 drawing = (material as NovaMultiMaterial).GetMaterial(0);
             int stride = 0;
             VertexFormats format = drawing.GetFVF(ref stride);
-            Mesh render = internalMesh.Clone(Is32bits ? MeshFlags.Use32Bit : 0, format, DranoLiaCore.D3DDevice);
+            VertexElement[] declaration = drawing is NovaShaderMaterial ? (drawing as NovaShaderMaterial).VertexElements : null;
+            Mesh render = declaration != null ? internalMesh.Clone(Is32bits ? MeshFlags.Use32Bit : 0, declaration, DranoLiaCore.D3DDevice)
+                : internalMesh.Clone(Is32bits ? MeshFlags.Use32Bit : 0, format, DranoLiaCore.D3DDevice);
+            if (drawing.NeedConstruct)
+                drawing.ConstructMesh(render, UserDatas);
             vertexBuffer = render.VertexBuffer;
             strideSize = render.NumberBytesPerVertex;
             fvf = format;

@@ -555,6 +555,7 @@ namespace EvleDex
                 effect.SetValue(useBumpHandle, true);
                 effect.SetValue(textureMatrix2Handle, bumpTexture.ComputeTextureMatrix());
                 effect.SetValue(useBumpHandleCanal2, (bumpTexture.MapCoordinateIndex > 0));
+                effect.SetValue(bumpPowerHandle, (float)bumpTexture.Level / 5.0f);
             }
             else
                 effect.SetValue(useBumpHandle, false);
@@ -590,7 +591,6 @@ namespace EvleDex
             else
                 effect.SetValue(useRefractionHandle, false);
             AffectVector3(eyePositionWSHandle, ParentScene.ActiveCamera.GlobalPosition);
-            effect.SetValue(bumpPowerHandle, (float)bumpTexture.Level / 5.0f);
             effect.SetValue(emissiveLevelHandle, DranoLiaCore.EmissiveChannel ? (float)selfIllumination : 0f);
             effect.SetValue(useSpecularHandle, DranoLiaCore.SpecularChannel);
             effect.SetValue(fogStartHandle, ParentScene.ActiveCamera.NearPlane);

@@ -187,6 +187,34 @@ namespace EvleDex
             return AddMaterial(new NovaMultiMaterial(name, this));
         }
 
+        public NovaPerPixelShader CreatePerPixelShader(string name)
+        {
+            return AddMaterial(new NovaPerPixelShader(name, this));
+        }
+
+        public NovaCartoonShader CreateCartoonShader(string name)
+        {
+            return AddMaterial(new NovaCartoonShader(name, this));
+        }
+
+        public NovaGlassShader CreateGlassShader(string name)
+        {
+            return AddMaterial(new NovaGlassShader(name, this));
+        }
+
+        public NovaFurShader CreateFurShader(string name)
+        {
+            return AddMaterial(new NovaFurShader(name, this));
+        }
+
+        /// <summary>
+        /// A smart shader with no effect until its Compile succeeds.
+        /// </summary>
+        public NovaSmartShader CreateSmartShader(string name)
+        {
+            return AddMaterial(new NovaSmartShader(name, this));
+        }
+
         public NovaGroup CreateGroup(string name)
         {
             NovaGroup group = new NovaGroup(this);

@@ -524,16 +524,16 @@ namespace EvleDex
                                 break;
                             #endregion
                             #region Camera
-                            case "CAMERA.POSITION":
+                            case "SAS.CAMERA.POSITION":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraPosition;
                                 break;
-                            case "CAMERA.WORLDTOVIEW":
+                            case "SAS.CAMERA.WORLDTOVIEW":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraWorldToView;
                                 break;
-                            case "CAMERA.PROJECTION":
+                            case "SAS.CAMERA.PROJECTION":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraProjection;
                                 break;
-                            case "CAMERA.NEARFARCLIPPING":
+                            case "SAS.CAMERA.NEARFARCLIPPING":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraNearFarClipping;
                                 break;
                             #endregion
