@@ -602,11 +602,12 @@ namespace EvleDex
         public static bool MirrorMatrixActivated { get; set; }
 
         /// <summary>
-        /// Sends the camera's view and projection to the device and keeps the matrices derived
-        /// from them.
+        /// Sends the camera's view and projection (its field of view and clip distances, at the
+        /// aspect ratio of the current render) to the device and keeps the matrices derived from them.
         /// </summary>
         public static void SetCamera(NovaCamera camera)
         {
+            camera.Projection = Matrix.PerspectiveFovLH(camera.FOV, camera.AspectRatio, camera.NearClip, camera.FarClip);
             viewMatrix = camera.worldMatrix;
             projection = camera.Projection;
             viewMatrixNoTrans = viewMatrix;

@@ -161,18 +161,22 @@ namespace Microsoft.DirectX.Direct3D
         public Matrix Texture7 { get; set; } = Matrix.Identity;
     }
 
+    // Grows on demand: the engine numbers its light slots from a process-wide counter.
     public sealed class LightsCollection
     {
-        readonly Light[] lights = new Light[8];
+        readonly List<Light> lights = new List<Light>();
 
-        internal LightsCollection()
+        public Light this[int index]
         {
-            for (int i = 0; i < lights.Length; i++)
-                lights[i] = new Light();
+            get
+            {
+                while (lights.Count <= index)
+                    lights.Add(new Light());
+                return lights[index];
+            }
         }
 
-        public Light this[int index] => lights[index];
-        internal int Count => lights.Length;
+        internal int Count => lights.Count;
     }
 
     // What one draw call found on the device.
