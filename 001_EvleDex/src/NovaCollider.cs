@@ -131,6 +131,8 @@ namespace EvleDex
             if (n.Length() < 1e-12f)
                 return false;
             n = Vector3.Normalize(n);
+            // The inside test needs the normal of the triangle's winding, before it is turned to the sphere.
+            Vector3 winding = n;
             float distance = Vector3.Dot(p - a, n);
             if (distance < 0)
             {
@@ -145,7 +147,7 @@ namespace EvleDex
                 if (t0 <= 1)
                 {
                     Vector3 onPlane = p + v * t0 - n * Math.Min(distance, 1);
-                    if (Inside(onPlane, a, b, c, n))
+                    if (Inside(onPlane, a, b, c, winding))
                     {
                         t = t0;
                         contact = onPlane;
