@@ -489,12 +489,16 @@ namespace EvleDex
                     light.TransmitLight();
                     activeLights.Add(light);
                 }
+                else
+                    device.Lights[light.Number].Enabled = false;
             }
             device.RenderState.Ambient = AmbientColorValue.ToColor();
             device.RenderState.FogColor = FogColorValue.ToColor();
             device.RenderState.FogStart = FogStart;
             device.RenderState.FogEnd = FogEnd;
             DranoLiaCore.Fog = Fog;
+            DranoLiaCore.AlphaBlend = true;
+            DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
 
             List<NovaSubObject> opaque = new List<NovaSubObject>();
             List<NovaSubObject> transparent = new List<NovaSubObject>();
@@ -533,17 +537,28 @@ namespace EvleDex
                 sub.Material.Render(sub, true);
 
             foreach (NovaLight light in activeLights)
-            {
                 if (light.Volumetric)
                     light.RenderVolumetric();
+
+            // Screen overlays: pre-transformed quads blended over the frame, without depth or fog.
+            DranoLiaCore.FVF = NovaVertexTL.Format;
+            DranoLiaCore.DepthBuffer = false;
+            DranoLiaCore.Fog = false;
+            foreach (NovaLight light in activeLights)
                 if (light.HasLensFlares)
                 {
                     light.LensFlare.EvalScreenPosition();
-                    light.LensFlare.Render();
+                    if (light.LensFlare.Visible)
+                        light.LensFlare.Render();
                 }
-            }
             foreach (NovaLayout layout in camera.Layouts)
-                layout.Render();
+            {
+                DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
+                if (layout.Prepare())
+                    layout.Render();
+            }
+            DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
+            DranoLiaCore.DepthBuffer = true;
         }
 
         /// <summary>
