@@ -1,0 +1,411 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using EvleDex;
+using Microsoft.DirectX;
+using Microsoft.DirectX.Direct3D;
+using Xunit;
+
+namespace EvleDex.Tests
+{
+    public class RenderPipelineTests
+    {
+        static Device Device => DranoLiaCore.D3DDevice;
+
+        static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f)
+        {
+            Assert.True((expected - actual).Length() < tolerance, $"expected {expected}, got {actual}");
+        }
+
+        static void Near(Matrix expected, Matrix actual)
+        {
+            Func<Matrix, float[]> cells = m => new[] { m.M11, m.M12, m.M13, m.M14, m.M21, m.M22, m.M23, m.M24, m.M31, m.M32, m.M33, m.M34, m.M41, m.M42, m.M43, m.M44 };
+            Assert.True(cells(expected).Zip(cells(actual), (e, a) => Math.Abs(e - a)).All(d => d < 1e-4f), $"expected {expected}, got {actual}");
+        }
+
+        // A mesh of the given corners and triangles, one sub-object.
+        static Mesh MakeMesh(Vector3[] corners, short[] triangles)
+        {
+            float[] v = new float[corners.Length * 8];
+            for (int i = 0; i < corners.Length; i++)
+            {
+                v[i * 8] = corners[i].X;
+                v[i * 8 + 1] = corners[i].Y;
+                v[i * 8 + 2] = corners[i].Z;
+            }
+            Mesh mesh = new Mesh(triangles.Length / 3, corners.Length, MeshFlags.Managed, VertexFormats.Position | VertexFormats.Normal | VertexFormats.Texture1, Device);
+            mesh.SetVertexBufferData(v, LockFlags.None);
+            mesh.SetIndexBufferData(triangles, LockFlags.None);
+            return mesh;
+        }
+
+        static NovaObject Box(NovaScene scene, string name, Vector3 position)
+        {
+            Vector3[] c = new Vector3[8];
+            for (int i = 0; i < 8; i++)
+                c[i] = new Vector3((i & 1) != 0 ? 1 : -1, (i & 2) != 0 ? 1 : -1, (i & 4) != 0 ? 1 : -1);
+            NovaObject obj = scene.CreateObject(name, MakeMesh(c, new short[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 }));
+            obj.Position = position;
+            return obj;
+        }
+
+        static NovaCamera Camera(NovaScene scene, Vector3 position, Vector3 target)
+        {
+            NovaCamera camera = scene.CreateCamera("camera");
+            camera.Position = position;
+            camera.Target = new NovaTarget(target);
+            return camera;
+        }
+
+        static List<DrawCall> RenderFrame(NovaScene scene, int step = 0)
+        {
+            scene.Animate(step);
+            Device.DrawCalls.Clear();
+            scene.Render();
+            return new List<DrawCall>(Device.DrawCalls);
+        }
+
+        [Fact]
+        public void CameraGivesViewAndProjection()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaCamera camera = Camera(scene, new Vector3(0, 2, -10), new Vector3(0, 2, 0));
+            camera.FOV = (float)Math.PI / 3;
+            camera.NearClip = 1;
+            camera.FarClip = 100;
+            RenderFrame(scene);
+
+            Matrix view = Matrix.LookAtLH(new Vector3(0, 2, -10), new Vector3(0, 2, 0), new Vector3(0, 1, 0));
+            Matrix projection = Matrix.PerspectiveFovLH((float)Math.PI / 3, 320f / 240f, 1, 100);
+            Near(view, Device.Transform.View);
+            Near(projection, Device.Transform.Projection);
+            Near(view, scene.ViewMatrix);
+            Near(projection, scene.ProjectionMatrix);
+            Near(view * projection, DranoLiaCore.TransformMatrix);
+            // A point on the line of sight lands at the centre of the screen.
+            Vector3 screen = Vector3.Project(new Vector3(0, 2, 50), scene.Viewport, scene.ProjectionMatrix, scene.ViewMatrix, Matrix.Identity);
+            Near(new Vector3(160, 120, screen.Z), screen);
+
+            // Without a target the camera looks along its rotated +Z.
+            camera.Target = null;
+            camera.Rotation = new Vector3(0, (float)Math.PI / 2, 0);
+            RenderFrame(scene);
+            Near(new Vector3(1, 2, -10), camera.TargetPosition);
+            Near(new Vector3(0, 0, 10), Vector3.TransformCoordinate(new Vector3(10, 2, -10), Device.Transform.View));
+
+            // An animated field of view reaches the projection; a locked one ignores writes.
+            camera.FOVInterpolator.Datas = new[]
+            {
+                new NovaFloatInterpolator.KeyFrame(0, 0.5f, 0, 0),
+                new NovaFloatInterpolator.KeyFrame(10 * scene.AnimationKeyStep, 1.5f, 0, 0),
+            };
+            camera.FOVInterpolator.Ready = true;
+            camera.Animated = true;
+            camera.AnimationEnd = 10 * scene.AnimationKeyStep;
+            camera.CanUpdateFOV = false;
+            camera.FOV = 2;
+            RenderFrame(scene, 5 * scene.AnimationKeyStep);
+            Assert.Equal(1f, camera.FOV, 4);
+            Near(Matrix.PerspectiveFovLH(1, 320f / 240f, 1, 100), Device.Transform.Projection);
+        }
+
+        [Fact]
+        public void OnlyObjectsInsideTheFrustumAreDrawn()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            Box(scene, "seen", new Vector3(1, 0, 0));
+            Box(scene, "behind", new Vector3(0, 0, -20));
+            NovaObject aside = Box(scene, "aside", new Vector3(50, 0, 0));
+
+            DrawCall call = Assert.Single(RenderFrame(scene));
+            Near(Matrix.Translation(1, 0, 0), call.World);
+            Assert.Equal(12, call.PrimitiveCount);
+
+            // An object with a bounding object is culled by that object's bounds.
+            NovaObject bounded = Box(scene, "bounded", Vector3.Empty);
+            bounded.BoundingObject = aside;
+            Assert.Single(RenderFrame(scene));
+            aside.Position = new Vector3(-1, 0, 0);
+            Assert.Equal(3, RenderFrame(scene).Count);
+        }
+
+        [Fact]
+        public void OcclusionQueriesBracketEachDraw()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaObject box = Box(scene, "box", Vector3.Empty);
+            scene.OcclusionCulling = true;
+            Assert.Single(RenderFrame(scene));
+            Assert.Equal(12, box.SubObjects[0].GetOcclusionQueryResult(true));
+            Assert.Single(RenderFrame(scene));
+        }
+
+        [Fact]
+        public void RenderSphereFallOffAndInfiniteDistance()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaObject near = Box(scene, "near", new Vector3(0, 0, 0));
+            NovaObject far = Box(scene, "far", new Vector3(0, 0, 40));
+            near.RenderSphereRadius = far.RenderSphereRadius = 20;
+            near.RenderFallOff = 0.5f;
+            DrawCall call = Assert.Single(RenderFrame(scene));
+            Near(Matrix.Identity, call.World);
+            // The near box's nearest face is 9 away, under the fall-off start (10): fully visible.
+            Assert.Equal(1f, near.SubObjects[0].Visibility);
+
+            // Past the fall-off start the sub-object fades with the distance.
+            near.Position = new Vector3(0, 0, 6);
+            RenderFrame(scene);
+            Assert.Equal(1 - (15f - 10f) / 20f, near.SubObjects[0].Visibility, 4);
+
+            // An inverse fall-off hides what is inside the sphere.
+            far.RenderSphereRadius = 0;
+            near.InverseFalloff = true;
+            Assert.DoesNotContain(RenderFrame(scene), c => c.World.M43 == 6);
+
+            // An infinite-distance object follows the camera and is never culled by distance.
+            NovaObject sky = Box(scene, "sky", new Vector3(0, 0, 1000));
+            sky.InfiniteDistance = true;
+            Assert.Contains(RenderFrame(scene), c => c.World.M43 == 1000);
+        }
+
+        [Fact]
+        public void TransparentSubObjectsComeAfterOpaqueOnesBackToFront()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaFVFMaterial glass = scene.CreateFVFMaterial("glass");
+            glass.Alpha = 0.5f;
+            NovaObject nearGlass = Box(scene, "near glass", new Vector3(0, 0, -4));
+            NovaObject farGlass = Box(scene, "far glass", new Vector3(0, 0, 8));
+            Box(scene, "far wall", new Vector3(3, 0, 10));
+            Box(scene, "near wall", new Vector3(-3, 0, 2));
+            nearGlass.Material = farGlass.Material = glass;
+
+            List<DrawCall> calls = RenderFrame(scene);
+            Assert.Equal(new float[] { 2, 10, 8, -4 }, calls.Select(c => c.World.M43));
+            Assert.All(calls.Skip(2), c => Assert.True(c.RenderState.AlphaBlendEnable));
+            Assert.Equal(Blend.InvSourceAlpha, calls[3].RenderState.DestinationBlend);
+        }
+
+        [Fact]
+        public void LightReachesTheDeviceAndFollowsItsMultiplier()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            Box(scene, "box", Vector3.Empty);
+            NovaLight light = scene.CreateLight("spot");
+            light.Type = LightType.Spot;
+            light.Position = new Vector3(0, 5, 0);
+            light.Target = new NovaTarget(Vector3.Empty);
+            light.DiffuseColor = System.Drawing.Color.FromArgb(255, 100, 50);
+            light.SpecularColor = System.Drawing.Color.FromArgb(0, 0, 255);
+            light.Multiplicator = 0.5f;
+            light.Range = 30;
+            light.SetAttenuation(0, 0.25f, 0);
+            light.Falloff = 1;
+            light.InnerConeAngle = 0.2f;
+            light.OuterConeAngle = 0.4f;
+
+            DrawCall call = Assert.Single(RenderFrame(scene));
+            Light sent = Assert.Single(call.Lights, l => l.Range == 30);
+            Light slot = Device.Lights[light.Number];
+            Assert.True(slot.Enabled);
+            Assert.Equal(LightType.Spot, sent.Type);
+            Near(new Vector3(0, 5, 0), sent.Position);
+            Near(new Vector3(0, -5, 0), sent.Direction);
+            Assert.Equal(0.5f, sent.DiffuseColor.Red, 3);
+            Assert.Equal(0.5f * 100 / 255f, sent.DiffuseColor.Green, 3);
+            Assert.Equal(0.5f, sent.SpecularColor.Blue, 3);
+            Assert.Equal(new float[] { 0, 0.25f, 0, 1, 0.2f, 0.4f }, new[] { sent.Attenuation0, sent.Attenuation1, sent.Attenuation2, sent.Falloff, sent.InnerConeAngle, sent.OuterConeAngle });
+            Assert.Same(light, Assert.Single(scene.ActiveLights));
+
+            // An animated multiplier goes from 1 to 3 over ten frames.
+            light.MultiplicatorInterpolator.Datas = new[]
+            {
+                new NovaFloatInterpolator.KeyFrame(0, 1, 0, 0),
+                new NovaFloatInterpolator.KeyFrame(10 * scene.AnimationKeyStep, 3, 0, 0),
+            };
+            light.MultiplicatorInterpolator.Ready = true;
+            light.Animated = true;
+            light.AnimationEnd = 10 * scene.AnimationKeyStep;
+            RenderFrame(scene, 5 * scene.AnimationKeyStep);
+            Assert.Equal(2f, light.Multiplicator, 3);
+            Assert.Equal(2f, slot.DiffuseColor.Red, 3);
+
+            // A disabled light is switched off on the device and leaves the frame's lights.
+            light.Enabled = false;
+            Assert.DoesNotContain(Assert.Single(RenderFrame(scene)).Lights, l => l.Range == 30);
+            Assert.False(slot.Enabled);
+            Assert.Empty(scene.ActiveLights);
+        }
+
+        [Fact]
+        public void RenderTargetCameraDrawsIntoItsTexture()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaCamera main = Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaCamera mirror = scene.CreateCamera("mirror");
+            mirror.Position = new Vector3(0, 0, 10);
+            mirror.Target = new NovaTarget(Vector3.Empty);
+            mirror.CreateRenderTarget(64, 32, Format.A8R8G8B8);
+            Box(scene, "box", Vector3.Empty);
+            scene.BackgroundColorValue = new ColorValue(0f, 1f, 0f);
+
+            List<DrawCall> calls = RenderFrame(scene);
+            Assert.Equal(2, calls.Count);
+            Surface target = ((Texture)mirror.RenderTarget.Texture).GetSurfaceLevel(0);
+            Assert.Same(target, calls[0].RenderTarget);
+            Near(Matrix.PerspectiveFovLH(mirror.FOV, 2, mirror.NearClip, mirror.FarClip), calls[0].Projection);
+            Near(Matrix.LookAtLH(new Vector3(0, 0, 10), Vector3.Empty, new Vector3(0, 1, 0)), calls[0].View);
+            Assert.Equal(0xFF00FF00u, (uint)mirror.RenderTarget.ReadTexel(3, 3).ToArgb());
+
+            // The main render resumes on the back buffer with the main camera.
+            Assert.Equal(320, calls[1].RenderTarget.Description.Width);
+            Near(Matrix.PerspectiveFovLH(main.FOV, 320f / 240f, main.NearClip, main.FarClip), calls[1].Projection);
+            Assert.Same(main, scene.ActiveCamera);
+            Assert.Equal(320, DranoLiaCore.RenderWidth);
+        }
+
+        static NovaVertexTL[] Quad(DrawCall call)
+        {
+            NovaVertexTL[] quad = (NovaVertexTL[])call.StreamSource.Lock(0, LockFlags.ReadOnly);
+            call.StreamSource.Unlock();
+            return quad;
+        }
+
+        [Fact]
+        public void LayoutDrawsItsTextureAtItsRectangle()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaCamera camera = Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaLayout layout = camera.CreateLayout();
+            layout.Texture = new NovaTexture(8, 8, false);
+            layout.MinX = 0.25f;
+            layout.MaxX = 0.75f;
+            layout.MinY = 0.5f;
+            layout.MaxY = 1;
+            layout.Color = unchecked((int)0x80FFFFFF);
+
+            DrawCall call = Assert.Single(RenderFrame(scene));
+            Assert.Equal(PrimitiveType.TriangleStrip, call.PrimitiveType);
+            Assert.Same(layout.Texture.DirectXTexture, call.Textures[0]);
+            Assert.False(call.RenderState.ZBufferEnable);
+            Assert.True(call.RenderState.AlphaBlendEnable);
+            Assert.Equal(NovaVertexTL.Format, call.VertexFormat);
+            NovaVertexTL[] quad = Quad(call);
+            Assert.Equal(new float[] { 80, 120, 80, 240, 240, 120, 240, 240 }, quad.SelectMany(v => new[] { v.x, v.y }));
+            Assert.All(quad, v => Assert.Equal(unchecked((int)0x80FFFFFF), v.diffuse));
+
+            // Each layout blends by its effect; one without an effect blends by its alpha.
+            layout.Effect = NovaLayout.LayoutEffects.Negative;
+            camera.CreateLayout().Texture = new NovaTexture(8, 8, false);
+            List<DrawCall> calls = RenderFrame(scene);
+            Assert.Equal(new[] { Blend.InvDestinationColor, Blend.SourceAlpha }, calls.Select(c => c.RenderState.SourceBlend).ToArray());
+            Assert.Equal(Blend.InvSourceAlpha, calls[1].RenderState.DestinationBlend);
+        }
+
+        [Fact]
+        public void LensFlareFollowsTheLightAndFadesAtTheBorder()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaLight light = scene.CreateLight("sun");
+            NovaLensFlare lensFlare = new NovaLensFlare();
+            lensFlare.BorderLimit = 100;
+            lensFlare.Flares.Add(new NovaFlare { Position = 0.5f, Size = 10, Color = 0xFF8000 });
+            light.LensFlare = lensFlare;
+
+            // Returns the flare's centre and alpha, or null when nothing is drawn, for a light put at
+            // the given screen point.
+            Func<float, float, float[]> flareFor = (x, y) =>
+            {
+                light.Position = Vector3.Unproject(new Vector3(x + 0.25f, y + 0.25f, 0.5f), scene.Viewport, scene.ProjectionMatrix, scene.ViewMatrix, Matrix.Identity);
+                List<DrawCall> calls = RenderFrame(scene);
+                if (calls.Count == 0)
+                    return null;
+                NovaVertexTL[] quad = Quad(Assert.Single(calls));
+                Assert.Equal(SourceOneBlend(), calls[0].RenderState.DestinationBlend);
+                Assert.Equal(0xFF8000, quad[0].diffuse & 0xFFFFFF);
+                return new[] { (quad[0].x + quad[3].x) / 2, (quad[0].y + quad[3].y) / 2, (uint)quad[0].diffuse >> 24 };
+            };
+            RenderFrame(scene);
+            // Halfway between the light and the centre of the screen, opaque while on screen.
+            Assert.Equal(new float[] { 110, 90, 255 }, flareFor(60, 60));
+            Assert.Equal(new float[] { 200, 110, 255 }, flareFor(240, 100));
+            // 50 px past the right edge: half faded; past the border limit: not drawn.
+            Assert.Equal(127f, flareFor(370, 120)[2]);
+            Assert.Null(flareFor(430, 120));
+            // A light behind the camera gives no flare.
+            light.Position = new Vector3(0, 0, -20);
+            Assert.Empty(RenderFrame(scene));
+        }
+
+        // A camera with a unit sphere for collisions, and a wall across x = 5 facing it.
+        static NovaCamera WalledCamera(out NovaScene scene)
+        {
+            scene = Host.NewScene();
+            scene.CreateObject("wall", MakeMesh(new[] { new Vector3(5, -10, -10), new Vector3(5, 10, -10), new Vector3(5, -10, 10), new Vector3(5, 10, 10) }, new short[] { 0, 1, 2, 1, 3, 2 }));
+            NovaCamera camera = scene.CreateCamera("camera");
+            camera.CheckCollisions = true;
+            camera.Ellipsoid = new Vector3(1, 1, 1);
+            scene.Animate(0);
+            return camera;
+        }
+
+        [Fact]
+        public void CameraStopsAtAWallAndSlidesAlongIt()
+        {
+            NovaScene scene;
+            NovaCamera camera = WalledCamera(out scene);
+            Assert.True(camera.MoveAndCollide(new Vector3(10, 0, 5), false));
+            Near(new Vector3(4, 0, 5), camera.Position, 0.01f);
+            Assert.Same(scene.Objects[0].SubObjects[0], camera.LastCollidedSubObject);
+            Assert.InRange(camera.LastCollidedFaceID, 0, 1);
+
+            // A test move reports the hit and leaves the camera where it is.
+            scene.Animate(0);
+            Vector3 before = camera.Position;
+            Assert.True(camera.TryToMoveAndCollide(new Vector3(3, 0, 0), false));
+            Assert.False(camera.TryToMoveAndCollide(new Vector3(-3, 0, 0), false));
+            Assert.Equal(before, camera.Position);
+        }
+
+        [Fact]
+        public void FrictionEdgesEpsilonAndCollisionSwitches()
+        {
+            NovaScene scene;
+            NovaCamera camera = WalledCamera(out scene);
+            // With friction the move ends at the wall, without sliding.
+            Assert.True(camera.MoveAndCollide(new Vector3(10, 0, 5), true));
+            Near(new Vector3(4, 0, 2), camera.Position, 0.01f);
+
+            // The sphere meets the wall's top edge within its radius, and passes above it.
+            camera.Position = new Vector3(0, 10.5f, 0);
+            scene.Animate(0);
+            Assert.True(camera.TryToMoveAndCollide(new Vector3(10, 0, 0), false));
+            camera.Position = new Vector3(0, 11.5f, 0);
+            scene.Animate(0);
+            Assert.False(camera.TryToMoveAndCollide(new Vector3(10, 0, 0), false));
+
+            // Moves shorter than CollisionsEpsilon are dropped; with the scene's collisions off the
+            // camera goes through the wall.
+            camera.Position = Vector3.Empty;
+            scene.Animate(0);
+            camera.CollisionsEpsilon = 0.5f;
+            Assert.False(camera.MoveAndCollide(new Vector3(0.3f, 0, 0), false));
+            Assert.Equal(Vector3.Empty, camera.Position);
+            scene.CheckCollisions = false;
+            Assert.False(camera.MoveAndCollide(new Vector3(10, 0, 0), false));
+            Assert.Equal(new Vector3(10, 0, 0), camera.Position);
+        }
+
+        static Blend SourceOneBlend()
+        {
+            return Blend.One;
+        }
+    }
+}
