@@ -236,11 +236,17 @@ namespace EvleDex.Tests
             Assert.Equal(2f, light.Multiplicator, 3);
             Assert.Equal(2f, slot.DiffuseColor.Red, 3);
 
-            // A disabled light is switched off on the device and leaves the frame's lights.
+            // A disabled light is switched off on the device and leaves the frame's lights; enabled
+            // again, it is back on the next render, even within the same frame.
             light.Enabled = false;
-            Assert.DoesNotContain(Assert.Single(RenderFrame(scene)).Lights, l => l.Range == 30);
+            Device.DrawCalls.Clear();
+            scene.Render();
+            Assert.DoesNotContain(Assert.Single(Device.DrawCalls).Lights, l => l.Range == 30);
             Assert.False(slot.Enabled);
             Assert.Empty(scene.ActiveLights);
+            light.Enabled = true;
+            scene.Render();
+            Assert.True(slot.Enabled);
         }
 
         [Fact]

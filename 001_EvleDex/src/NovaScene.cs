@@ -490,7 +490,12 @@ namespace EvleDex
                     activeLights.Add(light);
                 }
                 else
+                {
+                    // A disabled light ignores Actived: it is switched off here, and marked stale so
+                    // that its next activation sends and enables it again.
                     device.Lights[light.Number].Enabled = false;
+                    light.Transmited = false;
+                }
             }
             device.RenderState.Ambient = AmbientColorValue.ToColor();
             device.RenderState.FogColor = FogColorValue.ToColor();
