@@ -26,6 +26,11 @@ namespace EvleDex.Example
             NovaObject moon = scene.CreateObject("moon");
             moon.ParentEntity = planet;
             moon.Position = new Vector3(3, 0, 0);
+            NovaCamera camera = scene.CreateCamera("camera");
+            camera.Position = new Vector3(0, 5, -20);
+            camera.Target = planet;
+            NovaLight light = scene.CreateLight("light");
+            light.Position = new Vector3(0, 20, -10);
             planet.PositionInterpolator.Datas = new[]
             {
                 new NovaVector3Interpolator.KeyFrame(0, new Vector3(0, 0, 0), new Vector3(), new Vector3()),
@@ -40,6 +45,10 @@ namespace EvleDex.Example
                 planet.Rotation.Y += (float)(Math.PI / 4);
                 scene.Animate(scene.AnimationKeyStep);
                 Console.WriteLine("Frame {0}: planet at {1}, moon at {2}", DranoLiaCore.Frames, planet.GlobalPosition, moon.GlobalPosition);
+                DranoLiaCore.D3DDevice.DrawCalls.Clear();
+                scene.Render();
+                Console.WriteLine("  rendered: {0} draw call(s), {1} light(s) on, camera looking at {2}, {3} frame(s) presented",
+                    DranoLiaCore.D3DDevice.DrawCalls.Count, scene.ActiveLights.Count, camera.TargetPosition, DranoLiaCore.D3DDevice.PresentCount);
             }
 
             window.Close();
