@@ -502,6 +502,9 @@ namespace EvleDex
             device.RenderState.FogStart = FogStart;
             device.RenderState.FogEnd = FogEnd;
             DranoLiaCore.Fog = Fog;
+            // Blending stays on for the whole render (alpha textures blend among the opaque parts)
+            // and is given back as found.
+            bool blending = DranoLiaCore.AlphaBlend;
             DranoLiaCore.AlphaBlend = true;
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
 
@@ -563,6 +566,7 @@ namespace EvleDex
                     layout.Render();
             }
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
+            DranoLiaCore.AlphaBlend = blending;
             DranoLiaCore.DepthBuffer = true;
         }
 
