@@ -504,7 +504,7 @@ namespace EvleDex
             DranoLiaCore.Fog = Fog;
             // Blending stays on for the whole render (alpha textures blend among the opaque parts)
             // and is given back as found.
-            bool blending = DranoLiaCore.AlphaBlend;
+            bool foundBlending = DranoLiaCore.AlphaBlend;
             DranoLiaCore.AlphaBlend = true;
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
 
@@ -566,7 +566,7 @@ namespace EvleDex
                     layout.Render();
             }
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
-            DranoLiaCore.AlphaBlend = blending;
+            DranoLiaCore.AlphaBlend = foundBlending;
             DranoLiaCore.DepthBuffer = true;
         }
 
