@@ -191,6 +191,13 @@ namespace EvleDex.Tests
             Assert.Equal(Blend.InvSourceAlpha, calls[3].RenderState.DestinationBlend);
         }
 
+        // The device outlives the test's scene: its light is switched off for the next tests.
+        static void SwitchOff(NovaScene scene, NovaLight light)
+        {
+            light.Enabled = false;
+            scene.Render();
+        }
+
         [Fact]
         public void LightReachesTheDeviceAndFollowsItsMultiplier()
         {
@@ -247,6 +254,7 @@ namespace EvleDex.Tests
             light.Enabled = true;
             scene.Render();
             Assert.True(slot.Enabled);
+            SwitchOff(scene, light);
         }
 
         [Fact]
@@ -348,6 +356,7 @@ namespace EvleDex.Tests
             // A light behind the camera gives no flare.
             light.Position = new Vector3(0, 0, -20);
             Assert.Empty(RenderFrame(scene));
+            SwitchOff(scene, light);
         }
 
         // A camera with a unit sphere for collisions, and a wall across x = 5 facing it.
