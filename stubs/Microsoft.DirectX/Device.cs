@@ -161,9 +161,9 @@ namespace Microsoft.DirectX.Direct3D
         public Matrix Texture7 { get; set; } = Matrix.Identity;
     }
 
-    // Grows on demand: the engine numbers its light slots from a process-wide counter.
     public sealed class LightsCollection
     {
+        // Slots are made as they are asked for: the device keeps every light it is given.
         readonly List<Light> lights = new List<Light>();
 
         public Light this[int index]
