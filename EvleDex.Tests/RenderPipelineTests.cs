@@ -26,13 +26,7 @@ namespace EvleDex.Tests
         // A mesh of the given corners and triangles, one sub-object.
         static Mesh MakeMesh(Vector3[] corners, short[] triangles)
         {
-            float[] v = new float[corners.Length * 8];
-            for (int i = 0; i < corners.Length; i++)
-            {
-                v[i * 8] = corners[i].X;
-                v[i * 8 + 1] = corners[i].Y;
-                v[i * 8 + 2] = corners[i].Z;
-            }
+            float[] v = corners.SelectMany(c => new[] { c.X, c.Y, c.Z, 0, 0, 0, 0, 0 }).ToArray();
             Mesh mesh = new Mesh(triangles.Length / 3, corners.Length, MeshFlags.Managed, VertexFormats.Position | VertexFormats.Normal | VertexFormats.Texture1, Device);
             mesh.SetVertexBufferData(v, LockFlags.None);
             mesh.SetIndexBufferData(triangles, LockFlags.None);
@@ -262,9 +256,7 @@ namespace EvleDex.Tests
         {
             NovaScene scene = Host.NewScene();
             NovaCamera main = Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
-            NovaCamera mirror = scene.CreateCamera("mirror");
-            mirror.Position = new Vector3(0, 0, 10);
-            mirror.Target = new NovaTarget(Vector3.Empty);
+            NovaCamera mirror = Camera(scene, new Vector3(0, 0, 10), Vector3.Empty);
             mirror.CreateRenderTarget(64, 32, Format.A8R8G8B8);
             Box(scene, "box", Vector3.Empty);
             scene.BackgroundColorValue = new ColorValue(0f, 1f, 0f);
@@ -342,7 +334,7 @@ namespace EvleDex.Tests
                 if (calls.Count == 0)
                     return null;
                 NovaVertexTL[] quad = Quad(Assert.Single(calls));
-                Assert.Equal(SourceOneBlend(), calls[0].RenderState.DestinationBlend);
+                Assert.Equal(Blend.One, calls[0].RenderState.DestinationBlend);
                 Assert.Equal(0xFF8000, quad[0].diffuse & 0xFFFFFF);
                 return new[] { (quad[0].x + quad[3].x) / 2, (quad[0].y + quad[3].y) / 2, (uint)quad[0].diffuse >> 24 };
             };
@@ -416,11 +408,6 @@ namespace EvleDex.Tests
             scene.CheckCollisions = false;
             Assert.False(camera.MoveAndCollide(new Vector3(10, 0, 0), false));
             Assert.Equal(new Vector3(10, 0, 0), camera.Position);
-        }
-
-        static Blend SourceOneBlend()
-        {
-            return Blend.One;
         }
     }
 }
