@@ -854,12 +854,24 @@ namespace EvleDex
                     light.TransmitLight();
                     activeLights.Add(light);
                 }
+                else
+                {
+                    // A disabled light ignores Actived: it is switched off here, and marked stale so
+                    // that its next activation sends and enables it again.
+                    device.Lights[light.Number].Enabled = false;
+                    light.Transmited = false;
+                }
             }
             device.RenderState.Ambient = AmbientColorValue.ToColor();
             device.RenderState.FogColor = FogColorValue.ToColor();
             device.RenderState.FogStart = FogStart;
             device.RenderState.FogEnd = FogEnd;
             DranoLiaCore.Fog = Fog;
+            // Blending stays on for the whole render (alpha textures blend among the opaque parts)
+            // and is given back as found.
+            bool foundBlending = DranoLiaCore.AlphaBlend;
+            DranoLiaCore.AlphaBlend = true;
+            DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
 
             List<NovaSubObject> opaque = new List<NovaSubObject>();
             List<NovaSubObject> transparent = new List<NovaSubObject>();
@@ -912,17 +924,29 @@ namespace EvleDex
             DranoLiaCore.Lighting = lighting;
 
             foreach (NovaLight light in activeLights)
-            {
                 if (light.Volumetric)
                     light.RenderVolumetric();
+
+            // Screen overlays: pre-transformed quads blended over the frame, without depth or fog.
+            DranoLiaCore.FVF = NovaVertexTL.Format;
+            DranoLiaCore.DepthBuffer = false;
+            DranoLiaCore.Fog = false;
+            foreach (NovaLight light in activeLights)
                 if (light.HasLensFlares)
                 {
                     light.LensFlare.EvalScreenPosition();
-                    light.LensFlare.Render();
+                    if (light.LensFlare.Visible)
+                        light.LensFlare.Render();
                 }
-            }
             foreach (NovaLayout layout in camera.Layouts)
-                layout.Render();
+            {
+                DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
+                if (layout.Prepare())
+                    layout.Render();
+            }
+            DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
+            DranoLiaCore.AlphaBlend = foundBlending;
+            DranoLiaCore.DepthBuffer = true;
         }
 
         /// <summary>
