@@ -235,7 +235,20 @@ namespace Microsoft.DirectX.Direct3D
         public LightsCollection Lights { get; } = new LightsCollection();
         public Material Material { get; set; }
         public Viewport Viewport { get; set; }
-        public VertexFormats VertexFormat { get; set; }
+        VertexFormats vertexFormat;
+
+        // As in Direct3D, the vertex format and the vertex declaration share one slot: setting a
+        // format replaces the declaration.
+        public VertexFormats VertexFormat
+        {
+            get => vertexFormat;
+            set
+            {
+                vertexFormat = value;
+                VertexDeclaration = null;
+            }
+        }
+
         public VertexDeclaration VertexDeclaration { get; set; }
         public IndexBuffer Indices { get; set; }
         public Surface DepthStencilSurface { get; set; }
