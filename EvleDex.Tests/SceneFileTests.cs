@@ -45,6 +45,12 @@ namespace EvleDex.Tests
             multi.Add(textured);
             multi.Add(scene.CreateFVFMaterial("plain"));
 
+            scene.CreatePerPixelShader("perpixel").RefractionLevel = 0.5f;
+            scene.CreateCartoonShader("cartoon").Levels = 5;
+            scene.CreateGlassShader("glass").CubeTexture = new NovaTexture(Image(folder, "sky.png"));
+            scene.CreateFurShader("fur").FurLength = 2;
+            Assert.True(scene.CreateSmartShader("smart").Compile(ShaderMaterialTests.Source));
+
             NovaObject parent = scene.CreateObject("parent", ObjectTests.Quads(0, 2));
             parent.Material = multi;
             parent.Position = new Vector3(1, 2, 3);
@@ -114,6 +120,12 @@ light.ShadowGenerator.AddShadowCaster(parent);
             Assert.Equal(Path.Combine(folder, "wood.png"), Path.GetFullPath(textured.DiffuseTexture.LoadedTexture.Filename));
             Assert.Equal(1f, textured.SelfIlluminationInterpolator.GetValue(160), 3);
 
+            Assert.Equal(0.5f, Assert.IsType<NovaPerPixelShader>(scene.Materials.Find(m => m.Name == "perpixel")).RefractionLevel);
+            Assert.Equal(5, Assert.IsType<NovaCartoonShader>(scene.Materials.Find(m => m.Name == "cartoon")).Levels);
+            Assert.EndsWith("sky.png", Assert.IsType<NovaGlassShader>(scene.Materials.Find(m => m.Name == "glass")).CubeTexture.LoadedTexture.Filename);
+            Assert.Equal(2f, Assert.IsType<NovaFurShader>(scene.Materials.Find(m => m.Name == "fur")).FurLength);
+            Assert.NotEmpty(Assert.IsType<NovaSmartShader>(scene.Materials.Find(m => m.Name == "smart")).Parameters);
+
             NovaCamera camera = Assert.Single(scene.Cameras);
             Assert.Same(camera, scene.ActiveCamera);
             Assert.Same(parent, camera.Target);
@@ -161,7 +173,7 @@ Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod)
             string source = NewFolder(), output = NewFolder(), file = Path.Combine(output, "scene.mxb");
             Build(source).Save(file, NovaScene.SaveOptions.CopyRessources);
             string[] copied = Directory.GetFiles(output, "*.png");
-            Assert.Equal(3, copied.Length);
+            Assert.Equal(4, copied.Length);
 
             // The saved paths point at the copies: the scene still loads with the sources gone.
             Directory.Delete(source, true);

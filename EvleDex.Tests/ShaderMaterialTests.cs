@@ -222,7 +222,7 @@ namespace EvleDex.Tests
             }
         }
 
-        const string Source = @"
+        internal const string Source = @"
 float4x4 WVP : WorldViewProjection;
 float4 Tint < string UIName = ""Tint colour""; string UIWidget = ""Color""; > = {1, 0.5, 0.25, 1};
 float Shine < string SasUiLabel = ""Shininess""; string SasUiControl = ""Slider""; float SasUiMin = 2; float SasUiMax = 64; float SasUiSteps = 2; > = 8;

@@ -31,7 +31,15 @@ namespace EvleDex.Example
             camera.Position = new Vector3(0, 5, -20);
             camera.Target = planet;
             NovaLight light = scene.CreateLight("light");
+            light.Type = LightType.Point;
             light.Position = new Vector3(0, 20, -10);
+            // Two objects made from meshes, with materials.
+            NovaObject floor = scene.CreateObject("floor", Quad(10));
+            NovaObject wall = scene.CreateObject("wall", Quad(2));
+            floor.Rotation.X = (float)(Math.PI / 2);
+            wall.Position = new Vector3(0, 1, 5);
+            floor.Material = scene.CreateFVFMaterial("grey");
+            wall.Material = scene.CreateFVFMaterial("brick");
             planet.PositionInterpolator.Datas = new[]
             {
                 new NovaVector3Interpolator.KeyFrame(0, new Vector3(0, 0, 0), new Vector3(), new Vector3()),
@@ -52,12 +60,7 @@ namespace EvleDex.Example
                     DranoLiaCore.D3DDevice.DrawCalls.Count, scene.ActiveLights.Count, camera.TargetPosition, DranoLiaCore.D3DDevice.PresentCount);
             }
 
-            // Two objects made from meshes, and a pick through one of them.
-            NovaObject floor = scene.CreateObject("floor", Quad(10));
-            NovaObject wall = scene.CreateObject("wall", Quad(2));
-            floor.Rotation.X = (float)(Math.PI / 2);
-            wall.Position = new Vector3(0, 1, 5);
-            scene.Animate(0);
+            // A pick through one of the objects made from meshes.
             NovaPickInfo pick = wall.IntersectionTest(new Vector3(0.5f, 1.5f, 0), new Vector3(0, 0, 1), false);
             Console.WriteLine("Objects {0} ({1} faces) and {2} ({3} faces); pick through the wall: hit {4} at {5}, distance {6}, uv {7}",
                 floor.Name, floor.FacesCount, wall.Name, wall.FacesCount, pick.Hit, pick.ImpactPoint, pick.Distance, pick.TextureCoordinates);
@@ -68,8 +71,8 @@ namespace EvleDex.Example
             NovaScene loaded = new NovaScene();
             loaded.Load(file);
             NovaObject loadedMoon = loaded.Objects.Find(o => o.Name == "moon");
-            Console.WriteLine("Saved and loaded {0}: {1} objects, moon's parent {2}, wall has {3} faces",
-                file, loaded.Objects.Count, loadedMoon.ParentEntity.Name, loaded.Objects.Find(o => o.Name == "wall").FacesCount);
+            Console.WriteLine("Saved and loaded {0}: {1} objects, {2} camera, {3} light, {4} materials, moon's parent {5}, wall has {6} faces",
+                file, loaded.Objects.Count, loaded.Cameras.Count, loaded.Lights.Count, loaded.Materials.Count, loadedMoon.ParentEntity.Name, loaded.Objects.Find(o => o.Name == "wall").FacesCount);
 
             FallingBox();
             window.Close();

@@ -377,6 +377,13 @@ namespace EvleDex
         /// </summary>
         public static NovaLoadedTexture LoadTexture(string name, NovaTexture.NovaConvertTextureType convert, float level, int mapSizeX, int mapSizeY, bool mipmap, Format format)
         {
+            // Materials' finalizers release their textures from the finalizer thread.
+            lock (loadedTextures)
+                return LoadPooledTexture(name, convert, level, mapSizeX, mapSizeY, mipmap, format);
+        }
+
+        private static NovaLoadedTexture LoadPooledTexture(string name, NovaTexture.NovaConvertTextureType convert, float level, int mapSizeX, int mapSizeY, bool mipmap, Format format)
+        {
             // A file is known by its full path, so saves can write it relative to their folder.
             string file = name.Replace('\\', Path.DirectorySeparatorChar);
             if (mapSizeX <= 0 && File.Exists(file))
@@ -427,11 +434,14 @@ namespace EvleDex
         /// </summary>
         public static void UnloadTexture(NovaLoadedTexture texture)
         {
-            texture.Counter--;
-            if (texture.Counter > 0)
-                return;
-            texture.Dispose();
-            loadedTextures.Remove(texture);
+            lock (loadedTextures)
+            {
+                texture.Counter--;
+                if (texture.Counter > 0)
+                    return;
+                texture.Dispose();
+                loadedTextures.Remove(texture);
+            }
         }
 
         /// <summary>

@@ -964,7 +964,9 @@ namespace EvleDex
                 if (light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowVolumes)
                 {
                     light.ShadowGenerator.Render(activeCamera.GlobalPosition);
+                    // The volumes leave the stencil test on and the depth test on Equal.
                     DranoLiaCore.StencilBuffer = false;
+                    DranoLiaCore.DepthBufferFunction = Compare.LessEqual;
                 }
                 else if (light.ShadowMethod == NovaLight.SupportedShadowMethods.ShadowMaps)
                 {
