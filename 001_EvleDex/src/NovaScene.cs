@@ -910,6 +910,8 @@ namespace EvleDex
 
             foreach (NovaSubObject sub in opaque)
                 sub.Material.Render(sub, true);
+            // The passes that objects with NeedAdditionnalsPasses deferred.
+            NovaFVFMaterial.ProcessAdditionnalsPasses();
             RenderShadows(opaque);
             foreach (NovaSubObject sub in transparent)
                 sub.Material.Render(sub, true);
