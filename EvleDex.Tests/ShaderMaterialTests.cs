@@ -228,7 +228,7 @@ float4 Tint < string UIName = ""Tint colour""; string UIWidget = ""Color""; > = 
 float Shine < string SasUiLabel = ""Shininess""; string SasUiControl = ""Slider""; float SasUiMin = 2; float SasUiMax = 64; float SasUiSteps = 2; > = 8;
 int Count < string UIWidget = ""Numeric""; > = 3;
 float3 LightDir < string SasBindAddress = ""Sas.DirectionalLight[0].Direction""; >;
-float3 Eye < string SasBindAddress = ""Sas.Camera.Position""; >;
+float3 Eye < string SasBindAddress = ""Camera.Position""; >;
 texture Diffuse < string UIName = ""Diffuse map""; >;
 float4 Hidden < bool SasUiVisible = false; string UIWidget = ""Color""; >;
 technique Main { pass P0 { } }

@@ -524,16 +524,16 @@ namespace EvleDex
                                 break;
                             #endregion
                             #region Camera
-                            case "SAS.CAMERA.POSITION":
+                            case "CAMERA.POSITION":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraPosition;
                                 break;
-                            case "SAS.CAMERA.WORLDTOVIEW":
+                            case "CAMERA.WORLDTOVIEW":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraWorldToView;
                                 break;
-                            case "SAS.CAMERA.PROJECTION":
+                            case "CAMERA.PROJECTION":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraProjection;
                                 break;
-                            case "SAS.CAMERA.NEARFARCLIPPING":
+                            case "CAMERA.NEARFARCLIPPING":
                                 param.BindType = NovaSmartShaderParameter.NovaSmartShaderParameterBindType.CameraNearFarClipping;
                                 break;
                             #endregion
