@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
+using System.Linq;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 
@@ -695,7 +696,7 @@ namespace EvleDex
             if (internalMesh == null || (morphers.Count == 0 && morphBase == null))
                 return;
             float[] amounts = morphers.ConvertAll(m => m.Target != null ? m.Amount : 0).ToArray();
-            if (morphAmounts != null && string.Join(";", amounts) == string.Join(";", morphAmounts))
+            if (morphAmounts != null && morphAmounts.SequenceEqual(amounts))
                 return;
             morphAmounts = amounts;
             if (morphBase == null)
@@ -734,7 +735,7 @@ namespace EvleDex
             Matrix inverse = WorldInverse;
             Vector3 origin = Vector3.TransformCoordinate(rayOrigin, inverse);
             Vector3 direction = Vector3.TransformNormal(rayDirection, inverse);
-            List<float[]> hits = new List<float[]>();
+            List<Tuple<float, int, float, float, Vector3>> hits = new List<Tuple<float, int, float, float, Vector3>>();
             for (int f = 0; f < FacesCount; f++)
             {
                 Vector3 v0 = positionOnlyVertices[Index(f * 3)], v1 = positionOnlyVertices[Index(f * 3 + 1)], v2 = positionOnlyVertices[Index(f * 3 + 2)];
@@ -755,12 +756,12 @@ namespace EvleDex
                 if (s < 0)
                     continue;
                 Vector3 world = Vector3.TransformCoordinate(origin + direction * s, worldMatrix);
-                hits.Add(new float[] { (world - rayOrigin).Length(), f, u, v, world.X, world.Y, world.Z });
+                hits.Add(Tuple.Create((world - rayOrigin).Length(), f, u, v, world));
             }
-            hits.Sort((a, b) => a[0].CompareTo(b[0]));
-            foreach (float[] hit in hits)
+            hits.Sort((a, b) => a.Item1.CompareTo(b.Item1));
+            foreach (Tuple<float, int, float, float, Vector3> hit in hits)
             {
-                info.AddInfo(this, hit[0], new Vector3(hit[4], hit[5], hit[6]), (int)hit[1], hit[2], hit[3], multiple);
+                info.AddInfo(this, hit.Item1, hit.Item5, hit.Item2, hit.Item3, hit.Item4, multiple);
                 if (!multiple)
                     break;
             }
