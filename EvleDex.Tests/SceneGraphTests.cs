@@ -178,6 +178,64 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void RestartingTheKeyTweensIntoTheAnimation()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaObject obj = scene.CreateObject("tweened");
+            obj.PositionInterpolator.Datas = new[]
+            {
+                new NovaVector3Interpolator.KeyFrame(0, new Vector3(0, 0, 0), new Vector3(), new Vector3()),
+                new NovaVector3Interpolator.KeyFrame(640, new Vector3(0, -8, 0), new Vector3(), new Vector3()),
+            };
+            obj.PositionInterpolator.Ready = true;
+            obj.Animated = true;
+            obj.TweeningSpeed = 0.25f;
+            NovaObject child = scene.CreateObject("child");
+            child.Position = new Vector3(1, 0, 0);
+            child.ParentEntity = obj;
+            scene.Animate(320);
+            Near(new Vector3(0, -4, 0), obj.GlobalPosition);
+
+            // Restarted, it blends a quarter of the way per key step from where it stood.
+            obj.AnimationActualKey = obj.AnimationStart;
+            scene.Animate(scene.AnimationKeyStep);
+            Near(new Vector3(0, -2, 0), obj.Position);
+            Near(new Vector3(0, -3.5f, 0), obj.GlobalPosition);
+            Near(new Vector3(1, -3.5f, 0), child.GlobalPosition);
+        }
+
+        [Fact]
+        public void PathAxisFollowFacesAlongThePath()
+        {
+            NovaScene scene = Host.NewScene();
+            // 6 up, then 8 along +X, with the control points on the lines.
+            NovaSpline spline = new NovaSpline(3);
+            spline.Knots = new[] { new Vector3(0, 0, 0), new Vector3(0, 6, 0), new Vector3(8, 6, 0) };
+            spline.OutVecs = new[] { new Vector3(0, 2, 0), new Vector3(8 / 3f, 6, 0), new Vector3() };
+            spline.InVecs = new[] { new Vector3(), new Vector3(0, 4, 0), new Vector3(16 / 3f, 6, 0) };
+            NovaPath path = scene.CreatePath(spline);
+            NovaObject[] objs = { scene.CreateObject("following"), scene.CreateObject("fixed") };
+            foreach (NovaObject obj in objs)
+            {
+                obj.Path = path;
+                obj.PositionPathInterpolator.Datas = new[] { new NovaFloatInterpolator.KeyFrame(0, 0, 0, 0), new NovaFloatInterpolator.KeyFrame(1000, 1, 0, 0) };
+                obj.PositionPathInterpolator.Ready = true;
+                obj.Animated = true;
+            }
+            objs[0].PathAxisFollow = true;
+            Vector3 forward = new Vector3(0, 0, 1);
+
+            scene.Animate(250);
+            Near(new Vector3(0, 3, 0), objs[0].Position);
+            Near(new Vector3(0, 1, 0), Vector3.TransformNormal(forward, objs[0].WorldMatrix));
+            Near(forward, Vector3.TransformNormal(forward, objs[1].WorldMatrix));
+            scene.Animate(500);
+            Near(new Vector3(4, 6, 0), objs[0].Position);
+            Near(new Vector3(1, 0, 0), Vector3.TransformNormal(forward, objs[0].WorldMatrix));
+            Near(forward, Vector3.TransformNormal(forward, objs[1].WorldMatrix));
+        }
+
+        [Fact]
         public void GroupsAndVariantsSwitchTheirObjects()
         {
             NovaScene scene = Host.NewScene();

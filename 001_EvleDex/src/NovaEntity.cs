@@ -211,11 +211,21 @@ namespace EvleDex
 
         private int animationActualKey=0;
 
+        /// <summary>
+        /// Setting the key is how a host restarts or moves the animation: with a tweening speed,
+        /// the entity then blends from where it stood into the new key's position. Loading sets
+        /// the field, so it starts no tween.
+        /// </summary>
         [Category("Animations")]
         public int AnimationActualKey
         {
             get { return animationActualKey; }
-            set { animationActualKey = value; }
+            set
+            {
+                animationActualKey = value;
+                if (tweeningSpeed > 0)
+                    CaptureTweeningDatas();
+            }
         }
         #endregion
 
@@ -553,25 +563,16 @@ namespace EvleDex
         }
 
         /// <summary>
-        /// Pitch comes from the inverted look-at matrix: the forward axis's height against the up
-        /// axis's, which stays defined for a target level with the entity along X. Yaw uses the sign of diff.X to pick the
-        /// half-circle, so a target straight along +X gives Y = pi/2. Roll is always 0.
+        /// Pitch is the direction's height against its length across the ground, so a target
+        /// straight above gives X = -pi/2. Yaw is its heading across the ground: a target straight
+        /// along +X gives Y = pi/2, one straight above or below gives 0. Roll is always 0.
         /// </summary>
         public void ComputeRotationByTarget(Vector3 targetPosition)
         {
-            Matrix m;
-
-            m=Matrix.LookAtLH(Position, targetPosition, DranoLiaCore.UpVector);
-            m.Invert();
-
-            Rotation.X = (float)Math.Atan2(-m.M32, m.M22);
-
             Vector3 diff = targetPosition - Position;
 
-            if(diff.X>=0)
-                Rotation.Y = (float)(-Math.Atan(diff.Z / diff.X) + (Math.PI / 2));
-            else
-                Rotation.Y = (float)(-Math.Atan(diff.Z / diff.X) - (Math.PI / 2));
+            Rotation.X = (float)-Math.Atan2(diff.Y, Math.Sqrt(diff.X * diff.X + diff.Z * diff.Z));
+            Rotation.Y = (float)Math.Atan2(diff.X, diff.Z);
 
             Rotation.Z = 0;
         }
@@ -814,7 +815,17 @@ namespace EvleDex
                     path=parentScene.GetPath(pathID);
 
                 if (path!=null)
+                {
                     path.GetVector(value, ref Position, pathConstantSpeed);
+
+                    // Following the path's axis faces the entity toward a point just ahead on it.
+                    if (pathAxisFollow)
+                    {
+                        Vector3 ahead = Position;
+                        path.GetVector(value + 0.001f, ref ahead, pathConstantSpeed);
+                        ComputeRotationByTarget(ahead);
+                    }
+                }
             }
             else 
             if (itpPosition.Ready)
