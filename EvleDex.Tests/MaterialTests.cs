@@ -286,6 +286,81 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void ALoadedImageReportsItsSizeFolderAndConversionLevel()
+        {
+            Host.NewScene();
+            string file = Image(4, 3, Texel);
+            using (NovaTexture texture = new NovaTexture())
+            {
+                texture.Load(file, NovaTexture.NovaConvertTextureType.GenerateNormalMap, 2);
+                Assert.Equal(new[] { 4, 3 }, new[] { texture.MapSizeX, texture.MapSizeY });
+                Assert.Equal(Path.GetDirectoryName(file), texture.Directory);
+                Assert.Equal(2f, texture.LoadedTexture.Level);
+            }
+        }
+
+        [Fact]
+        public void AnUntexturedParticleSystemComesBackUntexturedBesideARenderTarget()
+        {
+            NovaScene scene = Host.NewScene();
+            scene.CreateCamera("camera");
+            NovaParticleSystem ps = new NovaParticleSystem("", scene.CreateObject("emitter"));
+            ps.UpdateSpeed = 0.1f;
+            ps.MinEmitRate = ps.MaxEmitRate = 30;
+            ps.MinLifeTime = ps.MaxLifeTime = 10;
+            ps.Start();
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mxb");
+            scene.Save(file, NovaScene.SaveOptions.None);
+
+            // A render target has no file name: the empty name must not find it.
+            using (NovaTexture target = new NovaTexture(48, 36, true))
+            {
+                NovaScene loaded = Host.NewScene();
+                loaded.Load(file);
+                NovaParticleSystem back = Assert.Single(loaded.ParticleSystems);
+                Assert.Null(back.Texture);
+                Assert.Equal(1, target.LoadedTexture.Counter);
+                DrawCall draw = Assert.Single(Frame(loaded), d => d.PrimitiveType == PrimitiveType.PointList);
+                Assert.Equal(3, draw.PrimitiveCount);
+                // Drawn with its first stage off, as an untextured system is.
+                Assert.Equal(TextureOperation.Disable, draw.ColorOperations[0]);
+            }
+        }
+
+        [Fact]
+        public void AStageGetsItsTexturesMipFilterAndItsMapTypesCoordinates()
+        {
+            NovaScene scene = Host.NewScene();
+            Device device = DranoLiaCore.D3DDevice;
+            DranoLiaCore.SetCamera(scene.CreateCamera("camera"));
+            using (NovaTexture sphere = new NovaTexture(8, 8, false))
+            using (NovaTexture cube = new NovaTexture(8, 8, false))
+            using (NovaTexture mirror = new NovaTexture(8, 8, true))
+            {
+                sphere.MipFilter = TextureFilter.Point;
+                sphere.MapType = NovaTexture.NovaTextureMapType.Spherical;
+                cube.MapType = NovaTexture.NovaTextureMapType.Cubic;
+                mirror.MapType = NovaTexture.NovaTextureMapType.Projection;
+                int stage = 0;
+                DranoLiaCore.SetTexture(ref stage, sphere, DranoLiaCore.NovaTextureOperations.Diffuse);
+                DranoLiaCore.SetTexture(ref stage, cube, DranoLiaCore.NovaTextureOperations.ReflectionAdd);
+                DranoLiaCore.SetTexture(ref stage, mirror, DranoLiaCore.NovaTextureOperations.ReflectionAdd);
+                Assert.Equal(new[] { TextureFilter.Point, TextureFilter.Linear }, new[] { device.SamplerState[0].MipFilter, device.SamplerState[1].MipFilter });
+                Assert.Equal(new[] { TextureCoordinateIndex.SphereMap, TextureCoordinateIndex.CameraSpaceReflectionVector, TextureCoordinateIndex.CameraSpacePosition },
+                    Enumerable.Range(0, 3).Select(i => (TextureCoordinateIndex)device.TextureState[i].TextureCoordinateIndex).ToArray());
+                // The sphere map keeps its coordinate matrix; the reflection vector is used as generated.
+                Assert.Equal(new[] { TextureTransform.Count2, TextureTransform.Disable, TextureTransform.Count4 | TextureTransform.Projected },
+                    Enumerable.Range(0, 3).Select(i => device.TextureState[i].TextureTransform).ToArray());
+                // A camera-space point samples the mirror where the projection puts it on the screen.
+                Vector3 point = new Vector3(1, -0.5f, 4);
+                Vector3 screen = Vector3.Project(point, new Viewport { Width = 320, Height = 240, MaxZ = 1 }, device.Transform.Projection, Matrix.Identity, Matrix.Identity);
+                Vector3 uv = Vector3.TransformCoordinate(point, device.Transform.Texture2);
+                Near(screen.X / 320, screen.Y / 240, new Vector2(uv.X, uv.Y));
+                DranoLiaCore.CleanTextureStages();
+            }
+        }
+
+        [Fact]
         public void AFixedFunctionMaterialSendsColoursStagesAndTheDraw()
         {
             NovaScene scene = Host.NewScene();

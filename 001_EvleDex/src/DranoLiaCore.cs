@@ -364,6 +364,11 @@ namespace EvleDex
         private static readonly NovaTextureOperations[] stageOperations = new NovaTextureOperations[8];
 
         /// <summary>
+        /// From the projection's clip space to texture space: x and y from -1..1 to 0..1, v downwards.
+        /// </summary>
+        private static readonly Matrix screenToTexture = Matrix.Scaling(0.5f, -0.5f, 1) * Matrix.Translation(0.5f, 0.5f, 0);
+
+        /// <summary>
         /// Every loaded texture; each NovaLoadedTexture registers itself.
         /// </summary>
         public static List<NovaLoadedTexture> LoadedTextures
@@ -404,8 +409,14 @@ namespace EvleDex
                     throw new FileNotFoundException("Texture not found", name);
                 // Alpha is generated into a texture that has an alpha channel.
                 Format fileFormat = convert == NovaTexture.NovaConvertTextureType.GenerateAlphaFromRGB ? Format.A8R8G8B8 : format;
+                ImageInformation image = new ImageInformation();
                 using (stream)
-                    loaded = new NovaLoadedTexture(TextureLoader.FromStream(device, stream, 0, 0, mipmap ? 0 : 1, Usage.None, fileFormat, Pool.Managed, Filter.Linear, Filter.Box, 0));
+                    loaded = new NovaLoadedTexture(TextureLoader.FromStream(device, stream, 0, 0, mipmap ? 0 : 1, Usage.None, fileFormat, Pool.Managed, Filter.Linear, Filter.Box, 0, ref image));
+                // It reports the image's size, the folder it was loaded from and the level it is converted with.
+                loaded.MapSizeX = image.Width;
+                loaded.MapSizeY = image.Height;
+                loaded.Directory = Path.GetDirectoryName(name);
+                loaded.Level = level;
                 switch (convert)
                 {
                     case NovaTexture.NovaConvertTextureType.GenerateAlphaFromRGB:
@@ -466,15 +477,22 @@ namespace EvleDex
             device.SamplerState[stage].AddressV = texture.VAddressMode;
             device.SamplerState[stage].MinFilter = TextureFilter.Linear;
             device.SamplerState[stage].MagFilter = TextureFilter.Linear;
-            device.SamplerState[stage].MipFilter = TextureFilter.Linear;
-            device.TextureState[stage].TextureCoordinateIndex = texture.MapCoordinateIndex;
-            Matrix matrix = texture.ComputeTextureMatrix();
+            device.SamplerState[stage].MipFilter = texture.MipFilter;
+            // The map type's coordinates as the fixed-function pipeline generates them: the mesh's
+            // for Explicit and Planar, a sphere map, the camera-space reflection vector of a cube
+            // map, or the camera-space position projected to the screen.
+            NovaTexture.NovaTextureMapType map = texture.MapType;
+            TextureCoordinateIndex[] generations = { TextureCoordinateIndex.PassThru, TextureCoordinateIndex.SphereMap, TextureCoordinateIndex.PassThru,
+                TextureCoordinateIndex.CameraSpaceReflectionVector, TextureCoordinateIndex.CameraSpacePosition };
+            device.TextureState[stage].TextureCoordinateIndex = (int)generations[(int)map] | texture.MapCoordinateIndex;
+            Matrix matrix = map == NovaTexture.NovaTextureMapType.Cubic ? Matrix.Identity
+                : map == NovaTexture.NovaTextureMapType.Projection ? projection * screenToTexture : texture.ComputeTextureMatrix();
             if (matrix == Matrix.Identity)
                 device.TextureState[stage].TextureTransform = TextureTransform.Disable;
             else
             {
                 typeof(Transforms).GetProperty("Texture" + stage).SetValue(device.Transform, matrix, null);
-                device.TextureState[stage].TextureTransform = TextureTransform.Count2;
+                device.TextureState[stage].TextureTransform = map == NovaTexture.NovaTextureMapType.Projection ? TextureTransform.Count4 | TextureTransform.Projected : TextureTransform.Count2;
             }
             SetTextureType(stage, op, 0, texture);
             stage++;

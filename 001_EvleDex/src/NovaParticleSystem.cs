@@ -162,7 +162,9 @@ namespace EvleDex
         public NovaParticleSystem(string textureFile, NovaObject obj)
         {
             emitter = obj;
-            texture = new NovaTexture(textureFile);
+            // An empty name names no file: the system is untextured.
+            if (textureFile != "")
+                texture = new NovaTexture(textureFile);
             Create();
             obj.ParentScene.ParticleSystems.Add(this);
         }

@@ -169,6 +169,12 @@ namespace Microsoft.DirectX.Direct3D
         }
     }
 
+    public struct ImageInformation
+    {
+        public int Width { get; set; }
+        public int Height { get; set; }
+    }
+
     public static class TextureLoader
     {
         // Level 0 of every face from the image (scaled to the face size), the other levels box-filtered from it. The
@@ -197,12 +203,19 @@ namespace Microsoft.DirectX.Direct3D
             Load(stream, (w, h, f) => new Texture(device, w, h, 0, Usage.None, f, Pool.Managed));
 
         // Sizes of 0 and Format.Unknown take the file's; 0 levels make a full chain; texels equal to a non-zero colour
-        // key become transparent black. The filters are not modelled: the image is scaled by System.Drawing.
+        // key become transparent black; srcInformation gets the file's size. The filters are not modelled: the image is
+        // scaled by System.Drawing.
         public static Texture FromStream(Device device, Stream stream, int width, int height, int mipLevels, Usage usage, Format format,
-            Pool pool, Filter filter, Filter mipFilter, int colorKey)
+            Pool pool, Filter filter, Filter mipFilter, int colorKey, ref ImageInformation srcInformation)
         {
-            Texture texture = Load(stream, (w, h, f) => new Texture(device, width > 0 ? width : w, height > 0 ? height : h, mipLevels, usage,
-                format == Format.Unknown ? f : format, pool));
+            var file = new ImageInformation();
+            Texture texture = Load(stream, (w, h, f) =>
+            {
+                file.Width = w;
+                file.Height = h;
+                return new Texture(device, width > 0 ? width : w, height > 0 ? height : h, mipLevels, usage, format == Format.Unknown ? f : format, pool);
+            });
+            srcInformation = file;
             if (colorKey == 0)
                 return texture;
             Surface top = texture.Level(0);
