@@ -6,7 +6,7 @@ export DEBIAN_FRONTEND=noninteractive
 SUDO=""; [ "$(id -u)" = 0 ] || SUDO=sudo
 $SUDO apt-get update -qq
 $SUDO apt-get install -y -qq mono-runtime mono-devel libgdiplus xvfb xauth make g++ pkg-config \
-    libbullet-dev libavformat-dev libavcodec-dev libswscale-dev libavutil-dev >/dev/null
+    libbullet-dev libavformat-dev libavcodec-dev libswscale-dev libavutil-dev libcairo2-dev >/dev/null
 dotnet build EvleDex.sln -c Release -nologo -v q
 runner=$(find "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48" -name xunit.console.exe | head -1)
 cd EvleDex.Tests/bin/Release/net48

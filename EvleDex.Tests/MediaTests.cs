@@ -88,7 +88,7 @@ namespace EvleDex.Tests
             }
         }
 
-        // A window painted with a top half of one colour per frame over a black bottom half.
+        // A shown window painted with a top half of one colour per frame over a black bottom half.
         class PaintedForm : Form
         {
             public Color Top;
@@ -97,6 +97,7 @@ namespace EvleDex.Tests
             {
                 BackColor = Color.Black;
                 ClientSize = new Size(150, 40);
+                Show();
             }
 
             protected override void OnPaint(PaintEventArgs e)
@@ -117,6 +118,7 @@ namespace EvleDex.Tests
                 foreach (Color c in colors)
                 {
                     form.Top = c;
+                    form.Refresh();
                     NovaVideoCapture.AddVideoFrame();
                 }
                 NovaVideoCapture.EndVideo();
@@ -223,8 +225,12 @@ namespace EvleDex.Tests
                 foreach (Color c in colors)
                 {
                     form.Top = c;
+                    form.Refresh();
                     NovaVideoCapture.AddVideoFrame();
                 }
+                // The frame copies the window's pixels: not redrawn, it still shows what was painted last.
+                form.Top = Color.Yellow;
+                NovaVideoCapture.AddVideoFrame();
                 NovaVideoCapture.EndVideo();
                 Assert.False(NovaVideoCapture.IsStarted());
                 Assert.False(NovaVideoCapture.IsReady());
@@ -237,20 +243,21 @@ namespace EvleDex.Tests
             Chunks(file, 0, file.Length, chunks);
             byte[] avih = chunks.Find(c => c.Key == "avih").Value;
             Assert.Equal(100000, BitConverter.ToInt32(avih, 0));
-            Assert.Equal(3, BitConverter.ToInt32(avih, 16));
+            Assert.Equal(4, BitConverter.ToInt32(avih, 16));
             Assert.Equal(150, BitConverter.ToInt32(avih, 32));
             Assert.Equal(40, BitConverter.ToInt32(avih, 36));
-            Assert.Equal(3 * 16, chunks.Find(c => c.Key == "idx1").Value.Length);
+            Assert.Equal(4 * 16, chunks.Find(c => c.Key == "idx1").Value.Length);
 
             // Each frame is a bottom-up 24-bit DIB with rows padded to 4 bytes: 150 * 3 -> 452 bytes.
             List<byte[]> frames = chunks.FindAll(c => c.Key.StartsWith("00d")).ConvertAll(c => c.Value);
-            Assert.Equal(3, frames.Count);
-            for (int i = 0; i < 3; i++)
+            Assert.Equal(4, frames.Count);
+            for (int i = 0; i < 4; i++)
             {
+                Color c = colors[Math.Min(i, 2)];
                 Assert.Equal(452 * 40, frames[i].Length);
                 Assert.Equal(new byte[] { 0, 0, 0 }, new ArraySegment<byte>(frames[i], 447, 3));
                 int top = 452 * 39 + 3 * 149;
-                Assert.Equal(new[] { colors[i].B, colors[i].G, colors[i].R }, new ArraySegment<byte>(frames[i], top, 3));
+                Assert.Equal(new[] { c.B, c.G, c.R }, new ArraySegment<byte>(frames[i], top, 3));
             }
         }
         [Fact]

@@ -1,8 +1,10 @@
 /* Stand-in for Video for Windows (avifil32.dll, msvfw32.dll) and the user32 SetRect / gdi32 BitBlt calls of the
-   screen capture: AVI files are written through FFmpeg's libavformat, as uncompressed 24-bit DIB frames. */
+   screen capture: AVI files are written through FFmpeg's libavformat, as uncompressed 24-bit DIB frames; BitBlt
+   copies with cairo, which Mono's device contexts draw with. */
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <cairo.h>
 #include <libavformat/avformat.h>
 
 #define FOURCC(a, b, c, d) ((uint32_t)(a) | (uint32_t)(b) << 8 | (uint32_t)(c) << 16 | (uint32_t)(d) << 24)
@@ -190,9 +192,21 @@ int SetRect(RECT *r, int left, int top, int right, int bottom)
     return 1;
 }
 
-/* There are no GDI device contexts here (Mono's HDCs are its Graphics objects): NovaVideoCapture has the window
-   draw itself into the capture bitmap, and this copy does nothing but report success. */
-int BitBlt(void *dest, int x, int y, int width, int height, void *source, int xSource, int ySource, uint32_t rop)
+/* Mono's HDCs are libgdiplus graphics objects (GdipGetDC hands out the graphics itself), whose leading fields are the
+   backend and the cairo context. The copy is SRCCOPY, the capture's one operation: the source's cairo target surface
+   is painted into the destination's. */
+typedef struct { int backend; cairo_t *ct; } GpGraphics;
+
+int BitBlt(GpGraphics *dest, int x, int y, int width, int height, GpGraphics *source, int xSource, int ySource, uint32_t rop)
 {
+    cairo_t *cr;
+    /* The window is painted through other surfaces than the source's: cairo reads it again, not what it read last. */
+    cairo_surface_mark_dirty(cairo_get_target(source->ct));
+    cr = cairo_create(cairo_get_target(dest->ct));
+    cairo_set_operator(cr, CAIRO_OPERATOR_SOURCE);
+    cairo_set_source_surface(cr, cairo_get_target(source->ct), x - xSource, y - ySource);
+    cairo_rectangle(cr, x, y, width, height);
+    cairo_fill(cr);
+    cairo_destroy(cr);
     return 1;
 }

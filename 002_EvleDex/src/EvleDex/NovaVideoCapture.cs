@@ -169,8 +169,6 @@ namespace EvleDex
             // while a Graphics holds its HDC.
             sourceGfx.ReleaseHdc(sourceHDC);
             destinationGfx.ReleaseHdc(destinationHDC);
-            // Without GDI (Mono), the device contexts hold no screen pixels: the window draws itself into the bitmap.
-            Control.FromHandle(new IntPtr(hWnd)).DrawToBitmap(destinationBitmap, new Rectangle(0, 0, width, height));
 
             // Lock the bitmap bits
             lockRect = new Rectangle(0, 0, width, height);
