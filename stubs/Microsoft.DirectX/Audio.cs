@@ -38,7 +38,6 @@ namespace Microsoft.DirectX.AudioVideoPlayback
                 lock (sync)
                     return State == StateFlags.Running ? Math.Min(Duration, position + (DateTime.UtcNow - since).TotalSeconds) : position;
             }
-            set => SeekCurrentPosition(value, SeekPositionFlags.AbsolutePositioning);
         }
 
         static double WaveLength(BinaryReader r)
@@ -74,12 +73,6 @@ namespace Microsoft.DirectX.AudioVideoPlayback
                     Set(StateFlags.Running, position);
         }
 
-        public void Pause()
-        {
-            lock (sync)
-                Set(StateFlags.Paused, CurrentPosition);
-        }
-
         public void Stop()
         {
             lock (sync)
@@ -89,10 +82,7 @@ namespace Microsoft.DirectX.AudioVideoPlayback
         public void SeekCurrentPosition(double time, SeekPositionFlags flags)
         {
             lock (sync)
-            {
-                double now = CurrentPosition;
-                Set(State, flags == SeekPositionFlags.AbsolutePositioning ? time : flags == SeekPositionFlags.RelativePositioning ? now + time : now);
-            }
+                Set(State, flags == SeekPositionFlags.AbsolutePositioning ? time : CurrentPosition);
         }
 
         public void Dispose() => Stop();

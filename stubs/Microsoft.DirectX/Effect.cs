@@ -171,7 +171,7 @@ namespace Microsoft.DirectX.Direct3D
             EffectParser parser;
             try
             {
-                parser = new EffectParser(sourceData, (flags & ShaderFlags.PackMatrixRowMajor) != 0);
+                parser = new EffectParser(sourceData);
             }
             catch (EffectParser.SyntaxError e)
             {
@@ -227,7 +227,7 @@ namespace Microsoft.DirectX.Direct3D
         // Compiles nothing: checks that the source parses and declares the function, and returns the source text.
         public static GraphicsStream CompileShader(string sourceData, string functionName, Macro[] defines, string profile, ShaderFlags flags)
         {
-            if (!new EffectParser(sourceData, false).Functions.Contains(functionName))
+            if (!new EffectParser(sourceData).Functions.Contains(functionName))
                 throw new InvalidOperationException("error X3501: '" + functionName + "': entrypoint not found");
             byte[] code = Encoding.UTF8.GetBytes(sourceData);
             IntPtr p = Marshal.AllocHGlobal(code.Length);

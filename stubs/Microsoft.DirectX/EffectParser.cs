@@ -28,17 +28,14 @@ namespace Microsoft.DirectX.Direct3D
         static readonly Regex numericType = new Regex(@"^(bool|int|uint|dword|half|float|double)([1-4])?(?:x([1-4]))?$");
 
         readonly List<Token> toks = new List<Token>();
-        readonly bool rowMajor;
         readonly HashSet<string> structs = new HashSet<string>();
-        readonly Dictionary<string, float[]> values = new Dictionary<string, float[]>();  // numeric variables, for initializers
         int pos;
 
         internal readonly List<EffectHandle> Parameters = new List<EffectHandle>(), Techniques = new List<EffectHandle>();
         internal readonly HashSet<string> Functions = new HashSet<string>();
 
-        internal EffectParser(string source, bool rowMajor)
+        internal EffectParser(string source)
         {
-            this.rowMajor = rowMajor;
             Tokenize(source);
             while (Peek.Kind != 'e')
             {
@@ -50,7 +47,6 @@ namespace Microsoft.DirectX.Direct3D
                     Skip("}");
                     Expect(";");
                 }
-                else if (Accept("typedef")) Skip(";");
                 else if (Accept("technique")) Techniques.Add(Technique());
                 else Declaration();
             }
@@ -208,7 +204,7 @@ namespace Microsoft.DirectX.Direct3D
             if (!Accept("<")) return;
             while (!Accept(">"))
             {
-                EffectHandle type = Type(false);
+                EffectHandle type = Type();
                 owner.Annotations.Add(Declarator(type, false));
                 Expect(";");
             }
@@ -216,14 +212,13 @@ namespace Microsoft.DirectX.Direct3D
 
         void Declaration()
         {
-            bool isStatic = false, rows = rowMajor;
+            bool isStatic = false;
             for (; ; pos++)
             {
                 if (Is("static")) isStatic = true;
-                else if (Is("row_major") || Is("column_major")) rows = Is("row_major");
                 else if (!(Is("uniform") || Is("shared") || Is("extern") || Is("const") || Is("volatile") || Is("inline"))) break;
             }
-            EffectHandle type = Type(rows);
+            EffectHandle type = Type();
             if (pos + 1 < toks.Count && toks[pos + 1].Text == "(")
             {
                 Functions.Add(Ident());
@@ -245,7 +240,7 @@ namespace Microsoft.DirectX.Direct3D
         }
 
         // Reads a type name into a handle that only carries type, class, rows and columns.
-        EffectHandle Type(bool rows)
+        EffectHandle Type()
         {
             if (Peek.Kind != 'i') throw Unexpected();
             string name = Peek.Text;
@@ -263,7 +258,7 @@ namespace Microsoft.DirectX.Direct3D
                 t.Type = b == "bool" ? ParameterType.Bool : b.EndsWith("int") || b == "dword" ? ParameterType.Int : ParameterType.Float;
                 t.Rows = m.Groups[3].Success ? int.Parse(m.Groups[2].Value) : 1;
                 t.Columns = m.Groups[3].Success ? int.Parse(m.Groups[3].Value) : m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 1;
-                t.Class = m.Groups[3].Success ? (rows ? ParameterClass.MatrixRows : ParameterClass.MatrixColumns)
+                t.Class = m.Groups[3].Success ? ParameterClass.MatrixColumns
                     : m.Groups[2].Success ? ParameterClass.Vector : ParameterClass.Scalar;
             }
             else if (structs.Contains(name)) t.Class = ParameterClass.Struct;
@@ -325,12 +320,11 @@ namespace Microsoft.DirectX.Direct3D
                 float[] a = new float[h.Rows * h.Columns * Math.Max(1, h.Elements)];
                 for (int i = 0; i < a.Length && init.Count > 0; i++) a[i] = init.Count == 1 ? init[0] : i < init.Count ? init[i] : 0;
                 h.Value = a;
-                if (full) values[h.Name] = a;
             }
             return h;
         }
 
-        // One initializer item: {list}, type(list), a numeric variable, or a scalar expression.
+        // One initializer item: {list}, type(list) or a scalar expression.
         void Item(List<float> o)
         {
             if (Accept("{"))
@@ -340,15 +334,9 @@ namespace Microsoft.DirectX.Direct3D
             }
             if (Peek.Kind == 'i' && toks[pos + 1].Text == "(")
             {
-                Type(false);
+                Type();
                 Expect("(");
                 for (; !Accept(")"); Accept(",")) Item(o);
-                return;
-            }
-            if (Peek.Kind == 'i' && values.TryGetValue(Peek.Text, out float[] v) && v.Length > 1)
-            {
-                pos++;
-                o.AddRange(v);
                 return;
             }
             o.Add(Expr());
@@ -387,11 +375,6 @@ namespace Microsoft.DirectX.Direct3D
                 float v = Expr();
                 Expect(")");
                 return v;
-            }
-            if (Peek.Kind == 'i' && values.TryGetValue(Peek.Text, out float[] a))
-            {
-                pos++;
-                return a[0];
             }
             if (Peek.Kind != 'n') throw Unexpected();
             string s = Next().Text;

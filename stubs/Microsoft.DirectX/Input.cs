@@ -71,10 +71,7 @@ namespace Microsoft.DirectX.DirectInput
 
     public class DeviceProperties
     {
-        readonly Dictionary<int, InputRange> ranges = new Dictionary<int, InputRange>();
-
-        public void SetRange(ParameterHow how, int obj, InputRange range) => ranges[obj] = range;
-        public InputRange GetRange(ParameterHow how, int obj) => ranges[obj];
+        public void SetRange(ParameterHow how, int obj, InputRange range) { }
     }
 
     public struct MouseState
@@ -144,11 +141,9 @@ namespace Microsoft.DirectX.DirectInput
 
         public DeviceObjectList Objects { get; } = new DeviceObjectList();
         public DeviceProperties Properties { get; } = new DeviceProperties();
-        public DeviceDataFormat DataFormat { get; private set; }
-        public CooperativeLevelFlags CooperativeLevel { get; private set; }
 
-        public void SetCooperativeLevel(Control control, CooperativeLevelFlags flags) => CooperativeLevel = flags;
-        public void SetDataFormat(DeviceDataFormat format) => DataFormat = format;
+        public void SetCooperativeLevel(Control control, CooperativeLevelFlags flags) { }
+        public void SetDataFormat(DeviceDataFormat format) { }
         public void Acquire() => acquired = true;
         public void Unacquire() => acquired = false;
         public void Poll() => CheckAcquired();
