@@ -217,6 +217,26 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void ShaderShadowBuffersAreKeptAcrossFrames()
+        {
+            NovaScene scene = SceneWithCamera();
+            NovaObject box = Box(scene, "box", Vector3.Empty, new Vector3(1, 1, 1));
+            box.CastShadows = true;
+            NovaLight light = scene.CreateLight("light");
+            light.Type = LightType.Point;
+            light.Position = new Vector3(0, 5, 0);
+            light.ShadowMethod = NovaLight.SupportedShadowMethods.ShadowVolumes;
+            light.ShaderShadows = true;
+            light.ShadowGenerator.AddShadowCaster(box);
+            VertexBuffer vertices = box.ShadowVB;
+            IndexBuffer indices = box.ShadowIB;
+            for (int frame = 0; frame < 3; frame++)
+                Assert.Same(vertices, RenderFrame(scene).Find(c => c.VertexDeclaration != null).StreamSource);
+            Assert.Same(indices, box.ShadowIB);
+            Assert.False(vertices.Disposed || indices.Disposed);
+        }
+
+        [Fact]
         public void WithoutColouredShadowsTheLightIsAddedBackOutsideTheVolumes()
         {
             NovaScene scene = SceneWithCamera();

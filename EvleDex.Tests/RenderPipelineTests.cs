@@ -276,6 +276,51 @@ namespace EvleDex.Tests
             Assert.Equal(320, DranoLiaCore.RenderWidth);
         }
 
+        [Fact]
+        public void RenderToTextureScenesAreNotNestedInTheScreensScene()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaCamera main = Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaCamera textured = scene.CreateCamera("nested scenes");
+            textured.CreateRenderTarget(64, 32, Format.A8R8G8B8);
+            // A smart shader pass into its own texture, from every render: the camera's, the post-process's, the screen's.
+            NovaSmartShader smart = scene.CreateSmartShader("smart");
+            Assert.True(smart.Compile("texture Glow : RenderColorTarget; technique T { pass P0 < string Script = \"RenderColorTarget0=Glow;\"; > { } pass P1 { } }"));
+            Box(scene, "box", new Vector3(0, 0, 20)).Material = smart;
+            main.PostProcess = scene.CreateBloomPostProcess();
+            int presents = Device.PresentCount;
+
+            // The device refuses a scene begun inside another, as Direct3D does.
+            List<DrawCall> calls = RenderFrame(scene);
+            Assert.Equal(new[] { 16, 64, 16, 320, 80, 80, 80, 320 }, calls.Select(c => c.RenderTarget.Description.Width));
+            Assert.Same(Device.GetRenderTarget(0), calls[7].RenderTarget);
+            scene.RemovePostProcess(main.PostProcess, true);
+            main.PostProcess = scene.CreateBlacknWhitePostProcess();
+            Assert.Equal(new[] { 16, 64, 16, 320, 320 }, RenderFrame(scene).Select(c => c.RenderTarget.Description.Width));
+            scene.RemovePostProcess(main.PostProcess, true);
+            calls = RenderFrame(scene);
+            Assert.Equal(new[] { 16, 64, 16, 320 }, calls.Select(c => c.RenderTarget.Description.Width));
+            Assert.Same(Device.GetRenderTarget(0), calls[3].RenderTarget);
+            // Made the active camera, the camera with a texture draws into it, then to the screen.
+            scene.ActiveCamera = textured;
+            Assert.Equal(new[] { 16, 64, 16, 320 }, RenderFrame(scene).Select(c => c.RenderTarget.Description.Width));
+            Assert.Equal(presents + 4, Device.PresentCount);
+        }
+
+        [Fact]
+        public void RenderTargetCamerasRenderInNumberOrder()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaCamera first = scene.CreateCamera("numbered 2"), second = scene.CreateCamera("numbered 1");
+            first.CreateRenderTarget(64, 32, Format.A8R8G8B8);
+            second.CreateRenderTarget(32, 16, Format.A8R8G8B8);
+            first.Number = 2;
+            second.Number = 1;
+            Box(scene, "box", new Vector3(0, 0, 20));
+            Assert.Equal(new[] { 32, 64, 320 }, RenderFrame(scene).Select(c => c.RenderTarget.Description.Width));
+        }
+
         static NovaVertexTL[] Quad(DrawCall call)
         {
             NovaVertexTL[] quad = (NovaVertexTL[])call.StreamSource.Lock(0, LockFlags.ReadOnly);
@@ -312,6 +357,22 @@ namespace EvleDex.Tests
             List<DrawCall> calls = RenderFrame(scene);
             Assert.Equal(new[] { Blend.InvDestinationColor, Blend.SourceAlpha }, calls.Select(c => c.RenderState.SourceBlend).ToArray());
             Assert.Equal(Blend.InvSourceAlpha, calls[1].RenderState.DestinationBlend);
+        }
+
+        [Fact]
+        public void OverlaysAreDrawnUnculledAndSolidAfterAWireframeScene()
+        {
+            NovaScene wireframe = Host.NewScene();
+            Camera(wireframe, new Vector3(0, 0, -10), Vector3.Empty);
+            Box(wireframe, "box", Vector3.Empty);
+            wireframe.FillMode = FillMode.WireFrame;
+            Assert.Equal(FillMode.WireFrame, Assert.Single(RenderFrame(wireframe)).RenderState.FillMode);
+
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty).CreateLayout().Texture = new NovaTexture(8, 8, false);
+            DrawCall layout = Assert.Single(RenderFrame(scene));
+            Assert.Equal(Cull.None, layout.RenderState.CullMode);
+            Assert.Equal(FillMode.Solid, layout.RenderState.FillMode);
         }
 
         [Fact]

@@ -204,6 +204,26 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void FurTakesTheLightTechniqueFromALightSetInCode()
+        {
+            NovaObject quad = Quad(out NovaScene scene);
+            NovaFurShader fur = scene.CreateFurShader("fur");
+            fur.ExtrusionsCount = 1;
+            quad.Material = fur;
+            NovaLight lamp = scene.CreateLight("lamp");
+            lamp.Type = LightType.Point;
+            lamp.Position = new Vector3(1, 2, -3);
+            fur.Light = lamp;
+            DrawCall draw = RenderFrame(scene).Single();
+            Assert.Equal("FurTechniqueLight", draw.EffectTechnique);
+            Near(new float[] { 1, 2, -3 }, draw.EffectValues["Light_WS"]);
+            fur.Light = null;
+            Assert.Equal("FurTechnique", RenderFrame(scene).Single().EffectTechnique);
+            lamp.Enabled = false;
+            scene.Render();
+        }
+
+        [Fact]
         public void FurRefusesInvalidSavedSettings()
         {
             NovaScene scene = Host.NewScene();
@@ -288,6 +308,39 @@ technique Twice { pass P0 { } pass P1 { } }
             Assert.Contains("error", smart.CompilationErrors);
             Assert.Empty(smart.Parameters);
             Assert.Empty(RenderFrame(scene));
+        }
+
+        [Fact]
+        public void SmartShaderBindsTheEnabledLightsBeforeTheFirstFrameAndInALoadedScene()
+        {
+            NovaObject quad = Quad(out NovaScene scene);
+            NovaLight sun = scene.CreateLight("sun"), lamp = scene.CreateLight("lamp");
+            sun.Type = LightType.Directional;
+            sun.Direction = new Vector3(0, 0, 1);
+            lamp.Type = LightType.Point;
+            lamp.Position = new Vector3(1, 2, -3);
+            lamp.DiffuseColor = Color.FromArgb(0, 128, 255);
+            NovaSmartShader smart = scene.CreateSmartShader("smart");
+            Assert.True(smart.Compile(@"float3 SunDir < string SasBindAddress = ""Sas.DirectionalLight[0].Direction""; >;
+float3 LampPos < string SasBindAddress = ""Sas.PointLight[0].Position""; >;
+float4 LampColor < string SasBindAddress = ""Sas.PointLight[0].Color""; >;
+technique T { pass P { } }"));
+            quad.Material = smart;
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mxb");
+            scene.Save(file, NovaScene.SaveOptions.None);
+            NovaScene loaded = Host.NewScene();
+            loaded.Load(file);
+            File.Delete(file);
+
+            foreach (NovaScene s in new[] { scene, loaded })
+            {
+                Dictionary<string, object> values = RenderFrame(s).Single().EffectValues;
+                Near(new float[] { 0, 0, 1 }, values["SunDir"]);
+                Near(new float[] { 1, 2, -3 }, values["LampPos"]);
+                Near(new float[] { 0, 128 / 255f, 1, 1 }, values["LampColor"]);
+                s.Lights.ForEach(l => l.Enabled = false);
+                s.Render();
+            }
         }
 
         [Fact]

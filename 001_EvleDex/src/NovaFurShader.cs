@@ -37,7 +37,12 @@ namespace EvleDex
     public NovaLight Light
     {
       get => light;
-      set => light = value;
+      set
+      {
+        // The technique switch reads lightID, so a light set here is kept under both.
+        light = value;
+        lightID = value == null ? 0 : value.ID;
+      }
     }
 
     [Category("Options")]

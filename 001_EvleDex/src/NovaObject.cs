@@ -469,6 +469,10 @@ namespace EvleDex
         /// </summary>
         public void ComputeShaderShadowsObject()
         {
+            // The volume depends only on the simplified mesh, computed once: it is built once too,
+            // though the shadow generator asks for it every frame.
+            if (ShadowVB != null)
+                return;
             if (simplifiedMesh == null)
                 ComputeSimplifiedMesh();
             if (simplifiedMesh == null || Is32bits)

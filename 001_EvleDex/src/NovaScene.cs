@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 
@@ -573,6 +574,7 @@ namespace EvleDex
                     FogStart = reader.ReadSingle();
                     FogEnd = reader.ReadSingle();
 
+                    int firstMaterial = materials.Count;
                     for (int i = reader.ReadInt32(); i > 0; i--)
                     {
                         Type type = typeof(NovaScene).Assembly.GetType(reader.ReadString(), true);
@@ -625,6 +627,11 @@ namespace EvleDex
                         lights.Add(light);
                         loaded.Add(light);
                     }
+                    // Smart shaders bind their lights when they compile, and the file's materials come
+                    // before its lights: the loaded ones compile again with them, keeping their values.
+                    foreach (NovaMaterial material in materials.GetRange(firstMaterial, materials.Count - firstMaterial))
+                        if (material is NovaSmartShader)
+                            ((NovaSmartShader)material).Compile(((NovaSmartShader)material).Code);
 
                     for (int i = reader.ReadInt32(); i > 0; i--)
                     {
@@ -720,6 +727,7 @@ namespace EvleDex
         private Matrix viewMatrix = Matrix.Identity;
         private Matrix projectionMatrix = Matrix.Identity;
         private List<NovaPostProcess> openedRenders = new List<NovaPostProcess>();
+        private RenderTypes renderType = RenderTypes.Normal;
 
         /// <summary>
         /// The camera being rendered.
@@ -731,11 +739,12 @@ namespace EvleDex
         }
 
         /// <summary>
-        /// The lights switched on for the current render.
+        /// The lights switched on for the current render: the enabled lights, in the scene's order,
+        /// also before the first render (smart shaders bind theirs when they compile).
         /// </summary>
         public List<NovaLight> ActiveLights
         {
-            get { return activeLights; }
+            get { return lights.FindAll(l => l.Enabled); }
         }
 
         /// <summary>
@@ -778,14 +787,16 @@ namespace EvleDex
         }
 
         /// <summary>
-        /// Renders a frame: the render-to-texture cameras into their textures, then the active
-        /// camera to the screen (through its post-process when it has one), and presents it.
+        /// Renders a frame: the render-to-texture cameras into their textures, in their numbers'
+        /// order, then the active camera to the screen (through its post-process when it has one),
+        /// and presents it. Each render-to-texture pass is a scene of its own (Direct3D refuses a
+        /// scene inside another): the device's own scene wraps only what is drawn to the screen.
         /// </summary>
         public void Render()
         {
             Device device = DranoLiaCore.D3DDevice;
-            device.BeginScene();
-            foreach (NovaCamera camera in cameras)
+            // OrderBy keeps the creation order among equal numbers.
+            foreach (NovaCamera camera in cameras.OrderBy(c => c, Comparer<NovaCamera>.Create(NovaCamera.Compare)))
                 if (camera.RenderTarget != null && camera.Enabled)
                     camera.ComputeRenderTarget();
 
@@ -799,23 +810,31 @@ namespace EvleDex
                     postProcess.BeginRender();
                     Render(RenderTypes.Normal);
                     postProcess.EndRender();
+                    // A post-process that changes targets opens the screen's scene through
+                    // RenderToScreen, after its passes into its own textures.
+                    if (!postProcess.NeedRenderTargetChanges)
+                        device.BeginScene();
                     ComputeViewport();
                     postProcess.Render(RenderToScreen);
                 }
                 else
+                {
+                    device.BeginScene();
                     Render(RenderTypes.Normal);
+                }
+                device.EndScene();
             }
-            device.EndScene();
             device.Present();
         }
 
         /// <summary>
-        /// Where a post-process ends (its last pass): the screen, at its size.
+        /// Where a post-process ends (its last pass): the screen, at its size, in the device's scene.
         /// </summary>
         private bool RenderToScreen()
         {
             DranoLiaCore.RenderWidth = DranoLiaCore.BackBufferWidth;
             DranoLiaCore.RenderHeight = DranoLiaCore.BackBufferHeight;
+            DranoLiaCore.D3DDevice.BeginScene();
             return true;
         }
 
@@ -830,6 +849,7 @@ namespace EvleDex
             NovaCamera camera = activeCamera;
             if (camera == null)
                 return;
+            renderType = type;
             Device device = DranoLiaCore.D3DDevice;
             ComputeViewport();
             device.Clear(ClearFlags.Target | ClearFlags.ZBuffer | ClearFlags.Stencil, BackgroundColorValue.ToArgb(), 1.0f, 0);
@@ -929,10 +949,14 @@ namespace EvleDex
                 if (light.Volumetric)
                     light.RenderVolumetric();
 
-            // Screen overlays: pre-transformed quads blended over the frame, without depth or fog.
+            // Screen overlays: pre-transformed quads blended over the frame, without depth or fog,
+            // drawn as the post-process quad is: not culled (the layout strip turns counter-clockwise),
+            // solid whatever the last draw left.
             DranoLiaCore.FVF = NovaVertexTL.Format;
             DranoLiaCore.DepthBuffer = false;
             DranoLiaCore.Fog = false;
+            DranoLiaCore.CullMode = Cull.None;
+            DranoLiaCore.FillMode = FillMode.Solid;
             foreach (NovaLight light in activeLights)
                 if (light.HasLensFlares)
                 {
@@ -993,16 +1017,19 @@ namespace EvleDex
         }
 
         /// <summary>
-        /// Closes the current render (the active camera's render target or post-process) before a
-        /// nested render-to-texture pass; ManageBeginRender reopens it.
+        /// Closes the current render (the active camera's post-process or render target, or the
+        /// device's scene on the screen) before a nested render-to-texture pass, which opens a
+        /// scene of its own; ManageBeginRender reopens it.
         /// </summary>
         public void ManageEndRender()
         {
             NovaCamera camera = activeCamera;
             if (camera != null && camera.PostProcess != null)
                 camera.PostProcess.EndRender();
-            else if (camera != null && camera.RenderTarget != null)
+            else if (camera != null && renderType == RenderTypes.RenderTarget)
                 camera.RenderTarget.EndRender();
+            else
+                DranoLiaCore.D3DDevice.EndScene();
         }
 
         public void ManageBeginRender()
@@ -1010,8 +1037,10 @@ namespace EvleDex
             NovaCamera camera = activeCamera;
             if (camera != null && camera.PostProcess != null)
                 camera.PostProcess.BeginRender();
-            else if (camera != null && camera.RenderTarget != null)
+            else if (camera != null && renderType == RenderTypes.RenderTarget)
                 camera.RenderTarget.BeginRender();
+            else
+                DranoLiaCore.D3DDevice.BeginScene();
             ComputeViewport();
         }
         #endregion

@@ -201,6 +201,9 @@ namespace Microsoft.DirectX.Direct3D
         public Dictionary<string, object> EffectValues;
     }
 
+    public class GraphicsException : DirectXException { }
+    public class InvalidCallException : GraphicsException { }
+
     public class Device : IDisposable
     {
         readonly BaseTexture[] textures = new BaseTexture[16];
@@ -302,8 +305,23 @@ namespace Microsoft.DirectX.Direct3D
 
         public void Clear(ClearFlags flags, Color color, float zdepth, int stencil) => Clear(flags, color.ToArgb(), zdepth, stencil);
 
-        public void BeginScene() { }
-        public void EndScene() { }
+        // As in Direct3D, a scene does not begin inside another, nor end when none is open.
+        bool inScene;
+
+        public void BeginScene()
+        {
+            if (inScene)
+                throw new InvalidCallException();
+            inScene = true;
+        }
+
+        public void EndScene()
+        {
+            if (!inScene)
+                throw new InvalidCallException();
+            inScene = false;
+        }
+
         public void Present() => PresentCount++;
 
         public void DrawPrimitives(PrimitiveType primitiveType, int startVertex, int primitiveCount) =>

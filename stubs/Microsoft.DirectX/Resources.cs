@@ -311,8 +311,9 @@ namespace Microsoft.DirectX.Direct3D
         }
     }
 
-    // BeginScene makes the given surface the device's render target (with this object's depth buffer and a viewport
-    // covering it); EndScene restores the previous target, depth buffer and viewport.
+    // BeginScene begins the device's scene and makes the given surface its render target (with this object's depth
+    // buffer and a viewport covering it); EndScene restores the previous target, depth buffer and viewport and ends
+    // the device's scene.
     public sealed class RenderToSurface : Resource
     {
         readonly Surface depth;
@@ -334,6 +335,7 @@ namespace Microsoft.DirectX.Direct3D
 
         public void BeginScene(Surface surface)
         {
+            Device.BeginScene();
             savedTarget = Device.GetRenderTarget(0);
             savedDepth = Device.DepthStencilSurface;
             savedViewport = Device.Viewport;
@@ -347,6 +349,7 @@ namespace Microsoft.DirectX.Direct3D
             Device.SetRenderTarget(0, savedTarget);
             Device.DepthStencilSurface = savedDepth;
             Device.Viewport = savedViewport;
+            Device.EndScene();
         }
 
         public override void Dispose()
