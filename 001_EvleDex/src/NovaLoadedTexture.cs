@@ -266,16 +266,19 @@ namespace EvleDex
 		}
 
 		/// <summary>
-		/// Every constructor registers the instance in the global loaded texture list.
+		/// Every constructor registers the instance in the global loaded texture list, under its lock:
+		/// finalizers release textures from their own thread.
 		/// </summary>
 		internal NovaLoadedTexture()
 		{
-			DranoLiaCore.LoadedTextures.Add(this);
+			lock (DranoLiaCore.LoadedTextures)
+				DranoLiaCore.LoadedTextures.Add(this);
 		}
 
 		internal NovaLoadedTexture(Texture innerTexture)
 		{
-			DranoLiaCore.LoadedTextures.Add(this);
+			lock (DranoLiaCore.LoadedTextures)
+				DranoLiaCore.LoadedTextures.Add(this);
 			this.texture = innerTexture;
 		}
 
@@ -283,7 +286,8 @@ namespace EvleDex
 		{
 			this.mapSizeX = mapSize;
 			this.mapSizeY = mapSize;
-			DranoLiaCore.LoadedTextures.Add(this);
+			lock (DranoLiaCore.LoadedTextures)
+				DranoLiaCore.LoadedTextures.Add(this);
 			// Format.Unknown makes CreateRenderTexture use the back buffer format.
 			this.CreateRenderTexture(Format.Unknown);
 		}
@@ -488,7 +492,8 @@ namespace EvleDex
 		{
 			this.mapSizeX = mapSizeX;
 			this.mapSizeY = mapSizeY;
-			DranoLiaCore.LoadedTextures.Add(this);
+			lock (DranoLiaCore.LoadedTextures)
+				DranoLiaCore.LoadedTextures.Add(this);
 			if(createAsRender)
 				this.CreateRenderTexture(format);
 			else
