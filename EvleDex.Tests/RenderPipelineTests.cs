@@ -470,5 +470,91 @@ namespace EvleDex.Tests
             Assert.False(camera.MoveAndCollide(new Vector3(10, 0, 0), false));
             Assert.Equal(new Vector3(10, 0, 0), camera.Position);
         }
+
+        // The scene a host makes for a reflection: a camera, a sun, and objects with one plain material.
+        static NovaLight ReflectionScene(out NovaScene scene, Vector3 cameraPosition)
+        {
+            scene = Host.NewScene();
+            Camera(scene, cameraPosition, Vector3.Empty);
+            NovaLight sun = scene.CreateLight("sun");
+            sun.Type = LightType.Directional;
+            sun.Target = new NovaTarget(new Vector3(0, -1, 1));
+            return sun;
+        }
+
+        [Fact]
+        public void AFloorMirrorShowsTheObjectAboveItThroughItsPlane()
+        {
+            NovaScene scene;
+            NovaLight sun = ReflectionScene(out scene, new Vector3(0, 5, -10));
+            NovaObject box = Box(scene, "box", new Vector3(0, 2, 0));
+            NovaObject floor = scene.CreateObject("floor", MakeMesh(new[] { new Vector3(-5, 0, -5), new Vector3(5, 0, -5), new Vector3(-5, 0, 5), new Vector3(5, 0, 5) }, new short[] { 0, 2, 1, 1, 2, 3 }));
+            floor.Mirror = true;
+            box.Material = floor.Material = scene.CreateFVFMaterial("plain");
+
+            List<DrawCall> calls = RenderFrame(scene);
+            Surface mirrorTarget = ((Texture)floor.RenderTexture.DirectXTexture).GetSurfaceLevel(0);
+            Assert.Equal(NovaTexture.NovaTextureMapType.Projection, floor.RenderTexture.MapType);
+            // The mirror pass draws the box alone, reflected through y = 0 with its winding
+            // inverted, within the mirror's screen rectangle.
+            DrawCall reflected = Assert.Single(calls, c => c.RenderTarget == mirrorTarget);
+            Near(box.WorldMatrix * Matrix.Scaling(1, -1, 1), reflected.World);
+            Assert.Equal(Cull.Clockwise, reflected.RenderState.CullMode);
+            Assert.True(reflected.RenderState.ScissorTestEnable);
+            Assert.False(DranoLiaCore.MirrorMatrixActivated);
+            // The main pass: the box as it stands, then the mirror with its texture projected.
+            Assert.Equal(new[] { box.WorldMatrix, floor.WorldMatrix }, calls.Skip(1).Select(c => c.World));
+            Assert.Equal(Cull.CounterClockwise, calls[1].RenderState.CullMode);
+            int stage = Array.IndexOf(calls[2].Textures, floor.RenderTexture.DirectXTexture);
+            Assert.Equal(TextureCoordinateIndex.CameraSpacePosition, (TextureCoordinateIndex)Device.TextureState[stage].TextureCoordinateIndex);
+            Assert.False(calls[2].RenderState.ScissorTestEnable);
+
+            // With the mirrors off, there is no mirror pass.
+            DranoLiaCore.Mirrors = false;
+            try
+            {
+                Assert.Equal(2, RenderFrame(scene).Count);
+            }
+            finally
+            {
+                DranoLiaCore.Mirrors = true;
+            }
+            SwitchOff(scene, sun);
+        }
+
+        [Fact]
+        public void ATrueReflectionDrawsTheSceneIntoTheSixFacesOfItsCube()
+        {
+            NovaScene scene;
+            NovaLight sun = ReflectionScene(out scene, new Vector3(0, 0, -5));
+            NovaObject room = Box(scene, "room", Vector3.Empty);
+            room.Scaling = new Vector3(20, 20, 20);
+            NovaObject ball = Box(scene, "ball", new Vector3(1, 2, 3));
+            ball.UseTrueReflection = true;
+            NovaFVFMaterial chrome = scene.CreateFVFMaterial("chrome");
+            chrome.ReflectionTexture = new NovaTexture { IsCubeRender = true, MapSizeX = 32, Level = 0.5f };
+            ball.Material = chrome;
+
+            List<DrawCall> calls = RenderFrame(scene);
+            CubeTexture cube = (CubeTexture)ball.RenderTexture.DirectXTexture;
+            Assert.Equal(32, cube.GetLevelDescription(0).Width);
+            // Six faces, each the room seen from the ball's centre along the face's axis, 90° square.
+            Vector3[] axes = { new Vector3(1, 0, 0), new Vector3(-1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, -1, 0), new Vector3(0, 0, 1), new Vector3(0, 0, -1) };
+            Vector3[] ups = { new Vector3(0, 1, 0), new Vector3(0, 1, 0), new Vector3(0, 0, -1), new Vector3(0, 0, 1), new Vector3(0, 1, 0), new Vector3(0, 1, 0) };
+            Vector3 centre = new Vector3(1, 2, 3);
+            for (int face = 0; face < 6; face++)
+            {
+                Assert.Same(cube.GetCubeMapSurface((CubeMapFace)face, 0), calls[face].RenderTarget);
+                Near(room.WorldMatrix, calls[face].World);
+                Near(Matrix.LookAtLH(centre, centre + axes[face], ups[face]), calls[face].View);
+                Near(Matrix.PerspectiveFovLH((float)Math.PI / 2, 1, 0.1f, 10000), calls[face].Projection);
+            }
+            // Then the main pass draws the ball with its cube at the reflection stage, and the room.
+            Assert.Equal(8, calls.Count);
+            DrawCall drawn = Assert.Single(calls.Skip(6), c => c.World == ball.WorldMatrix);
+            Assert.Contains(cube, drawn.Textures);
+            Assert.Equal(320f / 240f, Device.Transform.Projection.M22 / Device.Transform.Projection.M11, 3);
+            SwitchOff(scene, sun);
+        }
     }
 }

@@ -804,6 +804,7 @@ namespace EvleDex
             {
                 DranoLiaCore.RenderWidth = DranoLiaCore.BackBufferWidth;
                 DranoLiaCore.RenderHeight = DranoLiaCore.BackBufferHeight;
+                RenderReflections();
                 NovaPostProcess postProcess = activeCamera.PostProcess;
                 if (postProcess != null)
                 {
@@ -825,6 +826,107 @@ namespace EvleDex
                 device.EndScene();
             }
             device.Present();
+        }
+
+        private NovaObject reflectingObject = null;
+        private NovaCamera cubeCamera = null;
+
+        /// <summary>
+        /// The reflections that the main pass shows, each drawn into the reflecting object's
+        /// RenderTexture in a render-to-texture scene of its own, the object itself left out: for a
+        /// visible mirror, the active camera's view reflected through the mirror's plane, within
+        /// the mirror's screen rectangle; for a visible object with a true reflection, the six
+        /// faces of a cube seen from its centre.
+        /// </summary>
+        private void RenderReflections()
+        {
+            NovaCamera camera = activeCamera;
+            Device device = DranoLiaCore.D3DDevice;
+            ComputeViewport();
+            camera.ComputeWorldMatrix(DranoLiaCore.Frames);
+            camera.TransferToPipeline();
+            camera.ComputeFrustumPlanes();
+            foreach (NovaObject obj in objects)
+            {
+                bool mirror = obj.Mirror && DranoLiaCore.Mirrors;
+                if (!obj.Renderable || !(mirror || obj.UseTrueReflection && DranoLiaCore.IsCubeMapPresent))
+                    continue;
+                obj.ComputeWorldMatrix(DranoLiaCore.Frames);
+                NovaTexture reflection = obj.SubObjects.Select(s => s.Material.ReflectionTexture).FirstOrDefault(t => t != null && (mirror || t.IsCubeRender));
+                if ((!mirror && reflection == null) || !camera.CanRender(obj))
+                    continue;
+                reflectingObject = obj;
+                if (mirror)
+                {
+                    // The plane of the mirror's faces, in the world.
+                    Vector3[] v = obj.PositionOnlyVertices;
+                    int[] face = obj.Is32bits ? obj.Indices32 : Array.ConvertAll(obj.Indices, i => (int)i);
+                    Plane plane = Plane.FromPoints(Vector3.TransformCoordinate(v[face[0]], obj.WorldMatrix),
+                        Vector3.TransformCoordinate(v[face[1]], obj.WorldMatrix), Vector3.TransformCoordinate(v[face[2]], obj.WorldMatrix));
+                    DranoLiaCore.MirrorMatrix = Matrix.Reflect(plane);
+                    DranoLiaCore.MirrorMatrixActivated = true;
+                    Vector3 min = obj.BoundingInfo.MinBox, max = obj.BoundingInfo.MaxBox;
+                    Vector3[] box = new Vector3[8];
+                    for (int i = 0; i < 8; i++)
+                        box[i] = Vector3.TransformCoordinate(new Vector3((i & 1) != 0 ? max.X : min.X, (i & 2) != 0 ? max.Y : min.Y, (i & 4) != 0 ? max.Z : min.Z), obj.WorldMatrix);
+                    float minX, minY, maxX, maxY;
+                    if (camera.FrustrumClipping(box, viewport.X, viewport.Y, viewport.X + viewport.Width, viewport.Y + viewport.Height, out minX, out minY, out maxX, out maxY))
+                    {
+                        // Projection mapped: the mirror shows the texture at its own screen position.
+                        if (obj.RenderTexture == null)
+                        {
+                            obj.RenderTexture = new NovaTexture(DranoLiaCore.RenderWidth, DranoLiaCore.RenderHeight, true);
+                            obj.RenderTexture.MapType = NovaTexture.NovaTextureMapType.Projection;
+                            obj.RenderTexture.ReflectionType = reflection != null ? reflection.ReflectionType : NovaTexture.NovaTextureReflectionType.Multiplicative;
+                            obj.RenderTexture.Level = reflection != null ? reflection.Level : 1;
+                        }
+                        obj.RenderTexture.BeginRender();
+                        device.ScissorRectangle = System.Drawing.Rectangle.FromLTRB((int)minX, (int)minY, (int)Math.Ceiling(maxX), (int)Math.Ceiling(maxY));
+                        device.RenderState.ScissorTestEnable = true;
+                        Render(RenderTypes.Normal);
+                        device.RenderState.ScissorTestEnable = false;
+                        obj.RenderTexture.EndRender();
+                    }
+                    DranoLiaCore.MirrorMatrixActivated = false;
+                }
+                else
+                {
+                    if (obj.RenderTexture == null)
+                    {
+                        obj.RenderTexture = new NovaTexture();
+                        obj.RenderTexture.MapType = NovaTexture.NovaTextureMapType.Cubic;
+                        obj.RenderTexture.ReflectionType = reflection.ReflectionType;
+                        obj.RenderTexture.Level = reflection.Level;
+                        obj.RenderTexture.CreateCubeRender(reflection.MapSizeX);
+                    }
+                    if (cubeCamera == null)
+                    {
+                        cubeCamera = new NovaCamera("", this);
+                        cubeCamera.FOV = (float)Math.PI / 2;
+                    }
+                    cubeCamera.NearClip = camera.NearClip;
+                    cubeCamera.FarClip = camera.FarClip;
+                    cubeCamera.Position = obj.BoundingInfo.SphereCenterWorld;
+                    activeCamera = cubeCamera;
+                    DranoLiaCore.RenderWidth = DranoLiaCore.RenderHeight = reflection.MapSizeX;
+                    // The faces +X, -X, +Y, -Y, +Z, -Z, each a pitch and a yaw from +Z.
+                    float right = (float)Math.PI / 2;
+                    float[,] turns = { { 0, right }, { 0, -right }, { -right, 0 }, { right, 0 }, { 0, 0 }, { 0, 2 * right } };
+                    for (int face = 0; face < 6; face++)
+                    {
+                        cubeCamera.Rotation = new Vector3(turns[face, 0], turns[face, 1], 0);
+                        // A frame ID of its own makes the next render compute the turned view.
+                        cubeCamera.ComputeWorldMatrix(-1 - face);
+                        obj.RenderTexture.BeginCubeRender(face);
+                        Render(RenderTypes.Normal);
+                        obj.RenderTexture.EndCubeRender();
+                    }
+                    activeCamera = camera;
+                    DranoLiaCore.RenderWidth = DranoLiaCore.BackBufferWidth;
+                    DranoLiaCore.RenderHeight = DranoLiaCore.BackBufferHeight;
+                }
+            }
+            reflectingObject = null;
         }
 
         /// <summary>
@@ -897,7 +999,7 @@ namespace EvleDex
             List<NovaSubObject> transparent = new List<NovaSubObject>();
             foreach (NovaObject obj in objects)
             {
-                if (!obj.Renderable)
+                if (!obj.Renderable || obj == reflectingObject)
                     continue;
                 obj.ComputeWorldMatrix(DranoLiaCore.Frames);
                 if (!obj.InfiniteDistance && !camera.CanRender(obj))

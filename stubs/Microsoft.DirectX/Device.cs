@@ -78,6 +78,7 @@ namespace Microsoft.DirectX.Direct3D
         public float PointScaleC { get; set; }
         public VertexBlend VertexBlend { get; set; }
         public bool IndexedVertexBlendEnable { get; set; }
+        public bool ScissorTestEnable { get; set; }
 
         public RenderStateManager Clone() => (RenderStateManager)MemberwiseClone();
     }
@@ -238,6 +239,7 @@ namespace Microsoft.DirectX.Direct3D
         public LightsCollection Lights { get; } = new LightsCollection();
         public Material Material { get; set; }
         public Viewport Viewport { get; set; }
+        public System.Drawing.Rectangle ScissorRectangle { get; set; }
         VertexFormats vertexFormat;
 
         // As in Direct3D, the vertex format and the vertex declaration share one slot: setting a

@@ -316,6 +316,21 @@ namespace Microsoft.DirectX
         }
 
         public static Matrix Translation(Vector3 v) => Translation(v.X, v.Y, v.Z);
+
+        // Reflection through a plane (normalized first): p' = p - 2 (n.p + d) n, as a row-vector matrix.
+        public static Matrix Reflect(Plane plane)
+        {
+            plane.Normalize();
+            float a = plane.A, b = plane.B, c = plane.C, d = plane.D;
+            return new Matrix
+            {
+                M11 = 1 - 2 * a * a, M12 = -2 * a * b, M13 = -2 * a * c,
+                M21 = -2 * b * a, M22 = 1 - 2 * b * b, M23 = -2 * b * c,
+                M31 = -2 * c * a, M32 = -2 * c * b, M33 = 1 - 2 * c * c,
+                M41 = -2 * d * a, M42 = -2 * d * b, M43 = -2 * d * c, M44 = 1
+            };
+        }
+
         public static Matrix Scaling(float x, float y, float z) => new Matrix { M11 = x, M22 = y, M33 = z, M44 = 1 };
         public static Matrix Scaling(Vector3 v) => Scaling(v.X, v.Y, v.Z);
 
