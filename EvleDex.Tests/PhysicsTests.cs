@@ -292,5 +292,27 @@ namespace EvleDex.Tests
             Assert.Equal(1, (arm.GlobalPosition - hinge.Position).Length(), 2);
             Assert.Equal(0.3, Math.Atan2(2 - arm.GlobalPosition.Y, arm.GlobalPosition.X), 1);
         }
+
+        [Fact]
+        public void ABoxAndACylinderDroppedOnAGroundObjectComeToRestUpright()
+        {
+            NovaScene scene = World(Down, out NovaObject ground);
+            // The box (1.5 m, turned 0.5 rad) lands flat across the corner where eight of the ground's triangles meet.
+            NovaObject box = Body(scene, "box", new Vector3(0, 2.7f + 0.75f, 0), 1);
+            box.Scaling = new Vector3(1.5f, 1.5f, 1.5f);
+            box.Rotation = new Vector3(0, 0.5f, 0);
+            NovaObject cylinder = Body(scene, "cylinder", new Vector3(-3, 1.9f + 0.5f, 0), 1, 0.2f);
+            cylinder.PhysicGeometryType = NovaObject.PhysicGeometryTypes.Cylinder;
+            foreach (NovaObject obj in new[] { ground, box, cylinder })
+                scene.AddPhysicsObject(obj);
+
+            Frames(scene, 80);
+            Assert.InRange((box.GlobalPosition - new Vector3(0, 0.75f, 0)).Length(), 0, 0.01f);
+            Assert.InRange((cylinder.GlobalPosition - new Vector3(-3, 0.5f, 0)).Length(), 0, 0.01f);
+            Assert.Equal(1, box.LocalMatrix.M22, 3);
+            Assert.Equal(0.5, Math.Atan2(-box.LocalMatrix.M13, box.LocalMatrix.M11), 2);
+            Assert.Equal(1, cylinder.LocalMatrix.M22, 3);
+        }
+
     }
 }

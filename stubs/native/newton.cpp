@@ -3,7 +3,9 @@
 // the managed side keeps round-trip on 64 bits; 0 = none. Matrices are 16 floats, D3D row-major, translation in 12..14.
 #include <btBulletDynamicsCommon.h>
 #include <BulletCollision/CollisionDispatch/btCollisionObjectWrapper.h>
+#include <BulletCollision/CollisionDispatch/btConvexConcaveCollisionAlgorithm.h>
 #include <BulletCollision/CollisionDispatch/btInternalEdgeUtility.h>
+#include <BulletCollision/CollisionShapes/btTriangleShape.h>
 #include <algorithm>
 #include <cmath>
 #include <cstdint>
@@ -122,9 +124,130 @@ struct Joint : Obj
 
 struct Material { float staticFriction = 0.9f, kineticFriction = 0.5f, elasticity = 0.4f; };
 
+// Contacts of a convex body against a tree, as a whole patch. Bullet adds the points it finds triangle by triangle to
+// the pair's one manifold of four, keeping the deepest and whatever widens it so far; where a face sinks across the
+// edge of a triangle it finds a way out sideways instead of the face's own corners, so a face that lands across several
+// triangles keeps a few points off to one side, takes the impulse off centre and tumbles. Here the points of all the
+// triangles are gathered, with the points of the body that lie under each triangle against its face (the deepest one,
+// and around it the farthest ones a slightly tilted face meets: a box's corners, a cylinder's rim), and the manifold
+// takes the four that span them.
+const btScalar touching = 0.001f; // a point that far off the other body still touches it
+
+struct Gathered { btVector3 normal, point, tri[3]; btScalar depth; int part, index; };
+
+struct Gather : btManifoldResult, btTriangleCallback
+{
+    std::vector<Gathered> points;
+    const btConvexShape* convex = nullptr;
+    btTransform body, tree;
+    Gather(btManifoldResult* out) : btManifoldResult(out->getBody0Wrap(), out->getBody1Wrap())
+    {
+        m_closestPointDistanceThreshold = out->m_closestPointDistanceThreshold;
+    }
+    void addContactPoint(const btVector3& normal, const btVector3& point, btScalar depth) override
+    {
+        if (depth > touching) return;
+        bool first = m_body0Wrap->getCollisionShape()->getShapeType() == TRIANGLE_SHAPE_PROXYTYPE;
+        const btVector3* v = ((const btTriangleShape*)(first ? m_body0Wrap : m_body1Wrap)->getCollisionShape())->m_vertices1;
+        points.push_back({normal, point, {v[0], v[1], v[2]}, depth, first ? m_partId0 : m_partId1, first ? m_index0 : m_index1});
+    }
+    void processTriangle(btVector3* t, int part, int index) override
+    {
+        btVector3 v[3] = {tree * t[0], tree * t[1], tree * t[2]}, face = (v[1] - v[0]).cross(v[2] - v[0]);
+        if (face.length2() < SIMD_EPSILON) return;
+        btVector3 n = face.normalized() * (face.dot(body.getOrigin() - v[0]) < 0 ? -1 : 1), u, w; // toward the body
+        btPlaneSpace1(n, u, w);
+        bool round = convex->getShapeType() == SPHERE_SHAPE_PROXYTYPE || convex->getShapeType() == MULTI_SPHERE_SHAPE_PROXYTYPE;
+        for (int k = 0; k <= (round ? 0 : 8); k++)
+        {
+            btVector3 dir = k == 0 ? -n : -n + (u * std::cos(k * SIMD_PI / 4) + w * std::sin(k * SIMD_PI / 4)) * 0.1f;
+            btVector3 s = body * convex->localGetSupportingVertex(dir * body.getBasis());
+            btScalar depth = n.dot(s - v[0]);
+            btVector3 q = s - n * depth;
+            bool under = depth <= touching;
+            for (int j = 0; j < 3; j++) under = under && (v[(j + 1) % 3] - v[j]).cross(q - v[j]).dot(face) >= 0;
+            if (under) points.push_back({n, q, {t[0], t[1], t[2]}, depth, part, index});
+        }
+    }
+};
+
+struct Patch : btConvexConcaveCollisionAlgorithm
+{
+    using btConvexConcaveCollisionAlgorithm::btConvexConcaveCollisionAlgorithm;
+
+    void processCollision(const btCollisionObjectWrapper* w0, const btCollisionObjectWrapper* w1, const btDispatcherInfo& info, btManifoldResult* out) override
+    {
+        btManifoldArray manifolds;
+        getAllContactManifolds(manifolds);
+        manifolds[0]->clearManifold();
+        Gather all(out);
+        btConvexConcaveCollisionAlgorithm::processCollision(w0, w1, info, &all);
+        out->setPersistentManifold(manifolds[0]);
+        const btCollisionObjectWrapper* tree = w0->getCollisionShape()->isConcave() ? w0 : w1;
+        const btCollisionObjectWrapper* body = tree == w0 ? w1 : w0;
+        all.convex = (const btConvexShape*)body->getCollisionShape();
+        all.body = body->getWorldTransform();
+        all.tree = tree->getWorldTransform();
+        btVector3 lo, hi;
+        all.convex->getAabb(all.tree.inverse() * all.body, lo, hi);
+        ((const btConcaveShape*)tree->getCollisionShape())->processAllTriangles(&all, lo, hi);
+        std::vector<Gathered>& p = all.points;
+        if (p.empty()) return;
+        // The deepest point (of equally deep ones the farthest from the middle), the farthest from it, the farthest from
+        // the line through the two, and the farthest on the other side of that line.
+        btVector3 mid(0, 0, 0);
+        btScalar deepest = BT_LARGE_FLOAT;
+        for (Gathered& g : p) mid += g.point / btScalar(p.size()), deepest = std::min(deepest, g.depth);
+        int a = -1;
+        for (int i = 0; i < (int)p.size(); i++)
+            if (p[i].depth <= deepest + touching && (a < 0 || p[i].point.distance2(mid) > p[a].point.distance2(mid))) a = i;
+        std::vector<int> pick(1, a);
+        btVector3 pa = p[a].point;
+        auto take = [&](auto gain)
+        {
+            int k = -1;
+            btScalar most = SIMD_EPSILON;
+            for (int i = 0; i < (int)p.size(); i++)
+                if (gain(p[i].point) > most) most = gain(p[i].point), k = i;
+            if (k >= 0) pick.push_back(k);
+            return k >= 0;
+        };
+        if (take([&](const btVector3& q) { return q.distance2(pa); }))
+        {
+            btVector3 ab = p[pick[1]].point - pa;
+            if (take([&](const btVector3& q) { return ab.cross(q - pa).length2(); }))
+            {
+                btVector3 n = ab.cross(p[pick[2]].point - pa);
+                take([&](const btVector3& q) { return -ab.cross(q - pa).dot(n); });
+            }
+        }
+        for (int k : pick)
+        {
+            btTriangleShape tri(p[k].tri[0], p[k].tri[1], p[k].tri[2]);
+            btCollisionObjectWrapper w(tree, &tri, tree->getCollisionObject(), tree->getWorldTransform(), p[k].part, p[k].index);
+            if (tree == out->getBody0Wrap()) out->setBody0Wrap(&w), out->setShapeIdentifiersA(p[k].part, p[k].index);
+            else out->setBody1Wrap(&w), out->setShapeIdentifiersB(p[k].part, p[k].index);
+            out->addContactPoint(p[k].normal, p[k].point, p[k].depth);
+            if (out->getBody0Wrap() == &w) out->setBody0Wrap(tree);
+            else out->setBody1Wrap(tree);
+        }
+    }
+
+    struct CreateFunc : btCollisionAlgorithmCreateFunc
+    {
+        bool swapped;
+        CreateFunc(bool s) : swapped(s) {}
+        btCollisionAlgorithm* CreateCollisionAlgorithm(btCollisionAlgorithmConstructionInfo& ci, const btCollisionObjectWrapper* a, const btCollisionObjectWrapper* b) override
+        {
+            return new (ci.m_dispatcher1->allocateCollisionAlgorithm(sizeof(Patch))) Patch(ci, a, b, swapped);
+        }
+    };
+};
+
 struct World : Obj
 {
     btDefaultCollisionConfiguration config;
+    Patch::CreateFunc patch{false}, swappedPatch{true};
     btCollisionDispatcher dispatcher{&config};
     btDbvtBroadphase broadphase;
     btSequentialImpulseConstraintSolver solver;
@@ -133,7 +256,15 @@ struct World : Obj
     std::vector<Joint*> joints;
     std::map<std::pair<int, int>, Material> pairs;
     int groups = 0;
-    World() { dyn.setGravity(btVector3(0, 0, 0)); }
+    World()
+    {
+        for (int i = 0; i < CONCAVE_SHAPES_START_HERE; i++) // every convex shape against a tree
+        {
+            dispatcher.registerCollisionCreateFunc(i, TRIANGLE_MESH_SHAPE_PROXYTYPE, &patch);
+            dispatcher.registerCollisionCreateFunc(TRIANGLE_MESH_SHAPE_PROXYTYPE, i, &swappedPatch);
+        }
+        dyn.setGravity(btVector3(0, 0, 0));
+    }
     Material pair(int a, int b)
     {
         auto it = pairs.find(std::make_pair(std::min(a, b), std::max(a, b)));
