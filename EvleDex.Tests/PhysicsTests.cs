@@ -314,5 +314,24 @@ namespace EvleDex.Tests
             Assert.Equal(1, cylinder.LocalMatrix.M22, 3);
         }
 
+        [Fact]
+        public void AnObjectTakenOutOfTheWorldStaysWithoutItsJointAndNoLongerCarries()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaVortexJoint joint = Pendulum(scene, NovaVortexJoint.JointsType.Ball, new Vector3(0, -1, 0), new Vector3(0, -1, 0), 0, 0.4f, out NovaObject anchor, out NovaObject bob);
+            NovaObject box = Body(scene, "box", new Vector3(0, 1.3f, 0), 1, 0.1f, 0.1f);
+            foreach (NovaObject obj in new[] { anchor, bob, box })
+                scene.AddPhysicsObject(obj);
+            // 3 s: the box has gone to sleep on the bob.
+            Frames(scene, 60);
+            Vector3 hanging = bob.GlobalPosition, resting = box.GlobalPosition;
+
+            scene.RemovePhysicsObject(bob);
+            Frames(scene, 20);
+            Assert.Equal(hanging, bob.GlobalPosition);
+            Assert.Equal(0, joint.VortexJoint);
+            Assert.Empty(anchor.Joints);
+            Assert.True(box.GlobalPosition.Y < resting.Y - 1, $"box at {box.GlobalPosition}, rested at {resting}");
+        }
     }
 }

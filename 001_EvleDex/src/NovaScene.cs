@@ -274,6 +274,15 @@ namespace EvleDex
         }
 
         /// <summary>
+        /// Takes the object's body out of the physics world with its joints: the object stays where it is and no
+        /// longer collides.
+        /// </summary>
+        public void RemovePhysicsObject(NovaObject obj)
+        {
+            Physics.RemoveObject(obj);
+        }
+
+        /// <summary>
         /// A joint of first to second; it activates once both objects are in the physics world.
         /// </summary>
         public NovaVortexJoint CreateJoint(string name, NovaObject first, NovaObject second)
