@@ -639,8 +639,8 @@ namespace EvleDex
                     // Smart shaders bind their lights when they compile, and the file's materials come
                     // before its lights: the loaded ones compile again with them, keeping their values.
                     foreach (NovaMaterial material in materials.GetRange(firstMaterial, materials.Count - firstMaterial))
-                        if (material is NovaSmartShader)
-                            ((NovaSmartShader)material).Compile(((NovaSmartShader)material).Code);
+                        if (material is NovaSmartShader smart)
+                            smart.Compile(smart.Code);
 
                     for (int i = reader.ReadInt32(); i > 0; i--)
                     {
