@@ -869,9 +869,10 @@ namespace EvleDex
                 {
                     // The plane of the mirror's faces, in the world.
                     Vector3[] v = obj.PositionOnlyVertices;
-                    int[] face = obj.Is32bits ? obj.Indices32 : Array.ConvertAll(obj.Indices, i => (int)i);
-                    Plane plane = Plane.FromPoints(Vector3.TransformCoordinate(v[face[0]], obj.WorldMatrix),
-                        Vector3.TransformCoordinate(v[face[1]], obj.WorldMatrix), Vector3.TransformCoordinate(v[face[2]], obj.WorldMatrix));
+                    Vector3[] corner = new Vector3[3];
+                    for (int i = 0; i < 3; i++)
+                        corner[i] = Vector3.TransformCoordinate(v[obj.Is32bits ? obj.Indices32[i] : obj.Indices[i]], obj.WorldMatrix);
+                    Plane plane = Plane.FromPoints(corner[0], corner[1], corner[2]);
                     DranoLiaCore.MirrorMatrix = Matrix.Reflect(plane);
                     DranoLiaCore.MirrorMatrixActivated = true;
                     Vector3 min = obj.BoundingInfo.MinBox, max = obj.BoundingInfo.MaxBox;
