@@ -321,6 +321,35 @@ namespace EvleDex.Tests
             Assert.Equal(new[] { 32, 64, 320 }, RenderFrame(scene).Select(c => c.RenderTarget.Description.Width));
         }
 
+        static Surface Target(NovaTexture texture)
+        {
+            return ((Texture)texture.DirectXTexture).GetSurfaceLevel(0);
+        }
+
+        [Fact]
+        public void ARenderTargetCameraDrawsThroughItsPostProcessIntoItsTexture()
+        {
+            NovaScene scene = Host.NewScene();
+            Camera(scene, new Vector3(0, 0, -10), Vector3.Empty);
+            NovaCamera textured = Camera(scene, new Vector3(0, 0, 10), Vector3.Empty);
+            textured.CreateRenderTarget(64, 64, Format.A8R8G8B8);
+            Box(scene, "box", Vector3.Empty);
+            Surface cameraTarget = ((Texture)textured.RenderTarget.Texture).GetSurfaceLevel(0);
+            // The scene into the post-process's texture, its pass into the camera's texture, then the screen.
+            textured.PostProcess = scene.CreateBlacknWhitePostProcess();
+            List<DrawCall> calls = RenderFrame(scene);
+            Assert.Equal(new[] { Target(textured.PostProcess.RenderTexture), cameraTarget, Device.GetRenderTarget(0) }, calls.Select(c => c.RenderTarget));
+            Assert.Same(textured.PostProcess.RenderTexture.DirectXTexture, calls[1].Textures[0]);
+            // A post-process that changes targets opens the camera's texture for its last pass.
+            scene.RemovePostProcess(textured.PostProcess, true);
+            textured.PostProcess = scene.CreateBloomPostProcess();
+            calls = RenderFrame(scene);
+            Assert.Equal(new[] { 320, 80, 80, 80, 64, 320 }, calls.Select(c => c.RenderTarget.Description.Width));
+            Assert.Same(cameraTarget, calls[4].RenderTarget);
+            Assert.Same(Device.GetRenderTarget(0), calls[5].RenderTarget);
+            scene.RemovePostProcess(textured.PostProcess, true);
+        }
+
         static NovaVertexTL[] Quad(DrawCall call)
         {
             NovaVertexTL[] quad = (NovaVertexTL[])call.StreamSource.Lock(0, LockFlags.ReadOnly);
@@ -519,6 +548,28 @@ namespace EvleDex.Tests
             {
                 DranoLiaCore.Mirrors = true;
             }
+            SwitchOff(scene, sun);
+        }
+
+        [Fact]
+        public void ASmartShadersOwnPassInAMirrorPassReopensTheMirrorsTexture()
+        {
+            NovaScene scene;
+            NovaLight sun = ReflectionScene(out scene, new Vector3(0, 5, -10));
+            NovaSmartShader smart = scene.CreateSmartShader("smart");
+            Assert.True(smart.Compile("texture Glow : RenderColorTarget; technique T { pass P0 < string Script = \"RenderColorTarget0=Glow;\"; > { } pass P1 { } }"));
+            Box(scene, "glowing", new Vector3(0, 2, 0)).Material = smart;
+            Box(scene, "plain", new Vector3(3, 2, 0)).Material = scene.CreateFVFMaterial("plain");
+            NovaObject floor = scene.CreateObject("floor", MakeMesh(new[] { new Vector3(-5, 0, -5), new Vector3(5, 0, -5), new Vector3(-5, 0, 5), new Vector3(5, 0, 5) }, new short[] { 0, 2, 1, 1, 2, 3 }));
+            floor.Mirror = true;
+            floor.Material = scene.CreateFVFMaterial("mirror");
+            NovaPostProcess post = scene.ActiveCamera.PostProcess = scene.CreateBlacknWhitePostProcess();
+
+            List<DrawCall> calls = RenderFrame(scene);
+            Surface mirror = Target(floor.RenderTexture), screen = Device.GetRenderTarget(0), postTarget = Target(post.RenderTexture);
+            Func<Surface, string> name = t => t == mirror ? "mirror" : t == screen ? "screen" : t == postTarget ? "post" : "own";
+            Assert.Equal("own mirror mirror own post post post screen", string.Join(" ", calls.Select(c => name(c.RenderTarget))));
+            scene.RemovePostProcess(post, true);
             SwitchOff(scene, sun);
         }
 

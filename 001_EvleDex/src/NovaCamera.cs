@@ -615,13 +615,22 @@ namespace EvleDex
             DranoLiaCore.RenderHeight = renderTarget.TrueMapSizeY;
 
             // With a post process, the post process opens the render instead of the render target,
-            // but EndRender always goes to the render target.
+            // and its last pass opens the render target, so EndRender always goes to the render target.
             if (postProcess != null)
                 postProcess.BeginRender();
             else
                 renderTarget.BeginRender();
 
             ParentScene.Render(NovaScene.RenderTypes.RenderTarget);
+
+            if (postProcess != null)
+            {
+                postProcess.EndRender();
+                if (!postProcess.NeedRenderTargetChanges)
+                    renderTarget.BeginRender();
+                ParentScene.ComputeViewport();
+                postProcess.Render(renderTarget.BeginRender);
+            }
 
             renderTarget.EndRender();
 

@@ -838,6 +838,8 @@ namespace EvleDex
         }
 
         private NovaObject reflectingObject = null;
+        // The cube face being drawn, or -1 (a mirror's texture).
+        private int reflectionFace = -1;
         private NovaCamera cubeCamera = null;
 
         /// <summary>
@@ -918,12 +920,13 @@ namespace EvleDex
                     cubeCamera.FarClip = camera.FarClip;
                     cubeCamera.Position = obj.BoundingInfo.SphereCenterWorld;
                     activeCamera = cubeCamera;
-                    DranoLiaCore.RenderWidth = DranoLiaCore.RenderHeight = reflection.MapSizeX;
                     // The faces +X, -X, +Y, -Y, +Z, -Z, each a pitch and a yaw from +Z.
                     float right = (float)Math.PI / 2;
                     float[,] turns = { { 0, right }, { 0, -right }, { -right, 0 }, { right, 0 }, { 0, 0 }, { 0, 2 * right } };
                     for (int face = 0; face < 6; face++)
                     {
+                        DranoLiaCore.RenderWidth = DranoLiaCore.RenderHeight = reflection.MapSizeX;
+                        reflectionFace = face;
                         cubeCamera.Rotation = new Vector3(turns[face, 0], turns[face, 1], 0);
                         // A frame ID of its own makes the next render compute the turned view.
                         cubeCamera.ComputeWorldMatrix(-1 - face);
@@ -931,6 +934,7 @@ namespace EvleDex
                         Render(RenderTypes.Normal);
                         obj.RenderTexture.EndCubeRender();
                     }
+                    reflectionFace = -1;
                     activeCamera = camera;
                     DranoLiaCore.RenderWidth = DranoLiaCore.BackBufferWidth;
                     DranoLiaCore.RenderHeight = DranoLiaCore.BackBufferHeight;
@@ -1129,14 +1133,18 @@ namespace EvleDex
         }
 
         /// <summary>
-        /// Closes the current render (the active camera's post-process or render target, or the
-        /// device's scene on the screen) before a nested render-to-texture pass, which opens a
-        /// scene of its own; ManageBeginRender reopens it.
+        /// Closes the current render (a reflection's texture or cube face, the active camera's
+        /// post-process or render target, or the device's scene on the screen) before a nested
+        /// render-to-texture pass, which opens a scene of its own; ManageBeginRender reopens it.
         /// </summary>
         public void ManageEndRender()
         {
             NovaCamera camera = activeCamera;
-            if (camera != null && camera.PostProcess != null)
+            if (reflectingObject != null && reflectionFace >= 0)
+                reflectingObject.RenderTexture.EndCubeRender();
+            else if (reflectingObject != null)
+                reflectingObject.RenderTexture.EndRender();
+            else if (camera != null && camera.PostProcess != null)
                 camera.PostProcess.EndRender();
             else if (camera != null && renderType == RenderTypes.RenderTarget)
                 camera.RenderTarget.EndRender();
@@ -1147,7 +1155,11 @@ namespace EvleDex
         public void ManageBeginRender()
         {
             NovaCamera camera = activeCamera;
-            if (camera != null && camera.PostProcess != null)
+            if (reflectingObject != null && reflectionFace >= 0)
+                reflectingObject.RenderTexture.BeginCubeRender(reflectionFace);
+            else if (reflectingObject != null)
+                reflectingObject.RenderTexture.BeginRender();
+            else if (camera != null && camera.PostProcess != null)
                 camera.PostProcess.BeginRender();
             else if (camera != null && renderType == RenderTypes.RenderTarget)
                 camera.RenderTarget.BeginRender();
