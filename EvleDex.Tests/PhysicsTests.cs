@@ -314,6 +314,32 @@ namespace EvleDex.Tests
             Assert.Equal(1, cylinder.LocalMatrix.M22, 3);
         }
 
+        /// <summary>
+        /// A physics world with a planted box slab of the given thickness (top face at y = 0.8) and a standing cylinder
+        /// of radius r, height h and mass m whose bottom is drop above it (both added).
+        /// </summary>
+        static NovaObject CylinderOverSlab(NovaScene scene, float thickness, float r, float h, float m, float drop)
+        {
+            scene.CreatePhysics(Down, 1);
+            NovaObject slab = Body(scene, "slab", new Vector3(0, 0.8f - thickness / 2, 0), 0, 20, thickness / 2);
+            NovaObject cylinder = Body(scene, "cylinder", new Vector3(0, 0.8f + drop + h / 2, 0), m, r, h / 2);
+            cylinder.PhysicGeometryType = NovaObject.PhysicGeometryTypes.Cylinder;
+            scene.AddPhysicsObject(slab);
+            scene.AddPhysicsObject(cylinder);
+            return cylinder;
+        }
+
+        [Fact]
+        public void AStandingCylinderDroppedFlatOnAPlantedBoxRestsUprightOnIt()
+        {
+            // Dropped 1.5 m, it lands on its end face and rests on it, its centre half its height above the slab.
+            NovaScene scene = Host.NewScene();
+            NovaObject cylinder = CylinderOverSlab(scene, 0.4f, 0.3f, 1.1f, 1.8f, 1.5f);
+            Frames(scene, 80);
+            Assert.Equal(0.8f + 0.55f, cylinder.GlobalPosition.Y, 2);
+            Assert.Equal(1, cylinder.LocalMatrix.M22, 3);
+        }
+
         [Fact]
         public void AnObjectTakenOutOfTheWorldStaysWithoutItsJointAndNoLongerCarries()
         {

@@ -263,6 +263,9 @@ struct World : Obj
             dispatcher.registerCollisionCreateFunc(i, TRIANGLE_MESH_SHAPE_PROXYTYPE, &patch);
             dispatcher.registerCollisionCreateFunc(TRIANGLE_MESH_SHAPE_PROXYTYPE, i, &swappedPatch);
         }
+        // A convex body against another convex body gets the points of a whole face: Bullet turns it a little three ways,
+        // every step (5 is more than the four points a pair keeps), so that a rocking or rolling body's points stay fresh.
+        config.setConvexConvexMultipointIterations(3, 5);
         dyn.setGravity(btVector3(0, 0, 0));
     }
     Material pair(int a, int b)
