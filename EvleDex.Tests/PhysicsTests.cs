@@ -341,6 +341,18 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void ASmallFastCylinderDoesNotPassThroughAThinPlantedPlate()
+        {
+            // 15 m/s down: 0.75 m a step against a 0.1 m plate.
+            NovaScene scene = Host.NewScene();
+            NovaObject cylinder = CylinderOverSlab(scene, 0.1f, 0.1f, 0.2f, 1, 1);
+            cylinder.InitialSpeed = new Vector3(0, -300, 0);
+            Frames(scene, 80);
+            Assert.Equal(0.8f + 0.1f, cylinder.GlobalPosition.Y, 2);
+            Assert.Equal(1, cylinder.LocalMatrix.M22, 2);
+        }
+
+        [Fact]
         public void AnObjectTakenOutOfTheWorldStaysWithoutItsJointAndNoLongerCarries()
         {
             NovaScene scene = Host.NewScene();

@@ -5,6 +5,7 @@
 #include <BulletCollision/CollisionDispatch/btCollisionObjectWrapper.h>
 #include <BulletCollision/CollisionDispatch/btConvexConcaveCollisionAlgorithm.h>
 #include <BulletCollision/CollisionDispatch/btInternalEdgeUtility.h>
+#include <BulletCollision/CollisionShapes/btMinkowskiSumShape.h>
 #include <BulletCollision/CollisionShapes/btTriangleShape.h>
 #include <algorithm>
 #include <cmath>
@@ -86,8 +87,11 @@ Coll* newColl(btCollisionShape* prim, const float* offset)
         c->offset = toTransform(offset);
         if (!(c->offset == btTransform::getIdentity()))
         {
-            btCompoundShape* w = new btCompoundShape(false, 1);
-            w->addChildShape(c->offset, prim);
+            // A convex shape is moved to its offset as its sum with a point, so that it stays convex: Bullet's continuous
+            // collision sweeps only convex bodies.
+            static btSphereShape point(0);
+            btMinkowskiSumShape* w = new btMinkowskiSumShape((btConvexShape*)prim, &point);
+            w->setTransformA(c->offset);
             c->shape = w;
         }
     }
