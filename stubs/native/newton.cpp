@@ -5,6 +5,7 @@
 #include <BulletCollision/CollisionDispatch/btCollisionObjectWrapper.h>
 #include <BulletCollision/CollisionDispatch/btConvexConcaveCollisionAlgorithm.h>
 #include <BulletCollision/CollisionDispatch/btInternalEdgeUtility.h>
+#include <BulletCollision/CollisionShapes/btMinkowskiSumShape.h>
 #include <BulletCollision/CollisionShapes/btTriangleShape.h>
 #include <algorithm>
 #include <cmath>
@@ -86,8 +87,11 @@ Coll* newColl(btCollisionShape* prim, const float* offset)
         c->offset = toTransform(offset);
         if (!(c->offset == btTransform::getIdentity()))
         {
-            btCompoundShape* w = new btCompoundShape(false, 1);
-            w->addChildShape(c->offset, prim);
+            // A convex shape is moved to its offset as its sum with a point, so that it stays convex: Bullet's continuous
+            // collision sweeps only convex bodies.
+            static btSphereShape point(0);
+            btMinkowskiSumShape* w = new btMinkowskiSumShape((btConvexShape*)prim, &point);
+            w->setTransformA(c->offset);
             c->shape = w;
         }
     }
@@ -263,6 +267,9 @@ struct World : Obj
             dispatcher.registerCollisionCreateFunc(i, TRIANGLE_MESH_SHAPE_PROXYTYPE, &patch);
             dispatcher.registerCollisionCreateFunc(TRIANGLE_MESH_SHAPE_PROXYTYPE, i, &swappedPatch);
         }
+        // A convex body against another convex body gets the points of a whole face: Bullet turns it a little three ways,
+        // every step (5 is more than the four points a pair keeps), so that a rocking or rolling body's points stay fresh.
+        config.setConvexConvexMultipointIterations(3, 5);
         dyn.setGravity(btVector3(0, 0, 0));
     }
     Material pair(int a, int b)
