@@ -522,7 +522,7 @@ namespace EvleDex.Tests
             box.Material = floor.Material = scene.CreateFVFMaterial("plain");
 
             List<DrawCall> calls = RenderFrame(scene);
-            Surface mirrorTarget = ((Texture)floor.RenderTexture.DirectXTexture).GetSurfaceLevel(0);
+            Surface mirrorTarget = Target(floor.RenderTexture);
             Assert.Equal(NovaTexture.NovaTextureMapType.Projection, floor.RenderTexture.MapType);
             // The mirror pass draws the box alone, reflected through y = 0 with its winding
             // inverted, within the mirror's screen rectangle.
