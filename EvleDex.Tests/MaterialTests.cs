@@ -402,6 +402,41 @@ namespace EvleDex.Tests
             Assert.Equal(0, draw.Material.EmissiveColor.ToArgb() & 0xFFFFFF);
             Assert.Equal(TextureOperation.Disable, draw.ColorOperations[0]);
             Assert.Null(draw.Textures[0]);
+
+            // Painted only while disabled: the objects drawn after it are still lit.
+            obj.VertexPaint = true;
+            Frame(scene);
+            obj.VertexPaint = false;
+            Assert.True(Assert.Single(Frame(scene)).RenderState.Lighting);
+        }
+
+        [Fact]
+        public void AClonedTextureDrawsAndSavesAsItsOriginal()
+        {
+            NovaScene scene = Host.NewScene();
+            Device device = DranoLiaCore.D3DDevice;
+            NovaTexture texture = new NovaTexture(Image(2, 2, Texel));
+            texture.MipFilter = TextureFilter.Point;
+            NovaTexture clone = (NovaTexture)texture.Clone();
+            int stage = 0;
+            DranoLiaCore.SetTexture(ref stage, clone, DranoLiaCore.NovaTextureOperations.Diffuse);
+            Assert.Same(texture.DirectXTexture, device.GetTexture(0));
+            Assert.Equal(TextureFilter.Point, device.SamplerState[0].MipFilter);
+            DranoLiaCore.CleanTextureStages();
+            MemoryStream saved = new MemoryStream(), again = new MemoryStream();
+            texture.SaveMXB(new BinaryWriter(saved), 0, scene);
+            clone.SaveMXB(new BinaryWriter(again), 0, scene);
+            Assert.Equal(saved.ToArray(), again.ToArray());
+            texture.Enabled = false;
+            using (NovaTexture disabled = (NovaTexture)texture.Clone())
+                Assert.Null(disabled.DirectXTexture);
+
+            // The clone is one more user of the image: the last one to go releases it.
+            BaseTexture directX = clone.DirectXTexture;
+            texture.Dispose();
+            Assert.False(directX.Disposed);
+            clone.Dispose();
+            Assert.True(directX.Disposed);
         }
 
         [Fact]

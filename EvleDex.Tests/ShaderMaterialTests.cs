@@ -134,6 +134,24 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void ACartoonCasterIsDrawnIntoTheShadowMapInTheLayoutOfItsVertices()
+        {
+            NovaObject quad = Quad(out NovaScene scene);
+            quad.Material = scene.CreateCartoonShader("toon");
+            quad.CastShadows = true;
+            NovaLight light = scene.CreateLight("sun");
+            light.Type = LightType.Directional;
+            light.Position = new Vector3(0, 0, -10);
+            light.Direction = new Vector3(0, 0, 1);
+            light.ShadowMapSize = 64;
+            light.ShadowGenerator.AddShadowCaster(quad);
+
+            DrawCall map = RenderFrame(scene).First(c => c.RenderTarget.Description.Width == 64);
+            Assert.Same(quad.VertexBuffer, map.StreamSource);
+            Assert.Equal(map.StreamStride, VertexInformation.GetFormatSize(map.VertexFormat));
+        }
+
+        [Fact]
         public void GlassBindsFresnelRampAndCubeOrObjectReflection()
         {
             NovaObject quad = Quad(out NovaScene scene);

@@ -289,6 +289,7 @@ namespace EvleDex
 			strideSize=legalStrideSize;
 			this.fvf=VertexFormats.Position	// position part
 				|VertexFormats.Normal			// normal part
+				|VertexFormats.Texture1			// texture coordinates part
 				;
 
 			return fvf;

@@ -552,6 +552,9 @@ namespace EvleDex
       set
       {
         bumpTexture = value;
+        // The bump-environment texture is made from the bump map: it is made again for the new one.
+        if (bumpEnvTexture != null) bumpEnvTexture.Dispose();
+        bumpEnvTexture = null;
       }
     }
 
@@ -921,7 +924,7 @@ namespace EvleDex
       }
 
       // Lighting
-      if (subobject.Parent.VertexPaint && !subobject.Parent.ShadeAndPaint && DranoLiaCore.VertexPaintChannel)
+      if (subobject.Parent.VertexPaint && !subobject.Parent.ShadeAndPaint && DranoLiaCore.VertexPaintChannel && DranoLiaCore.Textures && Enabled)
       {
         DranoLiaCore.Lighting = oldLightState;
         // Lighting was changed by AffectTextures, so the cache is cleared to make the next
@@ -1115,6 +1118,7 @@ namespace EvleDex
       if (bumpTexture != null) bumpTexture.Dispose();
       if (bumpEnvTexture != null) bumpEnvTexture.Dispose();
       if (reflectionTexture != null) reflectionTexture.Dispose();
+      if (refractionTexture != null) refractionTexture.Dispose();
       if (emissiveTexture != null) emissiveTexture.Dispose();
     }
     #endregion
@@ -1186,7 +1190,7 @@ namespace EvleDex
 
         case AdditionnalPasses.Reflection:
           NovaTexture rft = null;
-          if ((subobject.Parent.Mirror && DranoLiaCore.Mirrors) || (subobject.Parent.UseTrueReflection && DranoLiaCore.IsCubeMapPresent))
+          if ((subobject.Parent.Mirror && DranoLiaCore.Mirrors) || (reflectionTexture.IsCubeRender && DranoLiaCore.IsCubeMapPresent && subobject.Parent.UseTrueReflection))
             rft = subobject.Parent.RenderTexture;
           else rft = ReflectionTexture;
 

@@ -422,17 +422,14 @@ namespace EvleDex
 						int value = (int)stream.Read(typeof(int));
 						values[i,j] = ColorValue.FromArgb(value);
 					}
-				// An exception while reading leaves dest locked and undisposed; only the source
-				// surface is released in finally.
 				dest.UnlockRectangle();
 			}
 			finally
 			{
 				if(source!=null)
 					source.Dispose();
+				dest.Dispose();
 			}
-			// Any failure before this line also skips disposing dest.
-			dest.Dispose();
 			return values;
 		}
 		
@@ -482,8 +479,8 @@ namespace EvleDex
 			{
 				if(source!=null)
 					source.Dispose();
+				dest.Dispose();
 			}
-			dest.Dispose();
 
 			return ColorValue.FromArgb(value);
 		}

@@ -651,8 +651,9 @@ namespace EvleDex
 				DranoLiaCore.ColorWrite = true;
 
 			// NeedChange receives this through Render, so the next draw can skip a full setup when
-			// nothing differs.
-			CachedSubobject = subobject;
+			// nothing differs. An active mirror keeps the cache cleared above.
+			if(!(ob.Mirror && DranoLiaCore.Mirrors))
+				CachedSubobject = subobject;
 		}
 
 		#endregion

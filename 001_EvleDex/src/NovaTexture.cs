@@ -473,17 +473,26 @@ namespace EvleDex
 
 		public void Load(string filename)
 		{
+			NovaLoadedTexture previous = loadedTexture;
 			loadedTexture = DranoLiaCore.LoadTexture(filename,NovaConvertTextureType.None,0,0,0, true, Format.Unknown);
+			if (previous != null)
+				DranoLiaCore.UnloadTexture(previous);
 		}
 		
 		public void Load(string filename,NovaConvertTextureType convertOption)
 		{
+			NovaLoadedTexture previous = loadedTexture;
 			loadedTexture = DranoLiaCore.LoadTexture(filename,convertOption,0,0,0, true, Format.Unknown);
+			if (previous != null)
+				DranoLiaCore.UnloadTexture(previous);
 		}
 		
 		public void Load(string filename,NovaConvertTextureType convertOption,float level)
 		{
+			NovaLoadedTexture previous = loadedTexture;
 			loadedTexture = DranoLiaCore.LoadTexture(filename,convertOption, level,0,0, true, Format.Unknown);
+			if (previous != null)
+				DranoLiaCore.UnloadTexture(previous);
 		}
 		
 		public void LoadMXB(BinaryReader reader,int keyMax,bool needAlpha)
@@ -707,7 +716,7 @@ namespace EvleDex
 		/// </summary>
 		internal void Invalidate()
 		{
-			if (isCubeRender)
+			if (isCubeRender && cubeTexture != null)
 			{
 				renderToEnvMap.Dispose();
 				cubeTexture.Dispose();
@@ -858,13 +867,21 @@ namespace EvleDex
 		}
 
 		/// <summary>
-		/// Settings and interpolator keys are copied, while D3D resources are not shared with the
-		/// clone.
+		/// Settings and interpolator keys are copied, and the clone shares the loaded texture as one
+		/// more user of it. A cube render target is not shared with the clone.
 		/// </summary>
 		public object Clone()
 		{
 			NovaTexture texure = new NovaTexture();
 			
+			texure.loadedTexture = loadedTexture;
+			if (loadedTexture != null)
+				lock (DranoLiaCore.LoadedTextures)
+					loadedTexture.Counter++;
+			texure.enabled = enabled;
+			texure.alphaRGB = alphaRGB;
+			texure.mipmap = mipmap;
+			texure.mipFilter = mipFilter;
 			texure.type = type;
 			texure.reflectionType = reflectionType;
 			texure.mapType = mapType;

@@ -55,7 +55,10 @@ namespace EvleDex
 			}
 			catch
 			{
-				// Any failure leaves the handle at 0, so later calls become no-ops.
+				// Any failure releases the renderer and leaves the handle at 0, so later calls
+				// become no-ops.
+				if (videoRenderer != 0)
+					NovaInteropTools.DisposeTextureVideoRender(videoRenderer);
 				videoRenderer = 0;
 			}
 		}
