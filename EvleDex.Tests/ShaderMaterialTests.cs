@@ -232,14 +232,64 @@ namespace EvleDex.Tests
             byte[] bytes = saved.ToArray();
             scene.CreateFurShader("copy").LoadMXB(new BinaryReader(new MemoryStream(bytes)));
 
-            // Width, height, extrusions and dispersion, 60, 56, 24 and 12 bytes from the end, set to 0.
+            // Width, height, extrusions and dispersion, 60, 56, 24 and 12 bytes from the end, set to -1.
             foreach (int fromEnd in new[] { 60, 56, 24, 12 })
             {
                 byte[] broken = (byte[])bytes.Clone();
-                Array.Copy(BitConverter.GetBytes(0), 0, broken, broken.Length - fromEnd, 4);
+                Array.Copy(BitConverter.GetBytes(-1), 0, broken, broken.Length - fromEnd, 4);
                 Exception e = Assert.Throws<InvalidDataException>(() => scene.CreateFurShader("bad").LoadMXB(new BinaryReader(new MemoryStream(broken))));
                 Assert.Equal("Invalid fur settings in scene file.", e.Message);
             }
+        }
+
+        [Fact]
+        public void FurTakesZeroDispersionAsOneSpeckleAPixelAndZeroExtrusionsAsNoShells()
+        {
+            NovaObject quad = Quad(out NovaScene scene);
+            NovaFurShader fur = scene.CreateFurShader("fur");
+            fur.ExtrusionsCount = 1;
+            fur.TextureWidth = 8;
+            fur.TextureHeight = 4;
+            fur.Repartition = NovaFurShader.RepartitionTypes.Uniform;
+            fur.Dispersion = 0;
+            quad.Material = fur;
+            Assert.All(Texels(RenderFrame(scene).Single().EffectValues["FurTexture"]), t => Assert.Equal(204u, (uint)t >> 24));
+            fur.Repartition = NovaFurShader.RepartitionTypes.Complete;
+            Assert.Contains(Texels(RenderFrame(scene).Single().EffectValues["FurTexture"]), t => (uint)t >> 24 == 204);
+
+            fur.ExtrusionsCount = 0;
+            Assert.Empty(RenderFrame(scene));
+            MemoryStream saved = new MemoryStream();
+            fur.SaveMXB(new BinaryWriter(saved), 0);
+            NovaFurShader copy = scene.CreateFurShader("copy");
+            copy.LoadMXB(new BinaryReader(new MemoryStream(saved.ToArray())));
+            Assert.Equal(new[] { 0, 0 }, new[] { copy.Dispersion, copy.ExtrusionsCount });
+        }
+
+        [Fact]
+        public void FurAndPerPixelLightsSurviveALoadedSceneSavedBeforeItIsDrawn()
+        {
+            NovaObject quad = Quad(out NovaScene scene);
+            NovaLight lamp = scene.CreateLight("lamp");
+            lamp.Type = LightType.Point;
+            lamp.Position = new Vector3(1, 2, -3);
+            NovaFurShader fur = scene.CreateFurShader("fur");
+            fur.ExtrusionsCount = 1;
+            fur.Light = lamp;
+            scene.CreatePerPixelShader("per pixel").Lights[0] = lamp;
+            quad.Material = fur;
+            for (int i = 0; i < 2; i++)
+            {
+                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mxb");
+                scene.Save(file, NovaScene.SaveOptions.None);
+                scene = Host.NewScene();
+                scene.Load(file);
+                File.Delete(file);
+            }
+
+            Assert.Equal("FurTechniqueLight", RenderFrame(scene).Single().EffectTechnique);
+            scene.Objects.Find(o => o.Name == "quad").Material = scene.Materials.Find(m => m.Name == "per pixel");
+            Near(new float[] { 1, 2, -3 }, RenderFrame(scene).Single().EffectValues["Light_WS"]);
         }
 
         internal const string Source = @"

@@ -449,20 +449,19 @@ namespace EvleDex
       writer.Write(dispersion);
       writer.Write((int) repartition);
 
-      // Writes 0 when the light was never resolved, and it is resolved only while drawing. A scene
-      // saved before its first draw therefore loses its light reference, even if one was loaded.
+      // A light not yet resolved (it is resolved only while drawing) keeps its loaded ID.
       if (light != null)
         writer.Write(light.ID);
       else
-        writer.Write(0);
+        writer.Write(lightID);
     }
 
     private void CheckLoadedSizes()
     {
       // Runs before any texture or scale array is built from these file values. The long product
       // catches width times height overflowing int before the arrays are sized.
-      if (textureWidth <= 0 || textureHeight <= 0 || dispersion <= 0 ||
-          extrusionsCount <= 0 ||
+      if (textureWidth <= 0 || textureHeight <= 0 || dispersion < 0 ||
+          extrusionsCount < 0 ||
           (long) textureWidth * textureHeight > int.MaxValue)
         throw new System.IO.InvalidDataException(
           "Invalid fur settings in scene file.");
@@ -483,8 +482,7 @@ namespace EvleDex
 
     private void ComputeScaleFactors()
     {
-      // Depends on extrusionsCount being positive: zero makes temp[0] throw, and a negative count
-      // makes the array allocation throw.
+      // Zero extrusions give no shells; a negative count makes the array allocation throw.
       var temp = new float[extrusionsCount];
       // Step between exponents. Example with the defaults (-0.7, 0.1, 16 layers): cd = 0.8 / 16 =
       // 0.05, so the exponents run -0.7, -0.65, ... up to -0.05 and never reach maxExp itself.
@@ -509,7 +507,7 @@ namespace EvleDex
 
       // Subtracting the first value makes layer 0 an offset of zero, and the offsets grow
       // exponentially, so outer shells spread further apart than inner ones.
-      var first = temp[0];
+      var first = extrusionsCount > 0 ? temp[0] : 0f;
 
       for (int i = 0; i < extrusionsCount; i++)
       {
@@ -562,9 +560,9 @@ namespace EvleDex
       var rand = new Random();
       // Number of speckles to place, one per dispersion-sized cell on average. Example: 256 / 10 =
       // 25 and 25 * 25 = 625. Spots are drawn with replacement, so some can land twice and fewer
-      // distinct pixels get lit.
-      int max = textureHeight / dispersion *
-                (textureWidth / dispersion);
+      // distinct pixels get lit. A dispersion of 0 counts as 1, one cell per pixel.
+      int max = textureHeight / Math.Max(1, dispersion) *
+                (textureWidth / Math.Max(1, dispersion));
       var size = 0;
 
       while (size < max)
@@ -580,15 +578,15 @@ namespace EvleDex
 
     private void ComputeFurBufferUniform()
     {
-      // Sized for one cell per pixel, which is enough for any dispersion of 1 or more. Only the
-      // first cid entries get filled.
+      // Sized for one cell per pixel, which is enough for any dispersion of 1 or more; 0 steps as 1.
+      // Only the first cid entries get filled.
       var map = new Cell[textureHeight * textureWidth];
       int i, j;
       int cid = 0;
 
-      for (i = 0; i < textureWidth; i += dispersion)
+      for (i = 0; i < textureWidth; i += Math.Max(1, dispersion))
       {
-        for (j = 0; j < textureHeight; j += dispersion)
+        for (j = 0; j < textureHeight; j += Math.Max(1, dispersion))
         {
           map[cid].imin = i;
           map[cid].jmin = j;
@@ -657,7 +655,15 @@ namespace EvleDex
       var gs = texture.LockRectangle(0,
         0, out pStride);
 
-      gs.Write(buffer);
+      // Row by row at the texture's pitch; the buffer is indexed [x, y].
+      var row = new int[buffer.GetLength(0)];
+      for (var y = 0; y < buffer.GetLength(1); y++)
+      {
+        for (var x = 0; x < row.Length; x++)
+          row[x] = buffer[x, y];
+        gs.Seek(y * pStride, System.IO.SeekOrigin.Begin);
+        gs.Write(row);
+      }
 
       texture.UnlockRectangle(0);
     }

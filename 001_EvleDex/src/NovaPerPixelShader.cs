@@ -369,7 +369,7 @@ namespace EvleDex
                 if (lights[i] != null)
                     writer.Write(lights[i].ID);
                 else
-                    writer.Write(0);
+                    writer.Write(lightsID[i]);
             }
             writer.Write(refractionLevel);
             writer.Write(refractionIndex);
@@ -693,7 +693,8 @@ namespace EvleDex
 			GraphicsStream adjBuffer = null;
 			int[] adjacency = new int[mesh.NumberFaces * 3];
 			mesh.GenerateAdjacency(0.0f, adjacency);
-			den = System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement(adjacency, 0);
+			System.Runtime.InteropServices.GCHandle pin = System.Runtime.InteropServices.GCHandle.Alloc(adjacency, System.Runtime.InteropServices.GCHandleType.Pinned);
+			den = pin.AddrOfPinnedObject();
 			adjBuffer = new GraphicsStream(den, adjacency.Length, true, false);
 			Geometry.ComputeTangentFrame(mesh,
 				(int)DeclarationUsage.TextureCoordinate, 0,
@@ -706,6 +707,7 @@ namespace EvleDex
 			bitangents.Dispose();
             if(adjBuffer != null)
 			adjBuffer.Dispose();
+			pin.Free();
 		}
 
         public override void Dispose()

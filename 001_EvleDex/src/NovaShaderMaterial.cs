@@ -38,11 +38,10 @@ namespace EvleDex
 
 			// Missing resources leave file null for this call. Compile messages are kept in
 			// compilationErrors.
-			effect = Effect.FromStream(	DranoLiaCore.D3DDevice, file, null, null, 
+			using (file)
+				effect = Effect.FromStream(	DranoLiaCore.D3DDevice, file, null, null, 
 										ShaderFlags.NotCloneable | (usePartialPrecision? ShaderFlags.PartialPrecision : ShaderFlags.None), 
 										null, out compilationErrors);
-
-			file.Close();
 		}
 
 		~NovaShaderMaterial()
