@@ -232,38 +232,21 @@ namespace EvleDex.Tests
             byte[] bytes = saved.ToArray();
             scene.CreateFurShader("copy").LoadMXB(new BinaryReader(new MemoryStream(bytes)));
 
-            // Width, height, extrusions and dispersion, 60, 56, 24 and 12 bytes from the end, set to -1.
+            // Width, height, extrusions and dispersion, 60, 56, 24 and 12 bytes from the end, set to 0.
             foreach (int fromEnd in new[] { 60, 56, 24, 12 })
             {
                 byte[] broken = (byte[])bytes.Clone();
-                Array.Copy(BitConverter.GetBytes(-1), 0, broken, broken.Length - fromEnd, 4);
+                Array.Copy(BitConverter.GetBytes(0), 0, broken, broken.Length - fromEnd, 4);
                 Exception e = Assert.Throws<InvalidDataException>(() => scene.CreateFurShader("bad").LoadMXB(new BinaryReader(new MemoryStream(broken))));
                 Assert.Equal("Invalid fur settings in scene file.", e.Message);
             }
-        }
 
-        [Fact]
-        public void FurTakesZeroDispersionAsOneSpeckleAPixelAndZeroExtrusionsAsNoShells()
-        {
-            NovaObject quad = Quad(out NovaScene scene);
-            NovaFurShader fur = scene.CreateFurShader("fur");
-            fur.ExtrusionsCount = 1;
-            fur.TextureWidth = 8;
-            fur.TextureHeight = 4;
-            fur.Repartition = NovaFurShader.RepartitionTypes.Uniform;
-            fur.Dispersion = 0;
-            quad.Material = fur;
-            Assert.All(Texels(RenderFrame(scene).Single().EffectValues["FurTexture"]), t => Assert.Equal(204u, (uint)t >> 24));
+            // The options refuse them too, and the material keeps its settings.
+            NovaFurShader fur = scene.CreateFurShader("set");
             fur.Repartition = NovaFurShader.RepartitionTypes.Complete;
-            Assert.Contains(Texels(RenderFrame(scene).Single().EffectValues["FurTexture"]), t => (uint)t >> 24 == 204);
-
-            fur.ExtrusionsCount = 0;
-            Assert.Empty(RenderFrame(scene));
-            MemoryStream saved = new MemoryStream();
-            fur.SaveMXB(new BinaryWriter(saved), 0);
-            NovaFurShader copy = scene.CreateFurShader("copy");
-            copy.LoadMXB(new BinaryReader(new MemoryStream(saved.ToArray())));
-            Assert.Equal(new[] { 0, 0 }, new[] { copy.Dispersion, copy.ExtrusionsCount });
+            Assert.Throws<ArgumentOutOfRangeException>(() => fur.Dispersion = 0);
+            Assert.Throws<ArgumentOutOfRangeException>(() => fur.ExtrusionsCount = 0);
+            Assert.Equal(new[] { 10, 16 }, new[] { fur.Dispersion, fur.ExtrusionsCount });
         }
 
         [Fact]

@@ -84,6 +84,8 @@ namespace EvleDex
       get => dispersion;
       set
       {
+        // Refused below 1, as CheckLoadedSizes refuses it in a file: no speckle cell has a size of 0.
+        if (value <= 0) throw new ArgumentOutOfRangeException(nameof(Dispersion));
         dispersion = value;
         ComputeTexture();
       }
@@ -139,6 +141,8 @@ namespace EvleDex
       get => extrusionsCount;
       set
       {
+        // Refused below 1, as CheckLoadedSizes refuses it in a file.
+        if (value <= 0) throw new ArgumentOutOfRangeException(nameof(ExtrusionsCount));
         extrusionsCount = value;
         ComputeScaleFactors();
       }
@@ -460,8 +464,8 @@ namespace EvleDex
     {
       // Runs before any texture or scale array is built from these file values. The long product
       // catches width times height overflowing int before the arrays are sized.
-      if (textureWidth <= 0 || textureHeight <= 0 || dispersion < 0 ||
-          extrusionsCount < 0 ||
+      if (textureWidth <= 0 || textureHeight <= 0 || dispersion <= 0 ||
+          extrusionsCount <= 0 ||
           (long) textureWidth * textureHeight > int.MaxValue)
         throw new System.IO.InvalidDataException(
           "Invalid fur settings in scene file.");
@@ -482,7 +486,8 @@ namespace EvleDex
 
     private void ComputeScaleFactors()
     {
-      // Zero extrusions give no shells; a negative count makes the array allocation throw.
+      // Depends on extrusionsCount being positive: zero makes temp[0] throw, and a negative count
+      // makes the array allocation throw.
       var temp = new float[extrusionsCount];
       // Step between exponents. Example with the defaults (-0.7, 0.1, 16 layers): cd = 0.8 / 16 =
       // 0.05, so the exponents run -0.7, -0.65, ... up to -0.05 and never reach maxExp itself.
@@ -507,7 +512,7 @@ namespace EvleDex
 
       // Subtracting the first value makes layer 0 an offset of zero, and the offsets grow
       // exponentially, so outer shells spread further apart than inner ones.
-      var first = extrusionsCount > 0 ? temp[0] : 0f;
+      var first = temp[0];
 
       for (int i = 0; i < extrusionsCount; i++)
       {
@@ -560,9 +565,9 @@ namespace EvleDex
       var rand = new Random();
       // Number of speckles to place, one per dispersion-sized cell on average. Example: 256 / 10 =
       // 25 and 25 * 25 = 625. Spots are drawn with replacement, so some can land twice and fewer
-      // distinct pixels get lit. A dispersion of 0 counts as 1, one cell per pixel.
-      int max = textureHeight / Math.Max(1, dispersion) *
-                (textureWidth / Math.Max(1, dispersion));
+      // distinct pixels get lit.
+      int max = textureHeight / dispersion *
+                (textureWidth / dispersion);
       var size = 0;
 
       while (size < max)
@@ -578,15 +583,15 @@ namespace EvleDex
 
     private void ComputeFurBufferUniform()
     {
-      // Sized for one cell per pixel, which is enough for any dispersion of 1 or more; 0 steps as 1.
-      // Only the first cid entries get filled.
+      // Sized for one cell per pixel, which is enough for any dispersion of 1 or more. Only the
+      // first cid entries get filled.
       var map = new Cell[textureHeight * textureWidth];
       int i, j;
       int cid = 0;
 
-      for (i = 0; i < textureWidth; i += Math.Max(1, dispersion))
+      for (i = 0; i < textureWidth; i += dispersion)
       {
-        for (j = 0; j < textureHeight; j += Math.Max(1, dispersion))
+        for (j = 0; j < textureHeight; j += dispersion)
         {
           map[cid].imin = i;
           map[cid].jmin = j;
