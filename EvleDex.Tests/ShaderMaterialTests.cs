@@ -258,6 +258,39 @@ namespace EvleDex.Tests
                 Exception e = Assert.Throws<InvalidDataException>(() => scene.CreateFurShader("bad").LoadMXB(new BinaryReader(new MemoryStream(broken))));
                 Assert.Equal("Invalid fur settings in scene file.", e.Message);
             }
+
+            // The options refuse them too, and the material keeps its settings.
+            NovaFurShader fur = scene.CreateFurShader("set");
+            fur.Repartition = NovaFurShader.RepartitionTypes.Complete;
+            Assert.Throws<ArgumentOutOfRangeException>(() => fur.Dispersion = 0);
+            Assert.Throws<ArgumentOutOfRangeException>(() => fur.ExtrusionsCount = 0);
+            Assert.Equal(new[] { 10, 16 }, new[] { fur.Dispersion, fur.ExtrusionsCount });
+        }
+
+        [Fact]
+        public void FurAndPerPixelLightsSurviveALoadedSceneSavedBeforeItIsDrawn()
+        {
+            NovaObject quad = Quad(out NovaScene scene);
+            NovaLight lamp = scene.CreateLight("lamp");
+            lamp.Type = LightType.Point;
+            lamp.Position = new Vector3(1, 2, -3);
+            NovaFurShader fur = scene.CreateFurShader("fur");
+            fur.ExtrusionsCount = 1;
+            fur.Light = lamp;
+            scene.CreatePerPixelShader("per pixel").Lights[0] = lamp;
+            quad.Material = fur;
+            for (int i = 0; i < 2; i++)
+            {
+                string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".mxb");
+                scene.Save(file, NovaScene.SaveOptions.None);
+                scene = Host.NewScene();
+                scene.Load(file);
+                File.Delete(file);
+            }
+
+            Assert.Equal("FurTechniqueLight", RenderFrame(scene).Single().EffectTechnique);
+            scene.Objects.Find(o => o.Name == "quad").Material = scene.Materials.Find(m => m.Name == "per pixel");
+            Near(new float[] { 1, 2, -3 }, RenderFrame(scene).Single().EffectValues["Light_WS"]);
         }
 
         internal const string Source = @"

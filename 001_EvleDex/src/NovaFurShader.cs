@@ -84,6 +84,8 @@ namespace EvleDex
       get => dispersion;
       set
       {
+        // Refused below 1, as CheckLoadedSizes refuses it in a file: no speckle cell has a size of 0.
+        if (value <= 0) throw new ArgumentOutOfRangeException(nameof(Dispersion));
         dispersion = value;
         ComputeTexture();
       }
@@ -139,6 +141,8 @@ namespace EvleDex
       get => extrusionsCount;
       set
       {
+        // Refused below 1, as CheckLoadedSizes refuses it in a file.
+        if (value <= 0) throw new ArgumentOutOfRangeException(nameof(ExtrusionsCount));
         extrusionsCount = value;
         ComputeScaleFactors();
       }
@@ -449,12 +453,11 @@ namespace EvleDex
       writer.Write(dispersion);
       writer.Write((int) repartition);
 
-      // Writes 0 when the light was never resolved, and it is resolved only while drawing. A scene
-      // saved before its first draw therefore loses its light reference, even if one was loaded.
+      // A light not yet resolved (it is resolved only while drawing) keeps its loaded ID.
       if (light != null)
         writer.Write(light.ID);
       else
-        writer.Write(0);
+        writer.Write(lightID);
     }
 
     private void CheckLoadedSizes()
@@ -657,7 +660,15 @@ namespace EvleDex
       var gs = texture.LockRectangle(0,
         0, out pStride);
 
-      gs.Write(buffer);
+      // Row by row at the texture's pitch; the buffer is indexed [x, y].
+      var row = new int[buffer.GetLength(0)];
+      for (var y = 0; y < buffer.GetLength(1); y++)
+      {
+        for (var x = 0; x < row.Length; x++)
+          row[x] = buffer[x, y];
+        gs.Seek(y * pStride, System.IO.SeekOrigin.Begin);
+        gs.Write(row);
+      }
 
       texture.UnlockRectangle(0);
     }
