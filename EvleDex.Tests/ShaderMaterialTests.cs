@@ -304,6 +304,15 @@ technique Twice { pass P0 { } pass P1 { } }
             Assert.Equal(2, draws.Count);
             Near(new float[] { 20 }, draws[1].EffectValues["Shine"]);
 
+            // Code without the chosen technique falls back to the first one.
+            Assert.True(smart.Compile(Source.Replace("Twice", "Double")));
+            Assert.Equal("Main", smart.ActiveTechnique);
+            Assert.Single(RenderFrame(scene));
+
+            // A procedural texture of an unknown profile creates nothing, and the next compile still releases the rest.
+            Assert.True(smart.Compile(@"texture Noise < string function = ""Make""; string type = ""Sphere""; >;
+float4 Make() : COLOR { return 0; }
+technique T { pass P { } }"));
             Assert.False(smart.Compile("float4 Broken = {1, 2\ntechnique T { pass P { } }"));
             Assert.Contains("error", smart.CompilationErrors);
             Assert.Empty(smart.Parameters);
@@ -359,7 +368,41 @@ technique T { pass P { } }"));
             Texture loaded = (Texture)RenderFrame(scene).Single().EffectValues["Diffuse"];
             Assert.Equal(8, loaded.GetLevelDescription(0).Width);
             Assert.Equal(4, loaded.GetLevelDescription(0).Height);
+
+            // An empty path unbinds and releases the texture.
+            diffuse.Value = "";
+            Assert.Null(RenderFrame(scene).Single().EffectValues["Diffuse"]);
+            Assert.True(loaded.Disposed);
             File.Delete(file);
+        }
+
+        [Fact]
+        public void ASavedSmartShaderLoadsPastAWidgetWithoutValueAndWhenItsCodeNoLongerCompiles()
+        {
+            NovaScene scene = Host.NewScene();
+            NovaSmartShader smart = scene.CreateSmartShader("smart"), copy = scene.CreateSmartShader("copy");
+            Assert.True(smart.Compile(@"string Note < string UIWidget = ""Numeric""; > = ""n"";
+float Shine < string UIWidget = ""Slider""; > = 8;
+technique T { pass P { } }"));
+            smart.Parameters[1].Value = 20f;
+            // Bytes as text, one character each, so the saved code can be edited in place.
+            System.Text.Encoding bytes = System.Text.Encoding.GetEncoding(28591);
+            string Saved()
+            {
+                MemoryStream saved = new MemoryStream();
+                smart.SaveMXB(new BinaryWriter(saved), 0);
+                return bytes.GetString(saved.ToArray());
+            }
+            BinaryReader Reader(string saved) => new BinaryReader(new MemoryStream(bytes.GetBytes(saved)));
+            copy.LoadMXB(Reader(Saved()));
+            Assert.Equal(20f, copy.Parameters[1].Value);
+
+            // Saved code that no longer compiles leaves its named entries unmatched.
+            Assert.True(smart.Compile("float4x4 WVP : WorldViewProjection;\ntechnique T { pass P { } }"));
+            BinaryReader reader = Reader(Saved().Replace("technique", "technic{}"));
+            copy.LoadMXB(reader);
+            Assert.Contains("error", copy.CompilationErrors);
+            Assert.Equal(reader.BaseStream.Length, reader.BaseStream.Position);
         }
     }
 }

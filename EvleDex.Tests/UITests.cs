@@ -115,6 +115,22 @@ technique Other { pass P0 { } }";
         }
 
         [Fact]
+        public void ParameterDialogTakesNumericValuesBelowZeroAboveHundredAndIntegers()
+        {
+            NovaSmartShader shader = new NovaSmartShader("smart", Host.NewScene());
+            Assert.True(shader.Compile(@"float Offset < string UIWidget = ""Numeric""; > = -5;
+int Count < string UIWidget = ""Numeric""; > = 300;
+technique T { pass P { } }"), shader.CompilationErrors);
+            using (NovaSmartShaderParametersEditor dialog = new NovaSmartShaderParametersEditor { Parameters = shader.Parameters })
+            {
+                NumericUpDown[] boxes = dialog.Controls.OfType<NumericUpDown>().ToArray();
+                Assert.Equal(new[] { -5m, 300m }, boxes.Select(b => b.Value));
+                boxes[1].Value = 7;
+                Assert.Equal(7, shader.Parameters[1].Value);
+            }
+        }
+
+        [Fact]
         public void Vector3PropertyConvertsInTheCurrentCultureAndTheDesignerEditsIt()
         {
             NovaTarget target = new NovaTarget(new Vector3(1.5f, -2, 3));

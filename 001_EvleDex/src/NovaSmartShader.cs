@@ -73,7 +73,7 @@ namespace EvleDex
                 if (parameter.AffectedValue != null) affectedVars.Add(parameter.Name, parameter.AffectedValue);
             }
             // The technique is remembered by name because its handle dies with the old effect.
-            // When there was none, SelectActiveTechnique picks one.
+            // When there was none, or the new code lacks it, SelectActiveTechnique picks one.
             string previousActiveTechnique = "";
             if (effect != null && effect.Technique != null) previousActiveTechnique = effect.GetTechniqueDescription(effect.Technique).Name;
 
@@ -88,7 +88,8 @@ namespace EvleDex
             if (effect != null)
             {
                 // We retrieve some infos from compiled shader
-                if (previousActiveTechnique != "") effect.Technique = effect.GetTechnique(previousActiveTechnique);
+                activeTechnique = previousActiveTechnique != "" ? effect.GetTechnique(previousActiveTechnique) : null;
+                if (activeTechnique != null) effect.Technique = activeTechnique;
                 else SelectActiveTechnique();
                 needPrepare = true;
                 // PrepareParameters appends to the parameter list, so it relies on Dispose having
@@ -194,13 +195,13 @@ namespace EvleDex
                                 TextureLoader.FillTexture((Texture)generatedTexture, shader);
                                 break;
                             case "CUBE":
-                            case "3D":
                                 // A cube texture takes width as its edge length; height and depth
                                 // are not used.
                                 generatedTexture = new CubeTexture(DranoLiaCore.D3DDevice, width, 1, 0, generatedFormat, Pool.Managed);
                                 TextureLoader.FillTexture((CubeTexture)generatedTexture, shader);
                                 break;
                             case "VOLUME":
+                            case "3D":
                                 generatedTexture = new VolumeTexture(DranoLiaCore.D3DDevice, width, height, depth, 1, 0, generatedFormat, Pool.Managed);
                                 TextureLoader.FillTexture((VolumeTexture)generatedTexture, shader);
                                 break;
@@ -210,7 +211,7 @@ namespace EvleDex
                     }
                     catch
                     { }
-                    disposablesObjects.Add(generatedTexture);
+                    if (generatedTexture != null) disposablesObjects.Add(generatedTexture);
 
                     shader.Dispose();
                     stream.Dispose();
@@ -1306,6 +1307,7 @@ namespace EvleDex
             }
 
             string[] str = name.Split(':');
+            if (str.Length < 2) return null;
             int index = int.Parse(str[1]);
             int texIndex = -1;
             foreach (NovaSmartShaderParameter parameter_loopVariable in parameters)

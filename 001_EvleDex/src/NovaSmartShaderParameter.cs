@@ -159,14 +159,19 @@ namespace EvleDex
                             effect.SetValue(handle, (Microsoft.DirectX.Direct3D.ColorValue)value);
                             break;
                         case NovaSmartShaderParameterUIType.FilePicker:
-                            // The previous texture is released before the new one is loaded, so
-                            // each parameter holds at most one texture.
-                            if (oldTexture != null) oldTexture.Dispose();
+                            // The previous texture is released and unbound before the new one is
+                            // loaded, so each parameter holds at most one texture.
+                            if (oldTexture != null)
+                            {
+                                oldTexture.Dispose();
+                                oldTexture = null;
+                                effect.SetValue(handle, oldTexture);
+                            }
                             // An empty path or "none" loads nothing, but the text is still stored
                             // as the value.
                             if (!string.IsNullOrEmpty(value.ToString()) && value.ToString().ToLower() != "none")
                             {
-                                Stream texStream = NovaResourceManager.LoadData(value.ToString());
+                                using (Stream texStream = NovaResourceManager.LoadData(value.ToString()))
                                 if (texStream != null)
                                 {
                                     switch (parameterDescription.Type)
@@ -185,7 +190,6 @@ namespace EvleDex
 
                                     }
                                     effect.SetValue(handle, oldTexture);
-                                    texStream.Dispose();
                                 }
                             }
                             break;
@@ -222,8 +226,8 @@ namespace EvleDex
 
         /// <summary>
         /// Layout: the name, then for any UI type other than None a one-character tag (0 for
-        /// colour, float or int, 1 for bool, 2 for file) followed by the value. None writes the
-        /// name alone.
+        /// colour, float or int, 1 for bool, 2 for file) followed by the value. None, and a
+        /// numeric or slider whose type is not bool, float or int, write the name alone.
         /// </summary>
         internal void SaveMXB(BinaryWriter writer)
         {
@@ -275,7 +279,8 @@ namespace EvleDex
             if (UIType == NovaSmartShaderParameterUIType.None) return;
             // The branch below is chosen from UIType and the parameter type, not from this tag.
             // Both must match what they were when the data was saved.
-            char id = reader.ReadChar();
+            if (UIType == NovaSmartShaderParameterUIType.ColorPicker || UIType == NovaSmartShaderParameterUIType.FilePicker || parameterDescription.Type == Microsoft.DirectX.Direct3D.ParameterType.Bool
+                || parameterDescription.Type == Microsoft.DirectX.Direct3D.ParameterType.Float || parameterDescription.Type == Microsoft.DirectX.Direct3D.ParameterType.Int) reader.ReadChar();
             switch (UIType)
             {
                 case NovaSmartShaderParameterUIType.ColorPicker:
@@ -315,6 +320,7 @@ namespace EvleDex
             if (oldTexture != null)
             {
                 oldTexture.Dispose();
+                oldTexture = null;
             }
         }
 

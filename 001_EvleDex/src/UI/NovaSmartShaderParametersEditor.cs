@@ -63,10 +63,11 @@ namespace EvleDex.UI
                             NumericUpDown nup = new NumericUpDown();
                             nup.DecimalPlaces = 2;
                             nup.Increment = Convert.ToDecimal(param.Steps);
-                            // This unboxes, so Value must hold a float. Minimum and Maximum stay
-                            // at the control's defaults of 0 to 100, and a value outside that
-                            // range throws.
-                            nup.Value = Convert.ToDecimal((float)param.Value);
+                            // The control's default range of 0 to 100 is widened so that any
+                            // value of the parameter, float or int, fits.
+                            nup.Minimum = decimal.MinValue;
+                            nup.Maximum = decimal.MaxValue;
+                            nup.Value = Convert.ToDecimal(param.Value);
                             nup.ValueChanged += new EventHandler(nup_ValueChanged);
                             control = nup;
                             break;
@@ -128,15 +129,14 @@ namespace EvleDex.UI
         {
             NumericUpDown nup = sender as NumericUpDown;
             NovaSmartShaderParameter param = nup.Tag as NovaSmartShaderParameter;
-            param.Value = Convert.ToSingle(nup.Value);
+            param.Value = Convert.ChangeType(nup.Value, param.Value.GetType());
         }
 
         void floatEditor_ValueChanged(object sender, EventArgs e)
         {
             NovaFloatEditor floatEditor = sender as NovaFloatEditor;
             NovaSmartShaderParameter param = floatEditor.Tag as NovaSmartShaderParameter;
-            // ChangeType keeps the parameter's existing runtime type, unlike the numeric box,
-            // which always stores a float.
+            // ChangeType keeps the parameter's existing runtime type, as the numeric box does.
             param.Value = Convert.ChangeType(floatEditor.Value, param.Value.GetType());
         }
 
@@ -153,6 +153,7 @@ namespace EvleDex.UI
                 // earlier alpha in the parameter is lost.
                 param.Value = Microsoft.DirectX.Direct3D.ColorValue.FromColor(dialog.Color) ;
             }
+            dialog.Dispose();
         }
 
         void PickTexture(object sender, EventArgs e)
@@ -168,6 +169,7 @@ namespace EvleDex.UI
                 btn.Text = Path.GetFileName(dialog.FileName);
                 param.Value = dialog.FileName;
             }
+            dialog.Dispose();
         }
 
 
