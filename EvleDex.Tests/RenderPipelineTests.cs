@@ -412,7 +412,7 @@ namespace EvleDex.Tests
             NovaLight light = scene.CreateLight("sun");
             NovaLensFlare lensFlare = new NovaLensFlare();
             lensFlare.BorderLimit = 100;
-            lensFlare.Flares.Add(new NovaFlare { Position = 0.5f, Size = 10, Color = 0xFF8000 });
+            lensFlare.Flares.Add(new NovaFlare { Position = 0.5f, Size = 10, Color = 0xFF8000, Texture = new NovaTexture(8, 8, false) });
             light.LensFlare = lensFlare;
 
             // Returns the flare's centre and alpha, or null when nothing is drawn, for a light put at
@@ -426,6 +426,8 @@ namespace EvleDex.Tests
                 NovaVertexTL[] quad = Quad(Assert.Single(calls));
                 Assert.Equal(Blend.One, calls[0].RenderState.DestinationBlend);
                 Assert.Equal(0xFF8000, quad[0].diffuse & 0xFFFFFF);
+                Assert.NotNull(calls[0].Textures[0]);
+                Assert.Same(lensFlare.Flares[0].Texture.DirectXTexture, calls[0].Textures[0]);
                 return new[] { (quad[0].x + quad[3].x) / 2, (quad[0].y + quad[3].y) / 2, (uint)quad[0].diffuse >> 24 };
             };
             RenderFrame(scene);
@@ -435,6 +437,9 @@ namespace EvleDex.Tests
             // 50 px past the right edge: half faded; past the border limit: not drawn.
             Assert.Equal(127f, flareFor(370, 120)[2]);
             Assert.Null(flareFor(430, 120));
+            // Given to its light again once drawn, the flare keeps its texture.
+            light.LensFlare = lensFlare;
+            Assert.Equal(new float[] { 110, 90, 255 }, flareFor(60, 60));
             // A light behind the camera gives no flare.
             light.Position = new Vector3(0, 0, -20);
             Assert.Empty(RenderFrame(scene));

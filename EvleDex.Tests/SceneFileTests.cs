@@ -148,6 +148,27 @@ Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod)
         }
 
         [Fact]
+        public void SavedLightsLoadBackWithTheirShadowMapsOrWithNoTypeSet()
+        {
+            string file = Path.Combine(NewFolder(), "lights.mxb");
+            NovaScene saved = Host.NewScene();
+            NovaLight sun = saved.CreateLight("sun");
+            sun.Type = LightType.Directional;
+            sun.ShadowMapSize = 256;
+            saved.CreateLight("lamp").Position = new Vector3(1, 2, 3);
+            saved.Save(file, NovaScene.SaveOptions.None);
+
+            NovaScene scene = Host.NewScene();
+            scene.Load(file);
+            NovaLight light = scene.Lights.Find(l => l.Name == "sun");
+            Assert.Equal(LightType.Directional, light.Type);
+            Assert.Equal(NovaLight.SupportedShadowMethods.ShadowMaps, light.ShadowMethod);
+            Assert.Equal(256, light.ShadowMapSize);
+            // A light whose type was never set keeps its fields, and those after it theirs.
+            Assert.Equal(new Vector3(1, 2, 3), scene.Lights.Find(l => l.Name == "lamp").Position);
+        }
+
+        [Fact]
         public void TheSameFileLoadedTwiceGetsDistinctIDsWithItsLinks()
         {
             string folder = NewFolder(), file = Path.Combine(folder, "scene.mxb");

@@ -190,7 +190,10 @@ namespace EvleDex
                     cdy < pdy2 &&
                     cdx2 > pdx &&
                     cdy2 > pdy))
+                {
+                    vertexBuffer.Unlock();
                     return false; // rendering this texture will result into nothing (and crashes in some cases)
+                }
                 // Texture coordinates shrink by the clipped fraction. With cdx 0.5, cdx2 1.5 and
                 // pdx 1, tu grows by 0.5 of the width.
                 tu += (Math.Max(cdx, pdx) - cdx) / (cdx2 - cdx);
@@ -247,7 +250,7 @@ namespace EvleDex
         /// </summary>
         public void Dispose()
         {
-            vertexBuffer.Dispose();
+            Clean();
             // The layout disposes its texture, including one assigned through Texture.
             if (texture != null) texture.Dispose();
         }

@@ -65,8 +65,12 @@ namespace EvleDex
 				// Dispose use the layout, so an emitter must be set first.
 				emitter = value;
 
+				// The old layout lets go of the last flare's texture first: the flare keeps it.
 				if (layout != null)
+				{
+					layout.Texture = null;
 					layout.Dispose();
+				}
 
 				layout = new NovaLayout(emitter.ParentScene);
 				layout.Effect = NovaLayout.LayoutEffects.SourceOne;

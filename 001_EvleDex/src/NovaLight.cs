@@ -369,8 +369,8 @@ namespace EvleDex
             set
             {
                 lensFlare = value;
-                // Assigning null throws here, since the emitter is set unconditionally.
-                lensFlare.Emitter = this;
+                // Null removes the flare.
+                if (lensFlare != null) lensFlare.Emitter = this;
             }
         }
 
@@ -607,8 +607,7 @@ namespace EvleDex
             bool useShadowMaps = !((flags & (512)) == 0);
 
             // Shadow-map lights fall back to shadow volumes when the hardware lacks shadow map
-            // support, but the map size and bias are then not read, so the stream position depends
-            // on this flag too.
+            // support; the stored map size and bias are read all the same.
             if (!DranoLiaCore.IsHardwareShadowMapsPresent) useShadowMaps = false;
 
             //-----
@@ -626,15 +625,16 @@ namespace EvleDex
                 shadowGenerator = new NovaShadowGenerator(this);
                 shadowGenerator.LoadMXB(reader);
 
-                if (useShadowMaps)
+                if ((flags & 512) != 0)
                 {
                     shadowMapSize = reader.ReadInt32();
                     // The file stores depth bias in units of 0.0001; SaveMXB divides by the same
                     // factor, so a stored 2.0 loads as 0.0002.
                     depthBias = 0.0001f * reader.ReadSingle();     
-                    // Assigned through the property so the shadow generator's UseShadowMaps flag
-                    // is updated; the setter also drops to None for non-directional lights.
-                    ShadowMethod = SupportedShadowMethods.ShadowMaps;
+                    // Set past the property, whose directional-only rule would see the light type
+                    // that is read further on; the shadow generator's flag is updated as it does.
+                    shadowMethod = useShadowMaps ? SupportedShadowMethods.ShadowMaps : SupportedShadowMethods.ShadowVolumes;
+                    shadowGenerator.UseShadowMaps = useShadowMaps;
                 }
                 else
                     ShadowMethod = SupportedShadowMethods.ShadowVolumes;
@@ -846,9 +846,10 @@ namespace EvleDex
                 case Microsoft.DirectX.Direct3D.LightType.Spot:
                     writer.Write((short)1);
                     break;
-                // Other light types write no type code, which shifts every following field when
-                // the file is read back.
+                // A light whose type was never set writes a code LoadMXB does not know, which
+                // leaves the loaded light's type unset too.
                 default:
+                    writer.Write((short)-1);
                     break;
             }
 

@@ -140,8 +140,10 @@ namespace EvleDex
                     hWorldViewProjection = ((BaseEffect)effect).GetParameter(null, "g_mWorldViewProjection");
                     hFarClip = ((BaseEffect)effect).GetParameter(null, "g_fFarClip");
                     hLightTypePosition = ((BaseEffect)effect).GetParameter(null, "g_bLightTypePosition");
-                    // The declaration is created only in shadow volume mode and is released only
-                    // in Dispose.
+                    // The declaration is created only in shadow volume mode; the one a previous
+                    // load made is released here, the last one in Dispose.
+                    if (shadowDeclaration != null)
+                        shadowDeclaration.Dispose();
                     shadowDeclaration = new VertexDeclaration(DranoLiaCore.D3DDevice, NovaShadowShaderHelper.NovaShadowDeclaration);
                 }
             }

@@ -298,6 +298,11 @@ namespace EvleDex
             // buffers without disposing twice.
             if (ib != null && !ib.Disposed) ib.Dispose();
             if (ibSystem != null && !ibSystem.Disposed) ibSystem.Dispose();
+            // The occlusion query, its bounding box and the cumulate buffer are this sub-object's own.
+            Invalidate();
+            if (boundingBoxVB != null && !boundingBoxVB.Disposed) boundingBoxVB.Dispose();
+            if (boundingBoxIB != null && !boundingBoxIB.Disposed) boundingBoxIB.Dispose();
+            if (ibCumulate != null && !ibCumulate.Disposed) ibCumulate.Dispose();
         }
 
         #endregion
