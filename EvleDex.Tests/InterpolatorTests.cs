@@ -53,6 +53,8 @@ namespace EvleDex.Tests
 
             itp = Keys(NovaInterpolator.InterpolatorTypes.Linear, new Vector3());
             itp.LoopAfter = NovaInterpolator.InterpolationLoop.Constant;
+            // Keys set in code have no KeyMax to wrap at, so the last value holds.
+            Assert.Equal(10f, itp.GetValue(150).X, 4);
             itp = SavedAndLoaded(itp, 200);
             Assert.Equal(10f, itp.GetValue(150).X, 4);
 
@@ -63,6 +65,19 @@ namespace EvleDex.Tests
             itp = Keys(NovaInterpolator.InterpolatorTypes.Linear, new Vector3());
             itp.LoopBefore = NovaInterpolator.InterpolationLoop.Constant;
             Assert.Equal(0f, itp.GetValue(-30).X, 4);
+        }
+
+        [Fact]
+        public void ASingleKeyHoldsItsValueInEveryLoopMode()
+        {
+            NovaVector3Interpolator itp = new NovaVector3Interpolator();
+            itp.Datas = new[] { new NovaVector3Interpolator.KeyFrame(100, new Vector3(3, 0, 0), new Vector3(), new Vector3()) };
+            foreach (NovaInterpolator.InterpolationLoop loop in new[] { NovaInterpolator.InterpolationLoop.Relative, NovaInterpolator.InterpolationLoop.Cycle })
+            {
+                itp.LoopBefore = itp.LoopAfter = loop;
+                Assert.Equal(3f, itp.GetValue(150).X);
+                Assert.Equal(3f, itp.GetValue(50).X);
+            }
         }
 
         [Fact]

@@ -267,6 +267,8 @@ namespace EvleDex.Tests
             int joystickEvents = 0;
             DranoLiaInputManager.MouseEvent += (l, r, m, x, y, z) => mouseEvents.Add($"{l} {r} {m} {x} {y} {z}");
             DranoLiaInputManager.JoystickEvent += (x, y, z, rx, ry, rz, pov) => joystickEvents++;
+            // Before any keyboard read, no key is down.
+            Assert.False(DranoLiaInputManager.GetKeyState(Key.A));
             using (Form form = new Form())
             {
                 DranoLiaInputManager.Launch(form);

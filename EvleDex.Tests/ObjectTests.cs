@@ -74,7 +74,8 @@ namespace EvleDex.Tests
             // The centre (0,0,1) turns to (2,0,0) after scaling and a quarter turn, then moves by (10,0,0).
             Near(new Vector3(12, 0, 0), obj.BoundingInfo.SphereCenterWorld);
             Assert.Equal(2 * Math.Sqrt(3), obj.BoundingInfo.SphereRadiusWorld, 3);
-            Near(new Vector3(10, -2, 2), obj.BoundingInfo.MinBoxWorld);
+            // The world box is the per-axis minimum of the turned corners.
+            Near(new Vector3(10, -2, -2), obj.BoundingInfo.MinBoxWorld);
             Near(new Vector3(14, 0, 0), obj.SubObjects[1].BoundingInfo.SphereCenterWorld);
         }
 

@@ -472,6 +472,22 @@ namespace EvleDex.Tests
         }
 
         [Fact]
+        public void CameraStopsAtATurnedWall()
+        {
+            // A wall across z = 5 turned an eighth about z: its world box holds all its corners.
+            NovaScene scene = Host.NewScene();
+            NovaObject wall = scene.CreateObject("wall", MakeMesh(new[] { new Vector3(-10, -10, 0), new Vector3(10, -10, 0), new Vector3(-10, 10, 0), new Vector3(10, 10, 0) }, new short[] { 0, 1, 2, 1, 3, 2 }));
+            wall.Position = new Vector3(0, 0, 5);
+            wall.Rotation = new Vector3(0, 0, (float)(Math.PI / 4));
+            NovaCamera camera = scene.CreateCamera("camera");
+            camera.CheckCollisions = true;
+            camera.Ellipsoid = new Vector3(1, 1, 1);
+            camera.Position = new Vector3(8, 0, 0);
+            scene.Animate(0);
+            Assert.True(camera.TryToMoveAndCollide(new Vector3(0, 0, 10), false));
+        }
+
+        [Fact]
         public void FrictionEdgesEpsilonAndCollisionSwitches()
         {
             NovaScene scene;

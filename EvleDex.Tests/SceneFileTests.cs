@@ -107,6 +107,7 @@ light.ShadowGenerator.AddShadowCaster(parent);
             Assert.Equal(4800, scene.AnimationKeyMax);
             NovaObject parent = scene.Objects.Find(o => o.Name == "parent"), child = scene.Objects.Find(o => o.Name == "child");
             Assert.Equal(new Vector3(1, 2, 3), parent.Position);
+            Assert.Equal(-1, parent.AnimationEnd);
             Assert.Equal(4, parent.FacesCount);
             Assert.True(parent.CastShadows);
             Assert.Same(parent, child.ParentEntity);
@@ -145,6 +146,20 @@ Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod)
             NovaGroup group = Assert.Single(scene.Groups);
             Assert.Same(child, Assert.Single(group.Objects));
             Assert.Same(group, Assert.Single(Assert.Single(scene.Variants).Groups));
+        }
+
+        [Fact]
+        public void AFirstLevelVariantHoldingAGroupLeavesTheRestOfTheFileReadable()
+        {
+            string folder = NewFolder(), file = Path.Combine(folder, "scene.mxb");
+            NovaScene saved = Build(folder);
+            saved.Variants[0].IsFirstLevel = true;
+            saved.Save(file, NovaScene.SaveOptions.None);
+
+            NovaScene scene = Host.NewScene();
+            scene.Load(file);
+            Assert.True(Assert.Single(scene.Variants).IsFirstLevel);
+            Assert.Equal(new Vector3(4, 0, 0), Assert.Single(scene.Paths).Spline.Knots[1]);
         }
 
         [Fact]

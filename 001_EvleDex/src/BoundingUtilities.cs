@@ -78,10 +78,14 @@ namespace EvleDex
 
         internal void UpdateWorldDatas(Matrix world, float scale)
         {
-            // Only the two corners are transformed. Under rotation, the world min and max need not
-            // be the per-axis minimum and maximum.
-            MinBoxWorld = Vector3.TransformCoordinate(MinBox, world);
-            MaxBoxWorld = Vector3.TransformCoordinate(MaxBox, world);
+            // All eight corners are transformed, so that under rotation the world min and max are
+            // still the per-axis minimum and maximum.
+            for (int i = 0; i < 8; i++)
+            {
+                Vector3 corner = Vector3.TransformCoordinate(new Vector3((i & 1) != 0 ? MaxBox.X : MinBox.X, (i & 2) != 0 ? MaxBox.Y : MinBox.Y, (i & 4) != 0 ? MaxBox.Z : MinBox.Z), world);
+                MinBoxWorld = i == 0 ? corner : Vector3.Minimize(MinBoxWorld, corner);
+                MaxBoxWorld = i == 0 ? corner : Vector3.Maximize(MaxBoxWorld, corner);
+            }
             SphereCenterWorld = Vector3.TransformCoordinate(SphereCenter, world);
             // The radius scales by a single factor, so this only fits uniform scale.
             SphereRadiusWorld = this.SphereRadius * scale;

@@ -233,11 +233,11 @@ namespace EvleDex
 		}
 
 		/// <summary>
-		/// Holds the last successfully read keyboard state and is null until one read succeeds.
+		/// Reads the last successfully read keyboard state; until one read succeeds, no key is down.
 		/// </summary>
 		public static bool GetKeyState(Key key)
 		{
-			return DranoLiaInputManager.state[key];
+			return DranoLiaInputManager.state != null && DranoLiaInputManager.state[key];
 		}
 
 		private static void CheckKeyState()

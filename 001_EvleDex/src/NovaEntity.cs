@@ -607,7 +607,7 @@ namespace EvleDex
             loopAnimation = reader.ReadInt16() == 1 ? true : false;
 
             animationStart = reader.ReadInt32() * parentScene.AnimationKeyStep;
-            animationEnd = reader.ReadInt32() * parentScene.AnimationKeyStep;
+            animationEnd = Math.Max(-1, reader.ReadInt32() * parentScene.AnimationKeyStep);
             transmitAnimationsParameters = reader.ReadInt16() == 1 ? true : false;
         }
 
@@ -618,9 +618,10 @@ namespace EvleDex
 
             if (parentScene.AnimationKeyStep != 0)
             {
-                // Integer division truncates, so with step 160 an end of 250 is written as 1.
+                // Integer division truncates, so with step 160 an end of 250 is written as 1. An end
+                // of -1 (no end) is written as -1.
                 writer.Write(animationStart / parentScene.AnimationKeyStep);
-                writer.Write(animationEnd / parentScene.AnimationKeyStep);
+                writer.Write(animationEnd < 0 ? -1 : animationEnd / parentScene.AnimationKeyStep);
             }
             else
             {

@@ -460,10 +460,10 @@ namespace EvleDex
 			else
 			{
 				// Before the first key: Cycle shifts Modulo back by whole spans until the time
-				// falls in range; every other mode returns the first value plus the relative
-				// offset.
+				// falls in range; every other mode, and keys spanning no time, return the first
+				// value plus the relative offset.
 				if(next<datas[0].Key)
-					if(LoopBefore==InterpolationLoop.Cycle)
+					if(LoopBefore==InterpolationLoop.Cycle && datas[datas.Length-1].Key > datas[0].Key)
 					{
 						while(next < datas[0].Key)
 						{
@@ -519,6 +519,9 @@ namespace EvleDex
 			else
 				while(ActualKey >= datas.Length-1)
 				{
+					// Keys spanning no time (a single key) cannot loop, so the last value holds.
+					if(datas[datas.Length-1].Key==datas[0].Key)
+						return datas[datas.Length-1].Value+oldValue;
 					switch(LoopAfter)
 					{
 						case InterpolationLoop.Relative:
@@ -532,8 +535,9 @@ namespace EvleDex
 							break;
 						case InterpolationLoop.Constant:
 							// Constant holds the last value until KeyMax, then wraps using KeyMax
-							// instead of the last key.
-							if(next <= KeyMax)
+							// instead of the last key. A KeyMax not past the first key (0 for keys
+							// set in code) cannot wrap, so the last value holds.
+							if(next <= KeyMax || KeyMax <= datas[0].Key)
 								return datas[datas.Length-1].Value;
 							Modulo+=KeyMax-datas[0].Key;
 							break;

@@ -181,7 +181,7 @@ namespace EvleDex
         {
             writer.Write((byte)0);    // NovaVariant type
             NovaResourceManager.Write(writer, name);
-            writer.Write(variants.Count + groups.Count);    // Number of child variants and groups
+            writer.Write(isFirstLevel ? variants.Count : groups.Count);    // Number of child variants or groups written below
             if (isFirstLevel)
                 foreach (NovaVariant variant in variants)
                 {

@@ -405,7 +405,9 @@ namespace EvleDex
             if (!state)
             {
                 internalVortex.EnableGravity(obj.VortexItem.RigidBody, obj.HasPhysicsGravity, new ApplyForcesDelegate(ApplyGravityFn));
-                internalVortex.SetMass(obj.VortexItem.RigidBody, obj.Mass, obj.VortexItem.Ix, obj.VortexItem.Iy, obj.VortexItem.Iz);
+                // As in AddObject, a body with zero mass or zero inertia keeps the mass it was created with.
+                if (obj.Mass > 0 && (obj.VortexItem.Ix != 0 || obj.VortexItem.Iy != 0 || obj.VortexItem.Iz != 0))
+                    internalVortex.SetMass(obj.VortexItem.RigidBody, obj.Mass, obj.VortexItem.Ix, obj.VortexItem.Iy, obj.VortexItem.Iz);
             }
             else
             {
@@ -515,8 +517,9 @@ namespace EvleDex
 
             rigidBodiesUserData.Remove(obj.VortexItem.RigidBody);
 
-            internalVortex.DestroyItem(obj.VortexItem.RigidBody);
+            // The joints go before the body, as in DisableObject: destroying a body frees its joints.
             obj.RemoveAllJoints();
+            internalVortex.DestroyItem(obj.VortexItem.RigidBody);
             VortexItems.Remove(obj.VortexItem);
 
             // After this, Enable, Disable and Remove all return early for this object.
