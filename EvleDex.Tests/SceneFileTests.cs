@@ -107,6 +107,7 @@ light.ShadowGenerator.AddShadowCaster(parent);
             Assert.Equal(4800, scene.AnimationKeyMax);
             NovaObject parent = scene.Objects.Find(o => o.Name == "parent"), child = scene.Objects.Find(o => o.Name == "child");
             Assert.Equal(new Vector3(1, 2, 3), parent.Position);
+            Assert.Equal(-1, parent.AnimationEnd);
             Assert.Equal(4, parent.FacesCount);
             Assert.True(parent.CastShadows);
             Assert.Same(parent, child.ParentEntity);
@@ -166,6 +167,20 @@ Assert.Equal(NovaLight.SupportedShadowMethods.ShadowVolumes, light.ShadowMethod)
             Assert.Equal(256, light.ShadowMapSize);
             // A light whose type was never set keeps its fields, and those after it theirs.
             Assert.Equal(new Vector3(1, 2, 3), scene.Lights.Find(l => l.Name == "lamp").Position);
+        }
+
+        [Fact]
+        public void AFirstLevelVariantHoldingAGroupLeavesTheRestOfTheFileReadable()
+        {
+            string folder = NewFolder(), file = Path.Combine(folder, "scene.mxb");
+            NovaScene saved = Build(folder);
+            saved.Variants[0].IsFirstLevel = true;
+            saved.Save(file, NovaScene.SaveOptions.None);
+
+            NovaScene scene = Host.NewScene();
+            scene.Load(file);
+            Assert.True(Assert.Single(scene.Variants).IsFirstLevel);
+            Assert.Equal(new Vector3(4, 0, 0), Assert.Single(scene.Paths).Spline.Knots[1]);
         }
 
         [Fact]
