@@ -72,11 +72,15 @@ namespace EvleDex.Tests
         {
             NovaVector3Interpolator itp = new NovaVector3Interpolator();
             itp.Datas = new[] { new NovaVector3Interpolator.KeyFrame(100, new Vector3(3, 0, 0), new Vector3(), new Vector3()) };
+            NovaFloatInterpolator single = new NovaFloatInterpolator();
+            single.Datas = new[] { new NovaFloatInterpolator.KeyFrame(100, 3, 0, 0) };
             foreach (NovaInterpolator.InterpolationLoop loop in new[] { NovaInterpolator.InterpolationLoop.Relative, NovaInterpolator.InterpolationLoop.Cycle })
             {
-                itp.LoopBefore = itp.LoopAfter = loop;
+                itp.LoopBefore = itp.LoopAfter = single.LoopBefore = single.LoopAfter = loop;
                 Assert.Equal(3f, itp.GetValue(150).X);
                 Assert.Equal(3f, itp.GetValue(50).X);
+                Assert.Equal(3f, single.GetValue(150));
+                Assert.Equal(3f, single.GetValue(50));
             }
         }
 

@@ -164,6 +164,10 @@ namespace EvleDex.Tests
             NovaObject sky = Box(scene, "sky", new Vector3(0, 0, 1000));
             sky.InfiniteDistance = true;
             Assert.Contains(RenderFrame(scene), c => c.World.M43 == 1000);
+            // Turned, its box around the camera still holds the camera.
+            sky.Rotation = new Vector3(0, (float)(Math.PI / 2), 0);
+            sky.RenderSphereRadius = 0.5f;
+            Assert.Contains(RenderFrame(scene), c => c.World.M43 == 1000);
         }
 
         [Fact]

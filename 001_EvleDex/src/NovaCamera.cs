@@ -496,8 +496,11 @@ namespace EvleDex
             {
                 if (needToTransform)
                 {
-                    Vector3 vmin = Vector3.TransformCoordinate(boundingInfo.MinBox, transformedWorldMatrix);
-                    Vector3 vmax = Vector3.TransformCoordinate(boundingInfo.MaxBox, transformedWorldMatrix);
+                    // All eight corners are transformed, as for the precomputed world bounds.
+                    NovaBoundingInfo transformed = new NovaBoundingInfo(boundingInfo);
+                    transformed.UpdateWorldDatas(transformedWorldMatrix, 1);
+                    Vector3 vmin = transformed.MinBoxWorld;
+                    Vector3 vmax = transformed.MaxBoxWorld;
                     if (NovaCollider.IntersectBoxSphere(vmin, vmax, this.globalPosition, obj.RenderSphereRadius, out squareLength) == obj.InverseFalloff)
                         return false;
                 }

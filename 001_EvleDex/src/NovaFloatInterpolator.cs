@@ -151,7 +151,7 @@ namespace EvleDex
 			else
 			{
 				if(next<datas[0].Key)
-					if(LoopBefore==InterpolationLoop.Cycle)
+					if(LoopBefore==InterpolationLoop.Cycle && datas[datas.Length-1].Key > datas[0].Key)
 					{
 						while(next < datas[0].Key)
 						{
@@ -194,6 +194,9 @@ namespace EvleDex
 			else
 				while(ActualKey >= datas.Length-1)
 				{
+					// Keys spanning no time (a single key) cannot loop, so the last value holds.
+					if(datas[datas.Length-1].Key==datas[0].Key)
+						return datas[datas.Length-1].Value+oldValue;
 					switch(LoopAfter)
 					{
 						case InterpolationLoop.Relative:
@@ -204,7 +207,8 @@ namespace EvleDex
 							Modulo+=(datas[datas.Length-1].Key-datas[0].Key);
 							break;
 						case InterpolationLoop.Constant:
-							if(next <= KeyMax)
+							// A KeyMax not past the first key (0 for keys set in code) cannot wrap.
+							if(next <= KeyMax || KeyMax <= datas[0].Key)
 								return datas[datas.Length-1].Value;
 							Modulo+=KeyMax-datas[0].Key;
 							break;
