@@ -166,12 +166,12 @@ namespace EvleDex
             // 103.
             this.id = reader.ReadInt32() + parentScene.InternalIDDecal;
 
-            int parentgroup = reader.ReadInt32() + parentScene.InternalIDDecal;
+            int parentID = reader.ReadInt32() + parentScene.InternalIDDecal;
             // Save writes -1 when there is no parent, which loads as decal - 1 and fails this
             // test. A decal of 100 gives 99, so the group stays first level.
-            if (parentgroup >= parentScene.InternalIDDecal)
+            if (parentID >= parentScene.InternalIDDecal)
             {
-                this.parentGroup = parentScene.GetGroup(parentgroup);
+                this.parentGroup = parentScene.GetGroup(parentID);
                 // A parent ID with no matching group also leaves the group first level. The parent
                 // group must already be loaded for the child to be attached.
                 if (this.parentGroup != null)
@@ -200,7 +200,7 @@ namespace EvleDex
             if (this.parentGroup != null)
                 writer.Write(this.parentGroup.ID);
             else
-                writer.Write((Int32)(-1));
+                writer.Write(-1);
         }
     }
 }
