@@ -921,8 +921,8 @@ namespace EvleDex
                     cubeCamera.Position = obj.BoundingInfo.SphereCenterWorld;
                     activeCamera = cubeCamera;
                     // The faces +X, -X, +Y, -Y, +Z, -Z, each a pitch and a yaw from +Z.
-                    float right = (float)Math.PI / 2;
-                    float[,] turns = { { 0, right }, { 0, -right }, { -right, 0 }, { right, 0 }, { 0, 0 }, { 0, 2 * right } };
+                    float quarterTurn = (float)Math.PI / 2;
+                    float[,] turns = { { 0, quarterTurn }, { 0, -quarterTurn }, { -quarterTurn, 0 }, { quarterTurn, 0 }, { 0, 0 }, { 0, 2 * quarterTurn } };
                     for (int face = 0; face < 6; face++)
                     {
                         DranoLiaCore.RenderWidth = DranoLiaCore.RenderHeight = reflection.MapSizeX;
