@@ -91,7 +91,7 @@ namespace EvleDex
 
       // Save rendering modes to restore them
       DranoLiaCore.AlphaBlendTypes oldalphatype = DranoLiaCore.AlphaBlendType;
-      bool oldat = DranoLiaCore.AlphaTest, oldab = DranoLiaCore.AlphaBlend;
+      bool oldAlphaTest = DranoLiaCore.AlphaTest, oldAlphaBlend = DranoLiaCore.AlphaBlend;
 
       // Reset modes
       DranoLiaCore.AlphaBlend = true;
@@ -133,8 +133,8 @@ namespace EvleDex
       }
       
       // Restore rendering modes
-      DranoLiaCore.AlphaBlend = oldab;
-      DranoLiaCore.AlphaTest = oldat;
+      DranoLiaCore.AlphaBlend = oldAlphaBlend;
+      DranoLiaCore.AlphaTest = oldAlphaTest;
       DranoLiaCore.AlphaBlendType = oldalphatype;
 
       // The queue is shared by all materials and is emptied after each flush. CachedSubobject is
@@ -260,7 +260,7 @@ namespace EvleDex
       else
       {
         // Check if we gonna use reflection
-        bool isScalable = (reflectionTexture != null && (reflectionTexture.DirectXTexture != null || reflectionTexture.IsCubeRender)
+        bool useReflection = (reflectionTexture != null && (reflectionTexture.DirectXTexture != null || reflectionTexture.IsCubeRender)
                            || (subobject.Parent.Mirror && DranoLiaCore.Mirrors)) && DranoLiaCore.ReflectionChannel;
 
         // Activate specular
@@ -293,7 +293,7 @@ namespace EvleDex
             {
               // Dot3 is used only when EMBM is not going to handle the bump. That is the case when
               // there is no reflection to perturb, no EMBM support, or the object turns EMBM off.
-              if (!isScalable || !DranoLiaCore.IsEMBMPresent || subobject.Parent.DisableEMBM)
+              if (!useReflection || !DranoLiaCore.IsEMBMPresent || subobject.Parent.DisableEMBM)
               {
                 bool isDot3Cubed = (DranoLiaCore.DiffuseChannel && DranoLiaCore.OpacityChannel && diffuseTexture != null && diffuseTexture.DirectXTexture != null &&
                   OpacityTexture != null && OpacityTexture.DirectXTexture != null);
@@ -348,7 +348,7 @@ namespace EvleDex
         {
           if (bumpTexture != null && bumpTexture.DirectXTexture != null)
           {
-            if (isScalable && !subobject.Parent.DisableEMBM)
+            if (useReflection && !subobject.Parent.DisableEMBM)
             {
               // The V8U8 bump-environment texture is built lazily on first use from the bump
               // texture's file, and it is kept for later frames. The current directory is switched
@@ -380,7 +380,7 @@ namespace EvleDex
         }
 
         // Select reflection Texture
-        if (DranoLiaCore.ReflectionChannel && isScalable)
+        if (DranoLiaCore.ReflectionChannel && useReflection)
         {
           // Mirror objects and true cube-map reflections use the object's own render target
           // instead of the material's reflection texture.
@@ -755,7 +755,7 @@ namespace EvleDex
     {
       PreparePipeline(subobject);
       NovaObject parent = subobject.Parent;
-      bool oldab = false, oldat = false;
+      bool oldAlphaBlend = false, oldAlphaTest = false;
       bool oldfog = DranoLiaCore.Fog;
 
       if (enableLights)
@@ -784,13 +784,13 @@ namespace EvleDex
       {
         // The unlit branch is the shadow render: emissive and ambient are turned off for it, then
         // restored. The stages are always re-applied.
-        bool ecc = DranoLiaCore.EmissiveChannel;
+        bool oldEmissiveChannel = DranoLiaCore.EmissiveChannel;
         DranoLiaCore.EmissiveChannel = false; // no emissive for shadow
         useAmbient = false;
         AffectTextures(subobject);
         AffectMaterial(subobject);
 
-        DranoLiaCore.EmissiveChannel = ecc;
+        DranoLiaCore.EmissiveChannel = oldEmissiveChannel;
         useAmbient = true;
 
         // For a plain reflection stage, the texture factor is set to zero and the stage switches
@@ -829,7 +829,7 @@ namespace EvleDex
       if (needAmbientPass || needEmissivePass || needSpecularPass || needReflectionPass || needBumpPass)
       {
         if (!subobject.IsTransparent) DranoLiaCore.DepthBufferFunction = Compare.Equal;
-        oldab = DranoLiaCore.AlphaBlend; oldat = DranoLiaCore.AlphaTest;
+        oldAlphaBlend = DranoLiaCore.AlphaBlend; oldAlphaTest = DranoLiaCore.AlphaTest;
         DranoLiaCore.AlphaBlend = true; DranoLiaCore.AlphaTest = false;
       }
       // Objects flagged NeedAdditionnalsPasses defer bump, ambient and reflection to
@@ -875,7 +875,7 @@ namespace EvleDex
       if (needAmbientPass || needEmissivePass || needSpecularPass || needReflectionPass || needBumpPass)
       {
         if (!subobject.IsTransparent) DranoLiaCore.DepthBufferFunction = Compare.LessEqual;
-        DranoLiaCore.AlphaBlend = oldab; DranoLiaCore.AlphaTest = oldat;
+        DranoLiaCore.AlphaBlend = oldAlphaBlend; DranoLiaCore.AlphaTest = oldAlphaTest;
         // The extra passes changed the texture stages, so the next subobject must set them up
         // again.
         NovaMaterial.CachedSubobject = null;
