@@ -774,9 +774,8 @@ namespace EvleDex
         if (hasChange || previousSubobject.Visibility != subobject.Visibility) AffectMaterial(subobject);
 
         // Active Additionnals lights
-        foreach (NovaLight nl in subobject.Parent.AdditionnalsLights)
+        foreach (NovaLight light in subobject.Parent.AdditionnalsLights)
         {
-          NovaLight light = (NovaLight)nl;
           light.Actived = true;
         }
       }
@@ -886,9 +885,8 @@ namespace EvleDex
       else
       {
         // Deactive Additionnals lights
-        foreach (NovaLight nl in subobject.Parent.AdditionnalsLights)
+        foreach (NovaLight light in subobject.Parent.AdditionnalsLights)
         {
-          NovaLight light = (NovaLight)nl;
           light.Actived = false;
         }
       }
