@@ -1031,13 +1031,13 @@ namespace EvleDex
       writer.Write(restitution);
 
       // Textures    
-      if (ambientTexture != null) ambientTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (diffuseTexture != null) diffuseTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (specularTexture != null) specularTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (opacityTexture != null) opacityTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (bumpTexture != null) bumpTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (reflectionTexture != null) reflectionTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (emissiveTexture != null) emissiveTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
+      if (ambientTexture != null) ambientTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (diffuseTexture != null) diffuseTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (specularTexture != null) specularTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (opacityTexture != null) opacityTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (bumpTexture != null) bumpTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (reflectionTexture != null) reflectionTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (emissiveTexture != null) emissiveTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
 
       // Animation
       itpSelfIllumination.SaveMXB(writer);
