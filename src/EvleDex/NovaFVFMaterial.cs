@@ -967,10 +967,10 @@ namespace EvleDex
       material.SpecularSharpness = reader.ReadSingle() * 128.0f;
       // The specular colour is stored next to a strength factor and premultiplied by it on load.
       // SaveMXB writes a factor of 1 next to the already scaled colour, so the values round-trip.
-      float powspec = reader.ReadSingle();
-      float sr = reader.ReadSingle() * powspec;
-      float sg = reader.ReadSingle() * powspec;
-      float sb = reader.ReadSingle() * powspec;
+      float specularStrength = reader.ReadSingle();
+      float sr = reader.ReadSingle() * specularStrength;
+      float sg = reader.ReadSingle() * specularStrength;
+      float sb = reader.ReadSingle() * specularStrength;
       material.SpecularColor = new ColorValue(sr, sg, sb);
       material.EmissiveColor = NovaResourceManager.ReadColorValue(reader);
       selfIllumination = reader.ReadSingle();
@@ -1187,24 +1187,24 @@ namespace EvleDex
           break;
 
         case AdditionnalPasses.Reflection:
-          NovaTexture rft = null;
+          NovaTexture reflectionSource = null;
           if ((subobject.Parent.Mirror && DranoLiaCore.Mirrors) || (reflectionTexture.IsCubeRender && DranoLiaCore.IsCubeMapPresent && subobject.Parent.UseTrueReflection))
-            rft = subobject.Parent.RenderTexture;
-          else rft = ReflectionTexture;
+            reflectionSource = subobject.Parent.RenderTexture;
+          else reflectionSource = ReflectionTexture;
 
-          // rft is dereferenced without a check, so this pass assumes that AffectTextures found a
-          // usable reflection source.
-          DranoLiaCore.TFactor = new ColorValue(rft.Level, rft.Level, rft.Level, rft.Level).ToArgb();
+          // reflectionSource is dereferenced without a check, so this pass assumes that
+          // AffectTextures found a usable reflection source.
+          DranoLiaCore.TFactor = new ColorValue(reflectionSource.Level, reflectionSource.Level, reflectionSource.Level, reflectionSource.Level).ToArgb();
           DranoLiaCore.Lighting = false;
-          if (rft.ReflectionType == NovaTexture.NovaTextureReflectionType.Additive)
+          if (reflectionSource.ReflectionType == NovaTexture.NovaTextureReflectionType.Additive)
           {
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.OneOne;
-            DranoLiaCore.SetTexture(ref currentTexture, rft, DranoLiaCore.NovaTextureOperations.TextureOnly);
+            DranoLiaCore.SetTexture(ref currentTexture, reflectionSource, DranoLiaCore.NovaTextureOperations.TextureOnly);
           }
           else
           {
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.SourceOne;
-            DranoLiaCore.SetTexture(ref currentTexture, rft, DranoLiaCore.NovaTextureOperations.ReflectionWithAlphaFactor);
+            DranoLiaCore.SetTexture(ref currentTexture, reflectionSource, DranoLiaCore.NovaTextureOperations.ReflectionWithAlphaFactor);
           }
           DranoLiaCore.SetTexture(ref currentTexture, null, DranoLiaCore.NovaTextureOperations.None);
           DranoLiaCore.SendDrawOrder(subobject);
