@@ -320,7 +320,7 @@ namespace EvleDex
 					Microsoft.DirectX.Direct3D.Texture texture = loadedTexture.Texture as Microsoft.DirectX.Direct3D.Texture;
 					SurfaceDescription description = texture.GetLevelDescription(0);
 						
-					if (description.Format == Format.R3G3B2 || description.Format == Format.R5G6B5  || description.Format == Format.X8R8G8B8 || description.Format == Format.R8G8B8 || (int)description.Format == 827611204 )
+					if (description.Format == Format.R3G3B2 || description.Format == Format.R5G6B5  || description.Format == Format.X8R8G8B8 || description.Format == Format.R8G8B8 || description.Format == Format.Dxt1 )
 						hasAlpha = TextureAlphaState.No;
 					else
 						hasAlpha = TextureAlphaState.Yes;
@@ -563,7 +563,7 @@ namespace EvleDex
 
 				Microsoft.DirectX.Direct3D.SurfaceDescription description = texture.GetLevelDescription(0);
 					
-				if (description.Format == Format.R3G3B2 || description.Format == Format.R5G6B5  || description.Format == Format.X8R8G8B8 || description.Format == Format.R8G8B8 || (int)description.Format == 827611204 )
+				if (description.Format == Format.R3G3B2 || description.Format == Format.R5G6B5  || description.Format == Format.X8R8G8B8 || description.Format == Format.R8G8B8 || description.Format == Format.Dxt1 )
 				{
 					hasAlpha = TextureAlphaState.No;
 				}
