@@ -905,7 +905,7 @@ namespace EvleDex
 			DranoLiaCore.SetWorldMatrix(sub.Parent);
 			DranoLiaCore.FVF = VertexFormats.Position;
 			// A stride of 12 bytes is three floats, matching the position-only FVF above.
-			DranoLiaCore.SetVertexBuffer(sub.BoundingBoxVB, 12);
+			DranoLiaCore.SetVertexBuffer(sub.BoundingBoxVB, CustomVertex.PositionOnly.StrideSize);
 			DranoLiaCore.IndexBuffer = sub.BoundingBoxIB;
 			// 8 corner vertices and 12 triangles, two for each of the box's 6 faces.
 			DranoLiaCore.D3DDevice.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, 8, 0, 12);
