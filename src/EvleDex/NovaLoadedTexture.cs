@@ -532,7 +532,7 @@ namespace EvleDex
 			int value;
 			// Alpha is scaled to 0..255 and moved to the top byte; 1.0 gives 0xFF000000, 0.5 gives
 			// 0x7F000000.
-			int lockValue = ((int)(alpha * 255.0f) & 0xFF) << 24;
+			int alphaBits = ((int)(alpha * 255.0f) & 0xFF) << 24;
 			for (int j = 0; j < this.texture.LevelCount; j++)
 			{
 				SurfaceDescription desc = (this.texture as Texture).GetLevelDescription(j);
@@ -546,7 +546,7 @@ namespace EvleDex
 					{
                         value = pixels[i];
 						// Keeps RGB and replaces only the alpha byte.
-						value = (value & 0xFFFFFF) | lockValue;
+						value = (value & 0xFFFFFF) | alphaBits;
 						pixels[i] = value;
 					}
 					(this.texture as Texture).UnlockRectangle(j);
