@@ -654,35 +654,35 @@ namespace EvleDex
 
 			Texture newTexture = new Texture(DranoLiaCore.D3DDevice, desc.Width, desc.Height, 1, Usage.None, Format.V8U8, Pool.Managed);
 			int pitch;
-			int pitch2;
+			int normalPitch;
 			int length = desc.Width * desc.Height;
 			byte[] pixels = (byte[])(this.texture as Texture).LockRectangle(typeof(byte), 0, LockFlags.ReadOnly, out pitch, new int[1] { length * 4 });
-			byte[] normalmap = (byte[])(newTexture).LockRectangle(typeof(byte), 0, LockFlags.None, out pitch2, new int[1] { length * 2 });
+			byte[] normalmap = (byte[])(newTexture).LockRectangle(typeof(byte), 0, LockFlags.None, out normalPitch, new int[1] { length * 2 });
 
-			int currentOldPitch = 0;
-			int currentNormalPitch = 0;
+			int rowOffset = 0;
+			int normalRowOffset = 0;
 
 			// Byte offset of the last row, used as the row below row 0 so the edges wrap.
-			int oldTempPitch = pitch * (desc.Height - 1);
-			int normalTempPitch = pitch2 * (desc.Height - 1);
+			int lastRowOffset = pitch * (desc.Height - 1);
+			int normalLastRowOffset = normalPitch * (desc.Height - 1);
 
 			for (int i = 0; i < desc.Height; i++)
 			{
-				int current = currentOldPitch;
+				int current = rowOffset;
 				int up;
 				int bottom;
-				int currenttempcount = currentNormalPitch;
+				int normalOffset = normalRowOffset;
 
 				// The top row looks at row 0 as its neighbour, wrapping vertically.
 				if (i == desc.Height - 1)
 					up = 0;
 				else
-					up = currentOldPitch + pitch;
+					up = rowOffset + pitch;
 
 				if (i == 0)
-					bottom = oldTempPitch;
+					bottom = lastRowOffset;
 				else
-					bottom = currentOldPitch - pitch;
+					bottom = rowOffset - pitch;
 
 
 				for (int j = 0; j < desc.Width; j++)
@@ -692,13 +692,13 @@ namespace EvleDex
 					// Horizontal neighbours wrap inside the same row: the last column uses the
 					// first and the first uses the last.
 					if (j == desc.Width - 1)
-						right = pixels[currentOldPitch];
+						right = pixels[rowOffset];
 					else
 						right = pixels[current + 4];
 
 					byte left;
 					if (j == 0)
-						left = pixels[currentOldPitch + 4 * (desc.Width - 1)];
+						left = pixels[rowOffset + 4 * (desc.Width - 1)];
 					else
 						left = pixels[current - 4];
 
@@ -706,8 +706,8 @@ namespace EvleDex
 					byte bottomValue = pixels[bottom];
 
 					//add new pixel
-					normalmap[currenttempcount++] = (byte)(left - right);
-					normalmap[currenttempcount++] = (byte)(bottomValue - upValue);
+					normalmap[normalOffset++] = (byte)(left - right);
+					normalmap[normalOffset++] = (byte)(bottomValue - upValue);
 
 					//increment count
 					current += 4;
@@ -716,8 +716,8 @@ namespace EvleDex
 				}
 				// Source and destination advance by their own pitches since row padding differs
 				// between them.
-				currentOldPitch += pitch;
-				currentNormalPitch += pitch2;
+				rowOffset += pitch;
+				normalRowOffset += normalPitch;
 			}
 			newTexture.UnlockRectangle(0);
 			(this.texture as Texture).UnlockRectangle(0);
