@@ -91,7 +91,7 @@ namespace EvleDex
 
       // Save rendering modes to restore them
       DranoLiaCore.AlphaBlendTypes oldalphatype = DranoLiaCore.AlphaBlendType;
-      bool oldat = DranoLiaCore.AlphaTest, oldab = DranoLiaCore.AlphaBlend;
+      bool oldAlphaTest = DranoLiaCore.AlphaTest, oldAlphaBlend = DranoLiaCore.AlphaBlend;
 
       // Reset modes
       DranoLiaCore.AlphaBlend = true;
@@ -133,8 +133,8 @@ namespace EvleDex
       }
       
       // Restore rendering modes
-      DranoLiaCore.AlphaBlend = oldab;
-      DranoLiaCore.AlphaTest = oldat;
+      DranoLiaCore.AlphaBlend = oldAlphaBlend;
+      DranoLiaCore.AlphaTest = oldAlphaTest;
       DranoLiaCore.AlphaBlendType = oldalphatype;
 
       // The queue is shared by all materials and is emptied after each flush. CachedSubobject is
@@ -260,7 +260,7 @@ namespace EvleDex
       else
       {
         // Check if we gonna use reflection
-        bool isScalable = (reflectionTexture != null && (reflectionTexture.DirectXTexture != null || reflectionTexture.IsCubeRender)
+        bool useReflection = (reflectionTexture != null && (reflectionTexture.DirectXTexture != null || reflectionTexture.IsCubeRender)
                            || (subobject.Parent.Mirror && DranoLiaCore.Mirrors)) && DranoLiaCore.ReflectionChannel;
 
         // Activate specular
@@ -293,7 +293,7 @@ namespace EvleDex
             {
               // Dot3 is used only when EMBM is not going to handle the bump. That is the case when
               // there is no reflection to perturb, no EMBM support, or the object turns EMBM off.
-              if (!isScalable || !DranoLiaCore.IsEMBMPresent || subobject.Parent.DisableEMBM)
+              if (!useReflection || !DranoLiaCore.IsEMBMPresent || subobject.Parent.DisableEMBM)
               {
                 bool isDot3Cubed = (DranoLiaCore.DiffuseChannel && DranoLiaCore.OpacityChannel && diffuseTexture != null && diffuseTexture.DirectXTexture != null &&
                   OpacityTexture != null && OpacityTexture.DirectXTexture != null);
@@ -348,7 +348,7 @@ namespace EvleDex
         {
           if (bumpTexture != null && bumpTexture.DirectXTexture != null)
           {
-            if (isScalable && !subobject.Parent.DisableEMBM)
+            if (useReflection && !subobject.Parent.DisableEMBM)
             {
               // The V8U8 bump-environment texture is built lazily on first use from the bump
               // texture's file, and it is kept for later frames. The current directory is switched
@@ -380,7 +380,7 @@ namespace EvleDex
         }
 
         // Select reflection Texture
-        if (DranoLiaCore.ReflectionChannel && isScalable)
+        if (DranoLiaCore.ReflectionChannel && useReflection)
         {
           // Mirror objects and true cube-map reflections use the object's own render target
           // instead of the material's reflection texture.
@@ -755,7 +755,7 @@ namespace EvleDex
     {
       PreparePipeline(subobject);
       NovaObject parent = subobject.Parent;
-      bool oldab = false, oldat = false;
+      bool oldAlphaBlend = false, oldAlphaTest = false;
       bool oldfog = DranoLiaCore.Fog;
 
       if (enableLights)
@@ -774,9 +774,8 @@ namespace EvleDex
         if (hasChange || previousSubobject.Visibility != subobject.Visibility) AffectMaterial(subobject);
 
         // Active Additionnals lights
-        foreach (NovaLight nl in subobject.Parent.AdditionnalsLights)
+        foreach (NovaLight light in subobject.Parent.AdditionnalsLights)
         {
-          NovaLight light = (NovaLight)nl;
           light.Actived = true;
         }
       }
@@ -784,13 +783,13 @@ namespace EvleDex
       {
         // The unlit branch is the shadow render: emissive and ambient are turned off for it, then
         // restored. The stages are always re-applied.
-        bool ecc = DranoLiaCore.EmissiveChannel;
+        bool oldEmissiveChannel = DranoLiaCore.EmissiveChannel;
         DranoLiaCore.EmissiveChannel = false; // no emissive for shadow
         useAmbient = false;
         AffectTextures(subobject);
         AffectMaterial(subobject);
 
-        DranoLiaCore.EmissiveChannel = ecc;
+        DranoLiaCore.EmissiveChannel = oldEmissiveChannel;
         useAmbient = true;
 
         // For a plain reflection stage, the texture factor is set to zero and the stage switches
@@ -829,7 +828,7 @@ namespace EvleDex
       if (needAmbientPass || needEmissivePass || needSpecularPass || needReflectionPass || needBumpPass)
       {
         if (!subobject.IsTransparent) DranoLiaCore.DepthBufferFunction = Compare.Equal;
-        oldab = DranoLiaCore.AlphaBlend; oldat = DranoLiaCore.AlphaTest;
+        oldAlphaBlend = DranoLiaCore.AlphaBlend; oldAlphaTest = DranoLiaCore.AlphaTest;
         DranoLiaCore.AlphaBlend = true; DranoLiaCore.AlphaTest = false;
       }
       // Objects flagged NeedAdditionnalsPasses defer bump, ambient and reflection to
@@ -875,7 +874,7 @@ namespace EvleDex
       if (needAmbientPass || needEmissivePass || needSpecularPass || needReflectionPass || needBumpPass)
       {
         if (!subobject.IsTransparent) DranoLiaCore.DepthBufferFunction = Compare.LessEqual;
-        DranoLiaCore.AlphaBlend = oldab; DranoLiaCore.AlphaTest = oldat;
+        DranoLiaCore.AlphaBlend = oldAlphaBlend; DranoLiaCore.AlphaTest = oldAlphaTest;
         // The extra passes changed the texture stages, so the next subobject must set them up
         // again.
         NovaMaterial.CachedSubobject = null;
@@ -886,9 +885,8 @@ namespace EvleDex
       else
       {
         // Deactive Additionnals lights
-        foreach (NovaLight nl in subobject.Parent.AdditionnalsLights)
+        foreach (NovaLight light in subobject.Parent.AdditionnalsLights)
         {
-          NovaLight light = (NovaLight)nl;
           light.Actived = false;
         }
       }
@@ -969,10 +967,10 @@ namespace EvleDex
       material.SpecularSharpness = reader.ReadSingle() * 128.0f;
       // The specular colour is stored next to a strength factor and premultiplied by it on load.
       // SaveMXB writes a factor of 1 next to the already scaled colour, so the values round-trip.
-      float powspec = reader.ReadSingle();
-      float sr = reader.ReadSingle() * powspec;
-      float sg = reader.ReadSingle() * powspec;
-      float sb = reader.ReadSingle() * powspec;
+      float specularStrength = reader.ReadSingle();
+      float sr = reader.ReadSingle() * specularStrength;
+      float sg = reader.ReadSingle() * specularStrength;
+      float sb = reader.ReadSingle() * specularStrength;
       material.SpecularColor = new ColorValue(sr, sg, sb);
       material.EmissiveColor = NovaResourceManager.ReadColorValue(reader);
       selfIllumination = reader.ReadSingle();
@@ -1033,13 +1031,13 @@ namespace EvleDex
       writer.Write(restitution);
 
       // Textures    
-      if (ambientTexture != null) ambientTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (diffuseTexture != null) diffuseTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (specularTexture != null) specularTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (opacityTexture != null) opacityTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (bumpTexture != null) bumpTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (reflectionTexture != null) reflectionTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
-      if (emissiveTexture != null) emissiveTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)255);
+      if (ambientTexture != null) ambientTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (diffuseTexture != null) diffuseTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (specularTexture != null) specularTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (opacityTexture != null) opacityTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (bumpTexture != null) bumpTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (reflectionTexture != null) reflectionTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
+      if (emissiveTexture != null) emissiveTexture.SaveMXB(writer, options, ParentScene); else writer.Write((short)NovaTexture.NovaTextureType.None);
 
       // Animation
       itpSelfIllumination.SaveMXB(writer);
@@ -1189,24 +1187,24 @@ namespace EvleDex
           break;
 
         case AdditionnalPasses.Reflection:
-          NovaTexture rft = null;
+          NovaTexture reflectionSource = null;
           if ((subobject.Parent.Mirror && DranoLiaCore.Mirrors) || (reflectionTexture.IsCubeRender && DranoLiaCore.IsCubeMapPresent && subobject.Parent.UseTrueReflection))
-            rft = subobject.Parent.RenderTexture;
-          else rft = ReflectionTexture;
+            reflectionSource = subobject.Parent.RenderTexture;
+          else reflectionSource = ReflectionTexture;
 
-          // rft is dereferenced without a check, so this pass assumes that AffectTextures found a
-          // usable reflection source.
-          DranoLiaCore.TFactor = new ColorValue(rft.Level, rft.Level, rft.Level, rft.Level).ToArgb();
+          // reflectionSource is dereferenced without a check, so this pass assumes that
+          // AffectTextures found a usable reflection source.
+          DranoLiaCore.TFactor = new ColorValue(reflectionSource.Level, reflectionSource.Level, reflectionSource.Level, reflectionSource.Level).ToArgb();
           DranoLiaCore.Lighting = false;
-          if (rft.ReflectionType == NovaTexture.NovaTextureReflectionType.Additive)
+          if (reflectionSource.ReflectionType == NovaTexture.NovaTextureReflectionType.Additive)
           {
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.OneOne;
-            DranoLiaCore.SetTexture(ref currentTexture, rft, DranoLiaCore.NovaTextureOperations.TextureOnly);
+            DranoLiaCore.SetTexture(ref currentTexture, reflectionSource, DranoLiaCore.NovaTextureOperations.TextureOnly);
           }
           else
           {
             DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.SourceOne;
-            DranoLiaCore.SetTexture(ref currentTexture, rft, DranoLiaCore.NovaTextureOperations.ReflectionWithAlphaFactor);
+            DranoLiaCore.SetTexture(ref currentTexture, reflectionSource, DranoLiaCore.NovaTextureOperations.ReflectionWithAlphaFactor);
           }
           DranoLiaCore.SetTexture(ref currentTexture, null, DranoLiaCore.NovaTextureOperations.None);
           DranoLiaCore.SendDrawOrder(subobject);
