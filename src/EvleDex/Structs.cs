@@ -86,7 +86,7 @@ namespace EvleDex
         /// <summary>
         /// The vertex format
         /// </summary>
-        public static VertexFormats Format = (Microsoft.DirectX.Direct3D.VertexFormats)(VertexFormats.Diffuse | VertexFormats.Texture1 | VertexFormats.Position);
+        public static VertexFormats Format = (VertexFormats.Diffuse | VertexFormats.Texture1 | VertexFormats.Position);
 
         /// <summary>
         /// The complete structure size in byte
