@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.ComponentModel;
 using System.Globalization;
 using EvleDex;
@@ -39,7 +38,7 @@ namespace EvleDex.UI
 		public override StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
 		{
 			// Fails unless the edited object is a NovaSmartShader.
-			return new StandardValuesCollection((ICollection)(context.Instance as NovaSmartShader).AvailableTechniques);
+			return new StandardValuesCollection((context.Instance as NovaSmartShader).AvailableTechniques);
 		}
 	}
 
@@ -75,8 +74,7 @@ namespace EvleDex.UI
 		{
 			// value must not be null here: the property list comes from the runtime type, so
 			// subclass properties are shown too.
-			PropertyDescriptorCollection properties = TypeDescriptor.GetProperties(value.GetType(), attributes);
-			return properties;
+			return TypeDescriptor.GetProperties(value.GetType(), attributes);
 		}
 	}
 
