@@ -64,11 +64,11 @@ namespace EvleDex
 
 		public override void Render(BeginRenderDelegate renderFunction)
 		{
-			int				passesCount=0;
+			int				stage=0;
 			// Stage 0 takes the scene render texture and the next call clears the following stage
 			// so no leftover texture is sampled.
-			EvleDex.DranoLiaCore.SetTexture(ref passesCount,this.RenderTexture,DranoLiaCore.NovaTextureOperations.Diffuse);
-			EvleDex.DranoLiaCore.SetTexture(ref passesCount, null, DranoLiaCore.NovaTextureOperations.None);
+			EvleDex.DranoLiaCore.SetTexture(ref stage,this.RenderTexture,DranoLiaCore.NovaTextureOperations.Diffuse);
+			EvleDex.DranoLiaCore.SetTexture(ref stage, null, DranoLiaCore.NovaTextureOperations.None);
 
 			this.BeforeRender();
 			this.Effect.SetValue(levelHandle,this.level);
