@@ -93,8 +93,8 @@ namespace EvleDex
 
 			// The shader receives the render size in pixels, needed to step between neighbouring
 			// pixels.
-			float[] param={DranoLiaCore.RenderWidth,DranoLiaCore.RenderHeight};
-			Effect.SetValue(quadScreenSizeHandle,param);
+			float[] screenSize={DranoLiaCore.RenderWidth,DranoLiaCore.RenderHeight};
+			Effect.SetValue(quadScreenSizeHandle,screenSize);
 			
 			BeforeRender();
 			
