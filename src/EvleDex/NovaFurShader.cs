@@ -363,7 +363,7 @@ namespace EvleDex
 
         int numPasses;
 
-        bool tempValue = DranoLiaCore.AlphaTest;
+        bool previousAlphaTest = DranoLiaCore.AlphaTest;
         // Alpha testing with reference value 1 discards fully transparent texels, so the gaps
         // between speckles are not drawn on the shells. The previous AlphaTest state is restored
         // after drawing.
@@ -384,16 +384,16 @@ namespace EvleDex
         effect.End();
         RestorePipeline(subobject);
 
-        DranoLiaCore.AlphaTest = tempValue;
+        DranoLiaCore.AlphaTest = previousAlphaTest;
       }
     }
 
     public override VertexFormats GetFVF(ref int strideSize)
     {
       strideSize = legalStrideSize;
-      fvf = (VertexFormats) (VertexFormats.Position |
-                             VertexFormats.Normal |
-                             VertexFormats.Texture1);
+      fvf = (VertexFormats.Position |
+             VertexFormats.Normal |
+             VertexFormats.Texture1);
       return fvf;
     }
 
