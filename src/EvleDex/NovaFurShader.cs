@@ -486,40 +486,40 @@ namespace EvleDex
 
     private void ComputeScaleFactors()
     {
-      // Depends on extrusionsCount being positive: zero makes temp[0] throw, and a negative count
+      // Depends on extrusionsCount being positive: zero makes factors[0] throw, and a negative count
       // makes the array allocation throw.
-      var temp = new float[extrusionsCount];
-      // Step between exponents. Example with the defaults (-0.7, 0.1, 16 layers): cd = 0.8 / 16 =
+      var factors = new float[extrusionsCount];
+      // Step between exponents. Example with the defaults (-0.7, 0.1, 16 layers): step = 0.8 / 16 =
       // 0.05, so the exponents run -0.7, -0.65, ... up to -0.05 and never reach maxExp itself.
-      float cd = Math.Abs(maxExp - minExp) / extrusionsCount;
+      float step = Math.Abs(maxExp - minExp) / extrusionsCount;
       float lmax = (float) Math.Exp(maxExp);
       float val = minExp;
 
       for (int i = 0; i < extrusionsCount; i++)
       {
-        temp[i] = val;
-        val += cd;
+        factors[i] = val;
+        val += step;
       }
 
       for (int i = 0; i < extrusionsCount; i++)
       {
         // Dividing by e^maxExp keeps every value below furLength, since the largest exponent used
-        // is maxExp - cd. With the defaults the last value is about e^-0.05 / e^0.1 ≈ 0.86 times
+        // is maxExp - step. With the defaults the last value is about e^-0.05 / e^0.1 ≈ 0.86 times
         // furLength.
-        temp[i] =
-          (float) Math.Exp(temp[i]) * furLength / lmax;
+        factors[i] =
+          (float) Math.Exp(factors[i]) * furLength / lmax;
       }
 
       // Subtracting the first value makes layer 0 an offset of zero, and the offsets grow
       // exponentially, so outer shells spread further apart than inner ones.
-      var first = temp[0];
+      var first = factors[0];
 
       for (int i = 0; i < extrusionsCount; i++)
       {
-        temp[i] = temp[i] - first;
+        factors[i] = factors[i] - first;
       }
 
-      scaleFactors = temp;
+      scaleFactors = factors;
     }
 
     private void ComputeTexture()
@@ -566,16 +566,16 @@ namespace EvleDex
       // Number of speckles to place, one per dispersion-sized cell on average. Example: 256 / 10 =
       // 25 and 25 * 25 = 625. Spots are drawn with replacement, so some can land twice and fewer
       // distinct pixels get lit.
-      int max = textureHeight / dispersion *
+      int speckleCount = textureHeight / dispersion *
                 (textureWidth / dispersion);
-      var size = 0;
+      var placed = 0;
 
-      while (size < max)
+      while (placed < speckleCount)
       {
         i = rand.Next(0, textureWidth);
         j = rand.Next(0, textureHeight);
         map[i, j] = pixVal;
-        size++;
+        placed++;
       }
 
       ComputeTextureFromBuffer(map);
@@ -584,24 +584,24 @@ namespace EvleDex
     private void ComputeFurBufferUniform()
     {
       // Sized for one cell per pixel, which is enough for any dispersion of 1 or more. Only the
-      // first cid entries get filled.
-      var map = new Cell[textureHeight * textureWidth];
+      // first cellCount entries get filled.
+      var cells = new Cell[textureHeight * textureWidth];
       int i, j;
-      int cid = 0;
+      int cellCount = 0;
 
       for (i = 0; i < textureWidth; i += dispersion)
       {
         for (j = 0; j < textureHeight; j += dispersion)
         {
-          map[cid].imin = i;
-          map[cid].jmin = j;
+          cells[cellCount].imin = i;
+          cells[cellCount].jmin = j;
           // Edge cells are clipped to the texture, so rand.Next always stays inside the buffer,
           // even when the size is not a multiple of dispersion.
-          map[cid].imax = Math.Min(textureWidth,
+          cells[cellCount].imax = Math.Min(textureWidth,
             i + dispersion);
-          map[cid].jmax = Math.Min(textureHeight,
+          cells[cellCount].jmax = Math.Min(textureHeight,
             j + dispersion);
-          cid++;
+          cellCount++;
         }
       }
 
@@ -629,12 +629,12 @@ namespace EvleDex
       var color = furColor.ToArgb();
       var index = 0;
 
-      while (index < cid)
+      while (index < cellCount)
       {
         // Exactly one speckle goes in each cell, which gives an even spread, unlike the Complete
         // mode.
-        i = rand.Next(map[index].imin, map[index].imax);
-        j = rand.Next(map[index].jmin, map[index].jmax);
+        i = rand.Next(cells[index].imin, cells[index].imax);
+        j = rand.Next(cells[index].jmin, cells[index].jmax);
         buffer[i, j] = color;
         index++;
       }
@@ -648,7 +648,7 @@ namespace EvleDex
       if (furTexture != null)
         furTexture.Dispose();
 
-      var pStride = 0;
+      var pitch = 0;
 
       furTexture = new NovaTexture(
         buffer.GetLength(0),
@@ -658,7 +658,7 @@ namespace EvleDex
       var texture = furTexture.DirectXTexture as Texture;
 
       var gs = texture.LockRectangle(0,
-        0, out pStride);
+        0, out pitch);
 
       // Row by row at the texture's pitch; the buffer is indexed [x, y].
       var row = new int[buffer.GetLength(0)];
@@ -666,7 +666,7 @@ namespace EvleDex
       {
         for (var x = 0; x < row.Length; x++)
           row[x] = buffer[x, y];
-        gs.Seek(y * pStride, System.IO.SeekOrigin.Begin);
+        gs.Seek(y * pitch, System.IO.SeekOrigin.Begin);
         gs.Write(row);
       }
 
