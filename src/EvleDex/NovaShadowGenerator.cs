@@ -115,14 +115,14 @@ namespace EvleDex
                 {
                     genShadowMapTechnique = effect.GetTechnique("GenHardwareShadowMap");
                     useHardwareShadowMapTechnique = effect.GetTechnique("UseHardwareShadowMap");
-                    shadowMapHandle = ((BaseEffect)effect).GetParameter(null, "ShadowMap");
-                    shadowMapTextureTransformHandle = ((BaseEffect)effect).GetParameter(null, "TexTransform");
+                    shadowMapHandle = effect.GetParameter(null, "ShadowMap");
+                    shadowMapTextureTransformHandle = effect.GetParameter(null, "TexTransform");
                     genShadowMapOpacityTechnique = effect.GetTechnique("GenHardwareShadowMapOpacity");
                     useHardwareShadowMapOpacityTechnique = effect.GetTechnique("UseHardwareShadowMapOpacity");
-                    opacityMapHandle = ((BaseEffect)effect).GetParameter(null, "OpacityMap");
-                    opacityMapTextureTransformHandle = ((BaseEffect)effect).GetParameter(null, "OpacityTransform");
-                    hWorldViewProjection = ((BaseEffect)effect).GetParameter(null, "WorldViewProj");
-                    shadowColorHandle = ((BaseEffect)effect).GetParameter(null, "ShadowColor");
+                    opacityMapHandle = effect.GetParameter(null, "OpacityMap");
+                    opacityMapTextureTransformHandle = effect.GetParameter(null, "OpacityTransform");
+                    hWorldViewProjection = effect.GetParameter(null, "WorldViewProj");
+                    shadowColorHandle = effect.GetParameter(null, "ShadowColor");
                 }
             }
             else
@@ -134,12 +134,12 @@ namespace EvleDex
                 {
                     twoSidedTechnique = effect.GetTechnique("RenderShadowVolume2Sided");
                     singleSidedTechnique = effect.GetTechnique("RenderShadowVolume");
-                    hLightView = ((BaseEffect)effect).GetParameter(null, "g_vLightView");
-                    hWorldView = ((BaseEffect)effect).GetParameter(null, "g_mWorldView");
-                    hProj = ((BaseEffect)effect).GetParameter(null, "g_mProj");
-                    hWorldViewProjection = ((BaseEffect)effect).GetParameter(null, "g_mWorldViewProjection");
-                    hFarClip = ((BaseEffect)effect).GetParameter(null, "g_fFarClip");
-                    hLightTypePosition = ((BaseEffect)effect).GetParameter(null, "g_bLightTypePosition");
+                    hLightView = effect.GetParameter(null, "g_vLightView");
+                    hWorldView = effect.GetParameter(null, "g_mWorldView");
+                    hProj = effect.GetParameter(null, "g_mProj");
+                    hWorldViewProjection = effect.GetParameter(null, "g_mWorldViewProjection");
+                    hFarClip = effect.GetParameter(null, "g_fFarClip");
+                    hLightTypePosition = effect.GetParameter(null, "g_bLightTypePosition");
                     // The declaration is created only in shadow volume mode; the one a previous
                     // load made is released here, the last one in Dispose.
                     if (shadowDeclaration != null)
