@@ -153,8 +153,8 @@ namespace EvleDex
         internal void LoadMXB(BinaryReader reader)
         {
             // The file holds a count and then one ID per caster, the layout written by SaveMXB.
-            int num = reader.ReadInt32();
-            for (int i = 0; i < num; i++)
+            int count = reader.ReadInt32();
+            for (int i = 0; i < count; i++)
             {
                 // Stored IDs are offset by the scene's InternalIDDecal; IDs with no matching
                 // object are skipped without error.
@@ -303,7 +303,7 @@ namespace EvleDex
                 // shadow color changed.
                 if (color != parentLight.ShadowColorValue.ToArgb())
                     ConstructSquare();
-                int num = 0;
+                int stage = 0;
                 // Fog is switched off for the quad and restored after, so the flat color is not
                 // fogged.
                 bool fog = DranoLiaCore.Fog;
@@ -313,7 +313,7 @@ namespace EvleDex
                 DranoLiaCore.CullMode = Cull.None;
                 DranoLiaCore.FVF = NovaVertexTLNoTexture.Format;
                 DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
-                DranoLiaCore.SetTexture(ref num, null, DranoLiaCore.NovaTextureOperations.None);
+                DranoLiaCore.SetTexture(ref stage, null, DranoLiaCore.NovaTextureOperations.None);
                 DranoLiaCore.SetVertexBuffer(square, NovaVertexTLNoTexture.Stride);
                 DranoLiaCore.D3DDevice.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 2);
                 DranoLiaCore.Fog = fog;
@@ -348,22 +348,20 @@ namespace EvleDex
             {
                 DranoLiaCore.ShadersActivated = true;
                 Matrix m;
-                float[] f;
+                float[] lightView;
                 if (parentLight.Type != LightType.Directional)
                 {
                     effect.SetValue(hLightTypePosition, true);
                     Vector3 v = Vector3.TransformCoordinate(parentLight.GlobalPosition, DranoLiaCore.ViewMatrix);
-                    float[] f2 = { v.X, v.Y, v.Z };
-                    f = f2;
+                    lightView = new float[] { v.X, v.Y, v.Z };
                 }
                 else
                 {
                     effect.SetValue(hLightTypePosition, false);
                     Vector3 v = Vector3.TransformNormal(parentLight.Direction, DranoLiaCore.ViewMatrix);
-                    float[] f2 = { v.X, v.Y, v.Z };
-                    f = f2;
+                    lightView = new float[] { v.X, v.Y, v.Z };
                 }
-                effect.SetValue(hLightView, f);
+                effect.SetValue(hLightView, lightView);
                 m = obj.WorldMatrix * DranoLiaCore.ViewMatrix;
                 effect.SetValue(hWorldView, m);
                 // The biased projection is used here as Render switches it on before drawing
