@@ -115,14 +115,14 @@ namespace EvleDex
                 {
                     genShadowMapTechnique = effect.GetTechnique("GenHardwareShadowMap");
                     useHardwareShadowMapTechnique = effect.GetTechnique("UseHardwareShadowMap");
-                    shadowMapHandle = ((BaseEffect)effect).GetParameter(null, "ShadowMap");
-                    shadowMapTextureTransformHandle = ((BaseEffect)effect).GetParameter(null, "TexTransform");
+                    shadowMapHandle = effect.GetParameter(null, "ShadowMap");
+                    shadowMapTextureTransformHandle = effect.GetParameter(null, "TexTransform");
                     genShadowMapOpacityTechnique = effect.GetTechnique("GenHardwareShadowMapOpacity");
                     useHardwareShadowMapOpacityTechnique = effect.GetTechnique("UseHardwareShadowMapOpacity");
-                    opacityMapHandle = ((BaseEffect)effect).GetParameter(null, "OpacityMap");
-                    opacityMapTextureTransformHandle = ((BaseEffect)effect).GetParameter(null, "OpacityTransform");
-                    hWorldViewProjection = ((BaseEffect)effect).GetParameter(null, "WorldViewProj");
-                    shadowColorHandle = ((BaseEffect)effect).GetParameter(null, "ShadowColor");
+                    opacityMapHandle = effect.GetParameter(null, "OpacityMap");
+                    opacityMapTextureTransformHandle = effect.GetParameter(null, "OpacityTransform");
+                    hWorldViewProjection = effect.GetParameter(null, "WorldViewProj");
+                    shadowColorHandle = effect.GetParameter(null, "ShadowColor");
                 }
             }
             else
@@ -134,12 +134,12 @@ namespace EvleDex
                 {
                     twoSidedTechnique = effect.GetTechnique("RenderShadowVolume2Sided");
                     singleSidedTechnique = effect.GetTechnique("RenderShadowVolume");
-                    hLightView = ((BaseEffect)effect).GetParameter(null, "g_vLightView");
-                    hWorldView = ((BaseEffect)effect).GetParameter(null, "g_mWorldView");
-                    hProj = ((BaseEffect)effect).GetParameter(null, "g_mProj");
-                    hWorldViewProjection = ((BaseEffect)effect).GetParameter(null, "g_mWorldViewProjection");
-                    hFarClip = ((BaseEffect)effect).GetParameter(null, "g_fFarClip");
-                    hLightTypePosition = ((BaseEffect)effect).GetParameter(null, "g_bLightTypePosition");
+                    hLightView = effect.GetParameter(null, "g_vLightView");
+                    hWorldView = effect.GetParameter(null, "g_mWorldView");
+                    hProj = effect.GetParameter(null, "g_mProj");
+                    hWorldViewProjection = effect.GetParameter(null, "g_mWorldViewProjection");
+                    hFarClip = effect.GetParameter(null, "g_fFarClip");
+                    hLightTypePosition = effect.GetParameter(null, "g_bLightTypePosition");
                     // The declaration is created only in shadow volume mode; the one a previous
                     // load made is released here, the last one in Dispose.
                     if (shadowDeclaration != null)
@@ -153,8 +153,8 @@ namespace EvleDex
         internal void LoadMXB(BinaryReader reader)
         {
             // The file holds a count and then one ID per caster, the layout written by SaveMXB.
-            int num = reader.ReadInt32();
-            for (int i = 0; i < num; i++)
+            int count = reader.ReadInt32();
+            for (int i = 0; i < count; i++)
             {
                 // Stored IDs are offset by the scene's InternalIDDecal; IDs with no matching
                 // object are skipped without error.
@@ -303,7 +303,7 @@ namespace EvleDex
                 // shadow color changed.
                 if (color != parentLight.ShadowColorValue.ToArgb())
                     ConstructSquare();
-                int num = 0;
+                int stage = 0;
                 // Fog is switched off for the quad and restored after, so the flat color is not
                 // fogged.
                 bool fog = DranoLiaCore.Fog;
@@ -313,7 +313,7 @@ namespace EvleDex
                 DranoLiaCore.CullMode = Cull.None;
                 DranoLiaCore.FVF = NovaVertexTLNoTexture.Format;
                 DranoLiaCore.AlphaBlendType = DranoLiaCore.AlphaBlendTypes.Standard;
-                DranoLiaCore.SetTexture(ref num, null, DranoLiaCore.NovaTextureOperations.None);
+                DranoLiaCore.SetTexture(ref stage, null, DranoLiaCore.NovaTextureOperations.None);
                 DranoLiaCore.SetVertexBuffer(square, NovaVertexTLNoTexture.Stride);
                 DranoLiaCore.D3DDevice.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 2);
                 DranoLiaCore.Fog = fog;
@@ -348,22 +348,20 @@ namespace EvleDex
             {
                 DranoLiaCore.ShadersActivated = true;
                 Matrix m;
-                float[] f;
+                float[] lightView;
                 if (parentLight.Type != LightType.Directional)
                 {
                     effect.SetValue(hLightTypePosition, true);
                     Vector3 v = Vector3.TransformCoordinate(parentLight.GlobalPosition, DranoLiaCore.ViewMatrix);
-                    float[] f2 = { v.X, v.Y, v.Z };
-                    f = f2;
+                    lightView = new float[] { v.X, v.Y, v.Z };
                 }
                 else
                 {
                     effect.SetValue(hLightTypePosition, false);
                     Vector3 v = Vector3.TransformNormal(parentLight.Direction, DranoLiaCore.ViewMatrix);
-                    float[] f2 = { v.X, v.Y, v.Z };
-                    f = f2;
+                    lightView = new float[] { v.X, v.Y, v.Z };
                 }
-                effect.SetValue(hLightView, f);
+                effect.SetValue(hLightView, lightView);
                 m = obj.WorldMatrix * DranoLiaCore.ViewMatrix;
                 effect.SetValue(hWorldView, m);
                 // The biased projection is used here as Render switches it on before drawing
