@@ -221,7 +221,7 @@ namespace EvleDex
 
         protected internal override void LoadMXB(BinaryReader reader)
         {
-            bool SwapTo = false;
+            bool swapTarget = false;
             name = NovaResourceManager.ReadString(reader);
             // Saved IDs are shifted by InternalIDDecal. A saved target ID of 0 lands exactly on
             // the offset and means "no target".
@@ -233,7 +233,7 @@ namespace EvleDex
             int intSettings = reader.ReadInt32();
             // Bit 0 is written by SaveMXB as "no target". On load it only decides whether
             // SwapTarget runs at the end.
-            if ((intSettings & 0x1) != 0) SwapTo = true;
+            if ((intSettings & 0x1) != 0) swapTarget = true;
             applyGravity = (intSettings & 0x2) != 0;
             notControlable = (intSettings & 0x4) != 0;
             checkCollisions = (intSettings & 0x8) != 0;
@@ -342,7 +342,7 @@ namespace EvleDex
             }
             initialMatrix.M41 = initialMatrix.M42 = initialMatrix.M43 = 0.0f;
 
-            if (SwapTo) SwapTarget();
+            if (swapTarget) SwapTarget();
         }
 
         protected internal override void SaveMXB(BinaryWriter writer, NovaScene.SaveOptions options)
@@ -950,14 +950,14 @@ namespace EvleDex
             {
                 // The ellipsoid center is offset from the camera. Only the resolved change of that
                 // center is applied to Position.
-                Vector3 newPosition = GlobalPosition + EllipsoidOffset;
+                Vector3 ellipsoidCenter = GlobalPosition + EllipsoidOffset;
                 collider.Radius = Ellipsoid;
-                Vector3 realNewPosition = ParentScene.GetNewPosition(newPosition, velocity, collider, ref collisions, friction, fullScene, false, maximumCollisionsRetry);
-                Vector3 EllipsoidOffsetWorld = realNewPosition - newPosition;
+                Vector3 realNewPosition = ParentScene.GetNewPosition(ellipsoidCenter, velocity, collider, ref collisions, friction, fullScene, false, maximumCollisionsRetry);
+                Vector3 resolvedMove = realNewPosition - ellipsoidCenter;
                 // Moves shorter than collisionsEpsilon are dropped whole. Example: with epsilon
                 // 0.01, a resolved move of length 0.005 leaves Position unchanged.
-                if (EllipsoidOffsetWorld.Length() > collisionsEpsilon)
-                    Position += EllipsoidOffsetWorld;
+                if (resolvedMove.Length() > collisionsEpsilon)
+                    Position += resolvedMove;
             }
             else
             {
@@ -1000,10 +1000,10 @@ namespace EvleDex
                 {
                     ForceComputeWorldMatrix();
                 }
-                Vector3 newPosition = GlobalPosition + EllipsoidOffset;
+                Vector3 ellipsoidCenter = GlobalPosition + EllipsoidOffset;
                 // The true flag asks for a test move only. The resolved position is discarded, and
                 // Position never changes here.
-                ParentScene.GetNewPosition(newPosition, velocity, collider, ref collisions, friction, fullScene, true, maximumCollisionsRetry);
+                ParentScene.GetNewPosition(ellipsoidCenter, velocity, collider, ref collisions, friction, fullScene, true, maximumCollisionsRetry);
             }
 
             return collisions;
