@@ -378,12 +378,11 @@ namespace EvleDex
             int layoutCount = 0;
             foreach (NovaLayout layout in Layouts)
             {
-                NovaLayout novaLayout = layout;
-                if (novaLayout.Effect != NovaLayout.LayoutEffects.None)
+                if (layout.Effect != NovaLayout.LayoutEffects.None)
                 {
                     // This relies on each LayoutEffects value being the same bit that LoadMXB
                     // tests (1, 2, 4).
-                    layoutFXSum += (short)novaLayout.Effect;
+                    layoutFXSum += (short)layout.Effect;
                 }
                 else
                     layoutCount++;
@@ -412,18 +411,16 @@ namespace EvleDex
 
             foreach (NovaLayout layout in Layouts)
             {
-                NovaLayout novaLayout = layout;
-
-                if (novaLayout.Effect == NovaLayout.LayoutEffects.None)
+                if (layout.Effect == NovaLayout.LayoutEffects.None)
                 {
-                    if (novaLayout.Texture != null)
-                        novaLayout.Texture.SaveBitmapTextureFileName(writer, options, ParentScene);
+                    if (layout.Texture != null)
+                        layout.Texture.SaveBitmapTextureFileName(writer, options, ParentScene);
                     else
                         NovaResourceManager.Write(writer, "");
-                    writer.Write(novaLayout.MinX);
-                    writer.Write(novaLayout.MinY);
-                    writer.Write(novaLayout.MaxX);
-                    writer.Write(novaLayout.MaxY);
+                    writer.Write(layout.MinX);
+                    writer.Write(layout.MinY);
+                    writer.Write(layout.MaxX);
+                    writer.Write(layout.MaxY);
                 }
             }
 
@@ -522,7 +519,7 @@ namespace EvleDex
                 sphereCenter = boundingInfo.SphereCenterWorld;
             }
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < frustumPlanes.Length; i++)
             {
                 // A sphere is dropped only when it lies wholly behind one plane. Spheres that
                 // straddle a plane still pass, so this test can keep some objects that are off
@@ -876,8 +873,7 @@ namespace EvleDex
                 // With no target, this is a point one unit ahead along the rotated local +Z.
                 // Example: a yaw of π/2 alone points it along +X.
                 Vector3 vDir = new Vector3(0.0f, 0.0f, 1.0f);
-                Matrix tmpMatrix = Matrix.RotationYawPitchRoll(Rotation.Y, Rotation.X, Rotation.Z);
-                vDir.TransformCoordinate(tmpMatrix);
+                vDir.TransformCoordinate(Matrix.RotationYawPitchRoll(Rotation.Y, Rotation.X, Rotation.Z));
                 return GlobalPosition + vDir;
             }
         }
