@@ -8,7 +8,7 @@ namespace EvleDex
 {
     public class NovaLight : NovaEntity, IDisposable
     {
-        static int lightsID = 0;
+        static int nextLightNumber = 0;
         int number = 0;
         internal Light light = new Microsoft.DirectX.Direct3D.Light();
         float multiplicator = 1.0f;
@@ -32,7 +32,7 @@ namespace EvleDex
         {
             // Each light takes a process-wide increasing number used as its Direct3D light index,
             // so indices never reuse freed slots.
-            number = lightsID++;
+            number = nextLightNumber++;
             SetAttenuation(1.0f, 0.0f, 0.0f);
             // Square root of float.MaxValue marks an unlimited range; save and load test for this
             // exact value.
@@ -645,16 +645,16 @@ namespace EvleDex
             // Infos
             int nbIncludeObjects = reader.ReadInt32();
             NovaObject obj;
-            int localID = 0;
+            int objectID = 0;
             for (int i = 0; i < nbIncludeObjects; i++)
             {
-                localID = reader.ReadInt32() + ParentScene.InternalIDDecal;
+                objectID = reader.ReadInt32() + ParentScene.InternalIDDecal;
 
                 // An ID equal to the decal means a stored zero, i.e. no object; unknown IDs are
                 // skipped silently.
-                if (localID != ParentScene.InternalIDDecal)
+                if (objectID != ParentScene.InternalIDDecal)
                 {
-                    obj = ParentScene.GetObject(localID);
+                    obj = ParentScene.GetObject(objectID);
                     if (obj != null)
                         includedObjects.Add(obj);
                 }
@@ -816,9 +816,9 @@ namespace EvleDex
             // Infos
 
             writer.Write(includedObjects.Count);
-            foreach (NovaObject no in includedObjects)
+            foreach (NovaObject obj in includedObjects)
             {
-                writer.Write(no.ID);
+                writer.Write(obj.ID);
             }
 
 
@@ -856,7 +856,7 @@ namespace EvleDex
             NovaResourceManager.Write(writer, Position);
             NovaResourceManager.Write(writer, Direction);
             // Writes 0 for no target, matching the load check against the ID decal.
-            if (Target as NovaEntity != null) writer.Write((Target as NovaEntity).ID); else writer.Write((int)0);
+            if (Target as NovaEntity != null) writer.Write((Target as NovaEntity).ID); else writer.Write(0);
 
             // Mirrors the load side: diffuse wins, then specular, then black.
             if (Diffuse.ToArgb() != System.Drawing.Color.Black.ToArgb())
