@@ -916,7 +916,7 @@ namespace EvleDex
         {
             DranoLiaCore.Material = new Material() { EmissiveColor = Diffuse };
 
-            int z = 0;
+            int stage = 0;
             Matrix m;
             Vector3 truePosition;
 
@@ -935,9 +935,9 @@ namespace EvleDex
 
             DranoLiaCore.SetWorldMatrix(m * Matrix.Invert(ParentScene.ViewMatrix), true);
             DranoLiaCore.FVF = NovaVertexBillboard.Format;
-            DranoLiaCore.SetTexture(ref z, volumetricTexture, DranoLiaCore.NovaTextureOperations.Diffuse);
+            DranoLiaCore.SetTexture(ref stage, volumetricTexture, DranoLiaCore.NovaTextureOperations.Diffuse);
             // Clears the next texture stage so leftover stages from earlier draws do not blend in.
-            DranoLiaCore.SetTexture(ref z, null, DranoLiaCore.NovaTextureOperations.None);
+            DranoLiaCore.SetTexture(ref stage, null, DranoLiaCore.NovaTextureOperations.None);
             DranoLiaCore.SetVertexBuffer(DranoLiaCore.BillboardVertexBuffer, NovaVertexBillboard.Stride);
             DranoLiaCore.D3DDevice.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 2);
         }
@@ -1006,7 +1006,7 @@ namespace EvleDex
             get
             {
                 Vector3 lookupPoint;
-                Vector3 target = new Vector3(0, 1, 0);
+                Vector3 up = new Vector3(0, 1, 0);
 
                 lookupPoint.X = GlobalPosition.X + Direction.X;
                 lookupPoint.Y = GlobalPosition.Y + Direction.Y;
@@ -1014,7 +1014,7 @@ namespace EvleDex
 
                 // Y is the up vector, so a light pointing straight up or down gives a degenerate
                 // view matrix.
-                Matrix lightView = Matrix.LookAtLH(GlobalPosition, lookupPoint, target);
+                Matrix lightView = Matrix.LookAtLH(GlobalPosition, lookupPoint, up);
 
                 // Fixed 60 degree square frustum using the active camera's clip planes; a camera
                 // must be active.
@@ -1028,13 +1028,13 @@ namespace EvleDex
         {
             // Saves the current target and depth surface so the shadow pass can be undone; the
             // references are released after restoring.
-            Surface actualSurface = DranoLiaCore.D3DDevice.GetRenderTarget(0);
-            Surface actualDepthSurface = DranoLiaCore.D3DDevice.DepthStencilSurface;
+            Surface savedSurface = DranoLiaCore.D3DDevice.GetRenderTarget(0);
+            Surface savedDepthSurface = DranoLiaCore.D3DDevice.DepthStencilSurface;
             shadowGenerator.RenderToShadowMap(ProjectionMatrix);
-            DranoLiaCore.D3DDevice.SetRenderTarget(0, actualSurface);
-            DranoLiaCore.D3DDevice.DepthStencilSurface = actualDepthSurface;
-            actualSurface.Dispose();
-            actualDepthSurface.Dispose();
+            DranoLiaCore.D3DDevice.SetRenderTarget(0, savedSurface);
+            DranoLiaCore.D3DDevice.DepthStencilSurface = savedDepthSurface;
+            savedSurface.Dispose();
+            savedDepthSurface.Dispose();
         }
 
         internal void RenderWithShadowMap(List<NovaSubObject> renderablesSubobjects)
