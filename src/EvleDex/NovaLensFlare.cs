@@ -188,29 +188,29 @@ namespace EvleDex
 			int cx = DranoLiaCore.RenderWidth / 2;
 			int cy = DranoLiaCore.RenderHeight / 2;
 
-			int vidx = cx - positionX;
-			int vidy = cy - positionY;
+			int toCenterX = cx - positionX;
+			int toCenterY = cy - positionY;
 
 			float x, y;
-			int color;
+			int alpha;
 
 			foreach (NovaFlare flare in flares)
 			{
-				color = (int)(255 * mult);
+				alpha = (int)(255 * mult);
 
-				if (color < 0)
+				if (alpha < 0)
 					continue;
 
-				if (color > 255)
-					color = 255;
+				if (alpha > 255)
+					alpha = 255;
 
 				// Position 0 lands on the light and 1 on the screen centre. Position 2 mirrors the
 				// light across the centre.
-				x = cx - vidx * flare.Position;
-				y = cy - vidy * flare.Position;
+				x = cx - toCenterX * flare.Position;
+				y = cy - toCenterY * flare.Position;
 
 				layout.Texture = flare.Texture;
-				layout.Color = (color << 24) | flare.Color;
+				layout.Color = (alpha << 24) | flare.Color;
 
 				if (layout.Prepare(x, y, flare.Size))
 					layout.Render();
