@@ -147,12 +147,12 @@ namespace EvleDex
         internal bool Prepare(float x, float y, float size)
         {
             // With x 100 and size 20, the square spans 90 to 110.
-            float size2 = size / 2; // half size
+            float halfSize = size / 2; // half size
 
-            float x1 = x - size2;
-            float x2 = x + size2;
-            float y1 = y - size2;
-            float y2 = y + size2;
+            float x1 = x - halfSize;
+            float x2 = x + halfSize;
+            float y1 = y - halfSize;
+            float y2 = y + halfSize;
             
             return Prepare(x1, y1, x2, y2, 0, 0, 1, 1);
         }
