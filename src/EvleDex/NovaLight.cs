@@ -8,7 +8,7 @@ namespace EvleDex
 {
     public class NovaLight : NovaEntity, IDisposable
     {
-        static int lightsID = 0;
+        static int nextLightNumber = 0;
         int number = 0;
         internal Light light = new Microsoft.DirectX.Direct3D.Light();
         float multiplicator = 1.0f;
@@ -32,7 +32,7 @@ namespace EvleDex
         {
             // Each light takes a process-wide increasing number used as its Direct3D light index,
             // so indices never reuse freed slots.
-            number = lightsID++;
+            number = nextLightNumber++;
             SetAttenuation(1.0f, 0.0f, 0.0f);
             // Square root of float.MaxValue marks an unlimited range; save and load test for this
             // exact value.
@@ -645,16 +645,16 @@ namespace EvleDex
             // Infos
             int nbIncludeObjects = reader.ReadInt32();
             NovaObject obj;
-            int localID = 0;
+            int objectID = 0;
             for (int i = 0; i < nbIncludeObjects; i++)
             {
-                localID = reader.ReadInt32() + ParentScene.InternalIDDecal;
+                objectID = reader.ReadInt32() + ParentScene.InternalIDDecal;
 
                 // An ID equal to the decal means a stored zero, i.e. no object; unknown IDs are
                 // skipped silently.
-                if (localID != ParentScene.InternalIDDecal)
+                if (objectID != ParentScene.InternalIDDecal)
                 {
-                    obj = ParentScene.GetObject(localID);
+                    obj = ParentScene.GetObject(objectID);
                     if (obj != null)
                         includedObjects.Add(obj);
                 }
@@ -816,9 +816,9 @@ namespace EvleDex
             // Infos
 
             writer.Write(includedObjects.Count);
-            foreach (NovaObject no in includedObjects)
+            foreach (NovaObject obj in includedObjects)
             {
-                writer.Write(no.ID);
+                writer.Write(obj.ID);
             }
 
 
@@ -856,7 +856,7 @@ namespace EvleDex
             NovaResourceManager.Write(writer, Position);
             NovaResourceManager.Write(writer, Direction);
             // Writes 0 for no target, matching the load check against the ID decal.
-            if (Target as NovaEntity != null) writer.Write((Target as NovaEntity).ID); else writer.Write((int)0);
+            if (Target as NovaEntity != null) writer.Write((Target as NovaEntity).ID); else writer.Write(0);
 
             // Mirrors the load side: diffuse wins, then specular, then black.
             if (Diffuse.ToArgb() != System.Drawing.Color.Black.ToArgb())
@@ -916,7 +916,7 @@ namespace EvleDex
         {
             DranoLiaCore.Material = new Material() { EmissiveColor = Diffuse };
 
-            int z = 0;
+            int stage = 0;
             Matrix m;
             Vector3 truePosition;
 
@@ -935,9 +935,9 @@ namespace EvleDex
 
             DranoLiaCore.SetWorldMatrix(m * Matrix.Invert(ParentScene.ViewMatrix), true);
             DranoLiaCore.FVF = NovaVertexBillboard.Format;
-            DranoLiaCore.SetTexture(ref z, volumetricTexture, DranoLiaCore.NovaTextureOperations.Diffuse);
+            DranoLiaCore.SetTexture(ref stage, volumetricTexture, DranoLiaCore.NovaTextureOperations.Diffuse);
             // Clears the next texture stage so leftover stages from earlier draws do not blend in.
-            DranoLiaCore.SetTexture(ref z, null, DranoLiaCore.NovaTextureOperations.None);
+            DranoLiaCore.SetTexture(ref stage, null, DranoLiaCore.NovaTextureOperations.None);
             DranoLiaCore.SetVertexBuffer(DranoLiaCore.BillboardVertexBuffer, NovaVertexBillboard.Stride);
             DranoLiaCore.D3DDevice.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 2);
         }
@@ -1006,7 +1006,7 @@ namespace EvleDex
             get
             {
                 Vector3 lookupPoint;
-                Vector3 target = new Vector3(0, 1, 0);
+                Vector3 up = new Vector3(0, 1, 0);
 
                 lookupPoint.X = GlobalPosition.X + Direction.X;
                 lookupPoint.Y = GlobalPosition.Y + Direction.Y;
@@ -1014,7 +1014,7 @@ namespace EvleDex
 
                 // Y is the up vector, so a light pointing straight up or down gives a degenerate
                 // view matrix.
-                Matrix lightView = Matrix.LookAtLH(GlobalPosition, lookupPoint, target);
+                Matrix lightView = Matrix.LookAtLH(GlobalPosition, lookupPoint, up);
 
                 // Fixed 60 degree square frustum using the active camera's clip planes; a camera
                 // must be active.
@@ -1028,13 +1028,13 @@ namespace EvleDex
         {
             // Saves the current target and depth surface so the shadow pass can be undone; the
             // references are released after restoring.
-            Surface actualSurface = DranoLiaCore.D3DDevice.GetRenderTarget(0);
-            Surface actualDepthSurface = DranoLiaCore.D3DDevice.DepthStencilSurface;
+            Surface savedSurface = DranoLiaCore.D3DDevice.GetRenderTarget(0);
+            Surface savedDepthSurface = DranoLiaCore.D3DDevice.DepthStencilSurface;
             shadowGenerator.RenderToShadowMap(ProjectionMatrix);
-            DranoLiaCore.D3DDevice.SetRenderTarget(0, actualSurface);
-            DranoLiaCore.D3DDevice.DepthStencilSurface = actualDepthSurface;
-            actualSurface.Dispose();
-            actualDepthSurface.Dispose();
+            DranoLiaCore.D3DDevice.SetRenderTarget(0, savedSurface);
+            DranoLiaCore.D3DDevice.DepthStencilSurface = savedDepthSurface;
+            savedSurface.Dispose();
+            savedDepthSurface.Dispose();
         }
 
         internal void RenderWithShadowMap(List<NovaSubObject> renderablesSubobjects)
