@@ -27,12 +27,12 @@ namespace EvleDex
         public Vector3 SphereCenterWorld;
 
         //Local box corners
-        internal Vector3[] BoundingBox = new Vector3[8];
-        /// <summary>Object space radius of sphere enclosing this instance.</summary>
-        public float SphereRadius = 0;
         /// <summary>
         /// 8 corners of the local box. Construct fills them from MinBox and MaxBox.
         /// </summary>
+        internal Vector3[] BoundingBox = new Vector3[8];
+        /// <summary>Object space radius of sphere enclosing this instance.</summary>
+        public float SphereRadius = 0;
         internal float lastDist = 0;
         /// <summary>World space radius of sphere enclosing this instance.</summary>
         public float SphereRadiusWorld = 0;

@@ -730,10 +730,9 @@ namespace EvleDex
                     if (attenuation == attenuationStart) SetAttenuation(1.0f, 0.0f, 0.0f);
                     else
                     {
-                        // Linear-only falloff so the factor 1/(b*d) reaches 1 at distance
-                        // attenuation - attenuationStart, wait: D3D divides by b*d; with b = (r -
-                        // s)^2 / r^2, e.g. r=100, s=50 gives b=0.25, so intensity is 4/d and falls
-                        // to 1 at d=4.
+                        // Linear-only falloff: D3D divides by b*d, with b = (r - s)^2 / r^2. For
+                        // example, r=100 and s=50 give b=0.25, so intensity is 4/d and falls to 1
+                        // at d=4.
                         b = (attenuation - attenuationStart) * (attenuation - attenuationStart) / (attenuation * attenuation);
                         SetAttenuation(0.0f, b, 0.0f);
                     }
