@@ -1043,9 +1043,9 @@ namespace EvleDex
             if (level == animLevel) return;
             animLevel = level;
             // Runs frameSkip + 1 steps. Example: frameSkip 2 gives three steps in this call.
-            for (int eee = 0; !(eee > frameSkip); eee++)
+            for (int step = 0; !(step > frameSkip); step++)
             {
-                bool ps = false;
+                bool anyAlive = false;
                 actualFrame++;
                 if (actualFrame == targetStopFrame) Stop();
                 // Counts down as particles die. Once liveParticles equals it, every particle alive
@@ -1072,7 +1072,7 @@ namespace EvleDex
                         if (AfterParticleUpdate != null) AfterParticleUpdate(particle);
 
                         // Set when at least one particle was alive at the start of this step.
-                        ps = true;
+                        anyAlive = true;
 
                         // If it's still alive, increment our count
                         if (!particle.Dead)
@@ -1091,7 +1091,7 @@ namespace EvleDex
                 if (stopped)
                 {
                     // If there is not a single alive particle left
-                    if (!ps)
+                    if (!anyAlive)
                     {
                         // Stop the particle system
                         started = false;
@@ -1110,7 +1110,7 @@ namespace EvleDex
                 // Emits whole particles now and banks the fraction. Example: 1.5 per step gives 1,
                 // 1, 2, 1, 2; the bank must exceed 1 strictly, so 1.0 waits one step.
                 int newParts = (int)(emitRate * updateSpeed);
-                newPartsExcess += (float)(emitRate * updateSpeed) - newParts;
+                newPartsExcess += emitRate * updateSpeed - newParts;
                 if (newPartsExcess > 1)
                 {
                     newParts += (int)newPartsExcess;
@@ -1184,18 +1184,18 @@ namespace EvleDex
                     particle.Position += new Vector3(dirX, dirY, dirZ);
 
                     float ratio = RandomNumber(0, 1);
-                    ColorValue color_ = ColorOperator.Lerp(color1, color2, ratio);
+                    ColorValue spawnColor = ColorOperator.Lerp(color1, color2, ratio);
                     // Spawn colour is always fully opaque; only the dead colour's alpha comes from
                     // DeadAlpha.
-                    color_.Alpha = 1f;
+                    spawnColor.Alpha = 1f;
                     // This overwrites the stored dead colour's alpha, so ColorValueDead reports
                     // DeadAlpha after any spawn.
                     colorDead.Alpha = deadAlpha;
-                    particle.Color = color_.ToArgb();
+                    particle.Color = spawnColor.ToArgb();
 
                     // Per-unit-age colour change from spawn to dead colour; a LifeTime of 0 makes
                     // the scale factor infinite.
-                    particle.ColorStep = ColorOperator.Scale(ColorOperator.Subtract(colorDead.ToArgb(), color_.ToArgb()), 1.0f / particle.LifeTime);
+                    particle.ColorStep = ColorOperator.Scale(ColorOperator.Subtract(colorDead.ToArgb(), spawnColor.ToArgb()), 1.0f / particle.LifeTime);
 
                 }
                 #endregion
