@@ -828,14 +828,14 @@ namespace EvleDex
                     // The quad corners are laid out in view space so they face the camera, then
                     // mapped back to world space with this inverse.
                     Matrix im = Matrix.Invert(emitter.ParentScene.ViewMatrix);
-                    Matrix q;
+                    Matrix toView;
                     if (DranoLiaCore.MirrorMatrixActivated)
                     {
                         // With a mirror active, the particle centre is mirrored before it goes
                         // into view space.
-                        q = DranoLiaCore.MirrorMatrix * emitter.ParentScene.ViewMatrix;
+                        toView = DranoLiaCore.MirrorMatrix * emitter.ParentScene.ViewMatrix;
                     }
-                    else q = emitter.ParentScene.ViewMatrix;
+                    else toView = emitter.ParentScene.ViewMatrix;
                     // Only rebuilt for particles with a non-zero angle, and only read in those
                     // branches, so a stale rotation is never applied to an unrotated particle.
                     Matrix m = Matrix.Identity;
@@ -855,7 +855,7 @@ namespace EvleDex
 
                         Vector3 v1 = particle.Position;
                         Vector3 v2 = particle.Position;
-                        v1.TransformCoordinate(q);
+                        v1.TransformCoordinate(toView);
                         if (particle.angle != 0)
                         {
                             m = Matrix.RotationZ(particle.angle);
@@ -955,9 +955,9 @@ namespace EvleDex
             // Reversed bounds are swapped, so a range like (5, 1) behaves as (1, 5).
             if (min > max)
             {
-                float z = min;
+                float temp = min;
                 min = max;
-                max = z;
+                max = temp;
             }
 
             // Equal bounds return at once without consuming a value from the generator.
