@@ -77,7 +77,7 @@ namespace EvleDex
         /// Hard cap on particles. In enhanced mode each particle uses 4 vertices, so the highest
         /// index is 2048 * 4 - 1 = 8191, which fits the 16-bit index buffer.
         /// </summary>
-        private const int verticesCount = 2048;
+        private const int maxParticles = 2048;
 
         /// <summary>
         /// Number of non-dead particles before the first null slot; Render sizes its vertex arrays
@@ -120,7 +120,7 @@ namespace EvleDex
         /// Slots are filled from the front and never cleared; the first null slot marks the end of
         /// every scan.
         /// </summary>
-        private NovaParticle[] particles = new NovaParticle[verticesCount];
+        private NovaParticle[] particles = new NovaParticle[maxParticles];
         private NovaObject emitter = null;
 
         private VertexBuffer vb = null;
@@ -175,13 +175,13 @@ namespace EvleDex
             {
                 // Four vertices per particle for the camera-facing quad; Default pool because the
                 // buffer is dynamic, so it has to be released and rebuilt around a device reset.
-                vbEx = new VertexBuffer(typeof(NovaVertexParticlesExtended), verticesCount * 4, DranoLiaCore.D3DDevice,
+                vbEx = new VertexBuffer(typeof(NovaVertexParticlesExtended), maxParticles * 4, DranoLiaCore.D3DDevice,
                     Usage.Dynamic | Usage.WriteOnly, NovaVertexParticlesExtended.Format, Pool.Default);
                 // Six indices per quad, two triangles (0,1,2) and (0,2,3), matching the corner
                 // order Render writes. Example: particle 3 uses vertices 12 to 15.
-                ibEx = new IndexBuffer(typeof(short), verticesCount * 6, DranoLiaCore.D3DDevice, Usage.WriteOnly, Pool.Managed);
+                ibEx = new IndexBuffer(typeof(short), maxParticles * 6, DranoLiaCore.D3DDevice, Usage.WriteOnly, Pool.Managed);
                 GraphicsStream gs = ibEx.Lock(0, 0, 0);
-                for (short i = 0; i < verticesCount; i++)
+                for (short i = 0; i < maxParticles; i++)
                 {
                     gs.Write((short)(i * 4));
                     gs.Write((short)(i * 4 + 1));
@@ -195,7 +195,7 @@ namespace EvleDex
             else
             {
                 // Point-sprite mode uses one vertex per particle.
-                vb = new VertexBuffer(typeof(NovaVertexParticles), verticesCount, DranoLiaCore.D3DDevice,
+                vb = new VertexBuffer(typeof(NovaVertexParticles), maxParticles, DranoLiaCore.D3DDevice,
                     Usage.WriteOnly | Usage.Dynamic | Usage.Points, NovaVertexParticles.Format, Pool.Default);
             }
         }
@@ -1123,7 +1123,7 @@ namespace EvleDex
                 for (int i = 0; i < newParts; ++i)
                 {
                     int newParticleIndex;
-                    for (newParticleIndex = skipTo; newParticleIndex < verticesCount; ++newParticleIndex)
+                    for (newParticleIndex = skipTo; newParticleIndex < maxParticles; ++newParticleIndex)
                     {
                         if (particles[newParticleIndex] == null)
                         {
@@ -1139,7 +1139,7 @@ namespace EvleDex
                         }
                     }
                     // Array full: the remaining spawns of this step are dropped, not banked.
-                    if (newParticleIndex == verticesCount)
+                    if (newParticleIndex == maxParticles)
                     {
                         // Too many particles already
                         break;
