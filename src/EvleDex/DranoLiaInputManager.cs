@@ -61,7 +61,7 @@ namespace EvleDex
 		private static Device mouse = null;
 		private static Device keyboard = null;
 		private static Device joystick = null;
-		private static KeyboardState state = null;
+		private static KeyboardState keyboardState = null;
 
 		public static void Launch(Form form)
 		{
@@ -237,7 +237,7 @@ namespace EvleDex
 		/// </summary>
 		public static bool GetKeyState(Key key)
 		{
-			return DranoLiaInputManager.state != null && DranoLiaInputManager.state[key];
+			return DranoLiaInputManager.keyboardState != null && DranoLiaInputManager.keyboardState[key];
 		}
 
 		private static void CheckKeyState()
@@ -248,7 +248,7 @@ namespace EvleDex
 			// get current key state
 			try
 			{
-				DranoLiaInputManager.state = DranoLiaInputManager.keyboard.GetCurrentKeyboardState();
+				DranoLiaInputManager.keyboardState = DranoLiaInputManager.keyboard.GetCurrentKeyboardState();
 			}
 			catch(DirectXException)
 			{
