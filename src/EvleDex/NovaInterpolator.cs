@@ -199,9 +199,7 @@ namespace EvleDex
 			
 			// Maps the caller's global time into the keyframe range by removing the accumulated
 			// loop offset. Example: keys span 0..100 and Modulo is 200, so key 250 maps to 50.
-			int next=key-modulo;
-			
-			return next;
+			return key-modulo;
 		}
 		
 		/// <summary>
@@ -238,7 +236,7 @@ namespace EvleDex
 		/// </summary>
 		protected int SolveCubic(double[] c,double[] s)
 		{
-			int		i, num;
+			int		i, rootCount;
 			double	sub, A, B, C, sq_A, p, q, cb_p, D;
 						
 			/* Normalize the equation:x ^ 3 + Ax ^ 2 + Bx  + C = 0 */
@@ -260,12 +258,12 @@ namespace EvleDex
 			if(IsZero(D)) {
 				if(IsZero(q)) {
 					s[0] = 0.0;
-					num = 1;
+					rootCount = 1;
 				} else {
 					double u = Cbrt(-q);
 					s[0] = 2.0 * u;
 					s[1] = -u;
-					num = 2;
+					rootCount = 2;
 				}
 			} else if(D < 0.0) {
 				double phi = 1.0 / 3.0 * Math.Acos(-q / Math.Sqrt(-cb_p));
@@ -273,21 +271,21 @@ namespace EvleDex
 				s[0] = t * Math.Cos(phi);
 				s[1] = -t * Math.Cos(phi + Math.PI / 3.0);
 				s[2] = -t * Math.Cos(phi - Math.PI / 3.0);
-				num = 3;
+				rootCount = 3;
 			} else {
 				double sqrtD=Math.Sqrt(D);
 				double u = Cbrt(sqrtD - q);
 				double v = -Cbrt(sqrtD + q);		
 				s[0] = u + v;
-				num = 1;
+				rootCount = 1;
 			}
 
 			/* Resubstitute */
 			sub = 1.0/3.0 * A;
-			for(i=0; i < num; ++i)
+			for(i=0; i < rootCount; ++i)
 				s[i] -= sub;
 
-			return num;
+			return rootCount;
 		}
 		#endregion
 
