@@ -74,7 +74,7 @@ namespace EvleDex
 				return;
 
 			datas=new KeyFrame[count];
-			for(int key=0;key < count;key++)
+			for(int i=0;i < count;i++)
 			{
 				KeyFrame kf=new KeyFrame();
 
@@ -86,7 +86,7 @@ namespace EvleDex
 					kf.OutVec=reader.ReadSingle();
 				}
 
-				datas[key]=kf;
+				datas[i]=kf;
 			}
 		}
 

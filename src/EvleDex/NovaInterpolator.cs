@@ -374,7 +374,7 @@ namespace EvleDex
 				return;
 
 			datas=new KeyFrame[count];
-			for(int key=0;key < count;key++)
+			for(int i=0;i < count;i++)
 			{
 				KeyFrame kf=new KeyFrame();
 
@@ -386,7 +386,7 @@ namespace EvleDex
 					kf.OutVec=NovaResourceManager.ReadVector3(reader);
 				}
 
-				datas[key]=kf;
+				datas[i]=kf;
 			}
 		}
 
