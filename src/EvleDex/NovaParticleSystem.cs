@@ -827,7 +827,7 @@ namespace EvleDex
                     int vertexCountEx = 0;
                     // The quad corners are laid out in view space so they face the camera, then
                     // mapped back to world space with this inverse.
-                    Matrix im = Matrix.Invert(emitter.ParentScene.ViewMatrix);
+                    Matrix inverseView = Matrix.Invert(emitter.ParentScene.ViewMatrix);
                     Matrix toView;
                     if (DranoLiaCore.MirrorMatrixActivated)
                     {
@@ -873,7 +873,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(-0.5f, -0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         // Texture coordinates run (0,0), (1,0), (1,1), (0,1) around the quad in
@@ -891,7 +891,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(0.5f, -0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         vertexDataEx[vertexCountEx].tu = 1;
@@ -907,7 +907,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(0.5f, 0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         vertexDataEx[vertexCountEx].tu = 1;
@@ -923,7 +923,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(-0.5f, 0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         vertexDataEx[vertexCountEx].tu = 0;
@@ -1183,8 +1183,7 @@ namespace EvleDex
                     dirZ = RandomNumber(MinEmitRadius.Z, MaxEmitRadius.Z) * RandomSign();
                     particle.Position += new Vector3(dirX, dirY, dirZ);
 
-                    float ratio = RandomNumber(0, 1);
-                    ColorValue spawnColor = ColorOperator.Lerp(color1, color2, ratio);
+                    ColorValue spawnColor = ColorOperator.Lerp(color1, color2, RandomNumber(0, 1));
                     // Spawn colour is always fully opaque; only the dead colour's alpha comes from
                     // DeadAlpha.
                     spawnColor.Alpha = 1f;
