@@ -77,7 +77,7 @@ namespace EvleDex
         /// Hard cap on particles. In enhanced mode each particle uses 4 vertices, so the highest
         /// index is 2048 * 4 - 1 = 8191, which fits the 16-bit index buffer.
         /// </summary>
-        private const int verticesCount = 2048;
+        private const int maxParticles = 2048;
 
         /// <summary>
         /// Number of non-dead particles before the first null slot; Render sizes its vertex arrays
@@ -120,7 +120,7 @@ namespace EvleDex
         /// Slots are filled from the front and never cleared; the first null slot marks the end of
         /// every scan.
         /// </summary>
-        private NovaParticle[] particles = new NovaParticle[verticesCount];
+        private NovaParticle[] particles = new NovaParticle[maxParticles];
         private NovaObject emitter = null;
 
         private VertexBuffer vb = null;
@@ -175,13 +175,13 @@ namespace EvleDex
             {
                 // Four vertices per particle for the camera-facing quad; Default pool because the
                 // buffer is dynamic, so it has to be released and rebuilt around a device reset.
-                vbEx = new VertexBuffer(typeof(NovaVertexParticlesExtended), verticesCount * 4, DranoLiaCore.D3DDevice,
+                vbEx = new VertexBuffer(typeof(NovaVertexParticlesExtended), maxParticles * 4, DranoLiaCore.D3DDevice,
                     Usage.Dynamic | Usage.WriteOnly, NovaVertexParticlesExtended.Format, Pool.Default);
                 // Six indices per quad, two triangles (0,1,2) and (0,2,3), matching the corner
                 // order Render writes. Example: particle 3 uses vertices 12 to 15.
-                ibEx = new IndexBuffer(typeof(short), verticesCount * 6, DranoLiaCore.D3DDevice, Usage.WriteOnly, Pool.Managed);
+                ibEx = new IndexBuffer(typeof(short), maxParticles * 6, DranoLiaCore.D3DDevice, Usage.WriteOnly, Pool.Managed);
                 GraphicsStream gs = ibEx.Lock(0, 0, 0);
-                for (short i = 0; i < verticesCount; i++)
+                for (short i = 0; i < maxParticles; i++)
                 {
                     gs.Write((short)(i * 4));
                     gs.Write((short)(i * 4 + 1));
@@ -195,7 +195,7 @@ namespace EvleDex
             else
             {
                 // Point-sprite mode uses one vertex per particle.
-                vb = new VertexBuffer(typeof(NovaVertexParticles), verticesCount, DranoLiaCore.D3DDevice,
+                vb = new VertexBuffer(typeof(NovaVertexParticles), maxParticles, DranoLiaCore.D3DDevice,
                     Usage.WriteOnly | Usage.Dynamic | Usage.Points, NovaVertexParticles.Format, Pool.Default);
             }
         }
@@ -827,15 +827,15 @@ namespace EvleDex
                     int vertexCountEx = 0;
                     // The quad corners are laid out in view space so they face the camera, then
                     // mapped back to world space with this inverse.
-                    Matrix im = Matrix.Invert(emitter.ParentScene.ViewMatrix);
-                    Matrix q;
+                    Matrix inverseView = Matrix.Invert(emitter.ParentScene.ViewMatrix);
+                    Matrix toView;
                     if (DranoLiaCore.MirrorMatrixActivated)
                     {
                         // With a mirror active, the particle centre is mirrored before it goes
                         // into view space.
-                        q = DranoLiaCore.MirrorMatrix * emitter.ParentScene.ViewMatrix;
+                        toView = DranoLiaCore.MirrorMatrix * emitter.ParentScene.ViewMatrix;
                     }
-                    else q = emitter.ParentScene.ViewMatrix;
+                    else toView = emitter.ParentScene.ViewMatrix;
                     // Only rebuilt for particles with a non-zero angle, and only read in those
                     // branches, so a stale rotation is never applied to an unrotated particle.
                     Matrix m = Matrix.Identity;
@@ -855,7 +855,7 @@ namespace EvleDex
 
                         Vector3 v1 = particle.Position;
                         Vector3 v2 = particle.Position;
-                        v1.TransformCoordinate(q);
+                        v1.TransformCoordinate(toView);
                         if (particle.angle != 0)
                         {
                             m = Matrix.RotationZ(particle.angle);
@@ -873,7 +873,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(-0.5f, -0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         // Texture coordinates run (0,0), (1,0), (1,1), (0,1) around the quad in
@@ -891,7 +891,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(0.5f, -0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         vertexDataEx[vertexCountEx].tu = 1;
@@ -907,7 +907,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(0.5f, 0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         vertexDataEx[vertexCountEx].tu = 1;
@@ -923,7 +923,7 @@ namespace EvleDex
                         {
                             v2 = v1 + (new Vector3(-0.5f, 0.5f, 0)) * particle.Size;
                         }
-                        v2.TransformCoordinate(im);
+                        v2.TransformCoordinate(inverseView);
                         vertexDataEx[vertexCountEx].position = v2;
                         vertexDataEx[vertexCountEx].diffuse = particle.Color;
                         vertexDataEx[vertexCountEx].tu = 0;
@@ -955,9 +955,9 @@ namespace EvleDex
             // Reversed bounds are swapped, so a range like (5, 1) behaves as (1, 5).
             if (min > max)
             {
-                float z = min;
+                float temp = min;
                 min = max;
-                max = z;
+                max = temp;
             }
 
             // Equal bounds return at once without consuming a value from the generator.
@@ -1043,9 +1043,9 @@ namespace EvleDex
             if (level == animLevel) return;
             animLevel = level;
             // Runs frameSkip + 1 steps. Example: frameSkip 2 gives three steps in this call.
-            for (int eee = 0; !(eee > frameSkip); eee++)
+            for (int step = 0; !(step > frameSkip); step++)
             {
-                bool ps = false;
+                bool anyAlive = false;
                 actualFrame++;
                 if (actualFrame == targetStopFrame) Stop();
                 // Counts down as particles die. Once liveParticles equals it, every particle alive
@@ -1072,7 +1072,7 @@ namespace EvleDex
                         if (AfterParticleUpdate != null) AfterParticleUpdate(particle);
 
                         // Set when at least one particle was alive at the start of this step.
-                        ps = true;
+                        anyAlive = true;
 
                         // If it's still alive, increment our count
                         if (!particle.Dead)
@@ -1091,7 +1091,7 @@ namespace EvleDex
                 if (stopped)
                 {
                     // If there is not a single alive particle left
-                    if (!ps)
+                    if (!anyAlive)
                     {
                         // Stop the particle system
                         started = false;
@@ -1110,7 +1110,7 @@ namespace EvleDex
                 // Emits whole particles now and banks the fraction. Example: 1.5 per step gives 1,
                 // 1, 2, 1, 2; the bank must exceed 1 strictly, so 1.0 waits one step.
                 int newParts = (int)(emitRate * updateSpeed);
-                newPartsExcess += (float)(emitRate * updateSpeed) - newParts;
+                newPartsExcess += emitRate * updateSpeed - newParts;
                 if (newPartsExcess > 1)
                 {
                     newParts += (int)newPartsExcess;
@@ -1123,7 +1123,7 @@ namespace EvleDex
                 for (int i = 0; i < newParts; ++i)
                 {
                     int newParticleIndex;
-                    for (newParticleIndex = skipTo; newParticleIndex < verticesCount; ++newParticleIndex)
+                    for (newParticleIndex = skipTo; newParticleIndex < maxParticles; ++newParticleIndex)
                     {
                         if (particles[newParticleIndex] == null)
                         {
@@ -1139,7 +1139,7 @@ namespace EvleDex
                         }
                     }
                     // Array full: the remaining spawns of this step are dropped, not banked.
-                    if (newParticleIndex == verticesCount)
+                    if (newParticleIndex == maxParticles)
                     {
                         // Too many particles already
                         break;
@@ -1183,19 +1183,18 @@ namespace EvleDex
                     dirZ = RandomNumber(MinEmitRadius.Z, MaxEmitRadius.Z) * RandomSign();
                     particle.Position += new Vector3(dirX, dirY, dirZ);
 
-                    float ratio = RandomNumber(0, 1);
-                    ColorValue color_ = ColorOperator.Lerp(color1, color2, ratio);
+                    ColorValue spawnColor = ColorOperator.Lerp(color1, color2, RandomNumber(0, 1));
                     // Spawn colour is always fully opaque; only the dead colour's alpha comes from
                     // DeadAlpha.
-                    color_.Alpha = 1f;
+                    spawnColor.Alpha = 1f;
                     // This overwrites the stored dead colour's alpha, so ColorValueDead reports
                     // DeadAlpha after any spawn.
                     colorDead.Alpha = deadAlpha;
-                    particle.Color = color_.ToArgb();
+                    particle.Color = spawnColor.ToArgb();
 
                     // Per-unit-age colour change from spawn to dead colour; a LifeTime of 0 makes
                     // the scale factor infinite.
-                    particle.ColorStep = ColorOperator.Scale(ColorOperator.Subtract(colorDead.ToArgb(), color_.ToArgb()), 1.0f / particle.LifeTime);
+                    particle.ColorStep = ColorOperator.Scale(ColorOperator.Subtract(colorDead.ToArgb(), spawnColor.ToArgb()), 1.0f / particle.LifeTime);
 
                 }
                 #endregion
