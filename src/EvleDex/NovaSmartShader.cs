@@ -66,10 +66,8 @@ namespace EvleDex
             Dictionary<string, object> affectedVars = new Dictionary<string, object>();
             // Assigned values are copied out by name before Dispose runs. Dispose empties the
             // parameter list, and PrepareParameters then rebuilds it from the new effect.
-            NovaSmartShaderParameter parameter;
-            foreach(NovaSmartShaderParameter parameter_loopVariable in parameters)
+            foreach(NovaSmartShaderParameter parameter in parameters)
             {
-                parameter = parameter_loopVariable;
                 if (parameter.AffectedValue != null) affectedVars.Add(parameter.Name, parameter.AffectedValue);
             }
             // The technique is remembered by name because its handle dies with the old effect.
@@ -101,9 +99,8 @@ namespace EvleDex
                 {
                     // A value is restored only to a parameter whose name still exists in the new
                     // code. Values whose names have gone are dropped.
-                    foreach (NovaSmartShaderParameter parameter_loopVariable in parameters)
+                    foreach (NovaSmartShaderParameter parameter in parameters)
                     {
-                        parameter = parameter_loopVariable;
                         if (parameter.Name == varKey)
                         {
                             parameter.Value = affectedVars[varKey];
@@ -1299,10 +1296,8 @@ namespace EvleDex
         /// </summary>
         private NovaSmartShaderParameter GetParameter(string name)
         {
-            NovaSmartShaderParameter parameter;
-            foreach (NovaSmartShaderParameter parameter_loopVariable in parameters)
+            foreach (NovaSmartShaderParameter parameter in parameters)
             {
-                parameter = parameter_loopVariable;
                 if (parameter.Name.ToLower() == name.ToLower()) return parameter;
             }
 
@@ -1310,9 +1305,8 @@ namespace EvleDex
             if (str.Length < 2) return null;
             int index = int.Parse(str[1]);
             int texIndex = -1;
-            foreach (NovaSmartShaderParameter parameter_loopVariable in parameters)
+            foreach (NovaSmartShaderParameter parameter in parameters)
             {
-                parameter = parameter_loopVariable;
                 if (parameter.UIType == NovaSmartShaderParameter.NovaSmartShaderParameterUIType.FilePicker) texIndex++;
                 if (texIndex == index) return parameter;
             }
