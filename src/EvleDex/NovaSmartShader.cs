@@ -126,8 +126,8 @@ namespace EvleDex
         void ParseTexture(EffectHandle handle)
         {
             ParameterDescription description = effect.GetParameterDescription(handle);
-            EffectHandle annot = effect.GetAnnotation(handle, "function");
-            if (annot != null || (description.Semantic != null && description.Semantic.ToUpper() == "RENDERCOLORTARGET"))
+            EffectHandle functionHandle = effect.GetAnnotation(handle, "function");
+            if (functionHandle != null || (description.Semantic != null && description.Semantic.ToUpper() == "RENDERCOLORTARGET"))
             {
                 //This is a procedural texture, so we will generate it
 
@@ -168,9 +168,9 @@ namespace EvleDex
                 if (formatHandle != null) generatedFormat = (Format)Enum.Parse(typeof(Format), effect.GetValueString(formatHandle).ToUpper());
 
                 //IF this is an assignement of a procedural texture
-                if (annot != null)
+                if (functionHandle != null)
                 {
-                    string function = effect.GetValueString(annot);
+                    string function = effect.GetValueString(functionHandle);
                     string profile = "2D";
                     EffectHandle profileHandle = effect.GetAnnotation(handle, "type");
                     if (profileHandle == null) profileHandle = effect.GetAnnotation(handle, "ResourceType");
@@ -299,29 +299,29 @@ namespace EvleDex
             #endregion
             #region Recuperation des informations sur le SAS
             EffectHandle sasHandle = effect.GetParameterBySemantic(null, "SasGlobal");
-            EffectHandle sasHandle2;
+            EffectHandle annotationHandle;
             if (sasHandle != null)
             {
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasVersion");
-                if (sasHandle2 != null)
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasVersion");
+                if (annotationHandle != null)
                 {
                     // SasVersion is read as three integers; for example, {1, 1, 0} gives Version
                     // 1.1.0.
-                    int[] arr = effect.GetValueIntegerArray(sasHandle2, 3);
-                    sasVersion = new Version(arr[0], arr[1], arr[2]);
+                    int[] versionParts = effect.GetValueIntegerArray(annotationHandle, 3);
+                    sasVersion = new Version(versionParts[0], versionParts[1], versionParts[2]);
                 }
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectAuthor");
-                if (sasHandle2 != null) author = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectAuthor");
+                if (annotationHandle != null) author = effect.GetValueString(annotationHandle);
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectCompany");
-                if (sasHandle2 != null) company = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectCompany");
+                if (annotationHandle != null) company = effect.GetValueString(annotationHandle);
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectDescription");
-                if (sasHandle2 != null) this.description = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectDescription");
+                if (annotationHandle != null) this.description = effect.GetValueString(annotationHandle);
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectCategory");
-                if (sasHandle2 != null) category = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectCategory");
+                if (annotationHandle != null) category = effect.GetValueString(annotationHandle);
             }
             #endregion
 
@@ -409,9 +409,9 @@ namespace EvleDex
                                 break;
                             case "NUMERIC":
                                 param = new NovaSmartShaderParameter(effect, description.Name, NovaSmartShaderParameter.NovaSmartShaderParameterUIType.Numeric);
-                                EffectHandle uiHandle2 = effect.GetAnnotation(param_handle, "SasUiStride");
+                                EffectHandle strideHandle = effect.GetAnnotation(param_handle, "SasUiStride");
                                 // Without a stride, the numeric widget steps by 1.
-                                if (uiHandle2 != null) param.Steps = effect.GetValueFloat(uiHandle2);
+                                if (strideHandle != null) param.Steps = effect.GetValueFloat(strideHandle);
                                 else param.Steps = 1;
                                 break;
                             default:
@@ -594,8 +594,8 @@ namespace EvleDex
             for (int i_tech = 0; i_tech < effect.Description.Techniques; i_tech++)
             {
                 EffectHandle tech = effect.GetTechnique(i_tech);
-                TechniqueDescription description2 = effect.GetTechniqueDescription(tech);
-                for (int i_pass = 0; i_pass < description2.Passes; i_pass++)
+                TechniqueDescription techniqueDescription = effect.GetTechniqueDescription(tech);
+                for (int i_pass = 0; i_pass < techniqueDescription.Passes; i_pass++)
                 {
                     EffectHandle pass = effect.GetPass(tech, i_pass);
                     EffectHandle script = effect.GetAnnotation(pass, "Script");
@@ -614,9 +614,9 @@ namespace EvleDex
                             // ignored.
                             if (instructionSplit.Length == 2)
                             {
-                                string var = instructionSplit[0];
+                                string name = instructionSplit[0];
                                 string value = instructionSplit[1];
-                                switch (var.ToLower())
+                                switch (name.ToLower())
                                 {
                                     case "rendercolortarget0":
                                         // A target name that matches no effect parameter leaves
