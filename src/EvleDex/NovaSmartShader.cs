@@ -1207,7 +1207,7 @@ namespace EvleDex
                 {
                     PassData passData = null;
                     EffectHandle handle = effect.GetPass(effect.Technique, i);
-                    NovaLoadedTexture endTexture = null;
+                    NovaLoadedTexture targetTexture = null;
                     // A pass without a script has no entry and draws the subobject as usual.
                     if (passAssociations.ContainsKey(handle)) passData = passAssociations[handle];
                     #region Rendering to a texture
@@ -1216,12 +1216,12 @@ namespace EvleDex
                     // resumed after EndPass below, so the two calls must stay paired.
                     if (passData != null && passData.RenderTarget != null)
                     {
-                        if (renderTargetAssociations.ContainsKey(passData.RenderTarget)) endTexture = renderTargetAssociations[passData.RenderTarget];
-                        if (endTexture != null)
+                        if (renderTargetAssociations.ContainsKey(passData.RenderTarget)) targetTexture = renderTargetAssociations[passData.RenderTarget];
+                        if (targetTexture != null)
                         {
                             ParentScene.ManageEndRender();
 
-                            endTexture.BeginRender();
+                            targetTexture.BeginRender();
                             // This clears to colour 0, depth 1.0 and stencil 0, but only the parts
                             // named by Clear entries.
                             if (passData.Flags != 0) DranoLiaCore.Direct3DDevice.Clear(passData.Flags, 0, 1, 0);
@@ -1257,9 +1257,9 @@ namespace EvleDex
                         DranoLiaCore.SendDrawOrder(subobject);
                     }
                     effect.EndPass();
-                    if (endTexture != null)
+                    if (targetTexture != null)
                     {
-                        endTexture.EndRender();
+                        targetTexture.EndRender();
                         ParentScene.ManageBeginRender();
                     }
                 }
@@ -1301,9 +1301,9 @@ namespace EvleDex
                 if (parameter.Name.ToLower() == name.ToLower()) return parameter;
             }
 
-            string[] str = name.Split(':');
-            if (str.Length < 2) return null;
-            int index = int.Parse(str[1]);
+            string[] nameParts = name.Split(':');
+            if (nameParts.Length < 2) return null;
+            int index = int.Parse(nameParts[1]);
             int texIndex = -1;
             foreach (NovaSmartShaderParameter parameter in parameters)
             {
@@ -1318,17 +1318,17 @@ namespace EvleDex
         /// <param name="reader">Binary reader object</param>
         protected internal override void LoadMXB(System.IO.BinaryReader reader)
         {
-            string temp = "";
+            string savedCode = "";
             base.LoadMXB(reader);
-            temp = NovaResourceManager.ReadString(reader);
+            savedCode = NovaResourceManager.ReadString(reader);
             isTransparent = reader.ReadBoolean();
             isOpacity = reader.ReadBoolean();
             partialPrecision = reader.ReadBoolean();
             // The code is compiled before the parameters are read so the wrappers exist to receive
             // the saved values.
-            Compile(temp);
-            int unk = reader.ReadInt32();
-            for (int i = 0; i < unk; i++)
+            Compile(savedCode);
+            int parameterCount = reader.ReadInt32();
+            for (int i = 0; i < parameterCount; i++)
             {
                 // A saved entry with no matching parameter is skipped.
                 NovaSmartShaderParameter parameter = GetParameter(NovaResourceManager.ReadString(reader));
