@@ -23,7 +23,7 @@ namespace EvleDex
         private float minimum = 1.0f;
         private float maximum = 100.0f;
         private float steps = 0.01f;
-        Microsoft.DirectX.Direct3D.BaseTexture oldTexture = null;
+        Microsoft.DirectX.Direct3D.BaseTexture loadedTexture = null;
 
         /// <summary>
         /// The handle starts null, so Value reads null and ignores writes until Handle is assigned.
@@ -161,11 +161,11 @@ namespace EvleDex
                         case NovaSmartShaderParameterUIType.FilePicker:
                             // The previous texture is released and unbound before the new one is
                             // loaded, so each parameter holds at most one texture.
-                            if (oldTexture != null)
+                            if (loadedTexture != null)
                             {
-                                oldTexture.Dispose();
-                                oldTexture = null;
-                                effect.SetValue(handle, oldTexture);
+                                loadedTexture.Dispose();
+                                loadedTexture = null;
+                                effect.SetValue(handle, loadedTexture);
                             }
                             // An empty path or "none" loads nothing, but the text is still stored
                             // as the value.
@@ -179,17 +179,17 @@ namespace EvleDex
                                         case Microsoft.DirectX.Direct3D.ParameterType.Texture:
                                         case Microsoft.DirectX.Direct3D.ParameterType.Texture1D:
                                         case Microsoft.DirectX.Direct3D.ParameterType.Texture2D:
-                                            oldTexture = Microsoft.DirectX.Direct3D.TextureLoader.FromStream(DranoLiaCore.D3DDevice, texStream);
+                                            loadedTexture = Microsoft.DirectX.Direct3D.TextureLoader.FromStream(DranoLiaCore.D3DDevice, texStream);
                                             break;
                                         case Microsoft.DirectX.Direct3D.ParameterType.Texture3D:
-                                            oldTexture = Microsoft.DirectX.Direct3D.TextureLoader.FromVolumeStream(DranoLiaCore.D3DDevice, texStream);
+                                            loadedTexture = Microsoft.DirectX.Direct3D.TextureLoader.FromVolumeStream(DranoLiaCore.D3DDevice, texStream);
                                             break;
                                         case Microsoft.DirectX.Direct3D.ParameterType.TextureCube:
-                                            oldTexture = Microsoft.DirectX.Direct3D.TextureLoader.FromCubeStream(DranoLiaCore.D3DDevice, texStream);
+                                            loadedTexture = Microsoft.DirectX.Direct3D.TextureLoader.FromCubeStream(DranoLiaCore.D3DDevice, texStream);
                                             break;
 
                                     }
-                                    effect.SetValue(handle, oldTexture);
+                                    effect.SetValue(handle, loadedTexture);
                                 }
                             }
                             break;
@@ -317,10 +317,10 @@ namespace EvleDex
         /// </summary>
         public void Dispose()
         {
-            if (oldTexture != null)
+            if (loadedTexture != null)
             {
-                oldTexture.Dispose();
-                oldTexture = null;
+                loadedTexture.Dispose();
+                loadedTexture = null;
             }
         }
 
