@@ -229,9 +229,9 @@ namespace EvleDex
 			effect.SetValue(fogStartHandle, ParentScene.ActiveCamera.NearPlane);
 			effect.SetValue(fogEndHandle, ParentScene.ActiveCamera.FarPlane);
 
-			Matrix temp = this.ComputeWorldMatrix(subobject.Parent);
-			effect.SetValue(worldHandle, temp);
-			effect.SetValue(worldViewProjectionHandle, temp * DranoLiaCore.TransformMatrix);
+			Matrix world = this.ComputeWorldMatrix(subobject.Parent);
+			effect.SetValue(worldHandle, world);
+			effect.SetValue(worldViewProjectionHandle, world * DranoLiaCore.TransformMatrix);
 
             // A per-object render texture, when present and enabled, takes the place of the
             // material's own cube map.
