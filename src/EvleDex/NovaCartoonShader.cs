@@ -227,8 +227,7 @@ namespace EvleDex
 			if(diffuseTexture!=null)
 			{
 				effect.SetValue(diffuseHandle, diffuseTexture.DirectXTexture);
-				Matrix m=diffuseTexture.ComputeTextureMatrix();
-				effect.SetValue(matrixHandle, m);
+				effect.SetValue(matrixHandle, diffuseTexture.ComputeTextureMatrix());
 				// The technique is chosen on every render, so assigning or clearing DiffuseTexture
 				// takes effect on the next draw.
 				effect.Technique=diffuseTechnique;
