@@ -327,10 +327,10 @@ namespace EvleDex
             }
             refractionLevel = reader.ReadSingle();
             refractionIndex = reader.ReadSingle();
-            int temp = reader.ReadInt32();
-            if ((temp & 1) != 0) CullMode = Cull.None;
-            if ((temp & 2) != 0) ShadeMode = ShadeMode.Flat;
-            if ((temp & 4) != 0) FillMode = FillMode.WireFrame;
+            int modeFlags = reader.ReadInt32();
+            if ((modeFlags & 1) != 0) CullMode = Cull.None;
+            if ((modeFlags & 2) != 0) ShadeMode = ShadeMode.Flat;
+            if ((modeFlags & 4) != 0) FillMode = FillMode.WireFrame;
             material.AmbientColor = NovaResourceManager.ReadColorValue(reader);
             material.DiffuseColor = NovaResourceManager.ReadColorValue4(reader);
             material.SpecularSharpness = reader.ReadSingle() * 128;
@@ -373,11 +373,11 @@ namespace EvleDex
             }
             writer.Write(refractionLevel);
             writer.Write(refractionIndex);
-            int temp = 0;
-            temp += (CullMode == Cull.None ? 1 : 0);
-            temp += (ShadeMode == ShadeMode.Flat ? 2 : 0);
-            temp += (FillMode == FillMode.WireFrame ? 4 : 0);
-            writer.Write(temp);
+            int modeFlags = 0;
+            modeFlags += (CullMode == Cull.None ? 1 : 0);
+            modeFlags += (ShadeMode == ShadeMode.Flat ? 2 : 0);
+            modeFlags += (FillMode == FillMode.WireFrame ? 4 : 0);
+            writer.Write(modeFlags);
             NovaResourceManager.WriteColorValue(writer, material.AmbientColor);
             NovaResourceManager.WriteColorValue4(writer, material.DiffuseColor);
             writer.Write((float)material.SpecularSharpness / 128.0f);
@@ -689,13 +689,13 @@ namespace EvleDex
 		public override void ConstructMesh(Mesh mesh, System.Collections.Hashtable objetUserDatas)
 		{
 			GraphicsStream bitangents = null;
-			IntPtr den;
+			IntPtr adjacencyPointer;
 			GraphicsStream adjBuffer = null;
 			int[] adjacency = new int[mesh.NumberFaces * 3];
 			mesh.GenerateAdjacency(0.0f, adjacency);
 			System.Runtime.InteropServices.GCHandle pin = System.Runtime.InteropServices.GCHandle.Alloc(adjacency, System.Runtime.InteropServices.GCHandleType.Pinned);
-			den = pin.AddrOfPinnedObject();
-			adjBuffer = new GraphicsStream(den, adjacency.Length, true, false);
+			adjacencyPointer = pin.AddrOfPinnedObject();
+			adjBuffer = new GraphicsStream(adjacencyPointer, adjacency.Length, true, false);
 			Geometry.ComputeTangentFrame(mesh,
 				(int)DeclarationUsage.TextureCoordinate, 0,
 				-1, 0,
