@@ -380,7 +380,7 @@ namespace EvleDex
             writer.Write(modeFlags);
             NovaResourceManager.WriteColorValue(writer, material.AmbientColor);
             NovaResourceManager.WriteColorValue4(writer, material.DiffuseColor);
-            writer.Write((float)material.SpecularSharpness / 128.0f);
+            writer.Write(material.SpecularSharpness / 128.0f);
             writer.Write(1.0f);
             NovaResourceManager.WriteColorValue(writer, material.SpecularColor);
             NovaResourceManager.WriteColorValue(writer, material.EmissiveColor);
@@ -555,7 +555,7 @@ namespace EvleDex
                 effect.SetValue(useBumpHandle, true);
                 effect.SetValue(textureMatrix2Handle, bumpTexture.ComputeTextureMatrix());
                 effect.SetValue(useBumpHandleCanal2, (bumpTexture.MapCoordinateIndex > 0));
-                effect.SetValue(bumpPowerHandle, (float)bumpTexture.Level / 5.0f);
+                effect.SetValue(bumpPowerHandle, bumpTexture.Level / 5.0f);
             }
             else
                 effect.SetValue(useBumpHandle, false);
@@ -591,7 +591,7 @@ namespace EvleDex
             else
                 effect.SetValue(useRefractionHandle, false);
             AffectVector3(eyePositionWSHandle, ParentScene.ActiveCamera.GlobalPosition);
-            effect.SetValue(emissiveLevelHandle, DranoLiaCore.EmissiveChannel ? (float)selfIllumination : 0f);
+            effect.SetValue(emissiveLevelHandle, DranoLiaCore.EmissiveChannel ? selfIllumination : 0f);
             effect.SetValue(useSpecularHandle, DranoLiaCore.SpecularChannel);
             effect.SetValue(fogStartHandle, ParentScene.ActiveCamera.NearPlane);
             effect.SetValue(fogEndHandle, ParentScene.ActiveCamera.FarPlane);
@@ -667,7 +667,7 @@ namespace EvleDex
         public override VertexFormats GetFVF(ref int strideSize)
         {
             strideSize = legalStrideSize;
-            fvf = (VertexFormats)(VertexFormats.Position | 
+            fvf = (VertexFormats.Position | 
                 VertexFormats.Normal | VertexFormats.Texture3 | VertexTextureCoordinate.Size3(2) | VertexFormats.Diffuse);
             return fvf;
         }
