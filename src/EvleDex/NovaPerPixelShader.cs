@@ -532,12 +532,12 @@ namespace EvleDex
         protected override void PreparePipeline(NovaSubObject subobject)
         {
             AffectMaterial(subobject);
-            ColorValue tempColor = ParentScene.AmbientColorValue;
-            tempColor.Alpha = tempColor.Alpha * preparedMaterial.AmbientColor.Alpha;
-            tempColor.Red = tempColor.Red * preparedMaterial.AmbientColor.Red;
-            tempColor.Green = tempColor.Green * preparedMaterial.AmbientColor.Green;
-            tempColor.Blue = tempColor.Blue * preparedMaterial.AmbientColor.Blue;
-            effect.SetValue(ambientHandle, tempColor);
+            ColorValue ambientColor = ParentScene.AmbientColorValue;
+            ambientColor.Alpha = ambientColor.Alpha * preparedMaterial.AmbientColor.Alpha;
+            ambientColor.Red = ambientColor.Red * preparedMaterial.AmbientColor.Red;
+            ambientColor.Green = ambientColor.Green * preparedMaterial.AmbientColor.Green;
+            ambientColor.Blue = ambientColor.Blue * preparedMaterial.AmbientColor.Blue;
+            effect.SetValue(ambientHandle, ambientColor);
             effect.SetValue(specularPowerHandle, preparedMaterial.SpecularSharpness);
             if (diffuseTexture != null && diffuseTexture.DirectXTexture != null && DranoLiaCore.DiffuseChannel)
             {
