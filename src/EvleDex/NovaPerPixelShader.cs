@@ -327,10 +327,10 @@ namespace EvleDex
             }
             refractionLevel = reader.ReadSingle();
             refractionIndex = reader.ReadSingle();
-            int temp = reader.ReadInt32();
-            if ((temp & 1) != 0) CullMode = Cull.None;
-            if ((temp & 2) != 0) ShadeMode = ShadeMode.Flat;
-            if ((temp & 4) != 0) FillMode = FillMode.WireFrame;
+            int modeFlags = reader.ReadInt32();
+            if ((modeFlags & 1) != 0) CullMode = Cull.None;
+            if ((modeFlags & 2) != 0) ShadeMode = ShadeMode.Flat;
+            if ((modeFlags & 4) != 0) FillMode = FillMode.WireFrame;
             material.AmbientColor = NovaResourceManager.ReadColorValue(reader);
             material.DiffuseColor = NovaResourceManager.ReadColorValue4(reader);
             material.SpecularSharpness = reader.ReadSingle() * 128;
@@ -373,14 +373,14 @@ namespace EvleDex
             }
             writer.Write(refractionLevel);
             writer.Write(refractionIndex);
-            int temp = 0;
-            temp += (CullMode == Cull.None ? 1 : 0);
-            temp += (ShadeMode == ShadeMode.Flat ? 2 : 0);
-            temp += (FillMode == FillMode.WireFrame ? 4 : 0);
-            writer.Write(temp);
+            int modeFlags = 0;
+            modeFlags += (CullMode == Cull.None ? 1 : 0);
+            modeFlags += (ShadeMode == ShadeMode.Flat ? 2 : 0);
+            modeFlags += (FillMode == FillMode.WireFrame ? 4 : 0);
+            writer.Write(modeFlags);
             NovaResourceManager.WriteColorValue(writer, material.AmbientColor);
             NovaResourceManager.WriteColorValue4(writer, material.DiffuseColor);
-            writer.Write((float)material.SpecularSharpness / 128.0f);
+            writer.Write(material.SpecularSharpness / 128.0f);
             writer.Write(1.0f);
             NovaResourceManager.WriteColorValue(writer, material.SpecularColor);
             NovaResourceManager.WriteColorValue(writer, material.EmissiveColor);
@@ -532,12 +532,12 @@ namespace EvleDex
         protected override void PreparePipeline(NovaSubObject subobject)
         {
             AffectMaterial(subobject);
-            ColorValue tempColor = ParentScene.AmbientColorValue;
-            tempColor.Alpha = tempColor.Alpha * preparedMaterial.AmbientColor.Alpha;
-            tempColor.Red = tempColor.Red * preparedMaterial.AmbientColor.Red;
-            tempColor.Green = tempColor.Green * preparedMaterial.AmbientColor.Green;
-            tempColor.Blue = tempColor.Blue * preparedMaterial.AmbientColor.Blue;
-            effect.SetValue(ambientHandle, tempColor);
+            ColorValue ambientColor = ParentScene.AmbientColorValue;
+            ambientColor.Alpha = ambientColor.Alpha * preparedMaterial.AmbientColor.Alpha;
+            ambientColor.Red = ambientColor.Red * preparedMaterial.AmbientColor.Red;
+            ambientColor.Green = ambientColor.Green * preparedMaterial.AmbientColor.Green;
+            ambientColor.Blue = ambientColor.Blue * preparedMaterial.AmbientColor.Blue;
+            effect.SetValue(ambientHandle, ambientColor);
             effect.SetValue(specularPowerHandle, preparedMaterial.SpecularSharpness);
             if (diffuseTexture != null && diffuseTexture.DirectXTexture != null && DranoLiaCore.DiffuseChannel)
             {
@@ -555,7 +555,7 @@ namespace EvleDex
                 effect.SetValue(useBumpHandle, true);
                 effect.SetValue(textureMatrix2Handle, bumpTexture.ComputeTextureMatrix());
                 effect.SetValue(useBumpHandleCanal2, (bumpTexture.MapCoordinateIndex > 0));
-                effect.SetValue(bumpPowerHandle, (float)bumpTexture.Level / 5.0f);
+                effect.SetValue(bumpPowerHandle, bumpTexture.Level / 5.0f);
             }
             else
                 effect.SetValue(useBumpHandle, false);
@@ -591,7 +591,7 @@ namespace EvleDex
             else
                 effect.SetValue(useRefractionHandle, false);
             AffectVector3(eyePositionWSHandle, ParentScene.ActiveCamera.GlobalPosition);
-            effect.SetValue(emissiveLevelHandle, DranoLiaCore.EmissiveChannel ? (float)selfIllumination : 0f);
+            effect.SetValue(emissiveLevelHandle, DranoLiaCore.EmissiveChannel ? selfIllumination : 0f);
             effect.SetValue(useSpecularHandle, DranoLiaCore.SpecularChannel);
             effect.SetValue(fogStartHandle, ParentScene.ActiveCamera.NearPlane);
             effect.SetValue(fogEndHandle, ParentScene.ActiveCamera.FarPlane);
@@ -667,7 +667,7 @@ namespace EvleDex
         public override VertexFormats GetFVF(ref int strideSize)
         {
             strideSize = legalStrideSize;
-            fvf = (VertexFormats)(VertexFormats.Position | 
+            fvf = (VertexFormats.Position | 
                 VertexFormats.Normal | VertexFormats.Texture3 | VertexTextureCoordinate.Size3(2) | VertexFormats.Diffuse);
             return fvf;
         }
@@ -689,13 +689,13 @@ namespace EvleDex
 		public override void ConstructMesh(Mesh mesh, System.Collections.Hashtable objetUserDatas)
 		{
 			GraphicsStream bitangents = null;
-			IntPtr den;
+			IntPtr adjacencyPointer;
 			GraphicsStream adjBuffer = null;
 			int[] adjacency = new int[mesh.NumberFaces * 3];
 			mesh.GenerateAdjacency(0.0f, adjacency);
 			System.Runtime.InteropServices.GCHandle pin = System.Runtime.InteropServices.GCHandle.Alloc(adjacency, System.Runtime.InteropServices.GCHandleType.Pinned);
-			den = pin.AddrOfPinnedObject();
-			adjBuffer = new GraphicsStream(den, adjacency.Length, true, false);
+			adjacencyPointer = pin.AddrOfPinnedObject();
+			adjBuffer = new GraphicsStream(adjacencyPointer, adjacency.Length, true, false);
 			Geometry.ComputeTangentFrame(mesh,
 				(int)DeclarationUsage.TextureCoordinate, 0,
 				-1, 0,

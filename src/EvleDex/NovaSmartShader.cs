@@ -66,10 +66,8 @@ namespace EvleDex
             Dictionary<string, object> affectedVars = new Dictionary<string, object>();
             // Assigned values are copied out by name before Dispose runs. Dispose empties the
             // parameter list, and PrepareParameters then rebuilds it from the new effect.
-            NovaSmartShaderParameter parameter;
-            foreach(NovaSmartShaderParameter parameter_loopVariable in parameters)
+            foreach(NovaSmartShaderParameter parameter in parameters)
             {
-                parameter = parameter_loopVariable;
                 if (parameter.AffectedValue != null) affectedVars.Add(parameter.Name, parameter.AffectedValue);
             }
             // The technique is remembered by name because its handle dies with the old effect.
@@ -101,9 +99,8 @@ namespace EvleDex
                 {
                     // A value is restored only to a parameter whose name still exists in the new
                     // code. Values whose names have gone are dropped.
-                    foreach (NovaSmartShaderParameter parameter_loopVariable in parameters)
+                    foreach (NovaSmartShaderParameter parameter in parameters)
                     {
-                        parameter = parameter_loopVariable;
                         if (parameter.Name == varKey)
                         {
                             parameter.Value = affectedVars[varKey];
@@ -129,8 +126,8 @@ namespace EvleDex
         void ParseTexture(EffectHandle handle)
         {
             ParameterDescription description = effect.GetParameterDescription(handle);
-            EffectHandle annot = effect.GetAnnotation(handle, "function");
-            if (annot != null || (description.Semantic != null && description.Semantic.ToUpper() == "RENDERCOLORTARGET"))
+            EffectHandle functionHandle = effect.GetAnnotation(handle, "function");
+            if (functionHandle != null || (description.Semantic != null && description.Semantic.ToUpper() == "RENDERCOLORTARGET"))
             {
                 //This is a procedural texture, so we will generate it
 
@@ -171,9 +168,9 @@ namespace EvleDex
                 if (formatHandle != null) generatedFormat = (Format)Enum.Parse(typeof(Format), effect.GetValueString(formatHandle).ToUpper());
 
                 //IF this is an assignement of a procedural texture
-                if (annot != null)
+                if (functionHandle != null)
                 {
-                    string function = effect.GetValueString(annot);
+                    string function = effect.GetValueString(functionHandle);
                     string profile = "2D";
                     EffectHandle profileHandle = effect.GetAnnotation(handle, "type");
                     if (profileHandle == null) profileHandle = effect.GetAnnotation(handle, "ResourceType");
@@ -302,29 +299,29 @@ namespace EvleDex
             #endregion
             #region Recuperation des informations sur le SAS
             EffectHandle sasHandle = effect.GetParameterBySemantic(null, "SasGlobal");
-            EffectHandle sasHandle2;
+            EffectHandle annotationHandle;
             if (sasHandle != null)
             {
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasVersion");
-                if (sasHandle2 != null)
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasVersion");
+                if (annotationHandle != null)
                 {
                     // SasVersion is read as three integers; for example, {1, 1, 0} gives Version
                     // 1.1.0.
-                    int[] arr = effect.GetValueIntegerArray(sasHandle2, 3);
-                    sasVersion = new Version(arr[0], arr[1], arr[2]);
+                    int[] versionParts = effect.GetValueIntegerArray(annotationHandle, 3);
+                    sasVersion = new Version(versionParts[0], versionParts[1], versionParts[2]);
                 }
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectAuthor");
-                if (sasHandle2 != null) author = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectAuthor");
+                if (annotationHandle != null) author = effect.GetValueString(annotationHandle);
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectCompany");
-                if (sasHandle2 != null) company = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectCompany");
+                if (annotationHandle != null) company = effect.GetValueString(annotationHandle);
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectDescription");
-                if (sasHandle2 != null) this.description = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectDescription");
+                if (annotationHandle != null) this.description = effect.GetValueString(annotationHandle);
 
-                sasHandle2 = effect.GetAnnotation(sasHandle, "SasEffectCategory");
-                if (sasHandle2 != null) category = effect.GetValueString(sasHandle2);
+                annotationHandle = effect.GetAnnotation(sasHandle, "SasEffectCategory");
+                if (annotationHandle != null) category = effect.GetValueString(annotationHandle);
             }
             #endregion
 
@@ -412,9 +409,9 @@ namespace EvleDex
                                 break;
                             case "NUMERIC":
                                 param = new NovaSmartShaderParameter(effect, description.Name, NovaSmartShaderParameter.NovaSmartShaderParameterUIType.Numeric);
-                                EffectHandle uiHandle2 = effect.GetAnnotation(param_handle, "SasUiStride");
+                                EffectHandle strideHandle = effect.GetAnnotation(param_handle, "SasUiStride");
                                 // Without a stride, the numeric widget steps by 1.
-                                if (uiHandle2 != null) param.Steps = effect.GetValueFloat(uiHandle2);
+                                if (strideHandle != null) param.Steps = effect.GetValueFloat(strideHandle);
                                 else param.Steps = 1;
                                 break;
                             default:
@@ -597,8 +594,8 @@ namespace EvleDex
             for (int i_tech = 0; i_tech < effect.Description.Techniques; i_tech++)
             {
                 EffectHandle tech = effect.GetTechnique(i_tech);
-                TechniqueDescription description2 = effect.GetTechniqueDescription(tech);
-                for (int i_pass = 0; i_pass < description2.Passes; i_pass++)
+                TechniqueDescription techniqueDescription = effect.GetTechniqueDescription(tech);
+                for (int i_pass = 0; i_pass < techniqueDescription.Passes; i_pass++)
                 {
                     EffectHandle pass = effect.GetPass(tech, i_pass);
                     EffectHandle script = effect.GetAnnotation(pass, "Script");
@@ -617,9 +614,9 @@ namespace EvleDex
                             // ignored.
                             if (instructionSplit.Length == 2)
                             {
-                                string var = instructionSplit[0];
+                                string name = instructionSplit[0];
                                 string value = instructionSplit[1];
-                                switch (var.ToLower())
+                                switch (name.ToLower())
                                 {
                                     case "rendercolortarget0":
                                         // A target name that matches no effect parameter leaves
@@ -1210,7 +1207,7 @@ namespace EvleDex
                 {
                     PassData passData = null;
                     EffectHandle handle = effect.GetPass(effect.Technique, i);
-                    NovaLoadedTexture endTexture = null;
+                    NovaLoadedTexture targetTexture = null;
                     // A pass without a script has no entry and draws the subobject as usual.
                     if (passAssociations.ContainsKey(handle)) passData = passAssociations[handle];
                     #region Rendering to a texture
@@ -1219,12 +1216,12 @@ namespace EvleDex
                     // resumed after EndPass below, so the two calls must stay paired.
                     if (passData != null && passData.RenderTarget != null)
                     {
-                        if (renderTargetAssociations.ContainsKey(passData.RenderTarget)) endTexture = renderTargetAssociations[passData.RenderTarget];
-                        if (endTexture != null)
+                        if (renderTargetAssociations.ContainsKey(passData.RenderTarget)) targetTexture = renderTargetAssociations[passData.RenderTarget];
+                        if (targetTexture != null)
                         {
                             ParentScene.ManageEndRender();
 
-                            endTexture.BeginRender();
+                            targetTexture.BeginRender();
                             // This clears to colour 0, depth 1.0 and stencil 0, but only the parts
                             // named by Clear entries.
                             if (passData.Flags != 0) DranoLiaCore.Direct3DDevice.Clear(passData.Flags, 0, 1, 0);
@@ -1260,9 +1257,9 @@ namespace EvleDex
                         DranoLiaCore.SendDrawOrder(subobject);
                     }
                     effect.EndPass();
-                    if (endTexture != null)
+                    if (targetTexture != null)
                     {
-                        endTexture.EndRender();
+                        targetTexture.EndRender();
                         ParentScene.ManageBeginRender();
                     }
                 }
@@ -1299,20 +1296,17 @@ namespace EvleDex
         /// </summary>
         private NovaSmartShaderParameter GetParameter(string name)
         {
-            NovaSmartShaderParameter parameter;
-            foreach (NovaSmartShaderParameter parameter_loopVariable in parameters)
+            foreach (NovaSmartShaderParameter parameter in parameters)
             {
-                parameter = parameter_loopVariable;
                 if (parameter.Name.ToLower() == name.ToLower()) return parameter;
             }
 
-            string[] str = name.Split(':');
-            if (str.Length < 2) return null;
-            int index = int.Parse(str[1]);
+            string[] nameParts = name.Split(':');
+            if (nameParts.Length < 2) return null;
+            int index = int.Parse(nameParts[1]);
             int texIndex = -1;
-            foreach (NovaSmartShaderParameter parameter_loopVariable in parameters)
+            foreach (NovaSmartShaderParameter parameter in parameters)
             {
-                parameter = parameter_loopVariable;
                 if (parameter.UIType == NovaSmartShaderParameter.NovaSmartShaderParameterUIType.FilePicker) texIndex++;
                 if (texIndex == index) return parameter;
             }
@@ -1324,17 +1318,17 @@ namespace EvleDex
         /// <param name="reader">Binary reader object</param>
         protected internal override void LoadMXB(System.IO.BinaryReader reader)
         {
-            string temp = "";
+            string savedCode = "";
             base.LoadMXB(reader);
-            temp = NovaResourceManager.ReadString(reader);
+            savedCode = NovaResourceManager.ReadString(reader);
             isTransparent = reader.ReadBoolean();
             isOpacity = reader.ReadBoolean();
             partialPrecision = reader.ReadBoolean();
             // The code is compiled before the parameters are read so the wrappers exist to receive
             // the saved values.
-            Compile(temp);
-            int unk = reader.ReadInt32();
-            for (int i = 0; i < unk; i++)
+            Compile(savedCode);
+            int parameterCount = reader.ReadInt32();
+            for (int i = 0; i < parameterCount; i++)
             {
                 // A saved entry with no matching parameter is skipped.
                 NovaSmartShaderParameter parameter = GetParameter(NovaResourceManager.ReadString(reader));
