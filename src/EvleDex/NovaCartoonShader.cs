@@ -339,7 +339,7 @@ namespace EvleDex
 			// When there is no diffuse texture, an Int16 of 255 is written in place of the texture
 			// block. LoadMXB reads the block back and drops the texture if no DirectX texture
 			// results.
-			if(diffuseTexture!=null) diffuseTexture.SaveMXB(writer, options, this.ParentScene); else writer.Write((Int16)255);
+			if(diffuseTexture!=null) diffuseTexture.SaveMXB(writer, options, this.ParentScene); else writer.Write((Int16)NovaTexture.NovaTextureType.None);
 			NovaResourceManager.WriteColorValue(writer,ColorValue.FromColor(ambient));	// ambient
 			NovaResourceManager.WriteColorValue(writer,ColorValue.FromColor(specular));	// specular	
 			writer.Write(specularLevel);		// Specular level

@@ -391,31 +391,31 @@ namespace EvleDex
             if (ambientTexture != null)
                 ambientTexture.SaveMXB(writer, options, ParentScene);
             else
-                writer.Write((short)255);
+                writer.Write((short)NovaTexture.NovaTextureType.None);
             if (diffuseTexture != null)
                 diffuseTexture.SaveMXB(writer, options, ParentScene);
             else
-                writer.Write((short)255);
+                writer.Write((short)NovaTexture.NovaTextureType.None);
             if (specularTexture != null)
                 specularTexture.SaveMXB(writer, options, ParentScene);
             else
-                writer.Write((short)255);
+                writer.Write((short)NovaTexture.NovaTextureType.None);
             if (opacityTexture != null)
                 opacityTexture.SaveMXB(writer, options, ParentScene);
             else
-                writer.Write((short)255);
+                writer.Write((short)NovaTexture.NovaTextureType.None);
             if (bumpTexture != null)
                 bumpTexture.SaveMXB(writer, options, ParentScene);
             else
-                writer.Write((short)255);
+                writer.Write((short)NovaTexture.NovaTextureType.None);
             if (reflectionTexture != null)
                 reflectionTexture.SaveMXB(writer, options, ParentScene);
             else
-                writer.Write((short)255);
+                writer.Write((short)NovaTexture.NovaTextureType.None);
             if (emissiveTexture != null)
                 emissiveTexture.SaveMXB(writer, options, ParentScene);
             else
-                writer.Write((short)255);
+                writer.Write((short)NovaTexture.NovaTextureType.None);
             itpSelfIllumination.SaveMXB(writer);
         }
 
