@@ -15,39 +15,39 @@ internal partial class Module1
     [DllImport("d3dx9_30.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int D3DXSaveSurfaceToFileA(sbyte* p0, _D3DXIMAGE_FILEFORMAT p1, IDirect3DSurface9* p2, tagPALETTEENTRY* p3, tagRECT* p4);
+    public static extern unsafe int D3DXSaveSurfaceToFileA(sbyte* pDestFile, _D3DXIMAGE_FILEFORMAT DestFormat, IDirect3DSurface9* pSrcSurface, tagPALETTEENTRY* pSrcPalette, tagRECT* pSrcRect);
 
     [DllImport("d3dx9_30.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int D3DXLoadSurfaceFromMemory(IDirect3DSurface9* p0, tagPALETTEENTRY* p1, tagRECT* p2, void* p3, _D3DFORMAT p4, uint p5, tagPALETTEENTRY* p6, tagRECT* p7, uint p8, uint p9);
+    public static extern unsafe int D3DXLoadSurfaceFromMemory(IDirect3DSurface9* pDestSurface, tagPALETTEENTRY* pDestPalette, tagRECT* pDestRect, void* pSrcMemory, _D3DFORMAT SrcFormat, uint SrcPitch, tagPALETTEENTRY* pSrcPalette, tagRECT* pSrcRect, uint Filter, uint ColorKey);
 
     [DllImport(Dll.path, CallingConvention = CallingConvention.StdCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int BaseRendererFindPin(CBaseRenderer* p0, char* p1, IPin** p2);
+    public static extern unsafe int BaseRendererFindPin(CBaseRenderer* renderer, char* Id, IPin** ppPin);
 
     [DllImport(Dll.path, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void BaseVideoRendererDestruct(CBaseVideoRenderer* p0);
+    public static extern unsafe void BaseVideoRendererDestruct(CBaseVideoRenderer* renderer);
 
     [DllImport(Dll.path, CallingConvention = CallingConvention.ThisCall)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe CBaseVideoRenderer* BaseVideoRendererConstruct(CBaseVideoRenderer* p0, _GUID* p1, sbyte* p2, IUnknown* p3, int* p4);
+    public static extern unsafe CBaseVideoRenderer* BaseVideoRendererConstruct(CBaseVideoRenderer* renderer, _GUID* RenderClass, sbyte* pName, IUnknown* pUnk, int* phr);
 
     [DllImport("msvcrt.dll", ExactSpelling=false, CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern int labs(int p0);
+    public static extern int labs(int n);
 
     [DllImport("ole32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int CoCreateInstance(_GUID* p0, IUnknown* p1, uint p2, _GUID* p3, void** p4);
+    public static extern unsafe int CoCreateInstance(_GUID* rclsid, IUnknown* pUnkOuter, uint dwClsContext, _GUID* riid, void** ppv);
 
     [DllImport("kernel32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
+    public static extern unsafe int MultiByteToWideChar(uint CodePage, uint dwFlags, sbyte* lpMultiByteStr, int cbMultiByte, char* lpWideCharStr, int cchWideChar);
 
     internal static unsafe void DestroyTextureVideoRenderer(NovaTextureVideoRenderer* a)
     {
@@ -93,7 +93,7 @@ internal partial class Module1
     [DllImport("msvcrt.dll", ExactSpelling=false, CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int memcmp(void* p0, void* p1, uint p2);
+    public static extern unsafe int memcmp(void* buffer1, void* buffer2, uint count);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -103,42 +103,42 @@ internal partial class Module1
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint AVIFileRelease(IAVIFile* p0);
+    public static extern unsafe uint AVIFileRelease(IAVIFile* pfile);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint AVIStreamRelease(IAVIStream* p0);
+    public static extern unsafe uint AVIStreamRelease(IAVIStream* pavi);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int AVIStreamSetFormat(IAVIStream* p0, int p1, void* p2, int p3);
+    public static extern unsafe int AVIStreamSetFormat(IAVIStream* pavi, int lPos, void* lpFormat, int cbFormat);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int AVIMakeCompressedStream(IAVIStream** p0, IAVIStream* p1, AVICOMPRESSOPTIONS* p2, _GUID* p3);
+    public static extern unsafe int AVIMakeCompressedStream(IAVIStream** ppsCompressed, IAVIStream* psSource, AVICOMPRESSOPTIONS* lpOptions, _GUID* pclsidHandler);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int AVISaveOptions(HWND__* p0, uint p1, int p2, IAVIStream** p3, AVICOMPRESSOPTIONS** p4);
+    public static extern unsafe int AVISaveOptions(HWND__* hwnd, uint uiFlags, int nStreams, IAVIStream** ppavi, AVICOMPRESSOPTIONS** plpOptions);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int AVIFileCreateStreamA(IAVIFile* p0, IAVIStream** p1, _AVISTREAMINFOA* p2);
+    public static extern unsafe int AVIFileCreateStreamA(IAVIFile* pfile, IAVIStream** ppavi, _AVISTREAMINFOA* psi);
 
     [DllImport("user32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int SetRect(tagRECT* p0, int p1, int p2, int p3, int p4);
+    public static extern unsafe int SetRect(tagRECT* lprc, int xLeft, int yTop, int xRight, int yBottom);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int AVIFileOpenA(IAVIFile** p0, sbyte* p1, uint p2, _GUID* p3);
+    public static extern unsafe int AVIFileOpenA(IAVIFile** ppfile, sbyte* szFile, uint uMode, _GUID* lpHandler);
 
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
@@ -153,188 +153,188 @@ internal partial class Module1
     [DllImport("avifil32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int AVIStreamWrite(IAVIStream* p0, int p1, int p2, void* p3, int p4, uint p5, int* p6, int* p7);
+    public static extern unsafe int AVIStreamWrite(IAVIStream* pavi, int lStart, int lSamples, void* lpBuffer, int cbBuffer, uint dwFlags, int* plSampWritten, int* plBytesWritten);
 
     [DllImport("gdi32.dll", ExactSpelling=false, CallingConvention=CallingConvention.StdCall, SetLastError=true)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int BitBlt(HDC__* p0, int p1, int p2, int p3, int p4, HDC__* p5, int p6, int p7, uint p8);
+    public static extern unsafe int BitBlt(HDC__* hdc, int x, int y, int cx, int cy, HDC__* hdcSrc, int x1, int y1, uint rop);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonWorld* NewtonCreate(void* p0, void* p1);
+    public static extern unsafe NewtonWorld* NewtonCreate(void* malloc, void* mfree);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonCollision* NewtonCreateTreeCollision(NewtonWorld* p0, void* p1);
+    public static extern unsafe NewtonCollision* NewtonCreateTreeCollision(NewtonWorld* newtonWorld, void* userCallback);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetForceAndTorqueCallback(NewtonBody* p0, NewtonApplyForceAndTorque p1);
+    public static extern unsafe void NewtonBodySetForceAndTorqueCallback(NewtonBody* body, NewtonApplyForceAndTorque callback);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetTransformCallback(NewtonBody* p0, NewtonSetTransform p1);
+    public static extern unsafe void NewtonBodySetTransformCallback(NewtonBody* body, NewtonSetTransform callback);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonHingeSetUserCallback(NewtonJoint* p0, NewtonHingeCallBack p1);
+    public static extern unsafe void NewtonHingeSetUserCallback(NewtonJoint* hinge, NewtonHingeCallBack callback);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonDestroyJoint(NewtonWorld* p0, NewtonJoint* p1);
+    public static extern unsafe void NewtonDestroyJoint(NewtonWorld* newtonWorld, NewtonJoint* joint);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBallSetConeLimits(NewtonJoint* p0, float* p1, float p2, float p3);
+    public static extern unsafe void NewtonBallSetConeLimits(NewtonJoint* ball, float* pin, float maxConeAngle, float maxTwistAngle);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonJoint* NewtonConstraintCreateBall(NewtonWorld* p0, float* p1, NewtonBody* p2, NewtonBody* p3);
+    public static extern unsafe NewtonJoint* NewtonConstraintCreateBall(NewtonWorld* newtonWorld, float* pivotPoint, NewtonBody* childBody, NewtonBody* parentBody);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonJoint* NewtonConstraintCreateHinge(NewtonWorld* p0, float* p1, float* p2, NewtonBody* p3, NewtonBody* p4);
+    public static extern unsafe NewtonJoint* NewtonConstraintCreateHinge(NewtonWorld* newtonWorld, float* pivotPoint, float* pinDir, NewtonBody* childBody, NewtonBody* parentBody);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetJointRecursiveCollision(NewtonBody* p0, uint p1);
+    public static extern unsafe void NewtonBodySetJointRecursiveCollision(NewtonBody* body, uint state);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonJointSetStiffness(NewtonJoint* p0, float p1);
+    public static extern unsafe void NewtonJointSetStiffness(NewtonJoint* joint, float state);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonAddBodyImpulse(NewtonBody* p0, float* p1, float* p2);
+    public static extern unsafe void NewtonAddBodyImpulse(NewtonBody* body, float* pointDeltaVeloc, float* pointPosit);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonReleaseCollision(NewtonWorld* p0, NewtonCollision* p1);
+    public static extern unsafe void NewtonReleaseCollision(NewtonWorld* newtonWorld, NewtonCollision* collision);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonTreeCollisionEndBuild(NewtonCollision* p0, int p1);
+    public static extern unsafe void NewtonTreeCollisionEndBuild(NewtonCollision* treeCollision, int optimize);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonTreeCollisionAddFace(NewtonCollision* p0, int p1, float* p2, int p3, int p4);
+    public static extern unsafe void NewtonTreeCollisionAddFace(NewtonCollision* treeCollision, int vertexCount, float* vertexPtr, int strideInBytes, int faceAttribute);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonTreeCollisionBeginBuild(NewtonCollision* p0);
+    public static extern unsafe void NewtonTreeCollisionBeginBuild(NewtonCollision* treeCollision);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonCollision* NewtonCreateCompoundCollision(NewtonWorld* p0, int p1, NewtonCollision** p2);
+    public static extern unsafe NewtonCollision* NewtonCreateCompoundCollision(NewtonWorld* newtonWorld, int count, NewtonCollision** collisionPrimitiveArray);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonCollision* NewtonCreateCylinder(NewtonWorld* p0, float p1, float p2, float* p3);
+    public static extern unsafe NewtonCollision* NewtonCreateCylinder(NewtonWorld* newtonWorld, float radius, float height, float* offsetMatrix);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonCollision* NewtonCreateSphere(NewtonWorld* p0, float p1, float p2, float p3, float* p4);
+    public static extern unsafe NewtonCollision* NewtonCreateSphere(NewtonWorld* newtonWorld, float radiusX, float radiusY, float radiusZ, float* offsetMatrix);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonCollision* NewtonCreateBox(NewtonWorld* p0, float p1, float p2, float p3, float* p4);
+    public static extern unsafe NewtonCollision* NewtonCreateBox(NewtonWorld* newtonWorld, float dx, float dy, float dz, float* offsetMatrix);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonMaterialSetDefaultElasticity(NewtonWorld* p0, int p1, int p2, float p3);
+    public static extern unsafe void NewtonMaterialSetDefaultElasticity(NewtonWorld* newtonWorld, int id0, int id1, float elasticCoef);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonMaterialSetDefaultFriction(NewtonWorld* p0, int p1, int p2, float p3, float p4);
+    public static extern unsafe void NewtonMaterialSetDefaultFriction(NewtonWorld* newtonWorld, int id0, int id1, float staticFriction, float kineticFriction);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int NewtonMaterialCreateGroupID(NewtonWorld* p0);
+    public static extern unsafe int NewtonMaterialCreateGroupID(NewtonWorld* newtonWorld);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetMaterialGroupID(NewtonBody* p0, int p1);
+    public static extern unsafe void NewtonBodySetMaterialGroupID(NewtonBody* body, int id);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetAngularDamping(NewtonBody* p0, float* p1);
+    public static extern unsafe void NewtonBodySetAngularDamping(NewtonBody* body, float* angularDamp);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetLinearDamping(NewtonBody* p0, float p1);
+    public static extern unsafe void NewtonBodySetLinearDamping(NewtonBody* body, float linearDamp);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe NewtonBody* NewtonCreateBody(NewtonWorld* p0, NewtonCollision* p1);
+    public static extern unsafe NewtonBody* NewtonCreateBody(NewtonWorld* newtonWorld, NewtonCollision* collision);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetOmega(NewtonBody* p0, float* p1);
+    public static extern unsafe void NewtonBodySetOmega(NewtonBody* body, float* omega);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodyAddForce(NewtonBody* p0, float* p1);
+    public static extern unsafe void NewtonBodyAddForce(NewtonBody* body, float* force);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetForce(NewtonBody* p0, float* p1);
+    public static extern unsafe void NewtonBodySetForce(NewtonBody* body, float* force);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonWorldUnfreezeBody(NewtonWorld* p0, NewtonBody* p1);
+    public static extern unsafe void NewtonWorldUnfreezeBody(NewtonWorld* newtonWorld, NewtonBody* body);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetAutoFreeze(NewtonBody* p0, int p1);
+    public static extern unsafe void NewtonBodySetAutoFreeze(NewtonBody* body, int state);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodyGetMassMatrix(NewtonBody* p0, float* p1, float* p2, float* p3, float* p4);
+    public static extern unsafe void NewtonBodyGetMassMatrix(NewtonBody* body, float* mass, float* Ixx, float* Iyy, float* Izz);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetMassMatrix(NewtonBody* p0, float p1, float p2, float p3, float p4);
+    public static extern unsafe void NewtonBodySetMassMatrix(NewtonBody* body, float mass, float Ixx, float Iyy, float Izz);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonDestroyBody(NewtonWorld* p0, NewtonBody* p1);
+    public static extern unsafe void NewtonDestroyBody(NewtonWorld* newtonWorld, NewtonBody* body);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodyGetVelocity(NewtonBody* p0, float* p1);
+    public static extern unsafe void NewtonBodyGetVelocity(NewtonBody* body, float* vector);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodyGetMatrix(NewtonBody* p0, float* p1);
+    public static extern unsafe void NewtonBodyGetMatrix(NewtonBody* body, float* matrix);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonBodySetMatrix(NewtonBody* p0, float* p1);
+    public static extern unsafe void NewtonBodySetMatrix(NewtonBody* body, float* matrix);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonUpdate(NewtonWorld* p0, float p1);
+    public static extern unsafe void NewtonUpdate(NewtonWorld* newtonWorld, float timestep);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonDestroy(NewtonWorld* p0);
+    public static extern unsafe void NewtonDestroy(NewtonWorld* newtonWorld);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonDestroyAllBodies(NewtonWorld* p0);
+    public static extern unsafe void NewtonDestroyAllBodies(NewtonWorld* newtonWorld);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonSetFrictionModel(NewtonWorld* p0, int p1);
+    public static extern unsafe void NewtonSetFrictionModel(NewtonWorld* newtonWorld, int model);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonSetSolverModel(NewtonWorld* p0, int p1);
+    public static extern unsafe void NewtonSetSolverModel(NewtonWorld* newtonWorld, int model);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void NewtonSetMinimumFrameRate(NewtonWorld* p0, float p1);
+    public static extern unsafe void NewtonSetMinimumFrameRate(NewtonWorld* newtonWorld, float frameRate);
 
     internal static unsafe int IsEqualGUID(_GUID* rguid1, _GUID* rguid2)
     {
@@ -403,11 +403,11 @@ internal partial class Module1
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe float NewtonHingeCalculateStopAlpha(NewtonJoint* p0, NewtonHingeSliderUpdateDescTag* p1, float p2);
+    public static extern unsafe float NewtonHingeCalculateStopAlpha(NewtonJoint* hinge, NewtonHingeSliderUpdateDescTag* desc, float angle);
 
     [DllImport("Newton.dll", CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe float NewtonHingeGetJointAngle(NewtonJoint* p0);
+    public static extern unsafe float NewtonHingeGetJointAngle(NewtonJoint* hinge);
 
     /// <summary>
     /// Hinge limit callback for the physics engine. It returns 1 when it has written a stop
