@@ -49,45 +49,42 @@ internal partial class Module1
     [SuppressUnmanagedCodeSecurity]
     public static extern unsafe int MultiByteToWideChar(uint CodePage, uint dwFlags, sbyte* lpMultiByteStr, int cbMultiByte, char* lpWideCharStr, int cchWideChar);
 
-    internal static unsafe void DestroyTextureVideoRenderer(NovaTextureVideoRenderer* a)
+    internal static unsafe void DestroyTextureVideoRenderer(NovaTextureVideoRenderer* renderer)
     {
-        BaseVideoRendererDestruct((CBaseVideoRenderer*)a);
+        BaseVideoRendererDestruct((CBaseVideoRenderer*)renderer);
     }
 
-    internal static unsafe int GetVideoWidth(NovaTextureVideoRenderer* a)
+    internal static unsafe int GetVideoWidth(NovaTextureVideoRenderer* renderer)
     {
         // Width cached at offset 400 by SetVideoMediaType. It is zero or stale until a media type
         // has been set.
-        int num = *(int*)((nint)a + 400);
-        return num;
+        return *(int*)((nint)renderer + 400);
     }
 
-    internal static unsafe int GetVideoHeight(NovaTextureVideoRenderer* a)
+    internal static unsafe int GetVideoHeight(NovaTextureVideoRenderer* renderer)
     {
         // Height cached at offset 404 by SetVideoMediaType. It is always non-negative because abs
         // is applied when it is stored.
-        int num = *(int*)((nint)a + 404);
-        return num;
+        return *(int*)((nint)renderer + 404);
     }
 
-    internal static unsafe int SetVideoMediaType(NovaTextureVideoRenderer* a, CMediaType* pmt)
+    internal static unsafe int SetVideoMediaType(NovaTextureVideoRenderer* renderer, CMediaType* pmt)
     {
         // Reads the VIDEOINFO header of the negotiated type: offset 52 is the bitmap width and 56
         // the height. Height is stored as its absolute value because a negative height only marks
         // a top-down bitmap, not a size. The stride rounds 3 bytes per pixel up to a multiple of
         // 4. For example, a width of 101 gives 303 bytes, and (303 + 3) & -4 makes a stride of
         // 304.
-        tagVIDEOINFO* ptr = (tagVIDEOINFO*)GetFormatBuffer(pmt);
-        *(int*)((nint)a + 400) = *(int*)((nint)ptr + 52);
-        *(int*)((nint)a + 404) = abs(*(int*)((nint)ptr + 56));
-        *(int*)((nint)a + 408) = *(int*)((nint)a + 400) * 3 + 3 & -4;
+        tagVIDEOINFO* videoInfo = (tagVIDEOINFO*)GetFormatBuffer(pmt);
+        *(int*)((nint)renderer + 400) = *(int*)((nint)videoInfo + 52);
+        *(int*)((nint)renderer + 404) = abs(*(int*)((nint)videoInfo + 56));
+        *(int*)((nint)renderer + 408) = *(int*)((nint)renderer + 400) * 3 + 3 & -4;
         return 0;
     }
 
-    internal static unsafe IPin* GetPin(ATL.lh* a)
+    internal static unsafe IPin* GetPin(ATL.CComPtrIPin* pinPtr)
     {
-        IPin* result = *(IPin**)a;
-        return result;
+        return *(IPin**)pinPtr;
     }
 
     [DllImport("msvcrt.dll", ExactSpelling=false, CallingConvention=CallingConvention.Cdecl, SetLastError=true)]
@@ -352,34 +349,32 @@ internal partial class Module1
         return GuidEquals(guidOne, guidOther) == 0 ? 1 : 0;
     }
 
-    internal static unsafe IUnknown* GetOwnerUnknown(CUnknown* a)
+    internal static unsafe IUnknown* GetOwnerUnknown(CUnknown* unknown)
     {
-        IUnknown* result = *(IUnknown**)((nint)a + 8);
-        return result;
+        return *(IUnknown**)((nint)unknown + 8);
     }
 
-    internal static unsafe _GUID* GetMajorType(CMediaType* a)
+    internal static unsafe _GUID* GetMajorType(CMediaType* mediaType)
     {
-        return (_GUID*)a;
+        return (_GUID*)mediaType;
     }
 
-    internal static unsafe _GUID* GetSubtype(CMediaType* a)
+    internal static unsafe _GUID* GetSubtype(CMediaType* mediaType)
     {
-        return (_GUID*)((nint)a + 16);
+        return (_GUID*)((nint)mediaType + 16);
     }
 
-    internal static unsafe byte* GetFormatBuffer(CMediaType* a)
+    internal static unsafe byte* GetFormatBuffer(CMediaType* mediaType)
     {
-        byte* result = *(byte**)((nint)a + 68);
-        return result;
+        return *(byte**)((nint)mediaType + 68);
     }
 
-    internal static unsafe _GUID* GetFormatType(CMediaType* a)
+    internal static unsafe _GUID* GetFormatType(CMediaType* mediaType)
     {
-        return (_GUID*)((nint)a + 44);
+        return (_GUID*)((nint)mediaType + 44);
     }
 
-    internal static unsafe _AMOVIESETUP_FILTER* GetSetupData(CBaseFilter* a)
+    internal static unsafe _AMOVIESETUP_FILTER* GetSetupData(CBaseFilter* filter)
     {
         // Returns null, so this filter provides no registration setup data.
         return null;
@@ -388,11 +383,11 @@ internal partial class Module1
     /// <summary>
     /// Intentionally does nothing: the renderer needs no action on the first sample.
     /// </summary>
-    internal static unsafe void OnReceiveFirstSample(CBaseRenderer* a, IMediaSample* pMediaSample)
+    internal static unsafe void OnReceiveFirstSample(CBaseRenderer* renderer, IMediaSample* pMediaSample)
     {
     }
 
-    internal static unsafe void OnRenderEnd(CBaseRenderer* a)
+    internal static unsafe void OnRenderEnd(CBaseRenderer* renderer)
     {
     }
 

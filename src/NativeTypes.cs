@@ -112,7 +112,7 @@ internal struct NovaTextureVideoRenderer
 namespace ATL
 {
     // CComPtr<IPin>
-    internal unsafe struct lh
+    internal unsafe struct CComPtrIPin
     {
         public IPin* p;
     }
