@@ -413,20 +413,20 @@ internal partial class Module1
     {
         // Both limits are fetched from managed handlers on every call, so they can change between
         // simulation steps.
-        float num = DelegateHelper.CallBackHingeUpper((int)hinge);
-        float num2 = DelegateHelper.CallBackHingeLower((int)hinge);
-        float num3 = NewtonHingeGetJointAngle(hinge);
+        float upper = DelegateHelper.CallBackHingeUpper((int)hinge);
+        float lower = DelegateHelper.CallBackHingeLower((int)hinge);
+        float angle = NewtonHingeGetJointAngle(hinge);
         uint result;
         // The comparisons are strict, so an angle exactly equal to a limit is treated as free and
         // leaves desc untouched.
-        if (num3 > num)
+        if (angle > upper)
         {
-            *(float*)desc = NewtonHingeCalculateStopAlpha(hinge, desc, num);
+            *(float*)desc = NewtonHingeCalculateStopAlpha(hinge, desc, upper);
             result = 1u;
         }
-        else if (num3 < num2)
+        else if (angle < lower)
         {
-            *(float*)desc = NewtonHingeCalculateStopAlpha(hinge, desc, num2);
+            *(float*)desc = NewtonHingeCalculateStopAlpha(hinge, desc, lower);
             result = 1u;
         }
         else
