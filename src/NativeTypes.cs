@@ -1,4 +1,4 @@
-// Native types that Module1 and the 002 classes name through pointers: Newton 1.5x, Win32/COM, D3DX, DirectShow
+// Native types that NativeMethods and the EvleDex interop classes name through pointers: Newton 1.5x, Win32/COM, D3DX, DirectShow
 // base classes, Video for Windows. Layouts only where the code reads fields (x86 offsets); the rest are opaque.
 using System.Runtime.InteropServices;
 

@@ -83,10 +83,10 @@ namespace EvleDex
             EndVideo();
 
             // Video for Windows 1.1 or later is needed (version in the high word).
-            if ((Module1.VideoForWindowsVersion() >> 16) < 0x010A)
+            if ((NativeMethods.VideoForWindowsVersion() >> 16) < 0x010A)
                 return false;
 
-            Module1.AVIFileInit();
+            NativeMethods.AVIFileInit();
             hWnd = (HWND__*)window.Handle.ToPointer();
             width = window.ClientSize.Width;
             height = window.ClientSize.Height;
@@ -94,7 +94,7 @@ namespace EvleDex
 
             // 0x1001 is OF_WRITE | OF_CREATE.
             IntPtr name = Marshal.StringToHGlobalAnsi(fileName);
-            int result = Module1.AVIFileOpenA(&file, (sbyte*)name.ToPointer(), 0x1001, null);
+            int result = NativeMethods.AVIFileOpenA(&file, (sbyte*)name.ToPointer(), 0x1001, null);
             Marshal.FreeHGlobal(name);
 
             // One video stream ('vids'), framesPerSecond frames a second, one frame of the window's size.
@@ -102,15 +102,15 @@ namespace EvleDex
             streamInfo.dwScale = 1;
             streamInfo.dwRate = (uint)framesPerSecond;
             streamInfo.dwSuggestedBufferSize = (uint)frameSize;
-            Module1.SetRect(&streamInfo.rcFrame, 0, 0, width, height);
+            NativeMethods.SetRect(&streamInfo.rcFrame, 0, 0, width, height);
             if (result == 0)
-                result = Module1.AVIFileCreateStreamA(file, &stream, &streamInfo);
+                result = NativeMethods.AVIFileCreateStreamA(file, &stream, &streamInfo);
 
             // AVISaveOptions asks for the compressor and returns FALSE when its dialog is cancelled.
-            if (result == 0 && Module1.AVISaveOptions(hWnd, 0, 1, &stream, &optionsList) == 0)
+            if (result == 0 && NativeMethods.AVISaveOptions(hWnd, 0, 1, &stream, &optionsList) == 0)
                 result = -1;
             if (result == 0)
-                result = Module1.AVIMakeCompressedStream(&compressedStream, stream, &options, null);
+                result = NativeMethods.AVIMakeCompressedStream(&compressedStream, stream, &options, null);
 
             // The frames are bottom-up 24-bit DIBs of the window's size.
             format.biSize = sizeof(tagBITMAPINFOHEADER);
@@ -120,7 +120,7 @@ namespace EvleDex
             format.biBitCount = 24;
             format.biSizeImage = frameSize;
             if (result == 0)
-                result = Module1.AVIStreamSetFormat(compressedStream, 0, &format, sizeof(tagBITMAPINFOHEADER));
+                result = NativeMethods.AVIStreamSetFormat(compressedStream, 0, &format, sizeof(tagBITMAPINFOHEADER));
 
             videoFile = file;
             videoStream = stream;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.DirectX;
-using static Module1;
+using static NativeMethods;
 
 namespace EvleDex
 {

@@ -1,4 +1,4 @@
-// Stand-in for the Newton Game Dynamics 1.5x API (Newton.dll) as called by the interop layer (Module1, NovaVortexInternal),
+// Stand-in for the Newton Game Dynamics 1.5x API (Newton.dll) as called by the interop layer (NativeMethods, NovaVortexInternal),
 // handed on to Bullet. Handles are small indices (1..n) into one table, cast to the pointer types, so the int handles
 // the managed side keeps round-trip on 64 bits; 0 = none. Matrices are 16 floats, D3D row-major, translation in 12..14.
 #include <btBulletDynamicsCommon.h>

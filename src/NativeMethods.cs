@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Security;
 using EvleDex;
 
-internal partial class Module1
+internal partial class NativeMethods
 {
     // The native side keeps these function pointers for as long as bodies and joints exist: the delegates
     // behind them live in static fields so they are never collected.
