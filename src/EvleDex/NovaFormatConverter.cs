@@ -123,10 +123,10 @@ namespace EvleDex
             c = (byte*)array;
             while (length-- != 0)
             {
-                uint a = c[0];
+                uint value1 = c[0];
                 c = c + 1;
 
-                uint m = c[0];
+                uint value2 = c[0];
                 c = c + 1;
 
                 uint value3 = c[0];
@@ -135,7 +135,7 @@ namespace EvleDex
                 uint value4 = c[0];
                 c = c + 1;
 
-                *(uint*)b = (a << 24) | (m << 16) | (value3 << 8) | value4;
+                *(uint*)b = (value1 << 24) | (value2 << 16) | (value3 << 8) | value4;
                 b = b + 4;
             }
         }
