@@ -97,9 +97,7 @@ namespace EvleDex
 
         public unsafe Int32 CreateRigidBody(Int32 avatar)
         {
-            Int32 tBody = (Int32)NewtonCreateBody(nWorld, (NewtonCollision*)avatar);
-
-            return tBody;
+            return (Int32)NewtonCreateBody(nWorld, (NewtonCollision*)avatar);
         }
 
         public unsafe void SetMaterialID(Int32 rigidBody, Int32 materialID)
@@ -109,9 +107,7 @@ namespace EvleDex
 
         public unsafe Int32 CreateVortexMaterial()
         {
-            Int32 materialID = NewtonMaterialCreateGroupID(nWorld);
-
-            return materialID;
+            return NewtonMaterialCreateGroupID(nWorld);
         }
 
         /// <summary>
