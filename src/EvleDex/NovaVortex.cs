@@ -280,8 +280,8 @@ namespace EvleDex
                         Matrix cy = Matrix.Translation(x, y, z);
                         // The cylinder is rotated a quarter turn about Z before being placed at
                         // the bounds centre.
-                        Matrix rotY = Matrix.RotationZ((float)(Math.PI / 2.0f));
-                        cy = rotY * cy;
+                        Matrix rotZ = Matrix.RotationZ((float)(Math.PI / 2.0f));
+                        cy = rotZ * cy;
                         return internalVortex.CreateAvatarCylinder(radius, height, cy);
                     // The ground is built as a triangle mesh with one face per index triple. Its
                     // inertia stays zero, which is why AddObject skips SetMass for it.
