@@ -188,25 +188,25 @@ namespace EvleDex
             }
 
             mat.VortexIndex = internalVortex.CreateVortexMaterial();
-            NovaVortexMaterial m2 = new NovaVortexMaterial();
-            m2.StaticFriction = mat.Friction;
-            m2.Restitution = mat.Restitution;
-            m2.KineticFriction = mat.SlidingFriction;
-            m2.Id = mat.VortexIndex;
+            NovaVortexMaterial newMaterial = new NovaVortexMaterial();
+            newMaterial.StaticFriction = mat.Friction;
+            newMaterial.Restitution = mat.Restitution;
+            newMaterial.KineticFriction = mat.SlidingFriction;
+            newMaterial.Id = mat.VortexIndex;
             // The new material is added to the list before PrepareMaterials runs, so it is also
             // paired with itself.
-            materials.Add(m2);
-            PrepareMaterials(m2);
+            materials.Add(newMaterial);
+            PrepareMaterials(newMaterial);
         }
 
-        private void PrepareMaterials(NovaVortexMaterial VortexMaterial)
+        private void PrepareMaterials(NovaVortexMaterial material)
         {
             // This defines contact parameters between the given material and every known material,
             // each pair taking one value from each side.
             foreach (NovaVortexMaterial m in materials)
             {
-                internalVortex.PrepareVortexMaterial(VortexMaterial.Id, m.Id, VortexMaterial.StaticFriction, m.StaticFriction,
-                                    VortexMaterial.KineticFriction, m.KineticFriction, VortexMaterial.Restitution, m.Restitution);
+                internalVortex.PrepareVortexMaterial(material.Id, m.Id, material.StaticFriction, m.StaticFriction,
+                                    material.KineticFriction, m.KineticFriction, material.Restitution, m.Restitution);
             }
 
         }
