@@ -24,8 +24,7 @@ namespace EvleDex
         private unsafe static extern void ValidateTextureVideoRender(NovaTextureVideoRenderer* renderer);
         public unsafe static void ValidateTextureVideoRender(int renderer)
         {
-            NovaTextureVideoRenderer* tVid = (NovaTextureVideoRenderer*)renderer;
-            ValidateTextureVideoRender(tVid);
+            ValidateTextureVideoRender((NovaTextureVideoRenderer*)renderer);
         }
 
         [DllImport("msvcrt.dll", EntryPoint = "memcpy", CallingConvention = CallingConvention.Cdecl)]
@@ -43,16 +42,14 @@ namespace EvleDex
         private unsafe static extern void InvalidateTextureVideoRender(NovaTextureVideoRenderer* renderer);
         public unsafe static void InvalidateTextureVideoRender(int renderer)
         {
-            NovaTextureVideoRenderer* tVid = (NovaTextureVideoRenderer*)renderer;
-            InvalidateTextureVideoRender(tVid);
+            InvalidateTextureVideoRender((NovaTextureVideoRenderer*)renderer);
         }
 
         [DllImport(Dll.path, EntryPoint="?DisposeTextureVideoRender@@YAXPAUNovaTextureVideoRenderer@@@Z", CallingConvention=CallingConvention.Cdecl)]
         private unsafe static extern void DisposeTextureVideoRender(NovaTextureVideoRenderer* renderer);
         public unsafe static void DisposeTextureVideoRender(int renderer)
         {
-            NovaTextureVideoRenderer* tVid = (NovaTextureVideoRenderer*)renderer;
-            DisposeTextureVideoRender(tVid);
+            DisposeTextureVideoRender((NovaTextureVideoRenderer*)renderer);
         }
 
         [DllImport(Dll.path, EntryPoint="?PrepareTextureVideoRender@@YAXPAUNovaTextureVideoRenderer@@@Z", CallingConvention=CallingConvention.Cdecl)]
@@ -77,16 +74,14 @@ namespace EvleDex
         private unsafe static extern int GetTextureVideoRenderWidth(NovaTextureVideoRenderer* renderer);
         public unsafe static int GetTextureVideoRenderWidth(int renderer)
         {
-            NovaTextureVideoRenderer* tVid = (NovaTextureVideoRenderer*)renderer;
-            return GetTextureVideoRenderWidth(tVid);
+            return GetTextureVideoRenderWidth((NovaTextureVideoRenderer*)renderer);
         }
 
         [DllImport(Dll.path, EntryPoint="?GetTextureVideoRenderHeight@@YAHPAUNovaTextureVideoRenderer@@@Z", CallingConvention=CallingConvention.Cdecl)]
         private unsafe static extern int GetTextureVideoRenderHeight(NovaTextureVideoRenderer* renderer);
         public unsafe static int GetTextureVideoRenderHeight(int renderer)
         {
-            NovaTextureVideoRenderer* tVid = (NovaTextureVideoRenderer*)renderer;
-            return GetTextureVideoRenderHeight(tVid);
+            return GetTextureVideoRenderHeight((NovaTextureVideoRenderer*)renderer);
         }
 
         /// <summary>
