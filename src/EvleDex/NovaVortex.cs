@@ -233,9 +233,9 @@ namespace EvleDex
                     case NovaObject.PhysicGeometryTypes.Box:
                         // The box inertia uses the full dimensions divided by 3. For example, mass
                         // 2 with dimensions 1, 2, 3 gives ixx = 2 * (4 + 9) / 3 ≈ 8.67.
-                        ixx = (float)(obj.Mass * ((dimY * dimY) + (dimZ * dimZ)) / 3.0f);
-                        iyy = (float)(obj.Mass * ((dimX * dimX) + (dimZ * dimZ)) / 3.0f);
-                        izz = (float)(obj.Mass * ((dimY * dimY) + (dimX * dimX)) / 3.0f);
+                        ixx = obj.Mass * ((dimY * dimY) + (dimZ * dimZ)) / 3.0f;
+                        iyy = obj.Mass * ((dimX * dimX) + (dimZ * dimZ)) / 3.0f;
+                        izz = obj.Mass * ((dimY * dimY) + (dimX * dimX)) / 3.0f;
                         // The box is centred on the midpoint of its bounds, because bounds need
                         // not be symmetric about the origin.
                         x = (maxBox.X + minBox.X) * obj.Scaling.X / 2.0f;
@@ -250,9 +250,9 @@ namespace EvleDex
                         float rayonY = obj.BoundingInfo.SphereRadius * obj.Scaling.Y;
                         float rayonZ = obj.BoundingInfo.SphereRadius * obj.Scaling.Z;
 
-                        ixx = (float)(obj.Mass * (rayonY * rayonZ) * 0.4f);
-                        iyy = (float)(obj.Mass * (rayonX * rayonZ) * 0.4f);
-                        izz = (float)(obj.Mass * (rayonY * rayonX) * 0.4f);
+                        ixx = obj.Mass * (rayonY * rayonZ) * 0.4f;
+                        iyy = obj.Mass * (rayonX * rayonZ) * 0.4f;
+                        izz = obj.Mass * (rayonY * rayonX) * 0.4f;
                         x = (obj.BoundingInfo.SphereCenter.X) * obj.Scaling.X;
                         y = (obj.BoundingInfo.SphereCenter.Y) * obj.Scaling.Y;
                         z = (obj.BoundingInfo.SphereCenter.Z) * obj.Scaling.Z;
@@ -270,9 +270,9 @@ namespace EvleDex
                         else if (dimX == dimZ) { radius = dimX / 2.0f; height = dimY; }
                         else if (dimY == dimZ) { radius = dimY / 2.0f; height = dimX; }
 
-                        ixx = (float)(obj.Mass * (height * height) / 12.0f) + (float)(obj.Mass * (radius * radius) / 4.0f);
-                        iyy = (float)(obj.Mass * (height * height) / 12.0f) + (float)(obj.Mass * (radius * radius) / 4.0f);
-                        izz = 0.5f * (float)(obj.Mass * (radius * radius));
+                        ixx = obj.Mass * (height * height) / 12.0f + obj.Mass * (radius * radius) / 4.0f;
+                        iyy = obj.Mass * (height * height) / 12.0f + obj.Mass * (radius * radius) / 4.0f;
+                        izz = 0.5f * (obj.Mass * (radius * radius));
 
                         x = (maxBox.X + minBox.X) * obj.Scaling.X / 2.0f;
                         y = (maxBox.Y + minBox.Y) * obj.Scaling.Y / 2.0f;
@@ -340,9 +340,9 @@ namespace EvleDex
                         case NovaObject.PhysicGeometryTypes.Box:
                         // A Ground part inside a compound is treated as a box.
                         case NovaObject.PhysicGeometryTypes.Ground:
-                            ixx += (float)(obj.Mass * ((dimY * dimY) + (dimZ * dimZ)) / 3.0f);
-                            iyy += (float)(obj.Mass * ((dimX * dimX) + (dimZ * dimZ)) / 3.0f);
-                            izz += (float)(obj.Mass * ((dimY * dimY) + (dimX * dimX)) / 3.0f);
+                            ixx += obj.Mass * ((dimY * dimY) + (dimZ * dimZ)) / 3.0f;
+                            iyy += obj.Mass * ((dimX * dimX) + (dimZ * dimZ)) / 3.0f;
+                            izz += obj.Mass * ((dimY * dimY) + (dimX * dimX)) / 3.0f;
                             avatars[i] = internalVortex.CreateAvatarBox(dimX, dimY, dimZ, currentMatrix);
                             break;
                         case NovaObject.PhysicGeometryTypes.Sphere:
@@ -350,9 +350,9 @@ namespace EvleDex
                             float rayonY = dimY / 2.0f;
                             float rayonZ = dimZ / 2.0f;
 
-                            ixx += (float)(obj.Mass * (rayonY * rayonZ) * 0.4f);
-                            iyy += (float)(obj.Mass * (rayonX * rayonZ) * 0.4f);
-                            izz += (float)(obj.Mass * (rayonY * rayonX) * 0.4f);
+                            ixx += obj.Mass * (rayonY * rayonZ) * 0.4f;
+                            iyy += obj.Mass * (rayonX * rayonZ) * 0.4f;
+                            izz += obj.Mass * (rayonY * rayonX) * 0.4f;
                             avatars[i] = internalVortex.CreateAvatarSphere(rayonX, rayonY, rayonZ, currentMatrix);
                             break;
                         case NovaObject.PhysicGeometryTypes.Cylinder:
@@ -361,9 +361,9 @@ namespace EvleDex
                             float height = dimY;
 
 
-                            ixx += (float)(obj.Mass * (height * height) / 12.0f) + (float)(obj.Mass * (radius * radius) / 4.0f);
-                            iyy += (float)(obj.Mass * (height * height) / 12.0f) + (float)(obj.Mass * (radius * radius) / 4.0f);
-                            izz += 0.5f * (float)(obj.Mass * (radius * radius));
+                            ixx += obj.Mass * (height * height) / 12.0f + obj.Mass * (radius * radius) / 4.0f;
+                            iyy += obj.Mass * (height * height) / 12.0f + obj.Mass * (radius * radius) / 4.0f;
+                            izz += 0.5f * (obj.Mass * (radius * radius));
 
                             avatars[i] = internalVortex.CreateAvatarCylinder(radius, height, currentMatrix);
                             break;
@@ -551,29 +551,29 @@ namespace EvleDex
             if (joint.FirstObject.Mass == 0 && joint.SecondObject.Mass == 0) return true;
             //Objects planted in space cannot have joints
             
-            NovaVortexItem Obj1;
-            NovaVortexItem Obj2;
+            NovaVortexItem firstItem;
+            NovaVortexItem secondItem;
 
             // The zero-mass object is always passed as the first body, so any planted object takes
             // that slot.
             if (joint.FirstObject.Mass == 0)
             {
-                Obj1 = joint.FirstObject.VortexItem;
-                Obj2 = joint.SecondObject.VortexItem; 
+                firstItem = joint.FirstObject.VortexItem;
+                secondItem = joint.SecondObject.VortexItem; 
             }
             else if (joint.SecondObject.Mass == 0)
             {
-                Obj1 = joint.SecondObject.VortexItem;
-                Obj2 = joint.FirstObject.VortexItem;
+                firstItem = joint.SecondObject.VortexItem;
+                secondItem = joint.FirstObject.VortexItem;
             }
             else
             {
-                Obj1 = joint.FirstObject.VortexItem;
-                Obj2 = joint.SecondObject.VortexItem;
+                firstItem = joint.FirstObject.VortexItem;
+                secondItem = joint.SecondObject.VortexItem;
             }
             
             // A zero handle means the object is disabled.
-            if (Obj1.RigidBody == 0 || Obj2.RigidBody == 0) return false;
+            if (firstItem.RigidBody == 0 || secondItem.RigidBody == 0) return false;
             //both objects must have a physic representation
 
             joint.VortexEngine = this;
@@ -581,7 +581,7 @@ namespace EvleDex
             switch (joint.Type)
             {
                 case NovaVortexJoint.JointsType.Hinge:
-                    joint.VortexJoint = internalVortex.CreateHingeJoint(joint.InternalPosition, joint.InternalAxis ,Obj1.RigidBody,Obj2.RigidBody);
+                    joint.VortexJoint = internalVortex.CreateHingeJoint(joint.InternalPosition, joint.InternalAxis ,firstItem.RigidBody,secondItem.RigidBody);
                     if (joint.EnableLimits) //enable angle limitation
                     {
                         internalVortex.AffectHingeController(joint.VortexJoint, new HingeDelegate(ComputeHingeUpper), new HingeDelegate(ComputeHingeLower));
@@ -591,7 +591,7 @@ namespace EvleDex
                     }
                     break;
                 case NovaVortexJoint.JointsType.Ball:
-                    joint.VortexJoint = internalVortex.CreateBallJoint(joint.InternalPosition,Obj1.RigidBody,Obj2.RigidBody);
+                    joint.VortexJoint = internalVortex.CreateBallJoint(joint.InternalPosition,firstItem.RigidBody,secondItem.RigidBody);
                     if (joint.EnableLimits) //enable angle limitation
                     {
                         // Ball limits are passed as values once. Unlike hinge limits, they are not
@@ -603,7 +603,7 @@ namespace EvleDex
                     break;
             }
 
-            internalVortex.PrepareJoint(joint.VortexJoint, Obj1.RigidBody, Obj2.RigidBody);
+            internalVortex.PrepareJoint(joint.VortexJoint, firstItem.RigidBody, secondItem.RigidBody);
             return true;
         }
 
